@@ -1,0 +1,4 @@
+public interface IFlagProvider
+{
+    bool? GetFlag();
+}

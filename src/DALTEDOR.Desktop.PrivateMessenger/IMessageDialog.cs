@@ -1,0 +1,6 @@
+using System.Windows;
+
+public interface IMessageDialog
+{
+    MessageBoxResult ShowMessage(string message, string caption, MessageBoxButton buttons, MessageBoxImage image);
+}

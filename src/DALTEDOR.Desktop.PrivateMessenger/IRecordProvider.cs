@@ -1,0 +1,4 @@
+public interface IRecordProvider
+{
+    LicenseRequest GetLicenseRequest();
+}

@@ -1,0 +1,1 @@
+internal delegate uint UintArrayCombiner(uint[] left, uint leftLength, uint[] right, uint rightLength);

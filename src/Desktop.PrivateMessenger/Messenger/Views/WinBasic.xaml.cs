@@ -1,0 +1,25 @@
+using System.Windows.Controls;
+
+namespace App.Controls
+{
+    /// <summary>
+    /// Interaction logic for WinBasic.xaml
+    /// </summary>
+    public sealed partial class LogPanel
+    {
+        public LogPanel()
+        {
+            InitializeComponent();
+        }
+
+        private void textChangedHandler(object sender, TextChangedEventArgs e)
+        {
+            var textbox = sender as TextBox;
+            if (textbox != null && textbox.LineCount > 0)
+            {
+                textbox.ScrollToLine(textbox.LineCount - 1);
+                textbox.CaretIndex = textbox.LineCount;
+            }
+        }
+    }
+}
