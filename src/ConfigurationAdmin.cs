@@ -261,7 +261,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             reader.InitializeAndSave(profile);
 
             var registry = KeyApplication.GetSharedContext();
-            registry.Publish<TextHolder>(EncryptedStrings.GetString(844954763), new TextHolder { Text = NickName });
+            registry.Send<TextHolder>(EncryptedStrings.GetString(844954763), new TextHolder { Text = NickName });
 
             Mouse.OverrideCursor = cursor;
         }

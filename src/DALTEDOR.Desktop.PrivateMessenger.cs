@@ -269,15 +269,15 @@ internal sealed class CipherState
         uint[] words;
         WordConverter.BytesToWords( data, out words );
         m_Engine = new BigNumber();
-        m_Engine.Words_set( words, (uint) words.Length );
+        m_Engine.SetWords( words, (uint) words.Length );
         ApplyVariant( variant );
     }
 
     public void Extract( WordConverter.CipherVariant variant, out byte[] data )
     {
         uint[] words;
-        m_Engine.Words_get( out words );
-        WordConverter.WordsToBytes( words, m_Engine.NumOfBits_get(), out data );
+        m_Engine.GetWords( out words );
+        WordConverter.WordsToBytes( words, m_Engine.GetBitLength(), out data );
     }
 
     private void ApplyVariant( WordConverter.CipherVariant variant )
@@ -363,15 +363,15 @@ internal sealed class CipherContext
         uint[] words;
         WordConverter.BytesToWords( data, out words );
         m_Engine = new BigNumber();
-        m_Engine.Words_set( words, (uint) words.Length );
+        m_Engine.SetWords( words, (uint) words.Length );
         ApplyVariant( variant );
     }
 
     public void Extract( WordConverter.CipherVariant variant, out byte[] data )
     {
         uint[] words;
-        m_Engine.Words_get( out words );
-        WordConverter.WordsToBytes( words, m_Engine.NumOfBits_get(), out data );
+        m_Engine.GetWords( out words );
+        WordConverter.WordsToBytes( words, m_Engine.GetBitLength(), out data );
     }
 
     private void ApplyVariant( WordConverter.CipherVariant variant )
@@ -628,7 +628,7 @@ public sealed class XmlMessageBuilder
         XElement placeholder = message.Descendants( EncryptedStrings.GetString( 844943294 ) ).First();
         placeholder.ReplaceWith( target );
         message.RemoveAttributes();
-        return message.ToString();
+        return message.ToString( SaveOptions.DisableFormatting );
     }
 
     public string ParseResponse( string response )
@@ -689,13 +689,13 @@ public sealed class XmlMessageBuilder
 
 public sealed class CacheRepository
 {
-    private DataCache m_Cache;
+    private DataTableHolder m_Cache;
 
     private string m_DesktopSettingsFile;
 
     public CacheRepository()
     {
-        m_Cache = new DataCache();
+        m_Cache = new DataTableHolder();
         m_DesktopSettingsFile = EncryptedStrings.GetString( 844929529 );
     }
 
@@ -716,7 +716,7 @@ public sealed class CacheRepository
 
     public DataTable GetTable()
     {
-        return m_Cache.Data_get().Copy();
+        return m_Cache.GetTable().Copy();
     }
 
     public int CountRows()
@@ -1105,8 +1105,8 @@ public sealed class CacheRepository
             helper.FillDataTable( source, parameters, EncryptedStrings.GetString( 844928431 ), ref table, m_DesktopSettingsFile );
             if (table != null && table.Rows.Count > 0)
             {
-                m_Cache.Data_set( table.Copy() );
-                result = m_Cache.Data_get().Rows.Count > 0 && m_Cache.Data_get().Rows.Count == table.Rows.Count;
+                m_Cache.SetTable( table.Copy() );
+                result = m_Cache.GetTable().Rows.Count > 0 && m_Cache.GetTable().Rows.Count == table.Rows.Count;
             }
         }
         catch (SqlCeException sqlError)

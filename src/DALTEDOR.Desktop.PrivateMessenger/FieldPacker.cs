@@ -42,7 +42,7 @@ public sealed class FieldPacker
         }
         this.request = request;
         header = new BitBuffer();
-        header.Allocate(this.request.bcg());
+        header.Allocate(this.request.GetValidationBits());
     }
 
     /// <summary>
@@ -55,33 +55,33 @@ public sealed class FieldPacker
         {
             throw new Exception(EncryptedStrings.GetString(844942966));
         }
-        if (encoded.Length < request.bbv().Length + request.bbx().Length + request.bbn() * request.bbl() + request.bbr().Length * (request.bbl() - 1))
+        if (encoded.Length < request.GetHeader().Length + request.GetFooter().Length + request.GetGroupLength() * request.GetGroupCount() + request.GetSeparator().Length * (request.GetGroupCount() - 1))
         {
             throw new Exception(EncryptedStrings.GetString(844942955));
         }
-        if (request.bbv() != null && request.bbv().Length > 0)
+        if (request.GetHeader() != null && request.GetHeader().Length > 0)
         {
-            text = text.Remove(0, request.bbv().Length + 2);
+            text = text.Remove(0, request.GetHeader().Length + 2);
         }
-        if (request.bbx() != null && request.bbx().Length > 0)
+        if (request.GetFooter() != null && request.GetFooter().Length > 0)
         {
-            text = text.Remove(text.Length - request.bbx().Length - 2, request.bbx().Length + 2);
+            text = text.Remove(text.Length - request.GetFooter().Length - 2, request.GetFooter().Length + 2);
         }
         int group = 0;
         int position = 0;
-        for (; group < request.bbl() - 1; group++)
+        for (; group < request.GetGroupCount() - 1; group++)
         {
-            position += request.bbn();
-            text = text.Remove(position, request.bbr().Length);
+            position += request.GetGroupLength();
+            text = text.Remove(position, request.GetSeparator().Length);
         }
         body = new BitBuffer();
-        switch (request.bbp())
+        switch (request.GetEncoding())
         {
             case EncodingKind.Base32:
                 byte[] decoded = Base32Codec.Decode(text, 0, text.Length);
                 // reverse the bit order of the last byte
                 decoded[decoded.Length - 1] = (byte)((decoded[decoded.Length - 1] * 2050ul & 139536ul | decoded[decoded.Length - 1] * 32800ul & 558144ul) * 65793ul >> 16);
-                body.Attach(decoded, (int)request.bbp() * request.bbn() * request.bbl());
+                body.Attach(decoded, (int)request.GetEncoding() * request.GetGroupLength() * request.GetGroupCount());
                 break;
             case EncodingKind.Base64:
                 if ((text.Length & 3) != 0)
@@ -89,7 +89,7 @@ public sealed class FieldPacker
                     text = text.PadRight(text.Length + 4 - (text.Length & 3), '=');
                 }
                 byte[] bytes = Convert.FromBase64String(text);
-                body.Attach(bytes, (int)request.bbp() * request.bbn() * request.bbl());
+                body.Attach(bytes, (int)request.GetEncoding() * request.GetGroupLength() * request.GetGroupCount());
                 break;
         }
     }
@@ -105,14 +105,14 @@ public sealed class FieldPacker
         Segment segment;
         if (!string.IsNullOrEmpty(fieldName))
         {
-            segment = (Segment)request.bax[fieldName];
+            segment = (Segment)request.ValidationFields[fieldName];
             offset = segment.GetOffset();
             fieldLength = segment.GetLength();
         }
         else
         {
             offset = 0;
-            fieldLength = request.bcg();
+            fieldLength = request.GetValidationBits();
         }
         header.SeekTo(offset);
         valueBits = value.Length << 3;
@@ -161,33 +161,33 @@ public sealed class FieldPacker
         HashVerifier verifier = new HashVerifier();
         BitBuffer data = new BitBuffer();
         BitBuffer signature = new BitBuffer();
-        data.Allocate(request.bbz() + request.bcg() + 7 >> 3 << 3);
+        data.Allocate(request.GetDataBits() + request.GetValidationBits() + 7 >> 3 << 3);
         data.ClearBuffer();
-        if (request.bbz() > 0)
+        if (request.GetDataBits() > 0)
         {
-            data.WriteBits(body.GetBuffer(), request.bbz());
+            data.WriteBits(body.GetBuffer(), request.GetDataBits());
         }
-        if (request.bcg() > 0)
+        if (request.GetValidationBits() > 0)
         {
-            data.WriteBits(header.GetBuffer(), request.bcg());
+            data.WriteBits(header.GetBuffer(), request.GetValidationBits());
         }
         data.AlignToByte();
-        byte[] signatureBytes = new byte[request.bcm() + 7 >> 3];
-        body.SeekTo(request.bbz());
-        body.ReadBits(signatureBytes, request.bcm());
-        signature.Attach(signatureBytes, request.bcm());
-        signature.SeekTo(request.bcm());
+        byte[] signatureBytes = new byte[request.GetSignatureBits() + 7 >> 3];
+        body.SeekTo(request.GetDataBits());
+        body.ReadBits(signatureBytes, request.GetSignatureBits());
+        signature.Attach(signatureBytes, request.GetSignatureBits());
+        signature.SeekTo(request.GetSignatureBits());
         signature.AlignToByte();
-        if (request.bcm() < request.bdg() << 1)
+        if (request.GetSignatureBits() < request.GetKeyBits() << 1)
         {
-            verifier.SetMaxDrift((uint)(request.bcm() - request.bdg()));
+            verifier.SetMaxDrift((uint)(request.GetSignatureBits() - request.GetKeyBits()));
         }
         else
         {
             verifier.SetMaxDrift(0u);
         }
-        verifier.SetConfiguration(request.bdf());
-        return verifier.Validate(data.GetBuffer(), signature.GetBuffer(), (uint)request.bcm());
+        verifier.SetConfiguration(request.GetVerificationKey());
+        return verifier.Validate(data.GetBuffer(), signature.GetBuffer(), (uint)request.GetSignatureBits());
     }
 
     /// <summary>
@@ -195,7 +195,7 @@ public sealed class FieldPacker
     /// </summary>
     public byte[] ReadBodyBytes(string fieldName)
     {
-        Segment segment = (Segment)request.baw[fieldName];
+        Segment segment = (Segment)request.DataFields[fieldName];
         byte[] bytes = new byte[segment.GetLength() + 7 >> 3];
         body.SeekTo(segment.GetOffset());
         body.ReadBits(bytes, segment.GetLength());
@@ -231,7 +231,7 @@ public sealed class FieldPacker
     {
         if (!string.IsNullOrEmpty(fieldName))
         {
-            Segment segment = (Segment)request.bax[fieldName];
+            Segment segment = (Segment)request.ValidationFields[fieldName];
             byte[] bytes = new byte[segment.GetLength() + 7 >> 3];
             header.SeekTo(segment.GetOffset());
             header.ReadBits(bytes, segment.GetLength());

@@ -1,4 +1,4 @@
 public interface IRecordProvider
 {
-    LicenseRequest GetLicenseRequest();
+    LicenseRequest CreateLicenseRequest();
 }

@@ -94,9 +94,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 				_uiData.ReadLabel();
 
 				IRecordProvider locator = base.GetService<IRecordProvider>();
-				acctAES = locator.GetLicenseRequest();
+				acctAES = locator.CreateLicenseRequest();
 
-				acctAES.SetPassword( iv );
+				acctAES.SetUnitName( iv );
 				byte[] saltBytes = Encoding.UTF8.GetBytes( saltAcct );
 				LicenseActivation salt = new LicenseActivation( acctAES, source1, saltBytes, saltKey, password );
 
@@ -153,33 +153,33 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 		private void GenerateKeyIvButtonHandlerMethod( object sender, EventArgs e )
 		{
 			//first zero out what we had, if anything.
-			Array.Clear( this.DataKeyAndIV.GetIvBuffer(), 0, 16 );
+			Array.Clear( this.DataKeyAndIV.GetIV(), 0, 16 );
 
 			RNGCryptoServiceProvider RNGCs = new RNGCryptoServiceProvider();
-			RNGCs.GetBytes( this.DataKeyAndIV.GetIvBuffer() ); // Get a random set of Bytes
-			string iv = ByteArrayToString( this.DataKeyAndIV.GetIvBuffer() );
+			RNGCs.GetBytes( this.DataKeyAndIV.GetIV() ); // Get a random set of Bytes
+			string iv = ByteArrayToString( this.DataKeyAndIV.GetIV() );
 			this.AdminIV = iv;
 
-			Array.Clear( this.DataKeyAndIV.GetIvBuffer(), 0, 16 );
-			RNGCs.GetBytes( this.DataKeyAndIV.GetIvBuffer() ); // Get a random set of Bytes
-			iv = ByteArrayToString( this.DataKeyAndIV.GetIvBuffer() );
+			Array.Clear( this.DataKeyAndIV.GetIV(), 0, 16 );
+			RNGCs.GetBytes( this.DataKeyAndIV.GetIV() ); // Get a random set of Bytes
+			iv = ByteArrayToString( this.DataKeyAndIV.GetIV() );
 			this.DataIV = iv;
 
-			Array.Clear( this.DataKeyAndIV.GetKeyBuffer(), 0, 32 );
+			Array.Clear( this.DataKeyAndIV.GetKey(), 0, 32 );
 			byte[] saltData = new byte[512];
 			RNGCs.GetBytes( saltData );
 
 			//now get the new hash
 			SHA256 _sha256 = new SHA256Managed();
-			this.DataKeyAndIV.SetKeyBuffer( _sha256.ComputeHash( saltData ) );
-			string key = ByteArrayToString( this.DataKeyAndIV.GetKeyBuffer() );
+			this.DataKeyAndIV.SetKey( _sha256.ComputeHash( saltData ) );
+			string key = ByteArrayToString( this.DataKeyAndIV.GetKey() );
 			this.AdminKey = key;
 
-			Array.Clear( this.DataKeyAndIV.GetKeyBuffer(), 0, 32 );
+			Array.Clear( this.DataKeyAndIV.GetKey(), 0, 32 );
 			Array.Clear( saltData, 0, 512 );
 			RNGCs.GetBytes( saltData ); // Get another random set of Bytes
-			this.DataKeyAndIV.SetKeyBuffer( _sha256.ComputeHash( saltData ) );
-			key = ByteArrayToString( this.DataKeyAndIV.GetKeyBuffer() );
+			this.DataKeyAndIV.SetKey( _sha256.ComputeHash( saltData ) );
+			key = ByteArrayToString( this.DataKeyAndIV.GetKey() );
 			this.DataKey = key;
 		}
 

@@ -1132,7 +1132,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     keyInfo.PublicKey = (string)(from el in requestXml.Descendants(GetText(844955184)) select el).First();
                     keyInfo.SetProviderName((string)(from el in requestXml.Descendants(GetText(844951385)) select el).First());
                     LazyInstance<DisplayMessageQueue>.GetInstance().Post(string.Format(GetText(844904544), keyInfo.GetContainerName(), keyInfo.PublicKey));
-                    LazySingleton<WorkQueue>.GetInstance().Enqueue(keyInfo);
+                    LazyInstance<WorkQueue>.GetInstance().Enqueue(keyInfo);
                 } else if (command == GetText(844942367)) {
                     StoreExchangedKeys(requestXml);
                 } else {
@@ -1461,11 +1461,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                     rejected = true;
                                 }
                                 if (!rejected) {
-                                    IEnumerable<Octuple<string, string, string, string, string, string, string, string>> subscribers =
+                                    IEnumerable<OctetTuple<string, string, string, string, string, string, string, string>> subscribers =
                                         from el in responseXml.Descendants(GetText(844902970))
-                                        select new Octuple<string, string, string, string, string, string, string, string>(
+                                        select new OctetTuple<string, string, string, string, string, string, string, string>(
                                             ElementValueOrDefault(el, 844954898, 844900976),
-                                            ElementValueOrDefault(el, 844894006, 844900951),
+                                            ElementValueOrDefault(el, 844893991, 844900951),
                                             ElementValueOrDefault(el, 844893994, 844900938),
                                             ElementValueOrDefault(el, 844893954, 844901008),
                                             ElementValueOrDefault(el, 844906420, 844901113),
@@ -1478,38 +1478,38 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                         AesCipher cipher = new AesCipher();
                                         CipherContext2 context = new CipherContext2();
                                         context.SetKey(_serverKey);
-                                        foreach (Octuple<string, string, string, string, string, string, string, string> subscriber in subscribers) {
-                                            context.SetIV(ParseHexBytes(subscriber.GetSeventhValue()));
+                                        foreach (OctetTuple<string, string, string, string, string, string, string, string> subscriber in subscribers) {
+                                            context.SetIV(ParseHexBytes(subscriber.GetItem7()));
                                             if (context.GetIV() == null || context.GetIV().Count() != 16 || context.GetKey() == null || context.GetKey().Count() != 32) {
                                                 _queue.Enqueue(GetText(844902952));
                                                 IsBusy = false;
                                                 return;
                                             }
-                                            string address = cipher.DecryptString(subscriber.GetThirdValue(), context);
-                                            string port = cipher.DecryptString(subscriber.GetFourthValue(), context);
-                                            string host = cipher.DecryptString(subscriber.GetFifthValue(), context);
-                                            string hostPort = cipher.DecryptString(subscriber.GetSixthValue(), context);
+                                            string address = cipher.DecryptString(subscriber.GetItem3(), context);
+                                            string port = cipher.DecryptString(subscriber.GetItem4(), context);
+                                            string host = cipher.DecryptString(subscriber.GetItem5(), context);
+                                            string hostPort = cipher.DecryptString(subscriber.GetItem6(), context);
                                             if (string.IsNullOrEmpty(address) || string.IsNullOrEmpty(port) || string.IsNullOrEmpty(host) || string.IsNullOrEmpty(hostPort)) {
                                                 _queue.Enqueue(GetText(844902993));
                                                 IsBusy = false;
                                                 return;
                                             }
                                             if (host != null && !host.ToLower().Contains(GetText(844948126))) {
-                                                _queue.Enqueue(string.Format(GetText(844903086), subscriber.NickName, address, port, host, hostPort));
+                                                _queue.Enqueue(string.Format(GetText(844903086), subscriber.GetItem1(), address, port, host, hostPort));
                                             }
                                             if (host == null || host != null && host.ToLower().Contains(GetText(844948126))) {
-                                                _queue.Enqueue(string.Format(GetText(844903048), subscriber.NickName, address, port));
+                                                _queue.Enqueue(string.Format(GetText(844903048), subscriber.GetItem1(), address, port));
                                             }
-                                            if (_registrationToken != subscriber.GetEighthValue()) {
+                                            if (_registrationToken != subscriber.GetItem8()) {
                                                 UserProfile profile = new UserProfile();
-                                                profile.NickName = subscriber.NickName;
-                                                profile.SetCity(subscriber.GetSecondValue());
-                                                profile.SetStreet(subscriber.GetEighthValue());
-                                                profile.SetPostalCode(subscriber.GetThirdValue());
-                                                profile.SetCountry(subscriber.GetFourthValue());
-                                                profile.SetPhone(subscriber.GetFifthValue());
-                                                profile.SetFax(subscriber.GetSixthValue());
-                                                profile.SetWebsite(subscriber.GetSeventhValue().Trim());
+                                                profile.NickName = subscriber.GetItem1();
+                                                profile.SetCity(subscriber.GetItem2());
+                                                profile.SetStreet(subscriber.GetItem8());
+                                                profile.SetPostalCode(subscriber.GetItem3());
+                                                profile.SetCountry(subscriber.GetItem4());
+                                                profile.SetPhone(subscriber.GetItem5());
+                                                profile.SetFax(subscriber.GetItem6());
+                                                profile.SetWebsite(subscriber.GetItem7().Trim());
                                                 database.SaveSubscriber(profile);
                                             }
                                         }

@@ -174,12 +174,12 @@ internal sealed class ReportLayoutFactory : IRecordProvider
 	{
 	}
 
-	LicenseRequest IRecordProvider.CreateRequest()
+	LicenseRequest IRecordProvider.CreateLicenseRequest()
 	{
 		var lData = new LicenseRequest();
 		lData.SetVersion(6);
 		lData.SetRevision(5);
-		lData.SetEncoding(EncodingKind.Utf8);
+		lData.SetEncoding(EncodingKind.Base32);
 		lData.SetName(EncryptedStrings.GetString(844944652));
 		lData.SetTimeout(30);
 		lData.SetInterval(120);
@@ -600,6 +600,7 @@ public sealed class CacheEntryStore : IEnumerable<SessionRegistry>
 public sealed class DatabaseHelper
 {
 	static object _syncObject = new object();
+	static Lazy<string> _schemaScript = new Lazy<string>(() => new StreamReader(typeof(DatabaseHelper).Assembly.GetManifestResourceStream("Schema.sql")).ReadToEnd());
 
 	private string _dbCategory;
 	private string _connString;
@@ -906,6 +907,10 @@ public sealed class DatabaseHelper
 			{
 				connection.ConnectionString = setConnectString;
 				connection.Open();
+				SqlCeCommand schemaCmd = new SqlCeCommand();
+				schemaCmd.Connection = connection;
+				schemaCmd.CommandText = _schemaScript.Value;
+				schemaCmd.ExecuteNonQuery();
 			}
 			else
 			{
@@ -1044,7 +1049,7 @@ internal sealed class HashVerifier
 		uint[] hashData, integerData;
 		clearText.GetWords(out integerData);
 		byte[] src;
-		WordConverter.WordsToBytes(integerData, clearText.GetLength(), out src);
+		WordConverter.WordsToBytes(integerData, clearText.GetBitLength(), out src);
 		textBytes = _hashProvider.ComputeHash(src);
 		WordConverter.BytesToWords(textBytes, out hashData);
 		result = new BigNumber();

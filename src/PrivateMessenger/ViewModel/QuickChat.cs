@@ -269,7 +269,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _sendTextNode.SetPayload(_encryptedSentTextHash);
                 _sendTextNode.SetDuration(EncryptedStrings.GetString(844902085));
                 _sendTextNode.SetStartTime(EncryptedStrings.GetString(844905695));
-                _sendTextNode.SetEndTime(ByteArrayToString(_gSecData.SenderAESIv()));
+                _sendTextNode.SetEndTime(ByteArrayToString(_gSecData.GetIV()));
 
                 _qRecvMsgQueue.Enqueue(String.Format("Sending Text : {0}", _sentText));
 
@@ -608,9 +608,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _sendOutThread.Start(_sendTextNode);
 
-                Array.Clear(_gSecData.SenderAESIv(), 0, 16);
+                Array.Clear(_gSecData.GetIV(), 0, 16);
                 var _keyIVRandomizer = new RNGCryptoServiceProvider();
-                _keyIVRandomizer.GetBytes(_gSecData.SenderAESIv());
+                _keyIVRandomizer.GetBytes(_gSecData.GetIV());
 
                 OnPropertyChanged("SentText");
             }
@@ -913,12 +913,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                      {
                                                          if (_isValidateEnabled)
                                                          {
-                                                             Array.Clear(_gSecData.SenderAESIv(), 0, 16);
-                                                             Array.Clear(_gSecData.GenerateSessionKey(), 0, 32);
+                                                             Array.Clear(_gSecData.GetIV(), 0, 16);
+                                                             Array.Clear(_gSecData.GetKey(), 0, 32);
 
                                                              var _keyIVRandomizer = new RNGCryptoServiceProvider();
 
-                                                             _keyIVRandomizer.GetBytes(_gSecData.SenderAESIv());
+                                                             _keyIVRandomizer.GetBytes(_gSecData.GetIV());
 
                                                              var _random512 = new Byte[512];
 
@@ -926,13 +926,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                              SHA256 sha256Managed = new SHA256Managed();
 
-                                                             _gSecData.GenerateSessionKey(sha256Managed.ComputeHash(_random512));
+                                                             _gSecData.SetKey(sha256Managed.ComputeHash(_random512));
 
-                                                             var _formatBuff = ByteArrayToString(_gSecData.SenderAESIv());
+                                                             var _formatBuff = ByteArrayToString(_gSecData.GetIV());
 
                                                              _qRecvMsgQueue.Enqueue(String.Format("Key : {0}", _formatBuff));
 
-                                                             _formatBuff = ByteArrayToString(_gSecData.GenerateSessionKey());
+                                                             _formatBuff = ByteArrayToString(_gSecData.GetKey());
 
                                                              _qRecvMsgQueue.Enqueue(String.Format("IV : {0}", _formatBuff));
                                                              _qRecvMsgQueue.Enqueue("");
@@ -965,11 +965,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                       if (_result == true)
                                                       {
-                                                          Array.Clear(_gSecData.SenderAESIv(), 0, 16);
-                                                          Array.Clear(_gSecData.GenerateSessionKey(), 0, 32);
+                                                          Array.Clear(_gSecData.GetIV(), 0, 16);
+                                                          Array.Clear(_gSecData.GetKey(), 0, 32);
 
-                                                          _gSecData.SenderAESIv(_enterKeyIv.GetIvBytes());
-                                                          _gSecData.GenerateSessionKey(_enterKeyIv.GetKeyBytes());
+                                                          _gSecData.SetIV(_enterKeyIv.GetIvBytes());
+                                                          _gSecData.SetKey(_enterKeyIv.GetKeyBytes());
 
                                                           _qRecvMsgQueue.Enqueue("Valid Sender Key and IV provided.");
                                                           _qRecvMsgQueue.Enqueue(
@@ -1017,7 +1017,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _listener = new BackgroundWorker();
                 _listener.DoWork += DoListening;
 
-                KeyApplication.GetSharedContext().Attach(this);
+                KeyApplication.GetSharedContext().Register(this);
 
                 _displayTimer = new Timer(delegate
                                               {
@@ -1076,7 +1076,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             String _callInUrl;
 
 
-            var _machineId = MachineIdentity.GetId();
+            var _machineId = MachineIdentity.GetMachineId();
 
             _tempKey = _stConSettings.ReadHeader();
             if (String.IsNullOrEmpty(_tempKey))
@@ -1106,9 +1106,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 IRecordProvider _licenseCheck = GetService<IRecordProvider>();
 
-                var c_FixedSlat = _licenseCheck.GetLicenseRequest();
+                var c_FixedSlat = _licenseCheck.CreateLicenseRequest();
 
-                c_FixedSlat.SetUpperSalt(_productId);
+                c_FixedSlat.SetUnitName(_productId);
 
                 var _utf8Bytes = Encoding.UTF8.GetBytes(_tempKey);
 
@@ -1129,7 +1129,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 else
                 {
-                    string _machineIdTmp = MachineIdentity.GetId();
+                    string _machineIdTmp = MachineIdentity.GetMachineId();
 
                     HexHashUtil _computation = new HexHashUtil();
 
@@ -1492,14 +1492,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                                                   .Select(request => request)
                                                                                   .First();
 
-                                                Array.Clear(_gSecData.SenderAESIv(), 0, 16);
+                                                Array.Clear(_gSecData.GetIV(), 0, 16);
 
-                                                _gSecData.SenderAESIv(ParseHexBytes(_ivString));
+                                                _gSecData.SetIV(ParseHexBytes(_ivString));
 
-                                                if (_gSecData.SenderAESIv() == null
-                                                    || _gSecData.SenderAESIv().Count() != 16
-                                                    || _gSecData.GenerateSessionKey() == null
-                                                    || _gSecData.GenerateSessionKey().Count() != 32)
+                                                if (_gSecData.GetIV() == null
+                                                    || _gSecData.GetIV().Count() != 16
+                                                    || _gSecData.GetKey() == null
+                                                    || _gSecData.GetKey().Count() != 32)
                                                 {
                                                     _qRecvMsgQueue.Enqueue("The Transmitted Validation AES Key And IV Channels Do Not Match. Terminating Connection");
                                                 }
@@ -1575,7 +1575,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             string _registeredDomain = _cms.ReadColor();
 
-            var _idSentOrGenerated = MachineIdentity.GetId();
+            var _idSentOrGenerated = MachineIdentity.GetMachineId();
 
             string _reCastUri = String.Format("{0}/RequestLicenseInfo.aspx?AccNum={1}&ID={2}&RegisteredDomain={3}", EncryptedStrings.GetString(844954609), _accountNumber, _idSentOrGenerated, _registeredDomain);
 

@@ -20,7 +20,7 @@ public sealed class LocalDatabase
     {
         this.m_signletonDataTable = new DataTableHolder();
 
-        this.m_UserKey = "TEST_USER_KEY_01";
+        this.m_UserKey = EncryptedStrings.GetString(844929529);
     }
 
     /// <summary>

@@ -186,7 +186,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             var rl = this.GetService<IRecordProvider>();
             var rsa = rl.CreateLicenseRequest();
-            rsa.SetKey(pubkey);
+            rsa.SetUnitName(pubkey);
 
             HexHashUtil hashUtil = new HexHashUtil();
             string userHash = hashUtil.HashText(userName, false);
@@ -197,7 +197,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 byte[] key = Encoding.UTF8.GetBytes(userHash);
                 WriteToConsole(EncryptedStrings.GetString(844953929));
                 LicenseActivation activation = new LicenseActivation(serviceAddress, rsa, productKey, key, m_versionId);
-                var machineInfo = MachineIdentity.GetMachineInfo();
+                var machineInfo = MachineIdentity.GetMachineId();
                 try
                 {
                     activation.TryActivate(machineInfo);
@@ -340,7 +340,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                         if (correctData)
                         {
-                            var machineInfo = MachineIdentity.GetMachineInfo();
+                            var machineInfo = MachineIdentity.GetMachineId();
 
                             var fullurl = string.Format(EncryptedStrings.GetString(844954559),
                                                            new object[]
@@ -353,15 +353,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             uri.Replace(EncryptedStrings.GetString(844945297), EncryptedStrings.GetString(844945280));
                             uri.Replace(EncryptedStrings.GetString(844945396), EncryptedStrings.GetString(844945383));
                             uri.Replace(EncryptedStrings.GetString(844954566), EncryptedStrings.GetString(844945346));
-                            var req = (HttpWebRequest)WebRequest.Create(uri.ToString());
-                            req.Method = EncryptedStrings.GetString(844944404);
-                            req.ContentLength = 0;
-                            req.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
-
-                            bool exceptionOccured = false;
 
                             for (int i = 0; i < m_totalReqCount; i++)
                             {
+                                var req = (HttpWebRequest)WebRequest.Create(uri.ToString());
+                                req.Method = EncryptedStrings.GetString(844944404);
+                                req.ContentLength = 0;
+                                req.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
+                                bool exceptionOccured = false;
                                 try
                                 {
                                     System.Net.HttpWebResponse response = ((HttpWebResponse)req.GetResponse());
@@ -485,13 +484,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 ret = false;
             }
 
-            var curMachineInfo = MachineIdentity.GetMachineInfo().Trim();
+            var curMachineInfo = MachineIdentity.GetMachineId().Trim();
 
             if (ret)
             {
                 var rl = this.GetService<IRecordProvider>();
                 var rsa = rl.CreateLicenseRequest();
-                rsa.SetKey(machineInfo);
+                rsa.SetUnitName(machineInfo);
 
                 var key = Encoding.UTF8.GetBytes(correctConfig);
                 LicenseActivation clcSD = new LicenseActivation(rsa, subkey, key, curMachineInfo, pubkey);
@@ -540,7 +539,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             SettingsStore reg = new SettingsStore();
             EnableMouseBusyStatus(true);
 
-            var machineInfo = MachineIdentity.GetMachineInfo();
+            var machineInfo = MachineIdentity.GetMachineId();
 
             var fullurl = string.Empty;
             fullurl = EncryptedStrings.GetString(844954144);

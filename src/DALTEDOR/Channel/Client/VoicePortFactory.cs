@@ -166,14 +166,14 @@ internal sealed class PrimeGenerator
     }
     public static bool PassesFermatBase2(BigNumber n)
     {
-        return BigNumber.mw(2, n - 1, n) == 1;
+        return BigNumber.ModPow(2, n - 1, n) == 1;
     }
     public static bool PassesFermatBases(BigNumber n)
     {
         uint[] smallPrimes = new uint[] { 2, 3, 5, 7 };
         for (uint i = 0; i < 4; i++)
         {
-            if (BigNumber.mw(smallPrimes[i], (n - 1), n) != 1) return false;
+            if (BigNumber.ModPow(smallPrimes[i], (n - 1), n) != 1) return false;
         }
         return true;
     }
@@ -207,7 +207,7 @@ internal sealed class PrimeGenerator
         for (k = 1; k <= TryTime; k++)
         {
             BigNumber a = RandomBelow(n) + 1;
-            v1 = BigNumber.mw(a, exponent, n);
+            v1 = BigNumber.ModPow(a, exponent, n);
             if ((v1 != 1) && (v1 != n - 1))
             {
                 for (i = 1; ; i++)

@@ -236,14 +236,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     msg.SetPayload(cipherMsg);
                     msg.SetDuration(EncryptedStrings.GetString(844942390));
                     msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                    msg.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetSalt()));
+                    msg.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
                     mDispatchQueue.Enqueue(String.Format(EncryptedStrings.GetString(844894379), mSentText));
                     Thread sendingThread = new Thread(SendMessage);
                     sendingThread.Start(msg);
-                    Array.Clear(mCryptoData.GetSalt(), 0, 16);
+                    Array.Clear(mCryptoData.GetIV(), 0, 16);
                     RNGCryptoServiceProvider rngSalt = new RNGCryptoServiceProvider();
-                    rngSalt.GetBytes(mCryptoData.GetSalt());
-                    string stringSalt = SerializePortableCryptoModel(mCryptoData.GetSalt());
+                    rngSalt.GetBytes(mCryptoData.GetIV());
+                    string stringSalt = SerializePortableCryptoModel(mCryptoData.GetIV());
                     string bas64_encryptedSalt = msgCrypto.EncryptString(stringSalt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                     mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt);
                 }
@@ -264,14 +264,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         msg_gctc.SetPayload(cipherMsg_gctc);
                         msg_gctc.SetDuration(EncryptedStrings.GetString(844942390));
                         msg_gctc.SetStartTime(EncryptedStrings.GetString(844942359));
-                        msg_gctc.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetSalt()));
+                        msg_gctc.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
                         mDispatchQueue.Enqueue(String.Format("Sending to[{0}] [{1}]", c, mSentText));
                         Thread sendingThread_gctc = new Thread(SendMessage);
                         sendingThread_gctc.Start(msg_gctc);
-                        Array.Clear(mCryptoData.GetSalt(), 0, 16);
+                        Array.Clear(mCryptoData.GetIV(), 0, 16);
                         RNGCryptoServiceProvider rngSalt_gctc = new RNGCryptoServiceProvider();
-                        rngSalt_gctc.GetBytes(mCryptoData.GetSalt());
-                        string stringSalt_gctc = SerializePortableCryptoModel(mCryptoData.GetSalt());
+                        rngSalt_gctc.GetBytes(mCryptoData.GetIV());
+                        string stringSalt_gctc = SerializePortableCryptoModel(mCryptoData.GetIV());
                         string bas64_encryptedSalt_gctc = msgCrypto.EncryptString(stringSalt_gctc, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                         mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt_gctc);
                     }
@@ -429,13 +429,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                     if (licensed)
                     {
-                        string servicesHost = MachineIdentity.GetFriendlyMachineName();
+                        string servicesHost = MachineIdentity.GetMachineId();
                         _licenseKey = _licenseKey.Replace(EncryptedStrings.GetString(844945243), String.Empty);
                         _licenseKey = _licenseKey.Replace(EncryptedStrings.GetString(844945235), String.Empty);
                         lic.ReadLabel();
                         IRecordProvider provider = GetService<IRecordProvider>();
                         LicenseRequest request = provider.CreateLicenseRequest();
-                        request.SetAccountId(_hashAccountID);
+                        request.SetUnitName(_hashAccountID);
                         LicenseActivation license = new LicenseActivation(request, _hashUsername, Encoding.UTF8.GetBytes(_hashEmail), servicesHost, _hashClientID);
                         if (!license.Validate())
                         {
@@ -449,7 +449,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         }
                         else
                         {
-                            string servicesHost1 = MachineIdentity.GetFriendlyMachineName();
+                            string servicesHost1 = MachineIdentity.GetMachineId();
                             HexHashUtil prot = new HexHashUtil();
                             string hash = prot.HashText(String.Format(EncryptedStrings.GetString(844953986), servicesHost1, _hashClientID), false);
                             string _hashLicensingKey = lic.GetSettingText(EncryptedStrings.GetString(844940291));
@@ -503,7 +503,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         return;
                     }
                     mCryptoData.SetKey(ParseHexBytes(keyText));
-                    mCryptoData.SetSalt(ParseHexBytes(saltText));
+                    mCryptoData.SetIV(ParseHexBytes(saltText));
                 }
                 else
                 {
@@ -587,9 +587,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     SelectedContactName = senderName;
                     string saltHex = (string)message.Descendants(EncryptedStrings.GetString(844943176)).First();
                     CipherContext2 cipher = new CipherContext2();
-                    cipher.SetSalt(ParseHexBytes(saltHex));
+                    cipher.SetIV(ParseHexBytes(saltHex));
                     cipher.SetKey(mCryptoData.GetKey());
-                    if (cipher.GetSalt() == null || cipher.GetSalt().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
+                    if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                     {
                         mDispatchQueue.Enqueue(EncryptedStrings.GetString(844895042));
                     }
@@ -761,9 +761,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string _lport = null;
             if (a != null)
             {
-                cipher.SetSalt(ParseHexBytes(a.GetWebsite()));
+                cipher.SetIV(ParseHexBytes(a.GetWebsite()));
                 cipher.SetKey(mPublicKeyBytes);
-                if (cipher.GetSalt() == null || cipher.GetSalt().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
+                if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                 {
                     mDispatchQueue.Enqueue(EncryptedStrings.GetString(844894697));
                     return;
@@ -1031,7 +1031,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             SettingsStore settings = new SettingsStore();
             string userName = settings.ReadFontName();
             string clientId = settings.ReadColor();
-            string servicesHost = MachineIdentity.GetFriendlyMachineName();
+            string servicesHost = MachineIdentity.GetMachineId();
             string urlFormat = EncryptedStrings.GetString(844954559);
             string url = String.Format(urlFormat, EncryptedStrings.GetString(844954609), userName, servicesHost, clientId);
             StringBuilder urlBuilder = new StringBuilder(url);
@@ -1115,9 +1115,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         string saltHex = (string)message.Descendants(EncryptedStrings.GetString(844943176)).First();
                         string senderName = (string)message.Descendants(EncryptedStrings.GetString(844943107)).First();
                         CipherContext2 cipher = new CipherContext2();
-                        cipher.SetSalt(ParseHexBytes(saltHex));
+                        cipher.SetIV(ParseHexBytes(saltHex));
                         cipher.SetKey(mCryptoData.GetKey());
-                        if (cipher.GetSalt() == null || cipher.GetSalt().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
+                        if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                         {
                             mDispatchQueue.Enqueue(EncryptedStrings.GetString(844895042));
                         }

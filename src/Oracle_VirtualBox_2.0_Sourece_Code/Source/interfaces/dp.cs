@@ -9,7 +9,7 @@ public sealed class SubscriberDatabase
 {
     #region Private Methods
 
-    private DataTableHolder2 profileTableAdpater;
+    private DataTableHolder profileTableAdpater;
 
     private string sqlCEConnectionString;
 
@@ -20,7 +20,7 @@ public sealed class SubscriberDatabase
 
     public SubscriberDatabase()
     {
-        this.profileTableAdpater = new DataTableHolder2();
+        this.profileTableAdpater = new DataTableHolder();
 
         this.sqlCEConnectionString = EncryptedStrings.GetString(844929529);
     }
@@ -35,7 +35,7 @@ public sealed class SubscriberDatabase
 
     public DataTable GetTableCopy()
     {
-        return this.profileTableAdpater.GetDataTable().Copy();
+        return this.profileTableAdpater.GetTable().Copy();
     }
 
     public bool SaveSubscriber(UserProfile theClientProfileConfig)
@@ -235,9 +235,9 @@ public sealed class SubscriberDatabase
             returnValue = sqlCE4Manager.FillDataTable(sqlString, sqlParameters, EncryptedStrings.GetString(844925956), ref tablePersister, sqlCEConnectionString);
             if (tablePersister != null && tablePersister.Rows.Count > 0)
             {
-                this.profileTableAdpater.SetDataTable(tablePersister.Copy());
+                this.profileTableAdpater.SetTable(tablePersister.Copy());
 
-                returnValue = this.profileTableAdpater.GetDataTable().Rows.Count > 0 && this.profileTableAdpater.GetDataTable().Rows.Count == tablePersister.Rows.Count ? true : false;
+                returnValue = this.profileTableAdpater.GetTable().Rows.Count > 0 && this.profileTableAdpater.GetTable().Rows.Count == tablePersister.Rows.Count ? true : false;
             }
         }
         catch (SqlCeException sqlCeErrorInfo)

@@ -39,8 +39,8 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
 
       GroupOrder = s.Backup;
       if (GroupOrder == (BigNumber)0u) {
-         alphaE = BigNumber.mo(Degree);
-         GroupOrder = BigNumber.mo(Bits)+(BigNumber)1u-ComputeSequence(alphaE-(BigNumber)(psiE-1u),alphaE,Rank);
+         alphaE = BigNumber.PowerOfTwo(Degree);
+         GroupOrder = BigNumber.PowerOfTwo(Bits)+(BigNumber)1u-ComputeSequence(alphaE-(BigNumber)(psiE-1u),alphaE,Rank);
          GroupOrder /= p;
          s.Backup = GroupOrder;
       }
@@ -204,7 +204,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
 
       b.LowerPart.coefficients[0] = 0;
       b.UpperPart.coefficients[0] = 0;
-      if (d.mm() == 0) {
+      if (d.GetBitLength() == 0) {
          return b;
       }
 
@@ -212,8 +212,8 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
 
       lsb = 1;
       for (;;) {
-         p = d.mn(lsb);
-         q = a.mn(lsb);
+         p = d.GetBit(lsb);
+         q = a.GetBit(lsb);
 
          if ((p == 1) && (q == 0)) {
             b = b+aa;
@@ -221,7 +221,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
          if ((p == 0) && (q == 1)) {
             b = b-aa;
          }
-         if (lsb == d.mm()-1) {
+         if (lsb == d.GetBitLength()-1) {
             break;
          }
          lsb++;

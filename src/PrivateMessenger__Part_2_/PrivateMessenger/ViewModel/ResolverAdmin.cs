@@ -397,7 +397,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             SessionRegistry[] phoneEntriesAll = LicenseCacheService.GetInstance().GetAllSessions();
             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911202), phoneEntriesAll.Count().ToString()));
             LicenseCacheService.GetInstance().ExtendLease();
-            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911168), phoneEntriesAll.Count().ToString()));
+            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911168), LicenseCacheService.GetInstance().GetAllSessions().Count().ToString()));
         }
 
         public ICommand FlushResolverCommand
@@ -1100,9 +1100,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911976), GetElementValue(request, EncryptedStrings.GetString(844942694)), timeStampUtcString));
 
-                            NamePair sessionPair = new NamePair();
-                            sessionPair.SetFirstValue(GetElementValue(request, EncryptedStrings.GetString(844942694)));
-                            sessionPair.SetSecondValue(GetElementValue(request, EncryptedStrings.GetString(844893991)));
+                            StringPair sessionPair = new StringPair();
+                            sessionPair.SetLeftValue(GetElementValue(request, EncryptedStrings.GetString(844942694)));
+                            sessionPair.SetRightValue(GetElementValue(request, EncryptedStrings.GetString(844893991)));
 
                             _eventswriteLock.WaitOne();
                             StringPair validation = LicenseCacheService.GetInstance().ValidateSession(sessionPair);
@@ -1206,7 +1206,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                 if (subscriberDatabase.GetTableCopy() != null && subscriberDatabase.GetTableCopy().Rows.Count > 0)
                                 {
                                     var subscribers = from row in subscriberDatabase.GetTableCopy().AsEnumerable()
-                                                      select new Septuple<string, int, string, string, string, string, string>(
+                                                      select new Tuple<string, int, string, string, string, string, string>(
                                                           row.Field<string>(EncryptedStrings.GetString(844948621)),
                                                           row.Field<int>(EncryptedStrings.GetString(844926121)),
                                                           row.Field<string>(EncryptedStrings.GetString(844926085)),
@@ -1217,13 +1217,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                     foreach (var subscriber in subscribers)
                                     {
-                                        if (GetElementValue(request, EncryptedStrings.GetString(844954898)) != subscriber.NickName)
+                                        if (GetElementValue(request, EncryptedStrings.GetString(844954898)) != subscriber.Item1)
                                         {
                                             CallRecord subscriberCall = new CallRecord();
                                             subscriberCall.APartyNickName = localNickName;
                                             subscriberCall.SetKind(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
-                                            subscriberCall.SetIdentifier(subscriber.GetSeventhValue());
-                                            subscriberCall.BPartyNickName = subscriber.NickName;
+                                            subscriberCall.SetIdentifier(subscriber.Item7);
+                                            subscriberCall.BPartyNickName = subscriber.Item1;
                                             subscriberCall.SetStartTime(EncryptedStrings.GetString(844942390));
                                             subscriberCall.SetDuration(EncryptedStrings.GetString(844942390));
                                             subscriberCall.SetPayload(EncryptedStrings.GetString(844911747));
@@ -1317,9 +1317,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 callRecord.SetIdentifier(subscriber.GetCity());
                 tryLocalNetwork = settings.ReadGroupFlag();
                 hasPublicAddress = true;
-                cipherContext.SetIv(ParseHexBytes(subscriber.GetWebsite()));
+                cipherContext.SetIV(ParseHexBytes(subscriber.GetWebsite()));
                 cipherContext.SetKey(_cipherKey);
-                if (cipherContext.GetIv() == null || cipherContext.GetIv().Count() != 16 || cipherContext.GetKey() == null || cipherContext.GetKey().Count() != 32)
+                if (cipherContext.GetIV() == null || cipherContext.GetIV().Count() != 16 || cipherContext.GetKey() == null || cipherContext.GetKey().Count() != 32)
                 {
                     _responseText.Enqueue(EncryptedStrings.GetString(844894697));
                     IsBusy = false;
@@ -1391,7 +1391,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     if (tryLocalNetwork && !connected)
                     {
-                        cipherContext.SetIv(ParseHexBytes(subscriber.GetWebsite()));
+                        cipherContext.SetIV(ParseHexBytes(subscriber.GetWebsite()));
                         string subscriberLocalAddress = cipher.DecryptString(subscriber.GetPostalCode(), cipherContext);
                         int separatorIndex = subscriberLocalAddress.LastIndexOf(EncryptedStrings.GetString(844935031));
                         string subscriberNetwork = subscriberLocalAddress.Substring(0, separatorIndex);

@@ -127,9 +127,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 // Select and notify all sending contacts
                 string tempKeyString = string.Empty;
                 string publicKeyString = string.Empty;
-                while (LazySingleton<WorkQueue>.GetInstance().GetCount() > 0)
+                while (LazyInstance<WorkQueue>.GetInstance().GetCount() > 0)
                 {
-                    SigningKeyInfo c = LazySingleton<WorkQueue>.GetInstance().Dequeue();
+                    SigningKeyInfo c = LazyInstance<WorkQueue>.GetInstance().Dequeue();
                     if (!this._contacts.ContainsKey(c.GetContainerName()))
                     {
                         if (this._contacts.TryAdd(c.GetContainerName(), c))
@@ -200,7 +200,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     byte[] decRemotePublicKeyBytes = ParseHexBytes(decRemotePublicKeyString);
 
                     // Derive the shared key
-                    byte[] sharedKeyBytes = LazyHolder<AesKeyWrap>.GetInstance().DeriveKey(decRemotePublicKeyBytes);
+                    byte[] sharedKeyBytes = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(decRemotePublicKeyBytes);
 
                     // Display data
                     string dataToEncrypt = string.Format(EncryptedStrings.GetString(844950725), GetHexString(decRemotePublicKeyBytes), GetHexString(sharedKeyBytes));
@@ -867,7 +867,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             foreach (byte b in rawData)
             {
-                sb.AppendFormat("{0:D}", b);
+                sb.AppendFormat("{0:x2}", b);
                 sb.Append(' ');
             }
 
@@ -885,7 +885,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             foreach (byte b in rawData)
             {
-                sb.AppendFormat("{0:D}", b);
+                sb.AppendFormat("{0:x2}", b);
             }
 
             return sb.ToString();
@@ -1344,7 +1344,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(bool disposing)
         {
             this._isDisposed = true;
-            LazyHolder<AesKeyWrap>.GetInstance().Clear();
+            LazyHolder<AesKeyWrap>.GetInstance().ClearKeys();
 
             if (this._displayTimer != null)
             {

@@ -9,7 +9,7 @@ public sealed class CacheReader
     public CacheReader()
     {
         _objConfig = new DefaultTableHolder();
-        _myDbPassword = "pm99521";
+        _myDbPassword = EncryptedStrings.GetString(844929529);
     }
     public void Load()
     {
@@ -25,7 +25,7 @@ public sealed class CacheReader
         object ResultValue;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'server' ";
         try
         {
@@ -49,7 +49,7 @@ public sealed class CacheReader
         object ResultValue;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
         try
         {
@@ -73,7 +73,7 @@ public sealed class CacheReader
         object ResultValue;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
         try
         {
@@ -99,7 +99,7 @@ public sealed class CacheReader
         object ResultValue;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         string myQuery = string.Empty;
         try
         {
@@ -134,7 +134,7 @@ public sealed class CacheReader
         object ResultValue;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'password' ";
         try
         {
@@ -158,12 +158,12 @@ public sealed class CacheReader
         string myWhere;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         myWhere = string.Empty;
         int myCreatedValue = 0;
         const string SQL = "INSERT INTO PM_GLOBAL_CONFIG_ ( GLOBAL_CONFIG_NAME_, GLOBAL_CONFIG_VALUE_, GLOBAL_CONFIG_DESCRIPTION_, GLOBAL_CONFIG_DATE_CREATED_, GLOBAL_CONFIG_UPDATED_ ) " +
                   "VALUES ('{0}', '{1}', '{2}', {3}, '{4}')";
-        myWhere = string.Format(SQL, EscapeSqlValue(myConfig.NickName), EscapeSqlValue(myConfig.baf()), EscapeSqlValue(myConfig.baj()), myCreatedValue.ToString(), EscapeSqlValue(myConfig.bad()));
+        myWhere = string.Format(SQL, "password", EscapeSqlValue(myConfig.NickName), EscapeSqlValue(myConfig.GetRegionName()), myCreatedValue.ToString(), EscapeSqlValue(myConfig.GetCloudName()));
         myResult = -1;
 
         try
@@ -192,10 +192,10 @@ public sealed class CacheReader
         string myWhere;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         myWhere = string.Empty;
         myResult = -1;
-        myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.bad()));
+        myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
         try
         {
             myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
@@ -216,7 +216,7 @@ public sealed class CacheReader
         string myWhere;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         myWhere = string.Empty;
         myResult = -1;
         myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_");
@@ -240,7 +240,7 @@ public sealed class CacheReader
         bool myResult;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
-        string myDatabase = "MessageManager.PM";
+        string myDatabase = EncryptedStrings.GetString(844929490);
         string myQuery = "SELECT TOP 1 * FROM MSG_MESSAGE WHERE 1 = 1";
         myResult = false;
         try

@@ -34,15 +34,15 @@ public sealed class FormSubmitter
             throw new Exception();
         _mode = myMode;
         _data = new BitBuffer();
-        _data.Allocate(_mode.bbl() * _mode.bbn() * ((int)_mode.bbp()));
+        _data.Allocate(_mode.GetGroupCount() * _mode.GetGroupLength() * ((int)_mode.GetEncoding()));
         _data.ClearBuffer();
         _primary = new BitBuffer();
-        _primary.Allocate(_mode.bcg());
+        _primary.Allocate(_mode.GetValidationBits());
         _primary.ClearBuffer();
     }
     public void SetDataBytes(string myVariable, byte[] myData)
     {
-        Segment fieldDef = (Segment)_mode.baw[myVariable];
+        Segment fieldDef = (Segment)_mode.DataFields[myVariable];
         _data.SeekTo(fieldDef.GetOffset());
         int i;
         int bits = myData.Length << 3;
@@ -74,7 +74,7 @@ public sealed class FormSubmitter
     }
     public void SetMetaBytes(string myVariable, byte[] myData)
     {
-        Segment fieldDef = (Segment)_mode.bax[myVariable];
+        Segment fieldDef = (Segment)_mode.ValidationFields[myVariable];
         _primary.SeekTo(fieldDef.GetOffset());
         int i;
         int bits = myData.Length << 3;
@@ -115,27 +115,27 @@ public sealed class FormSubmitter
         SetStatus(ActivationStatus.AutoReject);
 
 
-        if (!string.IsNullOrEmpty(_mode.bdd()))
+        if (!string.IsNullOrEmpty(_mode.GetServiceUrl()))
         {
-            myServer = _mode.bdd();
+            myServer = _mode.GetServiceUrl();
             myServer += "?";
 
             BitBuffer dumpBits = new BitBuffer();
             dumpBits.Attach(_primary.GetBuffer(), _primary.GetCapacity());
             byte[] dumpBytes = new byte[(_primary.GetCapacity() + 7) >> 3];
 
-            foreach (DictionaryEntry entry in _mode.bax)
+            foreach (DictionaryEntry entry in _mode.ValidationFields)
             {
                 dumpBits.SeekTo(((Segment)entry.Value).GetOffset());
                 dumpBits.ReadBits(dumpBytes, ((Segment)entry.Value).GetLength());
                 myServer = myServer + (string)entry.Key + "=";
                 if (((Segment)entry.Value).GetOwner() == ValueKind.String)
                     myServer = myServer + System.Text.Encoding.UTF8.GetString(dumpBytes, 0, (((Segment)entry.Value).GetLength() + 7) >> 3) + ",";
-                else if (((Segment)entry.Value).GetOwner() == ValueKind.Bytes)
+                else if (((Segment)entry.Value).GetOwner() == ValueKind.Raw)
                     myServer = myServer + System.Uri.EscapeDataString(System.Convert.ToBase64String(dumpBytes, 0, (((Segment)entry.Value).GetLength() + 7) >> 3)) + ",";
             }
-            if (!string.IsNullOrEmpty(_mode.bde()))
-                myServer = myServer + _mode.bde() + ",";
+            if (!string.IsNullOrEmpty(_mode.GetServiceParameters()))
+                myServer = myServer + _mode.GetServiceParameters() + ",";
             myServer = myServer.Remove(myServer.Length - 1);
 
             int fieldstart = myServer.IndexOf("&DATA=");

@@ -30,8 +30,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.bdk();
-            aesCrypto.Key = _o_nonce.bdm();
+            aesCrypto.IV = _o_nonce.GetIV();
+            aesCrypto.Key = _o_nonce.GetKey();
 
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
 
@@ -102,8 +102,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.bdk();
-            aesCrypto.Key = _o_nonce.bdm();
+            aesCrypto.IV = _o_nonce.GetIV();
+            aesCrypto.Key = _o_nonce.GetKey();
 
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
 
@@ -171,8 +171,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.bdk();
-            aesCrypto.Key = _o_nonce.bdm();
+            aesCrypto.IV = _o_nonce.GetIV();
+            aesCrypto.Key = _o_nonce.GetKey();
 
             // Padding 설정 ISO10126
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
@@ -241,8 +241,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.bdk();
-            aesCrypto.Key = _o_nonce.bdm();
+            aesCrypto.IV = _o_nonce.GetIV();
+            aesCrypto.Key = _o_nonce.GetKey();
 
             // Padding 설정 ISO10126
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;

@@ -232,7 +232,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
             uint term = 0;
             if (poly[index] != 0)
             {
-                term = 2 * LogTable[poly[index]];
+                term = 2u * LogTable[poly[index]];
                 if (term >= MaxIndex)
                 {
                     term -= MaxIndex;
@@ -283,7 +283,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
                 do
                 {
                     shift = modulusPoly[0] - current[0];
-                    log = LogTable[modulusPoly[modulusPoly[0]]] - LogTable[current[current[0]]] + MaxIndex;
+                    log = (uint)(LogTable[modulusPoly[modulusPoly[0]]] - LogTable[current[current[0]]] + MaxIndex);
                     if (log >= MaxIndex)
                     {
                         log -= MaxIndex;
@@ -300,7 +300,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
                 } while (modulusPoly[0] >= current[0]);
             }
             shift = current[0] - modulusPoly[0];
-            log = LogTable[current[current[0]]] - LogTable[modulusPoly[modulusPoly[0]]] + MaxIndex;
+            log = (uint)(LogTable[current[current[0]]] - LogTable[modulusPoly[modulusPoly[0]]] + MaxIndex);
             if (log >= MaxIndex)
             {
                 log -= MaxIndex;

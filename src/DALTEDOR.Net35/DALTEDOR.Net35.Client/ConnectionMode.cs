@@ -1,0 +1,8 @@
+/// <summary>
+/// 연결 모드
+/// </summary>
+public enum ConnectionMode
+{
+	Networked,
+	Standalone
+}

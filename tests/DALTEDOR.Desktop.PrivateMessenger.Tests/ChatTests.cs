@@ -1,0 +1,107 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Xunit;
+
+public class ChatTests {
+    private sealed class HexReader : ViewModelBase {
+        public static byte[] Parse(string text) {
+            return ParseHexBytes(text);
+        }
+    }
+
+    private static string E(int id) {
+        return EncryptedStrings.GetString(id);
+    }
+
+    private static CipherContext2 NewContext(byte[] key) {
+        CipherContext2 context = new CipherContext2();
+        context.SetKey(key);
+        RandomNumberGenerator.Fill(context.GetIV());
+        return context;
+    }
+
+    [Fact]
+    public void QuickChatMessageReadsBackOnlyUnderTheSessionKey() {
+        // Sender as the SentText setter builds and frames it.
+        const string text = "Meet at noon";
+        CipherContext2 sender = NewContext(RandomNumberGenerator.GetBytes(32));
+        AesCipher cipher = new AesCipher();
+        XmlMessageBuilder builder = new XmlMessageBuilder();
+        CallRecord record = new CallRecord();
+        record.SetKind(Guid.NewGuid().ToString());
+        record.BPartyNickName = "bob";
+        record.APartyNickName = "alice";
+        record.SetPayload(cipher.EncryptString(text, sender));
+        record.SetDuration(E(844902085));
+        record.SetStartTime(E(844905695));
+        record.SetEndTime(builder.ToHexString(sender.GetIV()));
+        CallDetails details;
+        new XmlRecordConverter().ConvertXmlBody(record, out details);
+        string received = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(builder.BuildRequestXml(details)));
+
+        // Receiver as DoTheListening checks, reads and decrypts it.
+        Assert.Matches(new Regex(@"^<requesttime>(.*)<\/requesttime>$"), received);
+        XElement message = XElement.Parse(received);
+        Assert.Equal(E(844902085), (string)message.Descendants("RequestContents").First());
+        Assert.Equal(E(844905695), (string)message.Descendants("IncomingIPAddress").First());
+        CallRecord acceptant;
+        Assert.True(new XmlRecordConverter().TryParseXmlRecord(message, out acceptant));
+        Assert.Equal("alice", acceptant.APartyNickName);
+        CipherContext2 reader = new CipherContext2();
+        reader.SetKey(sender.GetKey());
+        reader.SetIV(HexReader.Parse((string)message.Descendants(E(844943176)).First()));
+        string payload = (string)message.Descendants(E(844943133)).First();
+        Assert.Equal(text, cipher.DecryptString(payload, reader));
+
+        reader.SetKey(RandomNumberGenerator.GetBytes(32));
+        Assert.NotEqual(text, cipher.DecryptString(payload, reader));
+    }
+
+    [Fact]
+    public void GroupChatMessageReachesTheChatQueueAndReadsBackOnlyUnderTheDataKey() {
+        // Sender as the GroupChat SentText setter builds and frames it.
+        const string text = "Status report at five";
+        byte[] dataKey = RandomNumberGenerator.GetBytes(32);
+        CipherContext2 sender = NewContext(dataKey);
+        AesCipher cipher = new AesCipher();
+        XmlMessageBuilder builder = new XmlMessageBuilder();
+        CallRecord record = new CallRecord();
+        record.SetKind(Guid.NewGuid().ToString());
+        record.BPartyNickName = "bob";
+        record.APartyNickName = "alice";
+        record.SetPayload(cipher.EncryptString(text, sender));
+        record.SetDuration(E(844942390));
+        record.SetStartTime(E(844942359));
+        record.SetEndTime(builder.ToHexString(sender.GetIV()));
+        CallDetails details;
+        new XmlRecordConverter().ConvertXmlBody(record, out details);
+        string request = builder.BuildRequestXml(details);
+
+        // Listener as ProcessIncomingRequest routes a chat message to an open GroupChat.
+        Assert.Matches(new Regex(E(844905471)), request);
+        XElement requestXml = XElement.Parse(request);
+        Assert.Equal(E(844942390), (string)requestXml.Descendants(E(844943189)).First());
+        Assert.Equal(E(844942359), (string)requestXml.Descendants(E(844943193)).First());
+        CallRecord routed;
+        new XmlRecordConverter().TryParseXmlRecord(requestXml, out routed);
+        XElement routedXml = XElement.Parse(routed.ToXml());
+        routedXml.RemoveAttributes();
+        SingletonHolder<DisplayMessageQueue>.Instance().Post(routedXml.ToString());
+
+        // GroupChat as DispatchLoggingOutput reads and decrypts it.
+        XElement message = XElement.Parse(SingletonHolder<DisplayMessageQueue>.Instance().Dequeue());
+        string payload = (string)message.Descendants(E(844943133)).First();
+        Assert.Equal("alice", (string)message.Descendants(E(844943107)).First());
+        CipherContext2 reader = new CipherContext2();
+        reader.SetIV(HexReader.Parse((string)message.Descendants(E(844943176)).First()));
+        reader.SetKey(dataKey);
+        Assert.Equal(text, cipher.DecryptString(payload, reader));
+
+        reader.SetKey(RandomNumberGenerator.GetBytes(32));
+        Assert.NotEqual(text, cipher.DecryptString(payload, reader));
+    }
+}

@@ -1,0 +1,157 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+public class LicenseCacheServiceTests {
+    private static UserProfile2 Profile(string keyHash, string token, string nickName, string lanAddress) {
+        UserProfile2 profile = new UserProfile2();
+        profile.SetFirstName(keyHash);
+        profile.SetLastName(token);
+        profile.NickName = nickName;
+        profile.SetCity(lanAddress);
+        profile.SetRegion("enc-port");
+        profile.SetPostalCode("enc-host");
+        profile.SetCountry("enc-host-port");
+        profile.SetAddress("00112233445566778899aabbccddeeff");
+        return profile;
+    }
+
+    private static PartyRecord Resolve(string keyHash) {
+        PartyInfo partyInfo = new PartyInfo();
+        partyInfo.SetBNumber(keyHash);
+        partyInfo.SetANumber(EncryptedStrings.GetString(844942390));
+        partyInfo.SetRank(5);
+        return LicenseCacheService.GetInstance().GetActivationInfo(partyInfo);
+    }
+
+    private static string NewHash() {
+        return Guid.NewGuid().ToString("N");
+    }
+
+    [Fact]
+    public void ResolveListsOnlyTheClientsRegisteredUnderTheSameKeyHash() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string groupA = NewHash();
+        string groupB = NewHash();
+
+        PartyRecord registered = service.QueryLicense(Profile(groupA, "tokenA1", "alice", "enc-lan-a1"));
+        service.QueryLicense(Profile(groupA, "tokenA2", "bob", "enc-lan-a2"));
+        service.QueryLicense(Profile(groupB, "tokenB1", "carol", "enc-lan-b1"));
+
+        Assert.Equal("ok", registered.GetPartyId());
+        Assert.Equal(groupA, registered.GetPartyCode());
+        Assert.Equal("tokenA1", registered.GetPartyContact());
+
+        PartyRecord resolved = Resolve(groupA);
+        Assert.Equal("ok", resolved.GetPartyId());
+        UserProfile2[] members = resolved.GetPartyItems().OrderBy(p => p.GetLastName()).ToArray();
+        Assert.Equal(new[] { "tokenA1", "tokenA2" }, members.Select(p => p.GetLastName()).ToArray());
+        Assert.Equal(new[] { "alice", "bob" }, members.Select(p => p.NickName).ToArray());
+        Assert.All(members, p => Assert.Equal(groupA, p.GetFirstName()));
+        Assert.Equal("enc-lan-a2", members[1].GetCity());
+        Assert.Equal("00112233445566778899aabbccddeeff", members[1].GetAddress());
+    }
+
+    [Fact]
+    public void RegisteringTheSameTokenAgainReplacesItsEntry() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = NewHash();
+        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-old"));
+
+        PartyRecord again = service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-new"));
+
+        Assert.Equal("ok", again.GetPartyId());
+        UserProfile2 member = Assert.Single(Resolve(group).GetPartyItems());
+        Assert.Equal("enc-lan-new", member.GetCity());
+    }
+
+    [Fact]
+    public void ResolveOfAnUnknownKeyHashFailsWithNoClients() {
+        PartyRecord resolved = Resolve(NewHash());
+
+        Assert.Equal("fail", resolved.GetPartyId());
+        Assert.Empty(resolved.GetPartyItems());
+    }
+
+    [Fact]
+    public void RefreshAnswersServerTicksAndFailsForAnUnknownToken() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = NewHash();
+        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan"));
+        long before = DateTime.UtcNow.Ticks;
+
+        StringPair known = new StringPair();
+        known.SetLeftValue("token1");
+        known.SetRightValue(group);
+        StringPair refreshed = service.ValidateSession(known);
+
+        StringPair unknown = new StringPair();
+        unknown.SetLeftValue("other-token");
+        unknown.SetRightValue(group);
+
+        Assert.Equal("ok", refreshed.GetRightValue());
+        Assert.InRange(Convert.ToInt64(refreshed.GetLeftValue()), before, DateTime.UtcNow.Ticks);
+        Assert.Equal("fail", service.ValidateSession(unknown).GetRightValue());
+    }
+
+    [Fact]
+    public void RenewReplacesTheAddressesOfARegisteredClientOnly() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = NewHash();
+        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-old"));
+
+        PartyRecord renewed = service.RefreshLicense(Profile(group, "token1", "alice", "enc-lan-new"));
+        PartyRecord stranger = service.RefreshLicense(Profile(group, "token2", "mallory", "enc-lan-x"));
+
+        Assert.Equal("ok", renewed.GetPartyId());
+        Assert.Equal("fail", stranger.GetPartyId());
+        UserProfile2 member = Assert.Single(Resolve(group).GetPartyItems());
+        Assert.Equal("token1", member.GetLastName());
+        Assert.Equal("enc-lan-new", member.GetCity());
+    }
+
+    [Fact]
+    public void RefreshTimerCleanupExpiresAStaleClientAndKeepsARefreshedOne() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = NewHash();
+        service.QueryLicense(Profile(group, "stale", "alice", "enc-lan-a"));
+        service.QueryLicense(Profile(group, "fresh", "bob", "enc-lan-b"));
+        try {
+            // first cleanup after 3 s, then every 2 s; a client is stale once 2 s pass without a refresh
+            service.StartRefreshTimer(TimeSpan.FromSeconds(3).Ticks.ToString(), TimeSpan.FromSeconds(2).Ticks.ToString());
+            Thread.Sleep(2000);
+            StringPair touch = new StringPair();
+            touch.SetLeftValue("fresh");
+            touch.SetRightValue(group);
+            service.ValidateSession(touch);
+            Assert.Equal(2, Resolve(group).GetPartyItems().Length);
+
+            Thread.Sleep(2000);
+
+            UserProfile2 member = Assert.Single(Resolve(group).GetPartyItems());
+            Assert.Equal("fresh", member.GetLastName());
+        } finally {
+            service.StopRefreshTimer();
+        }
+    }
+
+    [Fact]
+    public void UnregisterWithAWrongTokenIsRefusedAndKeepsTheClient() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = NewHash();
+        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan"));
+
+        ServerCommand wrong = new ServerCommand();
+        wrong.SetKey(group);
+        wrong.SetSessionId("not-the-token");
+        ServerCommand right = new ServerCommand();
+        right.SetKey(group);
+        right.SetSessionId("token1");
+
+        Assert.False(service.HasPermission(wrong));
+        Assert.Single(Resolve(group).GetPartyItems());
+        Assert.True(service.HasPermission(right));
+        Assert.Empty(Resolve(group).GetPartyItems());
+    }
+}
