@@ -380,7 +380,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 else
                 {
-                    SetBOOL_IsUsingInternet(EncryptedStrings.GetString(844924661));
+                    SetBOOL_IsUsingInternet(EncryptedStrings.GetString(844923266));
                     IsUsingNearbyAddress = true;
                 }
                 OnPropertyChanged(EncryptedStrings.GetString(844938995));
@@ -413,7 +413,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _isUsingNearbyAddress = value;
                 if (_isUsingNearbyAddress)
                 {
-                    SetBOOL_IsUsingNearbyAddress(EncryptedStrings.GetString(844923266));
+                    SetBOOL_IsUsingNearbyAddress(EncryptedStrings.GetString(844924661));
                 }
                 else
                 {

@@ -53,6 +53,10 @@ namespace System.Data.SqlServerCe {
             }
         }
 
+        public string DataSource {
+            get { return _dataSource; }
+        }
+
         internal SqliteConnection Inner {
             get { return _inner; }
         }

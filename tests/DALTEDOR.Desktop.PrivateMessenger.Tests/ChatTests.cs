@@ -81,11 +81,8 @@ public class ChatTests {
         new XmlRecordConverter().ConvertXmlBody(record, out details);
         string request = builder.BuildRequestXml(details);
 
-        // Listener as ProcessIncomingRequest routes a chat message to an open GroupChat.
-        Assert.Matches(new Regex(E(844905471)), request);
+        // Listener as ProcessIncomingRequest routes a chat message to an open GroupChat (framing: EnvelopeTests).
         XElement requestXml = XElement.Parse(request);
-        Assert.Equal(E(844942390), (string)requestXml.Descendants(E(844943189)).First());
-        Assert.Equal(E(844942359), (string)requestXml.Descendants(E(844943193)).First());
         CallRecord routed;
         new XmlRecordConverter().TryParseXmlRecord(requestXml, out routed);
         XElement routedXml = XElement.Parse(routed.ToXml());

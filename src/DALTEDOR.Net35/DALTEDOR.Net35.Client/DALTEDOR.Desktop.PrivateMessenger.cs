@@ -906,11 +906,15 @@ public sealed class DatabaseHelper
 			if (setConnectString != null && setConnectString != string.Empty)
 			{
 				connection.ConnectionString = setConnectString;
+				bool isNewDatabase = !File.Exists(connection.DataSource);
 				connection.Open();
-				SqlCeCommand schemaCmd = new SqlCeCommand();
-				schemaCmd.Connection = connection;
-				schemaCmd.CommandText = _schemaScript.Value;
-				schemaCmd.ExecuteNonQuery();
+				if (isNewDatabase)
+				{
+					SqlCeCommand schemaCmd = new SqlCeCommand();
+					schemaCmd.Connection = connection;
+					schemaCmd.CommandText = _schemaScript.Value;
+					schemaCmd.ExecuteNonQuery();
+				}
 			}
 			else
 			{

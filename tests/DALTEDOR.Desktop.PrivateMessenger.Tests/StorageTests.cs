@@ -1,0 +1,138 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+// The database tests of every class share the process's current directory: run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Each test runs on a fresh database in its own temp folder: the connection string names a file
+// relative to the current directory, and DatabaseHelper creates its tables from Schema.sql.
+[Collection("CurrentDirectory")]
+public class StorageTests : IDisposable {
+    private readonly string _oldDirectory = Directory.GetCurrentDirectory();
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "pm-storage-" + Guid.NewGuid().ToString("N"));
+
+    public StorageTests() {
+        Directory.CreateDirectory(_folder);
+        Directory.SetCurrentDirectory(_folder);
+    }
+
+    public void Dispose() {
+        Directory.SetCurrentDirectory(_oldDirectory);
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void SettingSavedThroughSettingsStoreReadsBack() {
+        Assert.True(new SettingsStore().SaveSetting("RetryCount", "7"));
+        Assert.True(new SettingsStore().SaveSetting("RetryCount", "4"));
+        Assert.Equal("4", new SettingsStore().GetSettingText("RetryCount"));
+        Assert.Equal(4, new SettingsStore().ReadIntOrOne());
+    }
+
+    [Fact]
+    public void UnknownSettingGivesTheProgramDefault() {
+        var store = new SettingsStore();
+        Assert.Equal(string.Empty, store.GetSettingText("NoSuchKey"));
+        Assert.Equal(1, store.ReadIntOrOne());
+        Assert.Equal(-1, store.ReadSizeOrMinusOne());
+        Assert.True(store.ReadVisibleFlagDefaultOn());
+        Assert.Equal("true", store.GetSettingText("IsUsingInternet"));
+    }
+
+    [Fact]
+    public void FlagReadsAsStored() {
+        var store = new SettingsStore();
+        store.SaveSetting("RequireLogin", "False");
+        Assert.False(store.ReadFlag());
+        store.SaveSetting("RequireLogin", "true");
+        Assert.True(store.ReadFlag());
+    }
+
+    [Fact]
+    public void RowCacheUpsertFindAndMissingKey() {
+        var cache = new RowCache();
+        cache.Upsert("Rfc2898Salt", "c2FsdA==");
+        cache.Upsert("Rfc2898Salt", "bmV3");
+        Assert.Equal("bmV3", new RowCache().Find("Rfc2898Salt"));
+        Assert.Equal(string.Empty, cache.Find("Missing"));
+        Assert.False(cache.IsLocked());
+        cache.Upsert(EncryptedStrings.GetString(844953308), EncryptedStrings.GetString(844924661));
+        Assert.True(cache.IsLocked());
+    }
+
+    [Fact]
+    public void ContactWrittenBySubscriberDatabaseReadsBack() {
+        var profile = new UserProfile();
+        profile.NickName = "O'Brien";
+        profile.SetPostalCode("local-address");
+        profile.SetCountry("local-port");
+        profile.SetCity("channel");
+        profile.SetPhone("public-host");
+        profile.SetFax("public-port");
+        profile.SetWebsite("0A0B");
+        profile.SetStreet("token");
+        Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
+        profile.SetCity("channel-2");
+        Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
+
+        var db = new SubscriberDatabase();
+        db.Refresh();
+        DataTable table = db.GetTableCopy();
+        Assert.Equal(new[] { "O'Brien" }, table.AsEnumerable().Select(r => r.Field<string>("BPartyNickName")).ToArray());
+
+        UserProfile found = db.FindSubscriber("O'Brien");
+        Assert.Equal("local-address", found.GetPostalCode());
+        Assert.Equal("local-port", found.GetCountry());
+        Assert.Equal("channel-2", found.GetCity());
+        Assert.Equal("public-host", found.GetPhone());
+        Assert.Equal("public-port", found.GetFax());
+        Assert.Equal("0A0B", found.GetWebsite());
+        Assert.Equal("token", found.GetStreet());
+    }
+
+    [Fact]
+    public void CacheRepositoryDeleteByKeySelectsThatConnection() {
+        var repository = new CacheRepository();
+        repository.UpdateIfExists("Ethernet", "192.168.1.10", string.Empty);
+        repository.UpdateIfExists("Wi-Fi", "10.0.0.5", "203.0.113.9");
+        Assert.True(repository.DeleteByKey("Wi-Fi"));
+        Assert.Equal("Wi-Fi", repository.ReadSecondText());
+        Assert.Equal("10.0.0.5", repository.GetStringValue("Wi-Fi"));
+        Assert.Equal("203.0.113.9", repository.GetTextByKey("Wi-Fi"));
+        Assert.True(repository.DeleteByKey("Ethernet"));
+        Assert.Equal("Ethernet", repository.ReadSecondText());
+        Assert.False(repository.DeleteByKey("Unknown"));
+        Assert.Equal(2, repository.CountRows());
+    }
+
+    [Fact]
+    public void ErrorLogReadAndClearedAsReadinessCheckDoes() {
+        long ticks = new DateTime(2024, 5, 1, 12, 0, 0).Ticks;
+        new DatabaseHelper().ExecuteNonQuery2(EncryptedStrings.GetString(844929490), null,
+            "INSERT INTO MSG_MESSAGE (MSG_TIME_, MSG_NICK_NAME_, MSG_TEXT_, MSG_READ_) VALUES ('" + ticks + "', N'alice', N'link down', 'N')",
+            EncryptedStrings.GetString(844929529));
+
+        var log = new LocalDatabase();
+        log.ClearCache();
+        DataRow row = log.GetCache().Rows.Cast<DataRow>().Single();
+        Assert.Equal(ticks, Convert.ToInt64(Convert.ToString(row[1])));
+        Assert.Equal("alice", (string)row[2]);
+        Assert.Equal("link down", (string)row[3]);
+
+        Assert.Equal(1, new LocalDatabase().ExecuteNonQuery());
+        log.ClearCache();
+        Assert.Equal(0, log.GetCache().Rows.Count);
+    }
+
+    [Fact]
+    public void SqlErrorSurfacesAsDataAccessException() {
+        var helper = new DatabaseHelper();
+        Assert.Throws<DataAccessException>(() => helper.ExecuteScalar2(EncryptedStrings.GetString(844929490), null,
+            "SELECT NoSuchColumn FROM AppSettings", EncryptedStrings.GetString(844929529)));
+        Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery2("MessageManager.PM", null,
+            "DELETE FROM AppSettings", EncryptedStrings.GetString(844929529)));
+    }
+}
