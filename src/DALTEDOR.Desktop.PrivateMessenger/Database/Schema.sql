@@ -1,5 +1,5 @@
 -- DALTEDOR Private Messenger local database: the tables the program reads and writes.
--- DatabaseHelper runs this script on each connection it opens: it creates the tables that do not exist yet.
+-- DatabaseHelper runs this script when the database file does not exist yet.
 
 -- settings, licence keys and the key store (SettingsStore, RowCache)
 CREATE TABLE IF NOT EXISTS AppSettings (
