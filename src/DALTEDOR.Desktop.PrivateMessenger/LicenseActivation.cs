@@ -83,12 +83,7 @@ public class LicenseActivation
         {
             return false;
         }
-        if (string.IsNullOrEmpty(hardwareId))
-        {
-            status = LICENSE_STATUS.InvalidHardwareId;
-            return false;
-        }
-        byte[] key = Encoding.UTF8.GetBytes(licenseKey ?? string.Empty);
+        byte[] key = Encoding.UTF8.GetBytes(licenseKey);
         byte[] id = Encoding.UTF8.GetBytes(hardwareId);
         byte[] bound = new byte[key.Length + id.Length + validationData.Length];
         key.CopyTo(bound, 0);

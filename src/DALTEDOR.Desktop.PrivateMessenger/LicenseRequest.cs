@@ -9,8 +9,6 @@ public sealed class LicenseRequest
     private int groupLength;
     private EncodingKind encoding;
     private string separator = string.Empty;
-    private string header = string.Empty;
-    private string footer = string.Empty;
     private int dataBits;
     private int validationBits;
     private int signatureBits;
@@ -19,10 +17,6 @@ public sealed class LicenseRequest
     private CipherState verificationKey;
     private string serviceUrl;
     private string serviceParameters;
-
-    public LicenseRequest()
-    {
-    }
 
     /// <summary>
     /// Sets the number of character groups
@@ -148,12 +142,12 @@ public sealed class LicenseRequest
 
     public string GetHeader()
     {
-        return header;
+        return string.Empty;
     }
 
     public string GetFooter()
     {
-        return footer;
+        return string.Empty;
     }
 
     public int GetDataBits()
