@@ -24,24 +24,28 @@ public class ChatTests {
         return context;
     }
 
-    [Fact]
-    public void QuickChatMessageReadsBackOnlyUnderTheSessionKey() {
-        // Sender as the SentText setter builds and frames it.
-        const string text = "Meet at noon";
-        CipherContext2 sender = NewContext(RandomNumberGenerator.GetBytes(32));
-        AesCipher cipher = new AesCipher();
+    // Builds, encrypts and frames a chat message as the senders' SentText setters do.
+    private static string BuildRequest(string text, CipherContext2 sender, int noteId, int statusCodeId) {
         XmlMessageBuilder builder = new XmlMessageBuilder();
         CallRecord record = new CallRecord();
         record.SetKind(Guid.NewGuid().ToString());
         record.BPartyNickName = "bob";
         record.APartyNickName = "alice";
-        record.SetPayload(cipher.EncryptString(text, sender));
-        record.SetDuration(E(844902085));
-        record.SetStartTime(E(844905695));
+        record.SetPayload(new AesCipher().EncryptString(text, sender));
+        record.SetDuration(E(noteId));
+        record.SetStartTime(E(statusCodeId));
         record.SetEndTime(builder.ToHexString(sender.GetIV()));
         CallDetails details;
         new XmlRecordConverter().ConvertXmlBody(record, out details);
-        string received = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(builder.BuildRequestXml(details)));
+        return builder.BuildRequestXml(details);
+    }
+
+    [Fact]
+    public void QuickChatMessageReadsBackOnlyUnderTheSessionKey() {
+        const string text = "Meet at noon";
+        CipherContext2 sender = NewContext(RandomNumberGenerator.GetBytes(32));
+        AesCipher cipher = new AesCipher();
+        string received = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(BuildRequest(text, sender, 844902085, 844905695)));
 
         // Receiver as DoTheListening checks, reads and decrypts it.
         Assert.Matches(new Regex(@"^<requesttime>(.*)<\/requesttime>$"), received);
@@ -63,23 +67,10 @@ public class ChatTests {
 
     [Fact]
     public void GroupChatMessageReachesTheChatQueueAndReadsBackOnlyUnderTheDataKey() {
-        // Sender as the GroupChat SentText setter builds and frames it.
         const string text = "Status report at five";
         byte[] dataKey = RandomNumberGenerator.GetBytes(32);
-        CipherContext2 sender = NewContext(dataKey);
         AesCipher cipher = new AesCipher();
-        XmlMessageBuilder builder = new XmlMessageBuilder();
-        CallRecord record = new CallRecord();
-        record.SetKind(Guid.NewGuid().ToString());
-        record.BPartyNickName = "bob";
-        record.APartyNickName = "alice";
-        record.SetPayload(cipher.EncryptString(text, sender));
-        record.SetDuration(E(844942390));
-        record.SetStartTime(E(844942359));
-        record.SetEndTime(builder.ToHexString(sender.GetIV()));
-        CallDetails details;
-        new XmlRecordConverter().ConvertXmlBody(record, out details);
-        string request = builder.BuildRequestXml(details);
+        string request = BuildRequest(text, NewContext(dataKey), 844942390, 844942359);
 
         // Listener as ProcessIncomingRequest routes a chat message to an open GroupChat (framing: EnvelopeTests).
         XElement requestXml = XElement.Parse(request);
