@@ -65,10 +65,6 @@ public sealed class HandlerRegistry
             {
                 ((Action<T>)handler)(arg);
             }
-            else if (handler is Action)
-            {
-                ((Action)handler)();
-            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Management;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,13 +17,7 @@ public static class MachineIdentity
         source.Append(ReadProperty("Win32_Processor", "ProcessorId"));
         source.Append(ReadProperty("Win32_BaseBoard", "SerialNumber"));
         source.Append(ReadProperty("Win32_BIOS", "SerialNumber"));
-        byte[] hash = SHA1.HashData(Encoding.UTF8.GetBytes(source.ToString()));
-        StringBuilder id = new StringBuilder(hash.Length * 2);
-        foreach (byte value in hash)
-        {
-            id.Append(value.ToString("X2"));
-        }
-        return id.ToString();
+        return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(source.ToString())));
     }
 
     private static string ReadProperty(string wmiClass, string property)

@@ -16,9 +16,6 @@ namespace System.Data.SqlServerCe {
         private int _lockTimeout = 30000;
         private SqliteConnection _inner;
 
-        public SqlCeConnection() {
-        }
-
         public string ConnectionString {
             get { return _connectionString; }
             set {

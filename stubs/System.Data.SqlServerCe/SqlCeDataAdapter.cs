@@ -9,9 +9,6 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlServerCe {
     public sealed class SqlCeDataAdapter : IDisposable {
-        public SqlCeDataAdapter() {
-        }
-
         public SqlCeCommand SelectCommand { get; set; }
 
         public int Fill(DataTable dataTable) {
@@ -26,6 +23,7 @@ namespace System.Data.SqlServerCe {
                             rows.Add(values);
                         }
                         var types = new Type[count];
+                        var names = new string[count];
                         for (int i = 0; i < count; i++) {
                             types[i] = DeclaredType(reader.GetDataTypeName(i));
                             if (types[i] == null) {
@@ -36,20 +34,20 @@ namespace System.Data.SqlServerCe {
                                     }
                                 }
                             }
-                            string name = reader.GetName(i);
-                            if (!dataTable.Columns.Contains(name)) {
-                                dataTable.Columns.Add(name, types[i] ?? typeof(string));
+                            names[i] = reader.GetName(i);
+                            if (!dataTable.Columns.Contains(names[i])) {
+                                dataTable.Columns.Add(names[i], types[i] ?? typeof(string));
                             }
+                            types[i] = dataTable.Columns[names[i]].DataType;
                         }
                         foreach (object[] values in rows) {
                             DataRow row = dataTable.NewRow();
                             for (int i = 0; i < count; i++) {
-                                Type target = dataTable.Columns[reader.GetName(i)].DataType;
                                 object value = values[i];
-                                if (!(value is DBNull) && value.GetType() != target && value is IConvertible) {
-                                    value = Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+                                if (!(value is DBNull) && value.GetType() != types[i] && value is IConvertible) {
+                                    value = Convert.ChangeType(value, types[i], CultureInfo.InvariantCulture);
                                 }
-                                row[reader.GetName(i)] = value;
+                                row[names[i]] = value;
                             }
                             dataTable.Rows.Add(row);
                         }

@@ -25,15 +25,10 @@ namespace System.Windows.Interactivity
             get { return associatedObject; }
         }
 
-        public void Attach(T associatedObject)
-        {
-            this.associatedObject = associatedObject;
-            OnAttached();
-        }
-
         internal override void Attach(DependencyObject associatedObject)
         {
-            Attach((T)associatedObject);
+            this.associatedObject = (T)associatedObject;
+            OnAttached();
         }
 
         internal override void CallInvoke(object parameter)

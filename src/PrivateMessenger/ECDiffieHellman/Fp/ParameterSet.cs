@@ -1,5 +1,3 @@
-using System;
-
 // Parameters of a curve y^2 + xy = x^3 + b over GF((2^modulus)^order)
 
 internal class ParameterSet {

@@ -17,11 +17,6 @@ internal sealed class BigNumber : ICloneable
         m_Value = value;
     }
 
-    public static implicit operator BigNumber( int value )
-    {
-        return new BigNumber( new BigInteger( value ) );
-    }
-
     public static implicit operator BigNumber( uint value )
     {
         return new BigNumber( new BigInteger( value ) );
