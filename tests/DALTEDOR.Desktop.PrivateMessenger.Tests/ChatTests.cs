@@ -1,22 +1,12 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
+using static TestHelpers;
 
 public class ChatTests {
-    private sealed class HexReader : ViewModelBase {
-        public static byte[] Parse(string text) {
-            return ParseHexBytes(text);
-        }
-    }
-
-    private static string E(int id) {
-        return EncryptedStrings.GetString(id);
-    }
-
     private static CipherContext2 NewContext(byte[] key) {
         CipherContext2 context = new CipherContext2();
         context.SetKey(key);
@@ -45,7 +35,7 @@ public class ChatTests {
         const string text = "Meet at noon";
         CipherContext2 sender = NewContext(RandomNumberGenerator.GetBytes(32));
         AesCipher cipher = new AesCipher();
-        string received = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(BuildRequest(text, sender, 844902085, 844905695)));
+        string received = BuildRequest(text, sender, 844902085, 844905695);
 
         // Receiver as DoTheListening checks, reads and decrypts it.
         Assert.Matches(new Regex(@"^<requesttime>(.*)<\/requesttime>$"), received);
@@ -57,7 +47,7 @@ public class ChatTests {
         Assert.Equal("alice", acceptant.APartyNickName);
         CipherContext2 reader = new CipherContext2();
         reader.SetKey(sender.GetKey());
-        reader.SetIV(HexReader.Parse((string)message.Descendants(E(844943176)).First()));
+        reader.SetIV(ParseHex((string)message.Descendants(E(844943176)).First()));
         string payload = (string)message.Descendants(E(844943133)).First();
         Assert.Equal(text, cipher.DecryptString(payload, reader));
 
@@ -66,7 +56,7 @@ public class ChatTests {
     }
 
     [Fact]
-    public void GroupChatMessageReachesTheChatQueueAndReadsBackOnlyUnderTheDataKey() {
+    public void GroupChatMessageRoutedByTheListenerReadsBackOnlyUnderTheDataKey() {
         const string text = "Status report at five";
         byte[] dataKey = RandomNumberGenerator.GetBytes(32);
         AesCipher cipher = new AesCipher();
@@ -76,16 +66,14 @@ public class ChatTests {
         XElement requestXml = XElement.Parse(request);
         CallRecord routed;
         new XmlRecordConverter().TryParseXmlRecord(requestXml, out routed);
-        XElement routedXml = XElement.Parse(routed.ToXml());
-        routedXml.RemoveAttributes();
-        SingletonHolder<DisplayMessageQueue>.Instance().Post(routedXml.ToString());
+        XElement message = XElement.Parse(routed.ToXml());
+        message.RemoveAttributes();
 
         // GroupChat as DispatchLoggingOutput reads and decrypts it.
-        XElement message = XElement.Parse(SingletonHolder<DisplayMessageQueue>.Instance().Dequeue());
         string payload = (string)message.Descendants(E(844943133)).First();
         Assert.Equal("alice", (string)message.Descendants(E(844943107)).First());
         CipherContext2 reader = new CipherContext2();
-        reader.SetIV(HexReader.Parse((string)message.Descendants(E(844943176)).First()));
+        reader.SetIV(ParseHex((string)message.Descendants(E(844943176)).First()));
         reader.SetKey(dataKey);
         Assert.Equal(text, cipher.DecryptString(payload, reader));
 

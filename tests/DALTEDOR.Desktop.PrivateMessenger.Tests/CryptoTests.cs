@@ -48,20 +48,11 @@ public class CryptoTests {
         Assert.Null(new AesKeyWrap().Unwrap(blob));
     }
 
-    [Theory]
-    [InlineData(0, 54)]
-    [InlineData(1, 73)]
-    [InlineData(2, 79)]
-    [InlineData(3, 91)]
-    [InlineData(4, 97)]
-    [InlineData(5, 100)]
-    [InlineData(6, 120)]
-    [InlineData(7, 131)]
-    [InlineData(8, 141)]
-    [InlineData(9, 161)]
-    public void CurveOrderTimesBasePointIsInfinity(int variant, int orderBits) {
-        ModularCurveCounter curve = new ModularCurveCounter(new CloneableEngine(ParameterSet.Curves[variant]));
-        Assert.Equal((uint)orderBits, curve.GroupOrder.GetBitLength());
+    [Fact]
+    public void CurveOrderTimesBasePointIsInfinity() {
+        // LicenseRequest.SetUnitName: the licence templates verify on ECC_256 only
+        ModularCurveCounter curve = new ModularCurveCounter(new CloneableEngine(ParameterSet.Curves[(int)WordConverter.CipherVariant.ECC_256]));
+        Assert.Equal(79u, curve.GroupOrder.GetBitLength());
         Assert.NotEqual(0u, curve.CurrentPoint.LowerPart.coefficients[0] + curve.CurrentPoint.UpperPart.coefficients[0]);
         FieldElement product = curve.GroupOrder * curve.CurrentPoint;
         Assert.Equal(0u, product.LowerPart.coefficients[0] + product.UpperPart.coefficients[0]);

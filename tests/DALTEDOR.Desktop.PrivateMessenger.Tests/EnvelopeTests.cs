@@ -2,12 +2,9 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
+using static TestHelpers;
 
 public class EnvelopeTests {
-    private static string E(int id) {
-        return EncryptedStrings.GetString(id);
-    }
-
     private static string First(XElement root, int nameId) {
         return (string)root.Descendants(E(nameId)).First();
     }

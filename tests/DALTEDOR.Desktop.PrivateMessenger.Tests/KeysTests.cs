@@ -3,18 +3,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 using Xunit;
+using static TestHelpers;
 
 public class KeysTests {
-    private sealed class HexReader : ViewModelBase {
-        public static byte[] Parse(string text) {
-            return ParseHexBytes(text);
-        }
-    }
-
-    private static string E(int id) {
-        return EncryptedStrings.GetString(id);
-    }
-
     [Fact]
     public void KeySetStoredUnderSeedKeyReadsBackThroughRowCache() {
         // As CryptoKeys stores a validated key set, and as the other modules read it back.
@@ -79,12 +70,12 @@ public class KeysTests {
         Assert.Equal(E(844942367), read(844943189));
         CipherContext2 groupRead = new CipherContext2();
         groupRead.SetKey(groupKey);
-        groupRead.SetIV(HexReader.Parse(read(844950798)));
-        byte[] keyMasterKey = HexReader.Parse(cipher.DecryptString(read(844950807), groupRead));
+        groupRead.SetIV(ParseHex(read(844950798)));
+        byte[] keyMasterKey = ParseHex(cipher.DecryptString(read(844950807), groupRead));
         Assert.Equal(keyMaster.PublicKey, keyMasterKey);
         CipherContext2 keyRead = new CipherContext2();
         keyRead.SetKey(member.Unwrap(keyMasterKey));
-        keyRead.SetIV(HexReader.Parse(read(844950883)));
+        keyRead.SetIV(ParseHex(read(844950883)));
         Assert.Equal(adminKey, cipher.DecryptString(read(844952937), keyRead));
         Assert.Equal(dataKey, cipher.DecryptString(read(844952926), keyRead));
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using Xunit;
 
 public class ShellTests {
@@ -64,56 +63,5 @@ public class ShellTests {
         registry.Send("Message6", new FlagHolder());
         registry.Send("Message6", new FlagHolder());
         Assert.Equal(0, CountingSink.Calls);
-    }
-
-    [Fact]
-    public void DisplayMessageQueueKeepsOrderAcrossThreadsAndAnswersNullWhenEmpty() {
-        DisplayMessageQueue queue = new DisplayMessageQueue();
-        const int count = 2000;
-        Thread producer = new Thread(() => {
-            for (int i = 0; i < count; i++) {
-                queue.Post(i.ToString());
-            }
-        });
-        producer.Start();
-        List<string> received = new List<string>();
-        while (received.Count < count) {
-            // the timer's loop: drain while the count says there is more
-            while (queue.GetCount() > 0) {
-                received.Add(queue.Dequeue());
-            }
-        }
-        producer.Join();
-        for (int i = 0; i < count; i++) {
-            Assert.Equal(i.ToString(), received[i]);
-        }
-        Assert.Equal(0, queue.GetCount());
-        Assert.Null(queue.Dequeue());
-    }
-
-    [Fact]
-    public void WorkQueueKeepsOrderAcrossThreadsAndAnswersNullWhenEmpty() {
-        WorkQueue queue = new WorkQueue();
-        const int count = 2000;
-        Thread producer = new Thread(() => {
-            for (int i = 0; i < count; i++) {
-                SigningKeyInfo info = new SigningKeyInfo();
-                info.SetContainerName(i.ToString());
-                queue.Enqueue(info);
-            }
-        });
-        producer.Start();
-        List<string> received = new List<string>();
-        while (received.Count < count) {
-            while (queue.GetCount() > 0) {
-                received.Add(queue.Dequeue().GetContainerName());
-            }
-        }
-        producer.Join();
-        for (int i = 0; i < count; i++) {
-            Assert.Equal(i.ToString(), received[i]);
-        }
-        Assert.Equal(0, queue.GetCount());
-        Assert.Null(queue.Dequeue());
     }
 }

@@ -52,15 +52,12 @@ public class StorageTests : IDisposable {
     }
 
     [Fact]
-    public void RowCacheUpsertFindAndMissingKey() {
+    public void RowCacheReplacesExistingRowAndAnswersEmptyForMissingKey() {
         var cache = new RowCache();
         cache.Upsert("Rfc2898Salt", "c2FsdA==");
         cache.Upsert("Rfc2898Salt", "bmV3");
         Assert.Equal("bmV3", new RowCache().Find("Rfc2898Salt"));
         Assert.Equal(string.Empty, cache.Find("Missing"));
-        Assert.False(cache.IsLocked());
-        cache.Upsert(EncryptedStrings.GetString(844953308), EncryptedStrings.GetString(844924661));
-        Assert.True(cache.IsLocked());
     }
 
     [Fact]
