@@ -330,7 +330,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 // Start validation
                 // First, validate that the PublicKey is correct as well.
                 String pubKey = String.Empty;
-                keyStr = KeyMasterPublicKey.Trim();
+                keyStr = (KeyMasterPublicKey ?? String.Empty).Trim();
                 keyLbl = EncryptedStrings.GetString(844897031);
                 String mstrKey1 = String.Empty;
                 String mstrKey2 = String.Empty;
