@@ -5,6 +5,9 @@ using System.Collections.Generic;
 /// rebuilt from how its call sites use it (SQL, element names, formats, property names, messages).
 /// </summary>
 internal static class EncryptedStrings {
+    // The licence server's base address: the program's setting LicenseServerUrl (App.config)
+    private static readonly string LicenseServerUrl = DALTEDOR.Desktop.PrivateMessenger.Properties.Settings.Default.LicenseServerUrl;
+
     private static readonly Dictionary<int, string> Table = new Dictionary<int, string> {
         { 844890129, "Public key test: read failed (disposed): {0}" },
         { 844890200, "Public key test: read failed: {0}" },
@@ -830,13 +833,13 @@ internal static class EncryptedStrings {
         { 844953901, "Please enter the version ID." },
         { 844953911, "Please enter the user name." },
         { 844953929, "Product key accepted. Requesting activation..." },
-        { 844953978, "http://www.vendor.example/Activate.aspx" },
+        { 844953978, LicenseServerUrl + "/Activate.aspx" },
         { 844953986, "{0}:{1}" },
         { 844954024, "Activation request failed: {0}" },
         { 844954048, "VersionID" },
         { 844954090, "UseLocalAddress" },
         { 844954097, "Product activated." },
-        { 844954144, "http://www.vendor.example" },
+        { 844954144, LicenseServerUrl },
         { 844954184, "Trial licence received. Press Activate to activate it." },
         { 844954199, "1" },
         { 844954206, "Trial" },
@@ -851,7 +854,7 @@ internal static class EncryptedStrings {
         { 844954493, "-" },
         { 844954559, "{0}/RequestLicenseInfo.aspx?AccNum={1}&ID={2}&RegisteredDomain={3}" },
         { 844954566, "%3a" },
-        { 844954609, "http://www.vendor.example" },
+        { 844954609, LicenseServerUrl },
         { 844954643, "Enter the remote resolver as address:port" },
         { 844954678, "The remote resolver address is not a valid IP address" },
         { 844954689, "Enter a valid external IP address" },
