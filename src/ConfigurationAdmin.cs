@@ -395,7 +395,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _isUsingIntranet = value;
                 if (_isUsingIntranet)
                 {
-                    SetBOOL_IsUsingIntranet(EncryptedStrings.GetString(844923266));
+                    SetBOOL_IsUsingIntranet(EncryptedStrings.GetString(844924661));
                 }
                 else
                 {

@@ -30,7 +30,7 @@ internal sealed class WeakDelegate
         object target = weakTarget.Target;
         if (target != null)
         {
-            return Delegate.CreateDelegate(delegateType, weakTarget.Target, handler);
+            return Delegate.CreateDelegate(delegateType, target, handler);
         }
         return null;
     }

@@ -65,7 +65,8 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                string msg = string.Format(EncryptedStrings.GetString(844929866), ex.Message, ex.InnerException.Message);
+                string msg = string.Format(EncryptedStrings.GetString(844929866), ex.Message, ex.InnerException != null ? ex.InnerException.Message : string.Empty);
+                throw new InvalidOperationException(msg, ex);
             }
 
             #endregion

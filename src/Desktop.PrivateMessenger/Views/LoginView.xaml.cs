@@ -156,6 +156,7 @@ namespace App.Controls
         private void validateKeyAndIVectorClick(object sender, RoutedEventArgs args)
         {
             validateButton.IsEnabled = false;
+            okButton.IsEnabled = false;
             bool isValid;
             string ivValue, keyValue;
             Cursor previousCursor = Mouse.OverrideCursor;
@@ -249,7 +250,7 @@ namespace App.Controls
             if (textbox != null && textbox.LineCount > 0)
             {
                 textbox.ScrollToLine(textbox.LineCount - 1);
-                textbox.CaretIndex = textbox.LineCount;
+                textbox.CaretIndex = textbox.Text.Length;
             }
         }
     }

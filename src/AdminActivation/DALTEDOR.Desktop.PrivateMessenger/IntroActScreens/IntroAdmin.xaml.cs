@@ -16,7 +16,7 @@ namespace App.Controls
             if (textBox != null && textBox.LineCount > 0)
             {
                 textBox.ScrollToLine(textBox.LineCount - 1);
-                textBox.CaretIndex = textBox.LineCount;
+                textBox.CaretIndex = textBox.Text.Length;
             }
         }
     }

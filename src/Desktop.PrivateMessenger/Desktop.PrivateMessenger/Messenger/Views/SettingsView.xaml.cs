@@ -20,7 +20,7 @@ namespace App.Controls
             if (textbox != null && textbox.LineCount > 0)
             {
                 textbox.ScrollToLine(textbox.LineCount - 1);
-                textbox.CaretIndex = textbox.LineCount;
+                textbox.CaretIndex = textbox.Text.Length;
             }
         }
     }
