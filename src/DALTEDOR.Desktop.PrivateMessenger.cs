@@ -1103,7 +1103,7 @@ public sealed class CacheRepository
         try
         {
             helper.FillDataTable( source, parameters, EncryptedStrings.GetString( 844928431 ), ref table, m_DesktopSettingsFile );
-            if (table != null && table.Rows.Count > 0)
+            if (table != null)
             {
                 m_Cache.SetTable( table.Copy() );
                 result = m_Cache.GetTable().Rows.Count > 0 && m_Cache.GetTable().Rows.Count == table.Rows.Count;

@@ -16,7 +16,7 @@ public sealed class DefaultTableHolder
 
     public void SetDefaultTable(DataTable value)
     {
-        if (table != null)
+        if (table != null && table != value)
         {
             table.Clear();
         }

@@ -1,5 +1,6 @@
 // Stand-in for SQL Server Compact's SqlCeConnection (System.Data.SqlServerCe), which no registry
 // serves: reads a SQL CE connection string and opens the named file through Microsoft.Data.Sqlite.
+// As in SQL CE, Open fails on a missing file: SqlCeEngine.CreateDatabase makes it.
 // The Password (and the other SQL CE-only keys) are ignored: the file is a plain SQLite database.
 using System;
 using System.Collections.Generic;
@@ -65,7 +66,7 @@ namespace System.Data.SqlServerCe {
             string path = Path.GetFullPath(_dataSource);
             var builder = new SqliteConnectionStringBuilder {
                 DataSource = path,
-                Mode = SqliteOpenMode.ReadWriteCreate,
+                Mode = SqliteOpenMode.ReadWrite,
                 Pooling = false,
                 DefaultTimeout = Math.Max(1, _lockTimeout / 1000)
             };

@@ -132,4 +132,58 @@ public class StorageTests : IDisposable {
         Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery2("MessageManager.PM", null,
             "DELETE FROM AppSettings", EncryptedStrings.GetString(844929529)));
     }
+
+    [Fact]
+    public void FirstUseCreatesTheDatabaseFile() {
+        Assert.False(File.Exists("PrivateMessenger.sdf"));
+        Assert.True(new SettingsStore().SaveSetting("RetryCount", "3"));
+        Assert.Equal("3", new SettingsStore().GetSettingText("RetryCount"));
+    }
+
+    [Fact]
+    public void SubscriberListRefreshedAfterDeleteIsEmpty() {
+        var profile = new UserProfile();
+        profile.NickName = "alice";
+        var db = new SubscriberDatabase();
+        Assert.True(db.SaveSubscriber(profile));
+        db.Refresh();
+        Assert.Equal(1, db.GetTableCopy().Rows.Count);
+        Assert.Equal(1, db.DeleteSubscriber(profile));
+        db.Refresh();
+        Assert.Equal(0, db.GetTableCopy().Rows.Count);
+    }
+
+    [Fact]
+    public void ResolveListsSessionsWhileOthersComeAndGo() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = Guid.NewGuid().ToString("N");
+        var profile = new UserProfile2();
+        profile.SetFirstName(group);
+        profile.SetLastName("steady");
+        service.QueryLicense(profile);
+        var partyInfo = new PartyInfo();
+        partyInfo.SetBNumber(group);
+        bool stop = false;
+        var churn = new System.Threading.Thread(() => {
+            for (int i = 0; !stop; i++) {
+                var other = new UserProfile2();
+                other.SetFirstName(group);
+                other.SetLastName("t" + (i % 8));
+                service.QueryLicense(other);
+                var command = new ServerCommand();
+                command.SetKey(group);
+                command.SetSessionId("t" + ((i + 4) % 8));
+                service.HasPermission(command);
+            }
+        });
+        churn.Start();
+        try {
+            for (int i = 0; i < 20000; i++) {
+                Assert.Contains(service.GetActivationInfo(partyInfo).GetPartyItems(), p => p.GetLastName() == "steady");
+            }
+        } finally {
+            stop = true;
+            churn.Join();
+        }
+    }
 }

@@ -1418,7 +1418,7 @@ public sealed class SettingsStore
         try
         {
             oclsDBUtils.FillDataTable(funcName, parameters, EncryptedStrings.GetString(844934542), ref dataTable, this.connectionName);
-            if (dataTable != null && dataTable.Rows.Count > 0)
+            if (dataTable != null)
             {
                 this.tableHolder.SetTable(dataTable.Copy());
                 result = (this.tableHolder.GetTable().Rows.Count > 0 && this.tableHolder.GetTable().Rows.Count == dataTable.Rows.Count ? true : false);

@@ -552,8 +552,7 @@ public sealed class CacheEntryStore : IEnumerable<SessionRegistry>
 
 		if (lItem == null)
 		{
-			lItem = new SessionRegistry(aId);
-			_clients.TryAdd(aId, lItem);
+			lItem = _clients.GetOrAdd(aId, new SessionRegistry(aId));
 		}
 
 		return lItem;
@@ -692,10 +691,11 @@ public sealed class DatabaseHelper
 	public SqlCeDataReader ExecuteReader(string spName, Dictionary<int, SqlCeParameter> sqlParams, string qryString, string connectString)
 	{
 		SqlCeDataReader reader = null;
+		SqlCeCommand cmd = null;
 
 		try
 		{
-			SqlCeCommand cmd = sqlCmd(spName, sqlParams, qryString, connectString);
+			cmd = sqlCmd(spName, sqlParams, qryString, connectString);
 
 			if (cmd != null)
 			{
@@ -715,6 +715,10 @@ public sealed class DatabaseHelper
 			string message = string.Format(EncryptedStrings.GetString(844944002), ex.Message);
 			throw new DataAccessException(string.Format(EncryptedStrings.GetString(844944002), ex.Message));
 		}
+		finally
+		{
+			if (reader == null && cmd != null) cmd.Connection.Close();
+		}
 	}
 
 	public bool FillDataTable(string spName, Dictionary<int, SqlCeParameter> sqlParams, string qryString,
@@ -722,10 +726,11 @@ public sealed class DatabaseHelper
 	{
 		DataTable tmpTable = null;
 		SqlCeDataAdapter da = null;
+		SqlCeCommand cmd = null;
 
 		try
 		{
-			SqlCeCommand cmd = sqlCmd(spName, sqlParams, qryString, connectString);
+			cmd = sqlCmd(spName, sqlParams, qryString, connectString);
 
 			if (cmd != null)
 			{
@@ -734,9 +739,6 @@ public sealed class DatabaseHelper
 				da.SelectCommand = cmd;
 				da.Fill(tmpTable);
 				rtTable = tmpTable.Copy();
-
-
-				cmd.Connection.Close();
 
 				da.Dispose();
 				tmpTable.Dispose();
@@ -761,6 +763,7 @@ public sealed class DatabaseHelper
 		finally
 		{
 			if (da != null) da.Dispose();
+			if (cmd != null) cmd.Connection.Close();
 		}
 
 		return true;
@@ -770,16 +773,15 @@ public sealed class DatabaseHelper
 		string qryString, string connectString)
 	{
         int intReturn = -1;
+		SqlCeCommand cmd = null;
 
 		try
 		{
-			SqlCeCommand cmd = sqlCmd(spName, sqlParams, qryString, connectString);
+			cmd = sqlCmd(spName, sqlParams, qryString, connectString);
 
 			if (cmd != null)
 			{
 				intReturn = cmd.ExecuteNonQuery();
-
-				cmd.Connection.Close();
 			}
 			else
 			{
@@ -797,6 +799,10 @@ public sealed class DatabaseHelper
 			string message = string.Format(EncryptedStrings.GetString(844944351), ex.Message);
 			throw new DataAccessException(string.Format(EncryptedStrings.GetString(844944351), ex.Message));
 		}
+		finally
+		{
+			if (cmd != null) cmd.Connection.Close();
+		}
 
         return intReturn;
 	}
@@ -804,16 +810,15 @@ public sealed class DatabaseHelper
 	public object ExecuteScalar2(string spName, Dictionary<int, SqlCeParameter> sqlParams, string qryString, string connectString)
 	{
 		object retVal = null;
+		SqlCeCommand cmd = null;
 
 		try
 		{
-			SqlCeCommand cmd = sqlCmd(spName, sqlParams, qryString, connectString);
+			cmd = sqlCmd(spName, sqlParams, qryString, connectString);
 
 			if (cmd != null)
 			{
 				retVal = cmd.ExecuteScalar();
-
-				cmd.Connection.Close();
 			}
 			else
 			{
@@ -829,6 +834,10 @@ public sealed class DatabaseHelper
 		{
 			string message = string.Format(EncryptedStrings.GetString(844943543), ex.Message);
 			throw new DataAccessException(string.Format(EncryptedStrings.GetString(844943543), ex.Message));
+		}
+		finally
+		{
+			if (cmd != null) cmd.Connection.Close();
 		}
 
 		return retVal;
@@ -907,6 +916,10 @@ public sealed class DatabaseHelper
 			{
 				connection.ConnectionString = setConnectString;
 				bool isNewDatabase = !File.Exists(connection.DataSource);
+				if (isNewDatabase)
+				{
+					new SqlCeEngine(setConnectString).CreateDatabase();
+				}
 				connection.Open();
 				if (isNewDatabase)
 				{
@@ -924,6 +937,7 @@ public sealed class DatabaseHelper
 		}
 		catch (Exception ex)
 		{
+			if (connection != null) connection.Close();
 			string message = string.Format(EncryptedStrings.GetString(844943824), ex.Message);
 			throw new DataAccessException(string.Format(EncryptedStrings.GetString(844943824), ex.Message));
 		}
@@ -959,7 +973,7 @@ public sealed class DataTableHolder
 	/// <param name="value"></param>
 	public void SetTable(DataTable value)
 	{
-		if (_items != null)
+		if (_items != null && _items != value)
 		{
 			_items.Clear();
 		}

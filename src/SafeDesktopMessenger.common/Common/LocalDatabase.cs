@@ -214,12 +214,14 @@ public sealed class LocalDatabase
                 resultValue = rowsCountCompareResult == 1;
             }
         }
-        catch (SqlCeException)
+        catch (SqlCeException sqlCeException)
         {
+            this.SaveExceptionLogToText(string.Format("[ FillFriendList ] SQL CE EXCEPTION LOG : Exception message => {0}", sqlCeException.Message), "DbDataDALSignleton.cs");
             resultValue = false;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            this.SaveExceptionLogToText(string.Format("[ FillFriendList ] EXCEPTION LOG : Exception message => {0}", ex.Message), "DbDataDALSignleton.cs");
             resultValue = false;
         }
 

@@ -115,10 +115,11 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
     public bool RefreshSession(UserProfile2 new_roster_item)
     {
         bool res = false;
-        if (_items.ContainsKey(new_roster_item.GetLastName()))
+        SubscriberRecord item;
+        if (_items.TryGetValue(new_roster_item.GetLastName(), out item))
         {
-            _items[new_roster_item.GetLastName()].SetRouting(null);
-            _items[new_roster_item.GetLastName()].SetRouting(new_roster_item);
+            item.SetRouting(null);
+            item.SetRouting(new_roster_item);
             res = true;
         }
         return res;
@@ -126,10 +127,11 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
 
     public UserProfile2[] ToRecords()
     {
-        UserProfile2[] item_list = new UserProfile2[_items.Count];
-        System.Collections.Generic.IEnumerator<KeyValuePair<string, SubscriberRecord>> enu = _items.GetEnumerator();
+        KeyValuePair<string, SubscriberRecord>[] snapshot = _items.ToArray();
+        UserProfile2[] item_list = new UserProfile2[snapshot.Length];
+        System.Collections.Generic.IEnumerator<KeyValuePair<string, SubscriberRecord>> enu = ((IEnumerable<KeyValuePair<string, SubscriberRecord>>)snapshot).GetEnumerator();
 
-        for (int ref_index = 0; ref_index < _items.Count; ref_index++)
+        for (int ref_index = 0; ref_index < snapshot.Length; ref_index++)
         {
             enu.MoveNext();
             UserProfile2 record = new UserProfile2();

@@ -233,7 +233,7 @@ public sealed class SubscriberDatabase
         try
         {
             returnValue = sqlCE4Manager.FillDataTable(sqlString, sqlParameters, EncryptedStrings.GetString(844925956), ref tablePersister, sqlCEConnectionString);
-            if (tablePersister != null && tablePersister.Rows.Count > 0)
+            if (tablePersister != null)
             {
                 this.profileTableAdpater.SetTable(tablePersister.Copy());
 
