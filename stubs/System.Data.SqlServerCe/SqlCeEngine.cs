@@ -1,11 +1,10 @@
 // Stand-in for SQL Server Compact's SqlCeEngine (System.Data.SqlServerCe): CreateDatabase makes the
 // empty database file that the connection string names, and fails if it exists, as SQL CE does.
-using System;
 using System.IO;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlServerCe {
-    public sealed class SqlCeEngine : IDisposable {
+    public sealed class SqlCeEngine {
         private readonly SqlCeConnection _target = new SqlCeConnection();
 
         public SqlCeEngine(string connectionString) {
@@ -25,9 +24,6 @@ namespace System.Data.SqlServerCe {
                     throw new SqlCeException(e.Message, e);
                 }
             }
-        }
-
-        public void Dispose() {
         }
     }
 }
