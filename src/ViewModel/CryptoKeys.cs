@@ -22,6 +22,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 		private RelayCommand generateKeyIv;
 		private RelayCommand validateKeyIv;
 		private bool generate;
+		private bool validate;
 		private bool keysAreForDistribution;
 		private string displayText;
 		private string adminIV;
@@ -155,7 +156,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 			//first zero out what we had, if anything.
 			Array.Clear( this.DataKeyAndIV.GetIV(), 0, 16 );
 
-			RNGCryptoServiceProvider RNGCs = new RNGCryptoServiceProvider();
+			using RNGCryptoServiceProvider RNGCs = new RNGCryptoServiceProvider();
 			RNGCs.GetBytes( this.DataKeyAndIV.GetIV() ); // Get a random set of Bytes
 			string iv = ByteArrayToString( this.DataKeyAndIV.GetIV() );
 			this.AdminIV = iv;
@@ -170,7 +171,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 			RNGCs.GetBytes( saltData );
 
 			//now get the new hash
-			SHA256 _sha256 = new SHA256Managed();
+			using SHA256 _sha256 = new SHA256Managed();
 			this.DataKeyAndIV.SetKey( _sha256.ComputeHash( saltData ) );
 			string key = ByteArrayToString( this.DataKeyAndIV.GetKey() );
 			this.AdminKey = key;
@@ -327,7 +328,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					string.IsNullOrEmpty( EncryptAdminKey ) || string.IsNullOrEmpty( EncryptDataKey ) )
 				{
 					this.DisplayText = EncryptedStrings.GetString( 844953099 );
-					success = false;
+					Mouse.OverrideCursor = cursor;
+					this.IsValidateEnabled = true;
+					return;
 				}
 
 				//generate salt for the hash so there is never a dictionary
@@ -431,10 +434,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
 		public bool IsValidateEnabled
 		{
-			get { return this.generate; }
+			get { return this.validate; }
 			set
 			{
-				this.generate = value;
+				this.validate = value;
 				this.OnPropertyChanged( EncryptedStrings.GetString( 844952860 ) );
 			}
 		}

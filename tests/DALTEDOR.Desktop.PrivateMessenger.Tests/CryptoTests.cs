@@ -57,4 +57,44 @@ public class CryptoTests {
         FieldElement product = curve.GroupOrder * curve.CurrentPoint;
         Assert.Equal(0u, product.LowerPart.coefficients[0] + product.UpperPart.coefficients[0]);
     }
+
+    [Fact]
+    public void AesCipherDecryptsToThePlainBytes() {
+        AesCipher cipher = new AesCipher();
+        CipherContext2 context = MakeSessionKey();
+        byte[] plain = RandomNumberGenerator.GetBytes(37);
+        Assert.Equal(plain, cipher.DecryptToBytes(cipher.EncryptBytes(plain, context), context));
+    }
+
+    [Fact]
+    public void PolynomialEqualsOneOnlyWhenItIsTheConstantOne() {
+        BigPolynomial p = new BigPolynomial();
+        p.coefficients[0] = 2;
+        p.coefficients[1] = 1;
+        p.coefficients[2] = 5;
+        Assert.False(p == 1u);
+        Assert.True(p != 1u);
+        p.coefficients[0] = 1;
+        Assert.True(p == 1u);
+        Assert.False(p != 1u);
+    }
+
+    [Fact]
+    public void BitWriterReadsBackConsecutiveValues() {
+        BitWriter writer = new BitWriter(16 + 32 + 4 + 12 + 16);
+        writer.WriteUInt16(0x1234);
+        writer.WriteUInt32(0x89ABCDEF);
+        writer.WriteBits(new byte[] { 0xA0 }, 4);
+        writer.WriteBits(new byte[] { 0x5C, 0x30 }, 12);
+        writer.WriteUInt16(0xBEEF);
+        BitWriter reader = new BitWriter();
+        reader.SetBuffer(writer.GetBuffer(), 80);
+        reader.ReadUInt16(out ushort first);
+        reader.ReadUInt32(out uint second);
+        byte[] nibble = new byte[1];
+        reader.ReadBits(nibble, 4);
+        reader.ReadUInt16Bits(out ushort twelve, 12);
+        reader.ReadUInt16(out ushort last);
+        Assert.Equal(new uint[] { 0x1234, 0x89ABCDEF, 0xA0, 0x5C30, 0xBEEF }, new uint[] { first, second, nibble[0] & 0xF0u, twelve, last });
+    }
 }

@@ -32,6 +32,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private Timer Spinner;
         private readonly ConcurrentQueue<String> msgQueue;
+        private readonly Object _displayTextLock = new Object();
         private bool _stopSignal, _license_checked;
         private bool _IsKeyMaster;
         private bool _IsValidateNewKeysVisible;
@@ -127,14 +128,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
 
                 // Get a cryptographically secure RNG
-                RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+                using RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
                 // Clear the Key arrays with 0
                 Array.Clear(keyMaterial.GetDataKey1(), 0, 32);
                 // Get some random bytes through Crytpo support
                 Byte[] RandomArr = new Byte[512];
                 rng.GetBytes(RandomArr);
                 // Store the SHA256 Hash as the Key.
-                SHA256 sha = new SHA256Managed();
+                using SHA256 sha = new SHA256Managed();
                 keyMaterial.SetDataKey1(sha.ComputeHash(RandomArr));
                 DataKey1 = Hexit(keyMaterial.GetDataKey1());
 
@@ -287,7 +288,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 Byte[] IV = new Byte[16];
                 Array.Clear(IV, 0, 16);
-                RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+                using RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
                 // Get some random bytes through Crytpo support
                 rng.GetBytes(IV);
                 String ivPreFix = cipher.EncryptString(Hexit(IV), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
@@ -488,7 +489,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 RowCache cache = new RowCache();
                 Byte[] IV = new Byte[16];
                 Array.Clear(IV, 0, 16);
-                RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+                using RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
                 // Get some random bytes through Crytpo support
                 rng.GetBytes(IV);
                 String ivPreFix = cipher.EncryptString(Hexit(IV), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
@@ -858,9 +859,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             get { return _displayText; }
             set
             {
-                _displayText += value;
-                _displayText += EncryptedStrings.GetString(844942670);
-                _displayText += EncryptedStrings.GetString(844929298);
+                lock (_displayTextLock)
+                {
+                    _displayText += value;
+                    _displayText += EncryptedStrings.GetString(844942670);
+                    _displayText += EncryptedStrings.GetString(844929298);
+                }
                 OnPropertyChanged(EncryptedStrings.GetString(844955155));
             }
         }
@@ -972,17 +976,25 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         }
         private void Spinner_Tick(object s)
         {
-            if (_stopSignal || Spinner == null)
+            Timer spinner = Spinner;
+            if (_stopSignal || spinner == null)
                 return;
 
-            Spinner.Change(-1, -1);     // Stop the Timer
-
-            for (String msg = String.Empty; msgQueue.TryDequeue(out msg); msg = String.Empty)
+            try
             {
-                 DisplayText = msg;
-            }
+                spinner.Change(-1, -1);     // Stop the Timer
 
-            this.Spinner.Change(100, 100);
+                for (String msg = String.Empty; msgQueue.TryDequeue(out msg); msg = String.Empty)
+                {
+                     DisplayText = msg;
+                }
+
+                spinner.Change(100, 100);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose stopped the Timer while the queue was being drained
+            }
         }
         // This function converts bytes to space separated hex
         private String Hexit(byte[] src)

@@ -42,6 +42,7 @@ internal sealed class BitWriter
             k ++;
         }
         _bitPos += len;
+        _bytePos = _bitPos >> 3;
         return len;
     }
     public int WriteUInt32(uint val)
@@ -88,6 +89,7 @@ internal sealed class BitWriter
             bj ++;
         }
         _bitPos += len;
+        _bytePos = _bitPos >> 3;
         return len;
     }
     public int ReadUInt16(out ushort val)

@@ -44,12 +44,12 @@ internal sealed class BigPolynomial : ICloneable {
 
    // Comparison
    public static bool operator !=(BigPolynomial s, uint a) {
-      return !((s.coefficients[0] == 0) && (a == 0)) && !((s.coefficients[1] == 1) && (a == s.coefficients[1]));
+      return !((s.coefficients[0] == 0) && (a == 0)) && !((s.coefficients[0] == 1) && (s.coefficients[1] == 1) && (a == 1));
    }
 
    // Comparison
    public static bool operator ==(BigPolynomial s, uint a) {
-      return (((s.coefficients[0] == 0) && (a == 0)) || ((s.coefficients[1] == 1) && (a == s.coefficients[1])));
+      return (((s.coefficients[0] == 0) && (a == 0)) || ((s.coefficients[0] == 1) && (s.coefficients[1] == 1) && (a == 1)));
    }
 
    // Addition

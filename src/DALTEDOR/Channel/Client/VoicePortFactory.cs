@@ -68,6 +68,7 @@ internal sealed class PrimeGenerator
                 {
                     x = prime - x;
                 }
+                if (minnum_prime_num + x == prime) x += prime;
                 while (x < MAX_SMALLPRIME)
                 {
                     Table[x] = 0;
@@ -132,6 +133,7 @@ internal sealed class PrimeGenerator
                 {
                     x = prime - x;
                 }
+                if (min_prime + x == prime) x += prime;
                 while (x < MAX_SMALLPRIME)
                 {
                     Table[x] = 0;
@@ -142,6 +144,7 @@ internal sealed class PrimeGenerator
                 {
                     x = prime - x;
                 }
+                if (min_prime * 2 + 1 + x == prime) x += prime;
                 while (x < 2 * MAX_SMALLPRIME)
                 {
                     Table2[x] = 0;
@@ -173,6 +176,7 @@ internal sealed class PrimeGenerator
         uint[] smallPrimes = new uint[] { 2, 3, 5, 7 };
         for (uint i = 0; i < 4; i++)
         {
+            if (n == smallPrimes[i]) return true;
             if (BigNumber.ModPow(smallPrimes[i], (n - 1), n) != 1) return false;
         }
         return true;
@@ -206,7 +210,7 @@ internal sealed class PrimeGenerator
         }
         for (k = 1; k <= TryTime; k++)
         {
-            BigNumber a = RandomBelow(n) + 1;
+            BigNumber a = RandomBelow(n - 1) + 1;
             v1 = BigNumber.ModPow(a, exponent, n);
             if ((v1 != 1) && (v1 != n - 1))
             {

@@ -353,16 +353,24 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _displayText = string.Empty;
             this._errorTimer = new Timer((o) =>
             {
-                if (_isDisposed || this._errorTimer == null)
+                Timer errorTimer = this._errorTimer;
+                if (_isDisposed || errorTimer == null)
                     return;
 
-                this._errorTimer.Change(Timeout.Infinite, Timeout.Infinite);
-
-                while (LazyInstance<DisplayMessageQueue>.GetInstance().GetCount() > 0)
+                try
                 {
-                    this._displayQ.Enqueue(LazyInstance<DisplayMessageQueue>.GetInstance().Dequeue());
+                    errorTimer.Change(Timeout.Infinite, Timeout.Infinite);
+
+                    while (LazyInstance<DisplayMessageQueue>.GetInstance().GetCount() > 0)
+                    {
+                        this._displayQ.Enqueue(LazyInstance<DisplayMessageQueue>.GetInstance().Dequeue());
+                    }
+                    errorTimer.Change(140, 140);
                 }
-                this._errorTimer.Change(140, 140);
+                catch (ObjectDisposedException)
+                {
+                    // Dispose stopped the timer while the queue was being drained
+                }
             });
 
             _selectedContactIndex = 0;
@@ -893,19 +901,27 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private void HandleDisplayTimerTick(object o)
         {
-            if (_isDisposed || this._displayTimer == null)
+            Timer displayTimer = this._displayTimer;
+            if (_isDisposed || displayTimer == null)
                 return;
 
-            this._displayTimer.Change(Timeout.Infinite, Timeout.Infinite);
-
-            string tempString = string.Empty;
-            while (this._displayQ.TryDequeue(out tempString))
+            try
             {
-                DisplayText = tempString;
-            }
-            tempString = null;
+                displayTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-            this._displayTimer.Change(100, 100);
+                string tempString = string.Empty;
+                while (this._displayQ.TryDequeue(out tempString))
+                {
+                    DisplayText = tempString;
+                }
+                tempString = null;
+
+                displayTimer.Change(100, 100);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose stopped the timer while the queue was being drained
+            }
         }
 
         //
@@ -1287,9 +1303,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     this._displayQ.Enqueue(EncryptedStrings.GetString(844948486));
                 }
 
-                if (s != null && s.Connected)
+                if (s != null)
                 {
-                    s.Shutdown(SocketShutdown.Both);
+                    if (s.Connected)
+                        s.Shutdown(SocketShutdown.Both);
                     s.Close(0);
                 }
             }
@@ -1332,9 +1349,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 File.AppendAllText(strLogFile, sb.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new Exception(string.Format(EncryptedStrings.GetString(844930227), ex.Message, ex.StackTrace));
+                return false;
             }
             return true;
         }

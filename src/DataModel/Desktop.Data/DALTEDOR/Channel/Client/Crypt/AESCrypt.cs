@@ -67,10 +67,10 @@ public sealed class AesCipher
             //자원 해제
             try
             {
-                cryptoTransform.Dispose();
-                memStream.Close();
-                cryptoStream.Close();
-                cryptoStream.Clear();
+                cryptoTransform?.Dispose();
+                memStream?.Close();
+                cryptoStream?.Close();
+                cryptoStream?.Clear();
                 aesCrypto.Clear();
                 aesCrypto.Dispose();
                 aesCrypto = null;
@@ -135,10 +135,10 @@ public sealed class AesCipher
             //자원 해제
             try
             {
-                cryptoTransform.Dispose();
-                memStream.Close();
-                cryptoStream.Close();
-                cryptoStream.Clear();
+                cryptoTransform?.Dispose();
+                memStream?.Close();
+                cryptoStream?.Close();
+                cryptoStream?.Clear();
                 aesCrypto.Clear();
                 aesCrypto.Dispose();
                 aesCrypto = null;
@@ -204,11 +204,11 @@ public sealed class AesCipher
             //자원 해제
             try
             {
-                cryptoTransform.Dispose();
-                memStream.Close();
-                cryptoStream.Close();
-                cryptoStream.Clear();
-                streamReader.Close();
+                cryptoTransform?.Dispose();
+                memStream?.Close();
+                cryptoStream?.Close();
+                cryptoStream?.Clear();
+                streamReader?.Close();
                 aesCrypto.Clear();
                 aesCrypto.Dispose();
                 aesCrypto = null;
@@ -260,7 +260,7 @@ public sealed class AesCipher
             cryptoStream = new CryptoStream(memStream, cryptoTransform, CryptoStreamMode.Read);
 
             result = new byte[memStream.Length];
-            cryptoStream.Read(result, 0, (int)memStream.Length);
+            Array.Resize(ref result, cryptoStream.ReadAtLeast(result, result.Length, false));
         }
         catch (Exception)
         {
@@ -271,10 +271,10 @@ public sealed class AesCipher
             //자원 해제
             try
             {
-                cryptoTransform.Dispose();
-                memStream.Close();
-                cryptoStream.Close();
-                cryptoStream.Clear();
+                cryptoTransform?.Dispose();
+                memStream?.Close();
+                cryptoStream?.Close();
+                cryptoStream?.Clear();
                 aesCrypto.Clear();
                 aesCrypto.Dispose();
                 aesCrypto = null;
