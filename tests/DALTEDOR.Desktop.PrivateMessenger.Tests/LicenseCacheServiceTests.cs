@@ -1,7 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
+using System.Xml.Linq;
+using DALTEDOR.Desktop.PrivateMessenger.ViewModel;
 using Xunit;
+using static TestHelpers;
 
 public class LicenseCacheServiceTests {
     private static UserProfile2 Profile(string keyHash, string token, string nickName, string lanAddress) {
@@ -152,6 +161,39 @@ public class LicenseCacheServiceTests {
         Assert.False(service.HasPermission(wrong));
         Assert.Single(Resolve(group).GetPartyItems());
         Assert.True(service.HasPermission(right));
+        Assert.Empty(Resolve(group).GetPartyItems());
+    }
+
+    [Fact]
+    public void ResolverAnswersAnUnregisterRequestOnItsConnection() {
+        string group = NewHash();
+        LicenseCacheService.GetInstance().QueryLicense(Profile(group, "token1", "alice", "enc-lan"));
+        // The request as ListenerAdmin.Unregister frames it.
+        CallDetails details = new CallDetails();
+        details.SetTarget(new XElement(E(844893894),
+            new XElement(E(844893991), group),
+            new XElement(E(844942694), "token1"),
+            new XElement(E(844894053), E(844905695))).ToString());
+        details.SetStatusCode(E(844905695));
+        // The resolver's connection handler, with the fields it reads (its constructor needs WPF).
+        ResolverAdmin resolver = (ResolverAdmin)RuntimeHelpers.GetUninitializedObject(typeof(ResolverAdmin));
+        typeof(ResolverAdmin).GetField("_responseText", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(resolver, new ConcurrentQueue<string>());
+        typeof(ResolverAdmin).GetField("_eventswriteLock", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(resolver, new Mutex());
+        Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(listener.LocalEndPoint);
+        client.Send(Encoding.UTF8.GetBytes(new XmlMessageBuilder().BuildRequestXml(details)));
+        typeof(ResolverAdmin).GetMethod("ResolverListener", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(resolver, new object[] { listener.Accept() });
+        byte[] buffer = new byte[10000];
+        int read = client.Receive(buffer);
+        client.Close();
+        listener.Close();
+
+        XElement reply = XElement.Parse(Encoding.UTF8.GetString(buffer, 0, read));
+        Assert.Equal(E(844905695), (string)reply.Descendants(E(844911887)).First());
+        Assert.Equal("True", (string)reply.Descendants(E(844893210)).First());
         Assert.Empty(Resolve(group).GetPartyItems());
     }
 }

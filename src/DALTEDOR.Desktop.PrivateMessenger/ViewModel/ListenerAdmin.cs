@@ -597,6 +597,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                 int offset = 0;
                                 while ((read = socket.Receive(chunk)) > 0) {
                                     total += read;
+                                    Array.Resize(ref response, Math.Max(response.Length, offset + read));
                                     Array.Copy(chunk, 0, response, offset, read);
                                     offset += read;
                                 }
@@ -731,6 +732,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                             int offset = 0;
                             while ((read = socket.Receive(chunk)) > 0) {
                                 total += read;
+                                Array.Resize(ref response, Math.Max(response.Length, offset + read));
                                 Array.Copy(chunk, 0, response, offset, read);
                                 offset += read;
                             }
@@ -1055,8 +1057,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     request = string.Empty;
                 }
                 if (!string.IsNullOrEmpty(request) && request.ToLower() != GetText(844905452)) {
-                    ProcessIncomingRequest(client, request);
-                } else {
+                    try {
+                        ProcessIncomingRequest(client, request);
+                    } catch (Exception ex) {
+                        _queue.Enqueue(string.Format(GetText(844905425), ex.Message, request));
+                    }
+                } else if (((IPEndPoint)client.RemoteEndPoint).Address.Equals(((IPEndPoint)client.LocalEndPoint).Address)) {
                     _pingHasWorked[GetText(ListeningFlagId)] = false;
                 }
             }
@@ -1799,6 +1805,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                 int offset = 0;
                                 while ((read = socket.Receive(chunk)) > 0) {
                                     total += read;
+                                    Array.Resize(ref response, Math.Max(response.Length, offset + read));
                                     Array.Copy(chunk, 0, response, offset, read);
                                     offset += read;
                                 }
@@ -1815,8 +1822,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 } else {
                     _queue.Enqueue(GetText(844903734));
                 }
-                if (socket != null && socket.Connected) {
-                    socket.Shutdown(SocketShutdown.Both);
+                if (socket != null) {
+                    if (socket.Connected) {
+                        socket.Shutdown(SocketShutdown.Both);
+                    }
                     socket.Close(0);
                 }
             } else {

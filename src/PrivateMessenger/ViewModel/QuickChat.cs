@@ -379,7 +379,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                                         }
                                                                     }
 
-                                                                    _bothAddressesAreInternet = true;
+                                                                    _bothAddressesAreInternet = _socket != null && _socket.Connected;
                                                                 }
 
                                                                 var _intranetIpString = String.Empty;
@@ -551,6 +551,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                                             while ((_myBufferSize = _socket.Receive(_buffer)) > 0)
                                                                             {
                                                                                 _totalBytes += _myBufferSize;
+                                                                                Array.Resize(ref buffer, Math.Max(buffer.Length, _summedBytes + _myBufferSize));
                                                                                 Array.Copy(_buffer, 0, buffer, _summedBytes, _myBufferSize);
                                                                                 _summedBytes += _myBufferSize;
                                                                             }
@@ -729,7 +730,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 if (_useVpn)
                 {
-                    _listener.RunWorkerAsync();
+                    if (!_listener.IsBusy) _listener.RunWorkerAsync();
                     _flags["continueListening"] = true;
                 }
 
@@ -1229,7 +1230,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
 
             EnableStartButton = false;
-            _listener.RunWorkerAsync();
+            if (!_listener.IsBusy) _listener.RunWorkerAsync();
         }
 
         private string _destinationAddress;
@@ -1261,7 +1262,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             var _serverIpString = String.Empty;
 
-            if (_connectionNameIpNameDictionary.ContainsKey(SelectedConnectionName))
+            if (SelectedConnectionName != null && _connectionNameIpNameDictionary.ContainsKey(SelectedConnectionName))
                 _serverIpString = _connectionNameIpNameDictionary[SelectedConnectionName].GetSecondText();
 
             _qRecvMsgQueue.Enqueue("Listening started...");
@@ -1279,8 +1280,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _retVal = false;
                 _qRecvMsgQueue.Enqueue("Invalid Listening port. Will automatically generate one and display shortly...");
             }
-
-            if (Regex.IsMatch(ListenerBasePortNumber, @"^[0-9]+$"))
+            else if (Regex.IsMatch(ListenerBasePortNumber, @"^[0-9]+$"))
             {
                 _listeningPortNumber = 0;
 
@@ -1289,6 +1289,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     _retVal = false;
                     _qRecvMsgQueue.Enqueue("Invalid Listening port. Will automatically generate one and display shortly...");
                 }
+            }
+
+            if (String.IsNullOrEmpty(_serverIpString) && !_listenOnIpv6)
+            {
+                _retVal = false;
+                _qRecvMsgQueue.Enqueue("No listening address: no connection name is selected.");
             }
 
             if (_listeningPortNumber < 50001)
@@ -1454,11 +1460,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                     {
                                         var _message = (string)_xmlString.Descendants("RequestContents")
                                                                          .Select(request => request)
-                                                                         .First();
+                                                                         .FirstOrDefault();
 
                                         var _transmissionType = (string)_xmlString.Descendants("IncomingIPAddress")
                                                                          .Select(request => request)
-                                                                         .First();
+                                                                         .FirstOrDefault();
 
                                         var _converter = new XmlRecordConverter();
 
@@ -1486,11 +1492,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                 var _encryptedText = (string)_xmlString.Descendants(EncryptedStrings.GetString(844943133))
                                                                                        .Select(request => request)
-                                                                                       .First();
+                                                                                       .FirstOrDefault();
 
                                                 var _ivString = (string)_xmlString.Descendants(EncryptedStrings.GetString(844943176))
                                                                                   .Select(request => request)
-                                                                                  .First();
+                                                                                  .FirstOrDefault();
 
                                                 Array.Clear(_gSecData.GetIV(), 0, 16);
 
@@ -1556,9 +1562,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
             }
 
-            if (_serverListener != null && _serverListener.Connected)
+            if (_serverListener != null)
             {
-                _serverListener.Shutdown(SocketShutdown.Both);
+                if (_serverListener.Connected) _serverListener.Shutdown(SocketShutdown.Both);
                 _serverListener.Close();
             }
 

@@ -576,6 +576,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             while ((intRead = clientSocket.Receive(inStream)) > 0)
                             {
                                 tmp += intRead;
+                                Array.Resize(ref bytes, Math.Max(bytes.Length, count2 + intRead));
                                 Array.Copy(inStream, 0, bytes, count2, intRead);
                                 count2 += intRead;
                             }
@@ -829,7 +830,18 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     // Start listeneing to the incoming messages
                     // This blocks the thread
                     Socket s1 = s2.Accept();
-                    Thread t = new Thread(new ParameterizedThreadStart(ResolverListener));
+                    Thread t = new Thread(socket =>
+                    {
+                        try
+                        {
+                            ResolverListener(socket);
+                        }
+                        catch (Exception ex)
+                        {
+                            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911628), ex.Message));
+                            ((Socket)socket).Close();
+                        }
+                    });
                     t.Start(s1);
                 }
                 catch (SocketException ex)
@@ -987,6 +999,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             callDetails.SetSessionId(GetElementValue(request, EncryptedStrings.GetString(844942694)));
                             callDetails.SetTarget(response);
                             byte[] responseBytes = Encoding.UTF8.GetBytes(messageBuilder.BuildRequestXml(callDetails));
+                            bytesToSend = responseBytes.Count();
                             bytesSent = nextSocket.Send(responseBytes);
                             while (bytesSent < bytesToSend)
                             {
@@ -1163,6 +1176,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             callDetails.SetSessionId(GetElementValue(request, EncryptedStrings.GetString(844942694)));
                             callDetails.SetTarget(response);
                             byte[] responseBytes = Encoding.UTF8.GetBytes(messageBuilder.BuildRequestXml(callDetails));
+                            bytesToSend = responseBytes.Count();
                             bytesSent = nextSocket.Send(responseBytes);
                             while (bytesSent < bytesToSend)
                             {
@@ -1198,6 +1212,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             callDetails.SetTarget(response);
                             byte[] responseBytes = Encoding.UTF8.GetBytes(messageBuilder.BuildRequestXml(callDetails));
                             bytesToSend = responseBytes.Count();
+                            bytesSent = nextSocket.Send(responseBytes);
+                            while (bytesSent < bytesToSend)
+                            {
+                                sentNow = nextSocket.Send(responseBytes, bytesSent, bytesToSend - bytesSent, SocketFlags.None);
+                                bytesSent += sentNow;
+                            }
 
                             if (_clientsCanChat && GetElementValue(request, EncryptedStrings.GetString(844954898)) != localNickName)
                             {
@@ -1387,7 +1407,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                 }
                             }
                         }
-                        connected = true;
+                        connected = socket != null && socket.Connected;
                     }
                     if (tryLocalNetwork && !connected)
                     {
@@ -1517,6 +1537,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             while ((readNow = socket.Receive(receiveBuffer)) > 0)
                             {
                                 totalRead += readNow;
+                                Array.Resize(ref received, Math.Max(received.Length, offset + readNow));
                                 Array.Copy(receiveBuffer, 0, received, offset, readNow);
                                 offset += readNow;
                             }
