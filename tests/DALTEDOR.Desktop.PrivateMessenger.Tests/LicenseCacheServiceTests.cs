@@ -196,4 +196,30 @@ public class LicenseCacheServiceTests {
         Assert.Equal("True", (string)reply.Descendants(E(844893210)).First());
         Assert.Empty(Resolve(group).GetPartyItems());
     }
+
+    [Fact]
+    public void ResolveListsSessionsWhileOthersComeAndGo() {
+        LicenseCacheService service = LicenseCacheService.GetInstance();
+        string group = NewHash();
+        service.QueryLicense(Profile(group, "steady", "alice", "enc-lan"));
+        bool stop = false;
+        Thread churn = new Thread(() => {
+            for (int i = 0; !stop; i++) {
+                service.QueryLicense(Profile(group, "t" + (i % 8), "bob", "enc-lan"));
+                ServerCommand command = new ServerCommand();
+                command.SetKey(group);
+                command.SetSessionId("t" + ((i + 4) % 8));
+                service.HasPermission(command);
+            }
+        });
+        churn.Start();
+        try {
+            for (int i = 0; i < 20000; i++) {
+                Assert.Contains(Resolve(group).GetPartyItems(), p => p.GetLastName() == "steady");
+            }
+        } finally {
+            stop = true;
+            churn.Join();
+        }
+    }
 }

@@ -152,38 +152,4 @@ public class StorageTests : IDisposable {
         db.Refresh();
         Assert.Equal(0, db.GetTableCopy().Rows.Count);
     }
-
-    [Fact]
-    public void ResolveListsSessionsWhileOthersComeAndGo() {
-        LicenseCacheService service = LicenseCacheService.GetInstance();
-        string group = Guid.NewGuid().ToString("N");
-        var profile = new UserProfile2();
-        profile.SetFirstName(group);
-        profile.SetLastName("steady");
-        service.QueryLicense(profile);
-        var partyInfo = new PartyInfo();
-        partyInfo.SetBNumber(group);
-        bool stop = false;
-        var churn = new System.Threading.Thread(() => {
-            for (int i = 0; !stop; i++) {
-                var other = new UserProfile2();
-                other.SetFirstName(group);
-                other.SetLastName("t" + (i % 8));
-                service.QueryLicense(other);
-                var command = new ServerCommand();
-                command.SetKey(group);
-                command.SetSessionId("t" + ((i + 4) % 8));
-                service.HasPermission(command);
-            }
-        });
-        churn.Start();
-        try {
-            for (int i = 0; i < 20000; i++) {
-                Assert.Contains(service.GetActivationInfo(partyInfo).GetPartyItems(), p => p.GetLastName() == "steady");
-            }
-        } finally {
-            stop = true;
-            churn.Join();
-        }
-    }
 }

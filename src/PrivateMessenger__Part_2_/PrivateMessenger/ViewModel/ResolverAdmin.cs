@@ -931,7 +931,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     assemblerBuffer = string.Empty;
                 }
 
-                if (assemblerBuffer.ToLower() == EncryptedStrings.GetString(844905452))
+                if (assemblerBuffer.ToLower() == EncryptedStrings.GetString(844905452) && ((IPEndPoint)nextSocket.RemoteEndPoint).Address.Equals(((IPEndPoint)nextSocket.LocalEndPoint).Address))
                 {
                     _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911662), assemblerBuffer.ToLower()));
                     _flags[EncryptedStrings.GetString(844913939)] = false;
