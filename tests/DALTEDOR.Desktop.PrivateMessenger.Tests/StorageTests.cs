@@ -2,7 +2,14 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
+using ReadinessCheck = DALTEDOR.Desktop.PrivateMessenger.ViewModel.ReadinessCheck;
 
 // The database tests of every class share the process's current directory: run them one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -131,5 +138,30 @@ public class StorageTests : IDisposable {
             "SELECT NoSuchColumn FROM AppSettings", EncryptedStrings.GetString(844929529)));
         Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery2("MessageManager.PM", null,
             "DELETE FROM AppSettings", EncryptedStrings.GetString(844929529)));
+    }
+
+    [Fact]
+    public void AddressServiceReplyGivesTheAddressOrNothing() {
+        // As ThreadConditionChecks looks up a NIC's external address (ReadinessCheck is built without its WPF constructor).
+        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        ReadinessCheck check = (ReadinessCheck)RuntimeHelpers.GetUninitializedObject(typeof(ReadinessCheck));
+        BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        typeof(ReadinessCheck).GetField("ipaddress", flags).SetValue(check, "127.0.0.1");
+        MethodInfo read = typeof(ReadinessCheck).GetMethod("ReadAddressFrom", flags);
+        foreach (var (body, address) in new[] { ("<html><body>Current IP Address: 203.0.113.9</body></html>", "203.0.113.9"), ("Service busy", string.Empty) }) {
+            Task reply = Task.Run(() => {
+                using (TcpClient client = server.AcceptTcpClient()) {
+                    NetworkStream stream = client.GetStream();
+                    stream.Read(new byte[4096], 0, 4096);
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+                    stream.Write(answer, 0, answer.Length);
+                }
+            });
+            string found = (string)read.Invoke(check, new object[] { new Uri("http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/") });
+            reply.Wait();
+            Assert.Equal(address, found);
+        }
+        server.Stop();
     }
 }

@@ -974,6 +974,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                 while ((recv_buf = sock.Receive(buf)) > 0)            // data received
                                 {
                                     byte_recv += recv_buf;
+                                    if (byte_recv > response.Length)
+                                        Array.Resize(ref response, byte_recv);
                                     Array.Copy(buf, 0, response, offset, recv_buf);
                                     offset += recv_buf;
                                 }
@@ -1007,9 +1009,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     mDispatchQueue.Enqueue("[SendMessage:Socket] - Socket is not Connected");
                 }
                 /** close connection **/
-                if (sock != null && sock.Connected)
+                if (sock != null)
                 {
-                    sock.Shutdown(SocketShutdown.Both);
+                    if (sock.Connected)
+                        sock.Shutdown(SocketShutdown.Both);
                     sock.Close(0);
                 }
             }
@@ -1083,9 +1086,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private void DispatchLoggingOutput(object sender)
         {
-            if(bShuttingDown || null == oThread )
+            Timer timer = oThread;
+            if(bShuttingDown || null == timer )
                 return;
-            oThread.Change(-1, -1);
+            timer.Change(-1, -1);
 
             string dataFetch = String.Empty;
             // Incoming chat message
@@ -1153,7 +1157,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 Thread.Sleep(30);
                 RecvDocument = dataFetch;
             }
-            oThread.Change(100, 100);
+            timer.Change(100, 100);
         }
 
         private bool UpdateDBLogFile(string status, string source)
@@ -1175,7 +1179,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             }
             catch (Exception ex)
             {
-                throw new Exception(String.Format(EncryptedStrings.GetString(844930227), ex.Message, ex.StackTrace));
+                mDispatchQueue.Enqueue(String.Format(EncryptedStrings.GetString(844930227), ex.Message, ex.StackTrace));
+                return false;
             }
             return true;
         }
