@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -10,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 using ReadinessCheck = DALTEDOR.Desktop.PrivateMessenger.ViewModel.ReadinessCheck;
+using ResolverAdmin = DALTEDOR.Desktop.PrivateMessenger.ViewModel.ResolverAdmin;
 
 // The database tests of every class share the process's current directory: run them one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -183,5 +185,57 @@ public class StorageTests : IDisposable {
             Assert.Equal(address, found);
         }
         server.Stop();
+    }
+
+    [Fact]
+    public void MemberNotifiedOnItsLocalAddressWhenItsPublicAddressIsClosed() {
+        // The member as the resolver stores it: addresses encrypted under the resolver's key, the IV in hex.
+        byte[] key = new byte[32];
+        CipherContext2 context = new CipherContext2();
+        context.SetKey(key);
+        context.SetIV(new byte[16]);
+        TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        TcpListener member = new TcpListener(IPAddress.Loopback, 0);
+        member.Start();
+        AesCipher cipher = new AesCipher();
+        UserProfile profile = new UserProfile();
+        profile.NickName = "bob";
+        profile.SetCity("channel");
+        profile.SetPostalCode(cipher.EncryptString("127.0.0.1", context));
+        profile.SetCountry(cipher.EncryptString(((IPEndPoint)member.LocalEndpoint).Port.ToString(), context));
+        profile.SetPhone(cipher.EncryptString("127.0.0.1", context));
+        profile.SetFax(cipher.EncryptString(closedPort.ToString(), context));
+        profile.SetWebsite(Convert.ToHexString(context.GetIV()));
+        Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
+        new SettingsStore().SaveSetting("ListenerAddress", "127.0.0.1");
+        new SettingsStore().SaveSetting("IsUsingNearbyAddress", "true");
+        // The resolver's notify thread, with the fields it reads (its constructor needs WPF).
+        ResolverAdmin resolver = (ResolverAdmin)RuntimeHelpers.GetUninitializedObject(typeof(ResolverAdmin));
+        BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        typeof(ResolverAdmin).GetField("_responseText", flags).SetValue(resolver, new ConcurrentQueue<string>());
+        typeof(ResolverAdmin).GetField("_cipherKey", flags).SetValue(resolver, key);
+        CallRecord call = new CallRecord();
+        call.APartyNickName = "alice";
+        call.BPartyNickName = "bob";
+        call.SetKind("N");
+        call.SetStartTime("register");
+        call.SetDuration("register");
+        call.SetPayload("new member");
+        Task notify = Task.Run(() => typeof(ResolverAdmin).GetMethod("NotifySubscriber", flags).Invoke(resolver, new object[] { call }));
+        Task<TcpClient> accepted = member.AcceptTcpClientAsync();
+        string received = string.Empty;
+        if (accepted.Wait(5000)) {
+            using (TcpClient client = accepted.Result) {
+                client.ReceiveTimeout = 5000;
+                byte[] buffer = new byte[10000];
+                received = Encoding.UTF8.GetString(buffer, 0, client.GetStream().Read(buffer, 0, buffer.Length));
+            }
+        }
+        Assert.True(notify.Wait(5000));
+        member.Stop();
+        Assert.Contains("new member", received);
     }
 }
