@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
+using DALTEDOR.Desktop.PrivateMessenger.ViewModel;
 using Xunit;
 using static TestHelpers;
 
@@ -79,5 +85,28 @@ public class ChatTests {
 
         reader.SetKey(RandomNumberGenerator.GetBytes(32));
         Assert.NotEqual(text, cipher.DecryptString(payload, reader));
+    }
+
+    [Fact]
+    public void QuickChatNearbyAddressAndStartShareTheRunningListener() {
+        // The view model with the fields Start and the nearby-address setter read (its constructor needs WPF).
+        QuickChat chat = (QuickChat)RuntimeHelpers.GetUninitializedObject(typeof(QuickChat));
+        BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+        BackgroundWorker listener = new BackgroundWorker();
+        ManualResetEventSlim started = new ManualResetEventSlim(), release = new ManualResetEventSlim();
+        int runs = 0;
+        listener.DoWork += (sender, e) => { Interlocked.Increment(ref runs); started.Set(); release.Wait(5000); };
+        typeof(QuickChat).GetField("_listener", own).SetValue(chat, listener);
+        typeof(QuickChat).GetField("_flags", own).SetValue(chat, new ConcurrentDictionary<string, bool>());
+        MethodInfo start = typeof(QuickChat).GetMethod("StartButtonClicked", own);
+
+        start.Invoke(chat, new object[] { null, EventArgs.Empty });
+        Assert.True(started.Wait(5000));
+        chat.IsUsingNearbyAddress = true;
+        start.Invoke(chat, new object[] { null, EventArgs.Empty });
+        release.Set();
+
+        Assert.True(SpinWait.SpinUntil(() => !listener.IsBusy, 5000));
+        Assert.Equal(1, runs);
     }
 }
