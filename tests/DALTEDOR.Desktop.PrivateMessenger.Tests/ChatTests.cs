@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -90,20 +88,16 @@ public class ChatTests {
     [Fact]
     public void QuickChatNearbyAddressAndStartShareTheRunningListener() {
         // The view model with the fields Start and the nearby-address setter read (its constructor needs WPF).
-        QuickChat chat = (QuickChat)RuntimeHelpers.GetUninitializedObject(typeof(QuickChat));
-        BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
         BackgroundWorker listener = new BackgroundWorker();
         ManualResetEventSlim started = new ManualResetEventSlim(), release = new ManualResetEventSlim();
         int runs = 0;
         listener.DoWork += (sender, e) => { Interlocked.Increment(ref runs); started.Set(); release.Wait(5000); };
-        typeof(QuickChat).GetField("_listener", own).SetValue(chat, listener);
-        typeof(QuickChat).GetField("_flags", own).SetValue(chat, new ConcurrentDictionary<string, bool>());
-        MethodInfo start = typeof(QuickChat).GetMethod("StartButtonClicked", own);
+        QuickChat chat = Unconstructed<QuickChat>(("_listener", listener), ("_flags", new ConcurrentDictionary<string, bool>()));
 
-        start.Invoke(chat, new object[] { null, EventArgs.Empty });
+        CallPrivate(chat, "StartButtonClicked", null, EventArgs.Empty);
         Assert.True(started.Wait(5000));
         chat.IsUsingNearbyAddress = true;
-        start.Invoke(chat, new object[] { null, EventArgs.Empty });
+        CallPrivate(chat, "StartButtonClicked", null, EventArgs.Empty);
         release.Set();
 
         Assert.True(SpinWait.SpinUntil(() => !listener.IsBusy, 5000));

@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -176,16 +174,14 @@ public class LicenseCacheServiceTests {
             new XElement(E(844894053), E(844905695))).ToString());
         details.SetStatusCode(E(844905695));
         // The resolver's connection handler, with the fields it reads (its constructor needs WPF).
-        ResolverAdmin resolver = (ResolverAdmin)RuntimeHelpers.GetUninitializedObject(typeof(ResolverAdmin));
-        typeof(ResolverAdmin).GetField("_responseText", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(resolver, new ConcurrentQueue<string>());
-        typeof(ResolverAdmin).GetField("_eventswriteLock", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(resolver, new Mutex());
+        ResolverAdmin resolver = Unconstructed<ResolverAdmin>(("_responseText", new ConcurrentQueue<string>()), ("_eventswriteLock", new Mutex()));
         Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         listener.Listen(1);
         Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         client.Connect(listener.LocalEndPoint);
         client.Send(Encoding.UTF8.GetBytes(new XmlMessageBuilder().BuildRequestXml(details)));
-        typeof(ResolverAdmin).GetMethod("ResolverListener", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(resolver, new object[] { listener.Accept() });
+        CallPrivate(resolver, "ResolverListener", listener.Accept());
         byte[] buffer = new byte[10000];
         int read = client.Receive(buffer);
         client.Close();

@@ -5,11 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
+using static TestHelpers;
 using ReadinessCheck = DALTEDOR.Desktop.PrivateMessenger.ViewModel.ReadinessCheck;
 using ResolverAdmin = DALTEDOR.Desktop.PrivateMessenger.ViewModel.ResolverAdmin;
 
@@ -167,10 +166,7 @@ public class StorageTests : IDisposable {
         // As ThreadConditionChecks looks up a NIC's external address (ReadinessCheck is built without its WPF constructor).
         TcpListener server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
-        ReadinessCheck check = (ReadinessCheck)RuntimeHelpers.GetUninitializedObject(typeof(ReadinessCheck));
-        BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-        typeof(ReadinessCheck).GetField("ipaddress", flags).SetValue(check, "127.0.0.1");
-        MethodInfo read = typeof(ReadinessCheck).GetMethod("ReadAddressFrom", flags);
+        ReadinessCheck check = Unconstructed<ReadinessCheck>(("ipaddress", "127.0.0.1"));
         foreach (var (body, address) in new[] { ("<html><body>Current IP Address: 203.0.113.9</body></html>", "203.0.113.9"), ("Service busy", string.Empty) }) {
             Task reply = Task.Run(() => {
                 using (TcpClient client = server.AcceptTcpClient()) {
@@ -180,7 +176,7 @@ public class StorageTests : IDisposable {
                     stream.Write(answer, 0, answer.Length);
                 }
             });
-            string found = (string)read.Invoke(check, new object[] { new Uri("http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/") });
+            string found = (string)CallPrivate(check, "ReadAddressFrom", new Uri("http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/"));
             reply.Wait();
             Assert.Equal(address, found);
         }
@@ -213,10 +209,7 @@ public class StorageTests : IDisposable {
         new SettingsStore().SaveSetting("ListenerAddress", "127.0.0.1");
         new SettingsStore().SaveSetting("IsUsingNearbyAddress", "true");
         // The resolver's notify thread, with the fields it reads (its constructor needs WPF).
-        ResolverAdmin resolver = (ResolverAdmin)RuntimeHelpers.GetUninitializedObject(typeof(ResolverAdmin));
-        BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-        typeof(ResolverAdmin).GetField("_responseText", flags).SetValue(resolver, new ConcurrentQueue<string>());
-        typeof(ResolverAdmin).GetField("_cipherKey", flags).SetValue(resolver, key);
+        ResolverAdmin resolver = Unconstructed<ResolverAdmin>(("_responseText", new ConcurrentQueue<string>()), ("_cipherKey", key));
         CallRecord call = new CallRecord();
         call.APartyNickName = "alice";
         call.BPartyNickName = "bob";
@@ -224,7 +217,7 @@ public class StorageTests : IDisposable {
         call.SetStartTime("register");
         call.SetDuration("register");
         call.SetPayload("new member");
-        Task notify = Task.Run(() => typeof(ResolverAdmin).GetMethod("NotifySubscriber", flags).Invoke(resolver, new object[] { call }));
+        Task notify = Task.Run(() => CallPrivate(resolver, "NotifySubscriber", call));
         Task<TcpClient> accepted = member.AcceptTcpClientAsync();
         string received = string.Empty;
         if (accepted.Wait(5000)) {
