@@ -2,9 +2,9 @@ using System.Windows.Controls;
 
 namespace App.Controls
 {
-    public sealed partial class LogView3 : UserControl
+    public sealed partial class ActivationAdminView : UserControl
     {
-        public LogView3()
+        public ActivationAdminView()
         {
             InitializeComponent();
         }
