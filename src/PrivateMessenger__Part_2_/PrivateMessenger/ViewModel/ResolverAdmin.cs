@@ -1025,7 +1025,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                 if (subscriberDatabase.GetTableCopy() != null && subscriberDatabase.GetTableCopy().Rows.Count > 0)
                                 {
                                     var subscribers = from row in subscriberDatabase.GetTableCopy().AsEnumerable()
-                                                      select new Tuple9<string, int, string, string, string, string, string, string, string>(
+                                                      select new SubscriberRow<string, int, string, string, string, string, string, string, string>(
                                                           row.Field<string>(EncryptedStrings.GetString(844948621)),
                                                           row.Field<int>(EncryptedStrings.GetString(844926121)),
                                                           row.Field<string>(EncryptedStrings.GetString(844926085)),

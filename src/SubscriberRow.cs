@@ -1,6 +1,6 @@
 using System;
 
-internal sealed class Tuple9<T0, T1, T2, T3, T4, T5, T6, T7, T8> {
+internal sealed class SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8> {
    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
    private readonly T0 item0;
    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
@@ -21,7 +21,7 @@ internal sealed class Tuple9<T0, T1, T2, T3, T4, T5, T6, T7, T8> {
    private readonly T8 item8;
 
    [System.Diagnostics.DebuggerHidden]
-      public Tuple9(T0 value0, T1 value1, T2 value2, T3 value3, T4 value4, T5 value5, T6 value6, T7 value7, T8 value8) {
+      public SubscriberRow(T0 value0, T1 value1, T2 value2, T3 value3, T4 value4, T5 value5, T6 value6, T7 value7, T8 value8) {
       this.item0 = value0;
       this.item1 = value1;
       this.item2 = value2;
@@ -127,7 +127,7 @@ internal sealed class Tuple9<T0, T1, T2, T3, T4, T5, T6, T7, T8> {
 
    [System.Diagnostics.DebuggerHidden]
    public override bool Equals(object s) {
-      Tuple9<T0, T1, T2, T3, T4, T5, T6, T7, T8> a = s as Tuple9<T0, T1, T2, T3, T4, T5, T6, T7, T8>;
+      SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8> a = s as SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8>;
       return
       a != null &&
       System.Collections.Generic.EqualityComparer<T0>.Default.Equals(this.item0, a.item0) &&
