@@ -9,7 +9,7 @@ using System.Data.SqlServerCe;
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for LoginView.xaml
+    /// Interaction logic for KeyEntryWindow.xaml
     /// </summary>
     public sealed partial class KeyEntryWindow
     {

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for WinBasic.xaml
+    /// Interaction logic for LogPanel.xaml
     /// </summary>
     public sealed partial class LogPanel
     {

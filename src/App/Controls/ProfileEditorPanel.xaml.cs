@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for SettingsView.xaml
+    /// Interaction logic for ProfileEditorPanel.xaml
     /// </summary>
     public sealed partial class ProfileEditorPanel
     {
