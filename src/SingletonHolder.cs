@@ -19,7 +19,7 @@ internal sealed class SingletonHolder<Type> where Type : class, new()
     /// This delegate is responsible for generating an instance of 'Type'.
     /// It effectively represents the equivelant 'new Type()'.
     /// </summary>
-    private static System.Func<Type> System_AssignValue;
+    private static System.Func<Type> _instanceCreator;
 
     private SingletonHolder()
     {
@@ -30,12 +30,12 @@ internal sealed class SingletonHolder<Type> where Type : class, new()
     /// </summary>
     static SingletonHolder()
     {
-        if (SingletonHolder<Type>.System_AssignValue == null)
+        if (SingletonHolder<Type>._instanceCreator == null)
         {
-            SingletonHolder<Type>.System_AssignValue = new System.Func<Type>(SingletonHolder<Type>.StaticEqalsRegister);
+            SingletonHolder<Type>._instanceCreator = new System.Func<Type>(SingletonHolder<Type>.CreateInstance);
         }
 
-        SingletonHolder<Type>._instance = new Lazy<Type>(SingletonHolder<Type>.System_AssignValue);
+        SingletonHolder<Type>._instance = new Lazy<Type>(SingletonHolder<Type>._instanceCreator);
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ internal sealed class SingletonHolder<Type> where Type : class, new()
         return temp;
     }
 
-    static Type StaticEqalsRegister()
+    static Type CreateInstance()
     {
         return new Type();
     }

@@ -11,7 +11,7 @@ internal sealed class SingletonHolderAlternate<Type> where Type : class, new()
 {
     private static readonly Lazy<Type> _instance;
 
-    private static System.Func<Type> System_AssignValue;
+    private static System.Func<Type> _instanceCreator;
 
     private SingletonHolderAlternate()
     {
@@ -19,12 +19,12 @@ internal sealed class SingletonHolderAlternate<Type> where Type : class, new()
 
     static SingletonHolderAlternate()
     {
-        if (SingletonHolderAlternate<Type>.System_AssignValue == null)
+        if (SingletonHolderAlternate<Type>._instanceCreator == null)
         {
-            SingletonHolderAlternate<Type>.System_AssignValue = new System.Func<Type>(SingletonHolderAlternate<Type>.StaticEqalsRegister);
+            SingletonHolderAlternate<Type>._instanceCreator = new System.Func<Type>(SingletonHolderAlternate<Type>.CreateInstance);
         }
 
-        SingletonHolderAlternate<Type>._instance = new Lazy<Type>(SingletonHolderAlternate<Type>.System_AssignValue);
+        SingletonHolderAlternate<Type>._instance = new Lazy<Type>(SingletonHolderAlternate<Type>._instanceCreator);
     }
 
     public static Type Instance()
@@ -34,7 +34,7 @@ internal sealed class SingletonHolderAlternate<Type> where Type : class, new()
 
         return temp;
     }
-    static Type StaticEqalsRegister()
+    static Type CreateInstance()
     {
         return new Type();
     }
