@@ -43,9 +43,7 @@ internal sealed class SingletonHolder<Type> where Type : class, new()
     /// </summary>
     public static Type Instance()
     {
-        Type temp = SingletonHolder<Type>._instance.Value;
-
-        return temp;
+        return SingletonHolder<Type>._instance.Value;
     }
 
     static Type CreateInstance()

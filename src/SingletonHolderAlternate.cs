@@ -29,10 +29,7 @@ internal sealed class SingletonHolderAlternate<Type> where Type : class, new()
 
     public static Type Instance()
     {
-        Type temp = SingletonHolderAlternate<Type>._instance.Value;
-
-
-        return temp;
+        return SingletonHolderAlternate<Type>._instance.Value;
     }
     static Type CreateInstance()
     {
