@@ -87,75 +87,75 @@ internal sealed class SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8> {
 
    [System.Diagnostics.DebuggerHidden]
    public override string ToString() {
-      System.Text.StringBuilder a = new System.Text.StringBuilder(EncryptedStrings.GetString(844929906));
+      System.Text.StringBuilder sb = new System.Text.StringBuilder(EncryptedStrings.GetString(844929906));
       
-      a.Append(this.item0);
-      a.Append(EncryptedStrings.GetString(844929902));
-      a.Append(this.item1);
-      
-
-      a.Append(EncryptedStrings.GetString(844929576));
-      a.Append(this.item2);
+      sb.Append(this.item0);
+      sb.Append(EncryptedStrings.GetString(844929902));
+      sb.Append(this.item1);
       
 
-      a.Append(EncryptedStrings.GetString(844929550));
-      a.Append(this.item3);
+      sb.Append(EncryptedStrings.GetString(844929576));
+      sb.Append(this.item2);
       
 
-      a.Append(EncryptedStrings.GetString(844929645));
-      a.Append(this.item4);
+      sb.Append(EncryptedStrings.GetString(844929550));
+      sb.Append(this.item3);
       
 
-      a.Append(EncryptedStrings.GetString(844929603));
-      a.Append(this.item5);
+      sb.Append(EncryptedStrings.GetString(844929645));
+      sb.Append(this.item4);
       
 
-      a.Append(EncryptedStrings.GetString(844929702));
-      a.Append(this.item6);
+      sb.Append(EncryptedStrings.GetString(844929603));
+      sb.Append(this.item5);
       
 
-      a.Append(EncryptedStrings.GetString(844929682));
-      a.Append(this.item7);
+      sb.Append(EncryptedStrings.GetString(844929702));
+      sb.Append(this.item6);
       
 
-      a.Append(EncryptedStrings.GetString(844929679));
-      a.Append(this.item8);
+      sb.Append(EncryptedStrings.GetString(844929682));
+      sb.Append(this.item7);
       
-      a.Append(EncryptedStrings.GetString(844929761));
-      return a.ToString();
+
+      sb.Append(EncryptedStrings.GetString(844929679));
+      sb.Append(this.item8);
+      
+      sb.Append(EncryptedStrings.GetString(844929761));
+      return sb.ToString();
    }
 
    [System.Diagnostics.DebuggerHidden]
-   public override bool Equals(object s) {
-      SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8> a = s as SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8>;
+   public override bool Equals(object obj) {
+      SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8> other = obj as SubscriberRow<T0, T1, T2, T3, T4, T5, T6, T7, T8>;
       return
-      a != null &&
-      System.Collections.Generic.EqualityComparer<T0>.Default.Equals(this.item0, a.item0) &&
-      System.Collections.Generic.EqualityComparer<T1>.Default.Equals(this.item1, a.item1) &&
-      System.Collections.Generic.EqualityComparer<T2>.Default.Equals(this.item2, a.item2) &&
-      System.Collections.Generic.EqualityComparer<T3>.Default.Equals(this.item3, a.item3) &&
-      System.Collections.Generic.EqualityComparer<T4>.Default.Equals(this.item4, a.item4) &&
-      System.Collections.Generic.EqualityComparer<T5>.Default.Equals(this.item5, a.item5) &&
-      System.Collections.Generic.EqualityComparer<T6>.Default.Equals(this.item6, a.item6) &&
-      System.Collections.Generic.EqualityComparer<T7>.Default.Equals(this.item7, a.item7) &&
-      System.Collections.Generic.EqualityComparer<T8>.Default.Equals(this.item8, a.item8);
+      other != null &&
+      System.Collections.Generic.EqualityComparer<T0>.Default.Equals(this.item0, other.item0) &&
+      System.Collections.Generic.EqualityComparer<T1>.Default.Equals(this.item1, other.item1) &&
+      System.Collections.Generic.EqualityComparer<T2>.Default.Equals(this.item2, other.item2) &&
+      System.Collections.Generic.EqualityComparer<T3>.Default.Equals(this.item3, other.item3) &&
+      System.Collections.Generic.EqualityComparer<T4>.Default.Equals(this.item4, other.item4) &&
+      System.Collections.Generic.EqualityComparer<T5>.Default.Equals(this.item5, other.item5) &&
+      System.Collections.Generic.EqualityComparer<T6>.Default.Equals(this.item6, other.item6) &&
+      System.Collections.Generic.EqualityComparer<T7>.Default.Equals(this.item7, other.item7) &&
+      System.Collections.Generic.EqualityComparer<T8>.Default.Equals(this.item8, other.item8);
 
    }
 
    [System.Diagnostics.DebuggerHidden]
    public override int GetHashCode() {
-      int a = 1902800296;
+      int hash = 1902800296;
 
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T0>.Default.GetHashCode(this.item0);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T1>.Default.GetHashCode(this.item1);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T2>.Default.GetHashCode(this.item2);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T3>.Default.GetHashCode(this.item3);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T4>.Default.GetHashCode(this.item4);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T5>.Default.GetHashCode(this.item5);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T6>.Default.GetHashCode(this.item6);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T7>.Default.GetHashCode(this.item7);
-      a = -1521134295*a + System.Collections.Generic.EqualityComparer<T8>.Default.GetHashCode(this.item8);
-      return a;
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T0>.Default.GetHashCode(this.item0);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T1>.Default.GetHashCode(this.item1);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T2>.Default.GetHashCode(this.item2);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T3>.Default.GetHashCode(this.item3);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T4>.Default.GetHashCode(this.item4);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T5>.Default.GetHashCode(this.item5);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T6>.Default.GetHashCode(this.item6);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T7>.Default.GetHashCode(this.item7);
+      hash = -1521134295*hash + System.Collections.Generic.EqualityComparer<T8>.Default.GetHashCode(this.item8);
+      return hash;
    
    }
 
