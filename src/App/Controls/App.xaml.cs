@@ -45,23 +45,23 @@ namespace App.Controls
                 Environment.Exit(0);
             };
 
-            var winLogon = new LoginWindow();
+            var shellWindow = new ShellWindow();
             var mainModel = new MainViewModel();
             mainModel.Init();
             EventHandler handler = null;
             handler = (sender, args) =>
             {
                 mainModel.MainEvent -= handler;
-                winLogon.Close();
+                shellWindow.Close();
             };
             mainModel.MainEvent += handler;
-            winLogon.DataContext = mainModel;
+            shellWindow.DataContext = mainModel;
 
             #region Application Restart-Loop
             try
             {
 
-                winLogon.Show();
+                shellWindow.Show();
             }
             catch (Exception ex)
             {

@@ -4,11 +4,11 @@ using System.Windows;
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for LoginWindow.xaml
+    /// Interaction logic for ShellWindow.xaml
     /// </summary>
-    public sealed partial class LoginWindow : Window
+    public sealed partial class ShellWindow : Window
     {
-        public LoginWindow()
+        public ShellWindow()
         {
             InitializeComponent();
         }
