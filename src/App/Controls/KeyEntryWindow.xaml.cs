@@ -136,7 +136,7 @@ namespace App.Controls
             }//foreach
 
             return hexValue.ToString().Trim();
-        }//convertBytesToHex
+        }//ToHexString
 
         #endregion //Util-Member-Funtions
 
