@@ -7,12 +7,12 @@ using System.Text.RegularExpressions;
 
 public sealed class SettingsStore
 {
-   private DataTableHolder3 tableHolder;
+   private SettingsTableHolder tableHolder;
    private string connectionName;
 
    public SettingsStore()
    {
-      this.tableHolder = new DataTableHolder3();
+      this.tableHolder = new SettingsTableHolder();
       this.connectionName = EncryptedStrings.GetString(844929529);
    }
 

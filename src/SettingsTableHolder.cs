@@ -3,11 +3,11 @@ using System.Data;
 /// <summary>
 /// DataTable 보관 클래스
 /// </summary>
-public sealed class DataTableHolder3
+public sealed class SettingsTableHolder
 {
     private DataTable internalDataTable;
 
-    public DataTableHolder3()
+    public SettingsTableHolder()
     {
 
     }
