@@ -187,7 +187,7 @@ public sealed class SubscriberDatabase
         return returnRowsAffected;
     }
 
-    public int CountSubscribers()
+    public int DeleteAllSubscribers()
     {
         DatabaseHelper sqlCE4Manager = new DatabaseHelper();
         Dictionary<int, SqlCeParameter> sqlParameters = null;

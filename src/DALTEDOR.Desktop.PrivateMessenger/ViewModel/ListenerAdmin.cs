@@ -1480,7 +1480,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                             ElementValueOrDefault(el, 844942694, 844901120));
                                     if (subscribers != null) {
                                         SubscriberDatabase database = new SubscriberDatabase();
-                                        database.CountSubscribers();
+                                        database.DeleteAllSubscribers();
                                         AesCipher cipher = new AesCipher();
                                         CipherContext2 context = new CipherContext2();
                                         context.SetKey(_serverKey);
@@ -1894,7 +1894,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             SettingsStore settings = new SettingsStore();
             settings.SaveSetting(GetText(844935498), GetText(844923266));
             SubscriberDatabase database = new SubscriberDatabase();
-            database.CountSubscribers();
+            database.DeleteAllSubscribers();
         }
 
         private string CreateSessionId() {
