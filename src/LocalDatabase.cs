@@ -11,7 +11,7 @@ public sealed class LocalDatabase
 {
     DataTableHolder m_signletonDataTable;
 
-    private string m_UserKey;
+    private string m_ConnectionString;
 
     /// <summary>
     /// 생성자
@@ -20,7 +20,7 @@ public sealed class LocalDatabase
     {
         this.m_signletonDataTable = new DataTableHolder();
 
-        this.m_UserKey = EncryptedStrings.GetString(844929529);
+        this.m_ConnectionString = EncryptedStrings.GetString(844929529);
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ public sealed class LocalDatabase
     public void ClearCache()
     {
         this.m_signletonDataTable.GetTable().Clear();
-        this.FillFriendList();
+        this.FillMessageTable();
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ public sealed class LocalDatabase
     /// <param name="nickName">Nick name</param>
     /// <param name="message">Send message</param>
     /// <returns></returns>
-    public bool InsertLog(string nickName, string message)
+    public bool InsertMessage(string nickName, string message)
     {
         bool resultValue = false;
         
@@ -79,7 +79,7 @@ public sealed class LocalDatabase
 
             sqlCmd = string.Format(" ('{0}', N'{1}', N'{2}', 'N') ", curTime, nickName.Replace("'", "''"), message.Replace("'", "''"));
 
-            resultValue = (sqlConn.ExecuteNonQuery2(mySql, null, sqlCmd, this.m_UserKey) > 0) ? true : false;
+            resultValue = (sqlConn.ExecuteNonQuery2(mySql, null, sqlCmd, this.m_ConnectionString) > 0) ? true : false;
         }
         catch (SqlCeException sqlCeException)
         {
@@ -106,7 +106,7 @@ public sealed class LocalDatabase
     /// <summary>
     /// 쿼리 실행 결과 계수 가져오기
     /// </summary>
-    public int ExecuteNonQuery()
+    public int DeleteAllMessages()
     {
         int resultValue;
         DatabaseHelper sqlConn = new DatabaseHelper();
@@ -118,7 +118,7 @@ public sealed class LocalDatabase
         
         try
         {
-            resultValue = sqlConn.ExecuteNonQuery2(mySql, myParams, EncryptedStrings.GetString(844930809), this.m_UserKey);
+            resultValue = sqlConn.ExecuteNonQuery2(mySql, myParams, EncryptedStrings.GetString(844930809), this.m_ConnectionString);
         }
         catch (SqlCeException sqlCeException)
         {
@@ -145,9 +145,9 @@ public sealed class LocalDatabase
     /// <summary>
     /// 전달 값을 넣은 쿼리 실행 결과 계수 가져오기
     /// </summary>
-    /// <param name="heartNumber"></param>
+    /// <param name="messageTime"></param>
     /// <returns></returns>
-    public int ExecuteFormatted(string heartNumber)
+    public int MarkMessageRead(string messageTime)
     {
         int resultValue;
         string sqlCmd;
@@ -161,8 +161,8 @@ public sealed class LocalDatabase
         
         try
         {
-            sqlCmd = string.Format(EncryptedStrings.GetString(844930903), (heartNumber ?? string.Empty).Replace("'", "''"));
-            resultValue = sqlConn.ExecuteNonQuery2(mySql, myParams, sqlCmd, this.m_UserKey);
+            sqlCmd = string.Format(EncryptedStrings.GetString(844930903), (messageTime ?? string.Empty).Replace("'", "''"));
+            resultValue = sqlConn.ExecuteNonQuery2(mySql, myParams, sqlCmd, this.m_ConnectionString);
         }
         catch (SqlCeException sqlCeException)
         {
@@ -189,7 +189,7 @@ public sealed class LocalDatabase
     /// <summary>
     /// DataTableHolder 객체 Data Binding 처리
     /// </summary>
-    private bool FillFriendList()
+    private bool FillMessageTable()
     {
         DataTable myDataTable = new DataTable();
         bool resultValue;
@@ -203,7 +203,7 @@ public sealed class LocalDatabase
 
         try
         {
-            sqlConn.FillDataTable(mySql, myParams, EncryptedStrings.GetString(844930110), ref myDataTable, this.m_UserKey);
+            sqlConn.FillDataTable(mySql, myParams, EncryptedStrings.GetString(844930110), ref myDataTable, this.m_ConnectionString);
 
             if ((null != myDataTable) && (myDataTable.Rows.Count > 0))
             {

@@ -127,7 +127,7 @@ public class StorageTests : IDisposable {
         Assert.Equal("alice", (string)row[2]);
         Assert.Equal("link down", (string)row[3]);
 
-        Assert.Equal(1, new LocalDatabase().ExecuteNonQuery());
+        Assert.Equal(1, new LocalDatabase().DeleteAllMessages());
         log.ClearCache();
         Assert.Equal(0, log.GetCache().Rows.Count);
     }
