@@ -5,11 +5,11 @@ public sealed class CacheReader
 {
     #region Instance Methods
     private DefaultTableHolder _objConfig = null;
-    private string _myDbPassword = string.Empty;
+    private string _connectionString = string.Empty;
     public CacheReader()
     {
         _objConfig = new DefaultTableHolder();
-        _myDbPassword = EncryptedStrings.GetString(844929529);
+        _connectionString = EncryptedStrings.GetString(844929529);
     }
     public void Load()
     {
@@ -29,7 +29,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'server' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -43,7 +43,7 @@ public sealed class CacheReader
         }
         return myResult;
     }
-    public string GetDatabaseName()
+    public string GetPort()
     {
         string myResult = string.Empty;
         object ResultValue;
@@ -53,7 +53,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -77,7 +77,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -104,12 +104,12 @@ public sealed class CacheReader
         try
         {
             myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 _myPort = Convert.ToString(ResultValue).ToLower();
 
             myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 _myUserKey = Convert.ToString(ResultValue).ToLower();
 
@@ -127,7 +127,7 @@ public sealed class CacheReader
         }
         return myResult;
     }
-    public string GetSchemaName()
+    public string GetNickName()
     {
 
         string myResult = string.Empty;
@@ -138,7 +138,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'password' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -168,7 +168,7 @@ public sealed class CacheReader
 
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
+            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _connectionString);
 
         }
         catch (System.Data.SqlServerCe.SqlCeException)
@@ -183,7 +183,7 @@ public sealed class CacheReader
     }
     public int InitializeAndSave(ConnectionProfile myConfig)
     {
-        CreateSchema();
+        DeleteAllRecords();
         return SaveRecord(myConfig);
     }
     public int DeleteRecord(ConnectionProfile myConfig)
@@ -198,7 +198,7 @@ public sealed class CacheReader
         myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
+            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
@@ -210,7 +210,7 @@ public sealed class CacheReader
         }
         return myResult;
     }
-    public int CreateSchema()
+    public int DeleteAllRecords()
     {
         int myResult;
         string myWhere;
@@ -222,7 +222,7 @@ public sealed class CacheReader
         myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_");
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
+            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
@@ -245,7 +245,7 @@ public sealed class CacheReader
         myResult = false;
         try
         {
-            _myDbHelperBase.FillDataTable(myDatabase, _myDbParameters, myQuery, ref myData, _myDbPassword);
+            _myDbHelperBase.FillDataTable(myDatabase, _myDbParameters, myQuery, ref myData, _connectionString);
             if (myData != null && myData.Rows.Count > 0)
             {
                 _objConfig.SetDefaultTable(myData.Copy());

@@ -714,7 +714,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             RetryCount = _execonfig.ReadIntOrOne();
             var reader = new CacheReader();
 
-            NickName = reader.GetSchemaName();
+            NickName = reader.GetNickName();
 
             var repository = new CacheRepository();
             var networkTypesDataTable = repository.QueryTable();

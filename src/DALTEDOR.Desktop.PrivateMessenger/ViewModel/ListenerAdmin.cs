@@ -300,7 +300,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _channelIdSetting = keyCache.GetMode();
             SetChannelId(_channelIdSetting);
             _queue.Enqueue(string.Format(GetText(844892607), _keyHash));
-            SetSchemaName(cacheReader.GetSchemaName());
+            SetSchemaName(cacheReader.GetNickName());
             LoadServerAddress();
             _serverPort = settings.ReadLimitOrMinusOne();
             bool isServerMarker = settings.ReadMarkerFlag();

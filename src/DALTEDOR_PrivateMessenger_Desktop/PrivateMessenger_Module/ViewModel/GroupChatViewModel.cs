@@ -390,7 +390,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             mReceiveBuffer = new byte[10240];
             CacheReader reader = new CacheReader();
             reader.Load();
-            mPublicDomainName = reader.GetSchemaName();
+            mPublicDomainName = reader.GetNickName();
         }
 
         public void Init2()

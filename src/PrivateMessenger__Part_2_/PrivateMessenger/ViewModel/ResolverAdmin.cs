@@ -963,7 +963,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         int bytesToSend = 0;
                         int sentNow = 0;
                         CacheReader cacheReader = new CacheReader();
-                        string localNickName = cacheReader.GetSchemaName();
+                        string localNickName = cacheReader.GetNickName();
 
                         if (command == EncryptedStrings.GetString(844942390))
                         {

@@ -294,7 +294,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 CacheReader cacheReader = new CacheReader();
                 cacheReader.Load();
-                string schemaName = cacheReader.GetSchemaName();
+                string schemaName = cacheReader.GetNickName();
 
                 RowCache rowCache = new RowCache();
                 string mode = rowCache.GetMode();
