@@ -740,7 +740,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     {
                         var cache = new CacheRepository();
                         string address = cache.GetStringValue(SelectedConnectionName);
-                        cache.DeleteByKey(SelectedConnectionName);
+                        cache.SelectByKey(SelectedConnectionName);
                         string listenerPort = _execonfig.ReadSizeOrMinusOne().ToString();
 
                         CurrentListenerIPAddressPort = String.Format("{0}:{1}", address, listenerPort);

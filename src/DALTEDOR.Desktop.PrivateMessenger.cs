@@ -953,7 +953,7 @@ public sealed class CacheRepository
         return result;
     }
 
-    public int ExecuteCommand( string key )
+    public int RemoveByKey( string key )
     {
         int result;
         string query;
@@ -981,7 +981,7 @@ public sealed class CacheRepository
         return result;
     }
 
-    public int ExecuteNonQueryDefault()
+    public int RemoveAll()
     {
         int result;
         DatabaseHelper helper = new DatabaseHelper();
@@ -1030,7 +1030,7 @@ public sealed class CacheRepository
         return table;
     }
 
-    public bool DeleteByKey( string key )
+    public bool SelectByKey( string key )
     {
         string query;
         bool result = false;
@@ -1060,7 +1060,7 @@ public sealed class CacheRepository
         return result;
     }
 
-    public string ReadSecondText()
+    public string ReadSelectedKey()
     {
         string result = string.Empty;
         string query;

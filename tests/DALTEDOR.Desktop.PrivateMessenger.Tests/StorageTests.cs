@@ -99,17 +99,17 @@ public class StorageTests : IDisposable {
     }
 
     [Fact]
-    public void CacheRepositoryDeleteByKeySelectsThatConnection() {
+    public void CacheRepositorySelectByKeySelectsThatConnection() {
         var repository = new CacheRepository();
         repository.UpdateIfExists("Ethernet", "192.168.1.10", string.Empty);
         repository.UpdateIfExists("Wi-Fi", "10.0.0.5", "203.0.113.9");
-        Assert.True(repository.DeleteByKey("Wi-Fi"));
-        Assert.Equal("Wi-Fi", repository.ReadSecondText());
+        Assert.True(repository.SelectByKey("Wi-Fi"));
+        Assert.Equal("Wi-Fi", repository.ReadSelectedKey());
         Assert.Equal("10.0.0.5", repository.GetStringValue("Wi-Fi"));
         Assert.Equal("203.0.113.9", repository.GetTextByKey("Wi-Fi"));
-        Assert.True(repository.DeleteByKey("Ethernet"));
-        Assert.Equal("Ethernet", repository.ReadSecondText());
-        Assert.False(repository.DeleteByKey("Unknown"));
+        Assert.True(repository.SelectByKey("Ethernet"));
+        Assert.Equal("Ethernet", repository.ReadSelectedKey());
+        Assert.False(repository.SelectByKey("Unknown"));
         Assert.Equal(2, repository.CountRows());
     }
 

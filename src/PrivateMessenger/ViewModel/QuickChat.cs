@@ -1890,7 +1890,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             var _cache = new CacheRepository();
 
-            var _cacheKey = _cache.ReadSecondText();
+            var _cacheKey = _cache.ReadSelectedKey();
 
             _externalIp = _cache.GetTextByKey(_cacheKey);
 

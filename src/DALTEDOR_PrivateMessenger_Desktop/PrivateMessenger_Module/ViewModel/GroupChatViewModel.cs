@@ -744,7 +744,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             int result;
             CallRecord msg_orig = (CallRecord)msg;
             CacheRepository repository = new CacheRepository();
-            string localKey = repository.ReadSecondText();
+            string localKey = repository.ReadSelectedKey();
             string local_host = repository.GetTextByKey(localKey);
             SubscriberDatabase db = new SubscriberDatabase();
             a = db.FindSubscriber(msg_orig.BPartyNickName);
@@ -857,7 +857,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        string defaultKey = repository.ReadSecondText();
+                        string defaultKey = repository.ReadSelectedKey();
                         string defaultHost = repository.GetStringValue(defaultKey);
                         int defaultPort = settings.ReadSizeOrMinusOne();
                         status = String.Format("[SendMessage:Connect:IPEndPointGenerated] - {0}[{1}]", defaultHost, defaultPort);

@@ -1314,7 +1314,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             new RowCache();
             CacheRepository cacheRepository = new CacheRepository();
 
-            string connectionName = cacheRepository.ReadSecondText();
+            string connectionName = cacheRepository.ReadSelectedKey();
             string localAddress = cacheRepository.GetTextByKey(connectionName);
             SettingsStore settings = new SettingsStore();
             string localNetworkAddress = settings.ReadKeyText();
@@ -1431,7 +1431,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 else
                 {
-                    string resolverConnectionName = cacheRepository.ReadSecondText();
+                    string resolverConnectionName = cacheRepository.ReadSelectedKey();
                     string resolverAddress = cacheRepository.GetStringValue(resolverConnectionName);
                     int resolverPort = settings.ReadSizeOrMinusOne();
                     _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), errorText));
@@ -1718,7 +1718,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             SettingsStore configIO = new SettingsStore();
             CacheRepository cacheRepository = new CacheRepository();
-            string connectionName = cacheRepository.ReadSecondText();
+            string connectionName = cacheRepository.ReadSelectedKey();
             bool attachResolver = configIO.ReadLockFlagDefaultOn();
             if (attachResolver)
             {

@@ -1029,7 +1029,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             new RowCache();
             CacheRepository cache = new CacheRepository();
 
-            string localHostKey = cache.ReadSecondText();
+            string localHostKey = cache.ReadSelectedKey();
             string localHost = cache.GetTextByKey(localHostKey);
 
             SubscriberDatabase subscribers = new SubscriberDatabase();
@@ -1148,7 +1148,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        string hostKey = cache.ReadSecondText();
+                        string hostKey = cache.ReadSelectedKey();
                         string toHost = cache.GetStringValue(hostKey);
                         int port = settings.ReadSizeOrMinusOne();
                         toString = string.Format(EncryptedStrings.GetString(844947664), toHost, port);
