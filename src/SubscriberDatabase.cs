@@ -63,14 +63,14 @@ public sealed class SubscriberDatabase
             {
                 string returnSqlStatement = EncryptedStrings.GetString(844924991);
 
-                returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetPostalCode()), EscapeSqlLiteral(theClientProfileConfig.GetCountry()), EscapeSqlLiteral(theClientProfileConfig.GetCity()), EscapeSqlLiteral(theClientProfileConfig.GetPhone()), EscapeSqlLiteral(theClientProfileConfig.GetFax()), EscapeSqlLiteral(theClientProfileConfig.GetWebsite()), EscapeSqlLiteral(theClientProfileConfig.GetStreet()) });
+                returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
                 returnValue = sqlCE4Manager.ExecuteNonQuery2(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
             }
             else
             {
                 string returnSqlStatement = EncryptedStrings.GetString(844925136);
 
-                returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetPostalCode()), EscapeSqlLiteral(theClientProfileConfig.GetCountry()), EscapeSqlLiteral(theClientProfileConfig.GetCity()), EscapeSqlLiteral(theClientProfileConfig.GetPhone()), EscapeSqlLiteral(theClientProfileConfig.GetFax()), EscapeSqlLiteral(theClientProfileConfig.GetWebsite()), EscapeSqlLiteral(theClientProfileConfig.GetStreet()) });
+                returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
                 returnValue = sqlCE4Manager.ExecuteNonQuery2(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
             }
         }
@@ -121,13 +121,13 @@ public sealed class SubscriberDatabase
 
                 UserProfile matchedProfile = new UserProfile();
                 matchedProfile.NickName = theGivenUserName;
-                matchedProfile.SetCity(returnConsistentRowRecord.GetItem6());
-                matchedProfile.SetPostalCode(returnConsistentRowRecord.GetItem3());
-                matchedProfile.SetCountry(returnConsistentRowRecord.GetItem2());
-                matchedProfile.SetPhone(returnConsistentRowRecord.GetItem5());
-                matchedProfile.SetFax(returnConsistentRowRecord.GetItem4());
-                matchedProfile.SetWebsite(returnConsistentRowRecord.GetItem7());
-                matchedProfile.SetStreet(returnConsistentRowRecord.GetItem8());
+                matchedProfile.SetChannelId(returnConsistentRowRecord.GetItem6());
+                matchedProfile.SetLocalAddress(returnConsistentRowRecord.GetItem3());
+                matchedProfile.SetLocalPort(returnConsistentRowRecord.GetItem2());
+                matchedProfile.SetPublicHost(returnConsistentRowRecord.GetItem5());
+                matchedProfile.SetPublicPort(returnConsistentRowRecord.GetItem4());
+                matchedProfile.SetIV(returnConsistentRowRecord.GetItem7());
+                matchedProfile.SetRegistrationToken(returnConsistentRowRecord.GetItem8());
                 clientProfileConfigMatchedResult = matchedProfile;
             }
 

@@ -56,19 +56,19 @@ public sealed class UserProfile
 
 	private bool _isEnabled;
 
-	private string _street;
+	private string _registrationToken;
 
-	private string _city;
+	private string _channelId;
 
-	private string _postalCode;
+	private string _localAddress;
 
-	private string _country;
+	private string _localPort;
 
-	private string _phone;
+	private string _publicHost;
 
-	private string _fax;
+	private string _publicPort;
 
-	private string _website;
+	private string _iv;
 
 	public UserProfile()
 	{
@@ -94,74 +94,74 @@ public sealed class UserProfile
 		_isEnabled = value;
 	}
 
-	public string GetStreet()
+	public string GetRegistrationToken()
 	{
-		return _street;
+		return _registrationToken;
 	}
 
-	public void SetStreet(string value)
+	public void SetRegistrationToken(string value)
 	{
-		_street = value;
+		_registrationToken = value;
 	}
 
-	public string GetCity()
+	public string GetChannelId()
 	{
-		return _city;
+		return _channelId;
 	}
 
-	public void SetCity(string value)
+	public void SetChannelId(string value)
 	{
-		_city = value;
+		_channelId = value;
 	}
 
-	public string GetPostalCode()
+	public string GetLocalAddress()
 	{
-		return _postalCode;
+		return _localAddress;
 	}
 
-	public void SetPostalCode(string value)
+	public void SetLocalAddress(string value)
 	{
-		_postalCode = value;
+		_localAddress = value;
 	}
 
-	public string GetCountry()
+	public string GetLocalPort()
 	{
-		return _country;
+		return _localPort;
 	}
 
-	public void SetCountry(string value)
+	public void SetLocalPort(string value)
 	{
-		_country = value;
+		_localPort = value;
 	}
 
-	public string GetPhone()
+	public string GetPublicHost()
 	{
-		return _phone;
+		return _publicHost;
 	}
 
-	public void SetPhone(string value)
+	public void SetPublicHost(string value)
 	{
-		_phone = value;
+		_publicHost = value;
 	}
 
-	public string GetFax()
+	public string GetPublicPort()
 	{
-		return _fax;
+		return _publicPort;
 	}
 
-	public void SetFax(string value)
+	public void SetPublicPort(string value)
 	{
-		_fax = value;
+		_publicPort = value;
 	}
 
-	public string GetWebsite()
+	public string GetIV()
 	{
-		return _website;
+		return _iv;
 	}
 
-	public void SetWebsite(string value)
+	public void SetIV(string value)
 	{
-		_website = value;
+		_iv = value;
 	}
 }
 

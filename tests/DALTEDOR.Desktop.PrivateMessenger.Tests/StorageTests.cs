@@ -72,15 +72,15 @@ public class StorageTests : IDisposable {
     public void ContactWrittenBySubscriberDatabaseReadsBack() {
         var profile = new UserProfile();
         profile.NickName = "O'Brien";
-        profile.SetPostalCode("local-address");
-        profile.SetCountry("local-port");
-        profile.SetCity("channel");
-        profile.SetPhone("public-host");
-        profile.SetFax("public-port");
-        profile.SetWebsite("0A0B");
-        profile.SetStreet("token");
+        profile.SetLocalAddress("local-address");
+        profile.SetLocalPort("local-port");
+        profile.SetChannelId("channel");
+        profile.SetPublicHost("public-host");
+        profile.SetPublicPort("public-port");
+        profile.SetIV("0A0B");
+        profile.SetRegistrationToken("token");
         Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
-        profile.SetCity("channel-2");
+        profile.SetChannelId("channel-2");
         Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
 
         var db = new SubscriberDatabase();
@@ -89,13 +89,13 @@ public class StorageTests : IDisposable {
         Assert.Equal(new[] { "O'Brien" }, table.AsEnumerable().Select(r => r.Field<string>("BPartyNickName")).ToArray());
 
         UserProfile found = db.FindSubscriber("O'Brien");
-        Assert.Equal("local-address", found.GetPostalCode());
-        Assert.Equal("local-port", found.GetCountry());
-        Assert.Equal("channel-2", found.GetCity());
-        Assert.Equal("public-host", found.GetPhone());
-        Assert.Equal("public-port", found.GetFax());
-        Assert.Equal("0A0B", found.GetWebsite());
-        Assert.Equal("token", found.GetStreet());
+        Assert.Equal("local-address", found.GetLocalAddress());
+        Assert.Equal("local-port", found.GetLocalPort());
+        Assert.Equal("channel-2", found.GetChannelId());
+        Assert.Equal("public-host", found.GetPublicHost());
+        Assert.Equal("public-port", found.GetPublicPort());
+        Assert.Equal("0A0B", found.GetIV());
+        Assert.Equal("token", found.GetRegistrationToken());
     }
 
     [Fact]
@@ -199,12 +199,12 @@ public class StorageTests : IDisposable {
         AesCipher cipher = new AesCipher();
         UserProfile profile = new UserProfile();
         profile.NickName = "bob";
-        profile.SetCity("channel");
-        profile.SetPostalCode(cipher.EncryptString("127.0.0.1", context));
-        profile.SetCountry(cipher.EncryptString(((IPEndPoint)member.LocalEndpoint).Port.ToString(), context));
-        profile.SetPhone(cipher.EncryptString("127.0.0.1", context));
-        profile.SetFax(cipher.EncryptString(closedPort.ToString(), context));
-        profile.SetWebsite(Convert.ToHexString(context.GetIV()));
+        profile.SetChannelId("channel");
+        profile.SetLocalAddress(cipher.EncryptString("127.0.0.1", context));
+        profile.SetLocalPort(cipher.EncryptString(((IPEndPoint)member.LocalEndpoint).Port.ToString(), context));
+        profile.SetPublicHost(cipher.EncryptString("127.0.0.1", context));
+        profile.SetPublicPort(cipher.EncryptString(closedPort.ToString(), context));
+        profile.SetIV(Convert.ToHexString(context.GetIV()));
         Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
         new SettingsStore().SaveSetting("ListenerAddress", "127.0.0.1");
         new SettingsStore().SaveSetting("IsUsingNearbyAddress", "true");

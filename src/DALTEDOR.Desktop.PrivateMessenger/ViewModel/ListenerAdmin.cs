@@ -1509,13 +1509,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                             if (_registrationToken != subscriber.GetItem8()) {
                                                 UserProfile profile = new UserProfile();
                                                 profile.NickName = subscriber.GetItem1();
-                                                profile.SetCity(subscriber.GetItem2());
-                                                profile.SetStreet(subscriber.GetItem8());
-                                                profile.SetPostalCode(subscriber.GetItem3());
-                                                profile.SetCountry(subscriber.GetItem4());
-                                                profile.SetPhone(subscriber.GetItem5());
-                                                profile.SetFax(subscriber.GetItem6());
-                                                profile.SetWebsite(subscriber.GetItem7().Trim());
+                                                profile.SetChannelId(subscriber.GetItem2());
+                                                profile.SetRegistrationToken(subscriber.GetItem8());
+                                                profile.SetLocalAddress(subscriber.GetItem3());
+                                                profile.SetLocalPort(subscriber.GetItem4());
+                                                profile.SetPublicHost(subscriber.GetItem5());
+                                                profile.SetPublicPort(subscriber.GetItem6());
+                                                profile.SetIV(subscriber.GetItem7().Trim());
                                                 database.SaveSubscriber(profile);
                                             }
                                         }

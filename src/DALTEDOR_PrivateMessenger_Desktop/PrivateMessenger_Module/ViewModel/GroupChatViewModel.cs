@@ -748,9 +748,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string local_host = repository.GetTextByKey(localKey);
             SubscriberDatabase db = new SubscriberDatabase();
             a = db.FindSubscriber(msg_orig.BPartyNickName);
-            if (a != null && !String.IsNullOrEmpty(a.GetCity()))
+            if (a != null && !String.IsNullOrEmpty(a.GetChannelId()))
             {
-                msg_orig.SetIdentifier(a.GetCity());
+                msg_orig.SetIdentifier(a.GetChannelId());
             }
             SettingsStore settings = new SettingsStore();
             int ncon_attempts = settings.ReadIntOrOne();
@@ -761,15 +761,15 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string _lport = null;
             if (a != null)
             {
-                cipher.SetIV(ParseHexBytes(a.GetWebsite()));
+                cipher.SetIV(ParseHexBytes(a.GetIV()));
                 cipher.SetKey(mPublicKeyBytes);
                 if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                 {
                     mDispatchQueue.Enqueue(EncryptedStrings.GetString(844894697));
                     return;
                 }
-                _lhost = msgCrypto.DecryptString(a.GetPhone(), cipher);
-                _lport = msgCrypto.DecryptString(a.GetFax(), cipher);
+                _lhost = msgCrypto.DecryptString(a.GetPublicHost(), cipher);
+                _lport = msgCrypto.DecryptString(a.GetPublicPort(), cipher);
             }
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             if (sock != null)

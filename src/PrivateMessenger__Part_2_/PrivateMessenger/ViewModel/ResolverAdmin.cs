@@ -1332,12 +1332,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 tryLocalNetwork = true;
                 hasPublicAddress = false;
             }
-            if (subscriber != null && !string.IsNullOrEmpty(subscriber.GetCity()))
+            if (subscriber != null && !string.IsNullOrEmpty(subscriber.GetChannelId()))
             {
-                callRecord.SetIdentifier(subscriber.GetCity());
+                callRecord.SetIdentifier(subscriber.GetChannelId());
                 tryLocalNetwork = settings.ReadGroupFlag();
                 hasPublicAddress = true;
-                cipherContext.SetIV(ParseHexBytes(subscriber.GetWebsite()));
+                cipherContext.SetIV(ParseHexBytes(subscriber.GetIV()));
                 cipherContext.SetKey(_cipherKey);
                 if (cipherContext.GetIV() == null || cipherContext.GetIV().Count() != 16 || cipherContext.GetKey() == null || cipherContext.GetKey().Count() != 32)
                 {
@@ -1345,8 +1345,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     IsBusy = false;
                     return;
                 }
-                publicAddress = cipher.DecryptString(subscriber.GetPhone(), cipherContext);
-                publicPort = cipher.DecryptString(subscriber.GetFax(), cipherContext);
+                publicAddress = cipher.DecryptString(subscriber.GetPublicHost(), cipherContext);
+                publicPort = cipher.DecryptString(subscriber.GetPublicPort(), cipherContext);
             }
 
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1411,13 +1411,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     if (tryLocalNetwork && !connected)
                     {
-                        cipherContext.SetIV(ParseHexBytes(subscriber.GetWebsite()));
-                        string subscriberLocalAddress = cipher.DecryptString(subscriber.GetPostalCode(), cipherContext);
+                        cipherContext.SetIV(ParseHexBytes(subscriber.GetIV()));
+                        string subscriberLocalAddress = cipher.DecryptString(subscriber.GetLocalAddress(), cipherContext);
                         int separatorIndex = subscriberLocalAddress.LastIndexOf(EncryptedStrings.GetString(844935031));
                         string subscriberNetwork = subscriberLocalAddress.Substring(0, separatorIndex);
                         separatorIndex = localNetworkAddress.LastIndexOf(EncryptedStrings.GetString(844935031));
                         string ownNetwork = localNetworkAddress.Substring(0, separatorIndex);
-                        string subscriberLocalPort = cipher.DecryptString(subscriber.GetCountry(), cipherContext);
+                        string subscriberLocalPort = cipher.DecryptString(subscriber.GetLocalPort(), cipherContext);
                         if (ownNetwork == subscriberNetwork)
                         {
                             socket.Connect(subscriberLocalAddress, Convert.ToInt32(subscriberLocalPort));

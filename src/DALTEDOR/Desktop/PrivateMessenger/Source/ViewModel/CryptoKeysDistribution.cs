@@ -1034,9 +1034,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             SubscriberDatabase subscribers = new SubscriberDatabase();
             UserProfile contactRow = subscribers.FindSubscriber(distMSGPackage.BPartyNickName);
-            if (contactRow != null && !string.IsNullOrEmpty(contactRow.GetCity()))
+            if (contactRow != null && !string.IsNullOrEmpty(contactRow.GetChannelId()))
             {
-                distMSGPackage.SetIdentifier(contactRow.GetCity());
+                distMSGPackage.SetIdentifier(contactRow.GetChannelId());
             }
 
             SettingsStore settings = new SettingsStore();
@@ -1050,7 +1050,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string remotePort = null;
             if (contactRow != null)
             {
-                securePackage.SetIV(ParseHexBytes(contactRow.GetWebsite()));
+                securePackage.SetIV(ParseHexBytes(contactRow.GetIV()));
                 securePackage.SetKey(this._adminPKIVBytes);
 
                 if (securePackage.GetIV() == null || securePackage.GetIV().Count() != 16 || securePackage.GetKey() == null || securePackage.GetKey().Count() != 32)
@@ -1059,8 +1059,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     return;
                 }
 
-                remoteHost = crypt.DecryptString(contactRow.GetPhone(), securePackage);
-                remotePort = crypt.DecryptString(contactRow.GetFax(), securePackage);
+                remoteHost = crypt.DecryptString(contactRow.GetPublicHost(), securePackage);
+                remotePort = crypt.DecryptString(contactRow.GetPublicPort(), securePackage);
             }
 
             s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
