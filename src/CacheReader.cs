@@ -29,7 +29,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'server' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -53,7 +53,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -77,7 +77,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -104,12 +104,12 @@ public sealed class CacheReader
         try
         {
             myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 _myPort = Convert.ToString(ResultValue).ToLower();
 
             myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 _myUserKey = Convert.ToString(ResultValue).ToLower();
 
@@ -138,7 +138,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'password' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _connectionString);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -168,7 +168,7 @@ public sealed class CacheReader
 
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _connectionString);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myWhere, _connectionString);
 
         }
         catch (System.Data.SqlServerCe.SqlCeException)
@@ -198,7 +198,7 @@ public sealed class CacheReader
         myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _connectionString);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myWhere, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
@@ -222,7 +222,7 @@ public sealed class CacheReader
         myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_");
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _connectionString);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myWhere, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {

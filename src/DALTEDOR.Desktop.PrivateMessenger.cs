@@ -728,7 +728,7 @@ public sealed class CacheRepository
         string source = EncryptedStrings.GetString( 844929490 );
         try
         {
-            value = helper.ExecuteScalar2( source, parameters, EncryptedStrings.GetString( 844930189 ), m_DesktopSettingsFile );
+            value = helper.ExecuteScalar( source, parameters, EncryptedStrings.GetString( 844930189 ), m_DesktopSettingsFile );
             if (value != null && Regex.IsMatch( Convert.ToString( value ), EncryptedStrings.GetString( 844930259 ) ))
             {
                 int parsed = 0;
@@ -764,7 +764,7 @@ public sealed class CacheRepository
         try
         {
             query = string.Format( EncryptedStrings.GetString( 844930492 ) );
-            value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+            value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
             if (value != null)
             {
                 result = Convert.ToString( value );
@@ -796,7 +796,7 @@ public sealed class CacheRepository
         try
         {
             query = string.Format( EncryptedStrings.GetString( 844927572 ), EscapeSql( name ) );
-            value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+            value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
             if (value != null && Regex.IsMatch( Convert.ToString( value ), EncryptedStrings.GetString( 844930259 ) ))
             {
                 int parsed = 0;
@@ -832,7 +832,7 @@ public sealed class CacheRepository
             string source = EncryptedStrings.GetString( 844929490 );
             query = string.Format( EncryptedStrings.GetString( 844927572 ), EscapeSql( key ) );
             int count = -1;
-            object value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+            object value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
             if (value != null)
             {
                 count = Convert.ToInt32( value );
@@ -854,7 +854,7 @@ public sealed class CacheRepository
                 }
                 if (query != string.Empty)
                 {
-                    result = helper.ExecuteNonQuery2( source, parameters, query, m_DesktopSettingsFile ) > 0;
+                    result = helper.ExecuteNonQuery( source, parameters, query, m_DesktopSettingsFile ) > 0;
                 }
             }
             else
@@ -870,7 +870,7 @@ public sealed class CacheRepository
                 }
                 if (query != string.Empty)
                 {
-                    result = helper.ExecuteNonQuery2( source, parameters, query, m_DesktopSettingsFile ) > 0;
+                    result = helper.ExecuteNonQuery( source, parameters, query, m_DesktopSettingsFile ) > 0;
                 }
             }
         }
@@ -900,7 +900,7 @@ public sealed class CacheRepository
         try
         {
             query = string.Format( EncryptedStrings.GetString( 844928556 ), EscapeSql( key ) );
-            value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+            value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
             if (value != null)
             {
                 result = Convert.ToString( value );
@@ -932,7 +932,7 @@ public sealed class CacheRepository
         try
         {
             query = string.Format( EncryptedStrings.GetString( 844928825 ), EscapeSql( key ) );
-            value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+            value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
             if (value != null)
             {
                 result = Convert.ToString( value );
@@ -964,7 +964,7 @@ public sealed class CacheRepository
         try
         {
             query = string.Format( EncryptedStrings.GetString( 844928970 ), EscapeSql( key ) );
-            result = helper.ExecuteNonQuery2( source, parameters, query, m_DesktopSettingsFile );
+            result = helper.ExecuteNonQuery( source, parameters, query, m_DesktopSettingsFile );
         }
         catch (SqlCeException sqlError)
         {
@@ -990,7 +990,7 @@ public sealed class CacheRepository
         result = -1;
         try
         {
-            result = helper.ExecuteNonQuery2( source, parameters, EncryptedStrings.GetString( 844928211 ), m_DesktopSettingsFile );
+            result = helper.ExecuteNonQuery( source, parameters, EncryptedStrings.GetString( 844928211 ), m_DesktopSettingsFile );
         }
         catch (SqlCeException sqlError)
         {
@@ -1045,7 +1045,7 @@ public sealed class CacheRepository
         source = EncryptedStrings.GetString( 844929490 );
         query = string.Format( EncryptedStrings.GetString( 844927572 ), EscapeSql( key ) );
         count = -1;
-        value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+        value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
         if (value != null)
         {
             count = Convert.ToInt32( value );
@@ -1053,9 +1053,9 @@ public sealed class CacheRepository
         if (count > 0)
         {
             query = string.Format( EncryptedStrings.GetString( 844925537 ) );
-            result = helper.ExecuteNonQuery2( source, parameters, query, m_DesktopSettingsFile ) > 0;
+            result = helper.ExecuteNonQuery( source, parameters, query, m_DesktopSettingsFile ) > 0;
             query = string.Format( EncryptedStrings.GetString( 844925623 ), flag.ToString(), EscapeSql( key ) );
-            result = helper.ExecuteNonQuery2( source, parameters, query, m_DesktopSettingsFile ) > 0;
+            result = helper.ExecuteNonQuery( source, parameters, query, m_DesktopSettingsFile ) > 0;
         }
         return result;
     }
@@ -1071,7 +1071,7 @@ public sealed class CacheRepository
         try
         {
             query = string.Format( EncryptedStrings.GetString( 844925664 ) );
-            value = helper.ExecuteScalar2( source, parameters, query, m_DesktopSettingsFile );
+            value = helper.ExecuteScalar( source, parameters, query, m_DesktopSettingsFile );
             if (value != null)
             {
                 result = Convert.ToString( value );

@@ -79,7 +79,7 @@ public sealed class LocalDatabase
 
             sqlCmd = string.Format(" ('{0}', N'{1}', N'{2}', 'N') ", curTime, nickName.Replace("'", "''"), message.Replace("'", "''"));
 
-            resultValue = (sqlConn.ExecuteNonQuery2(mySql, null, sqlCmd, this.m_ConnectionString) > 0) ? true : false;
+            resultValue = (sqlConn.ExecuteNonQuery(mySql, null, sqlCmd, this.m_ConnectionString) > 0) ? true : false;
         }
         catch (SqlCeException sqlCeException)
         {
@@ -118,7 +118,7 @@ public sealed class LocalDatabase
         
         try
         {
-            resultValue = sqlConn.ExecuteNonQuery2(mySql, myParams, EncryptedStrings.GetString(844930809), this.m_ConnectionString);
+            resultValue = sqlConn.ExecuteNonQuery(mySql, myParams, EncryptedStrings.GetString(844930809), this.m_ConnectionString);
         }
         catch (SqlCeException sqlCeException)
         {
@@ -162,7 +162,7 @@ public sealed class LocalDatabase
         try
         {
             sqlCmd = string.Format(EncryptedStrings.GetString(844930903), (messageTime ?? string.Empty).Replace("'", "''"));
-            resultValue = sqlConn.ExecuteNonQuery2(mySql, myParams, sqlCmd, this.m_ConnectionString);
+            resultValue = sqlConn.ExecuteNonQuery(mySql, myParams, sqlCmd, this.m_ConnectionString);
         }
         catch (SqlCeException sqlCeException)
         {

@@ -55,7 +55,7 @@ public sealed class SettingsStore
            sSql = string.Format(EncryptedStrings.GetString(844926321), EscapeSql(key));
            Int32 cnt = -1;
 
-           object obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, sSql, this.connectionName);
+           object obj = oclsDBUtils.ExecuteScalar(funcName, parameters, sSql, this.connectionName);
            if (obj != null)
            {
                cnt = Convert.ToInt32(obj);
@@ -64,12 +64,12 @@ public sealed class SettingsStore
            if (cnt > 0)
            {
                sSql = string.Format(EncryptedStrings.GetString(844926283), EscapeSql(value), EscapeSql(key));
-               result = ((oclsDBUtils.ExecuteNonQuery2(funcName, parameters, sSql, this.connectionName) > 0) ? true : false);
+               result = ((oclsDBUtils.ExecuteNonQuery(funcName, parameters, sSql, this.connectionName) > 0) ? true : false);
            }
            else
            {
                sSql = string.Format(EncryptedStrings.GetString(844926345), EscapeSql(key), EscapeSql(value));
-               result = ((oclsDBUtils.ExecuteNonQuery2(funcName, parameters, sSql, this.connectionName) > 0) ? true : false);
+               result = ((oclsDBUtils.ExecuteNonQuery(funcName, parameters, sSql, this.connectionName) > 0) ? true : false);
            }
        }
        catch (SqlCeException sqlCeEx)
@@ -102,7 +102,7 @@ public sealed class SettingsStore
        try
        {
            sSql = string.Format(EncryptedStrings.GetString(844923556), EscapeSql(key));
-           result = oclsDBUtils.ExecuteNonQuery2(funcName, parameters, sSql, this.connectionName);
+           result = oclsDBUtils.ExecuteNonQuery(funcName, parameters, sSql, this.connectionName);
        }
        catch (SqlCeException sqlCeEx)
        {
@@ -133,7 +133,7 @@ public sealed class SettingsStore
        try
        {
            sSql = string.Format(EncryptedStrings.GetString(844923760), EscapeSql(key));
-           object obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, sSql, this.connectionName);
+           object obj = oclsDBUtils.ExecuteScalar(funcName, parameters, sSql, this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -165,7 +165,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844923866), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844923866), this.connectionName);
            if ((obj != null) && Regex.IsMatch(Convert.ToString(obj), EncryptedStrings.GetString(844930259)))
            {
                Int32 val = 0;
@@ -201,7 +201,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844923039), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844923039), this.connectionName);
            if ((obj != null) && Regex.IsMatch(Convert.ToString(obj), EncryptedStrings.GetString(844930259)))
            {
                Int32 val = 0;
@@ -237,7 +237,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844923202), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844923202), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -274,7 +274,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844924518), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844924518), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -311,7 +311,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844924758), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844924758), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -348,7 +348,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844924026), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844924026), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -380,7 +380,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844924201), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844924201), this.connectionName);
            if ((obj != null) && Regex.IsMatch(Convert.ToString(obj), EncryptedStrings.GetString(844930259)))
            {
                Int32 val = 0;
@@ -416,7 +416,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844924378), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844924378), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -448,7 +448,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844937874), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844937874), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -480,7 +480,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844938170), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844938170), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -512,7 +512,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844937329), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844937329), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -544,7 +544,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844937534), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844937534), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -576,7 +576,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844937638), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844937638), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -613,7 +613,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844938934), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844938934), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -650,7 +650,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844939094), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844939094), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -687,7 +687,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844938418), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844938418), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -724,7 +724,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844938578), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844938578), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -761,7 +761,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844935866), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844935866), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -798,7 +798,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844936118), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844936118), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -835,7 +835,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844935262), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844935262), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -872,7 +872,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844935434), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844935434), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -909,7 +909,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844936742), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844936742), this.connectionName);
            if (obj != null)
            {
                result = (Convert.ToString(obj).ToLower() == EncryptedStrings.GetString(844923266) ? false : true);
@@ -946,7 +946,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844936906), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844936906), this.connectionName);
            if (obj != null)
            {
                String text = (String)obj;
@@ -984,7 +984,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844937210), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844937210), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -1016,7 +1016,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844936383), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844936383), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -1048,7 +1048,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844936565), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844936565), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -1080,7 +1080,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844936640), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844936640), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj).ToLower();
@@ -1117,7 +1117,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844933862), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844933862), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj).ToLower();
@@ -1149,7 +1149,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844934028), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844934028), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj).ToLower();
@@ -1181,7 +1181,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844933286), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844933286), this.connectionName);
            if (obj != null)
            {
                result = Convert.ToString(obj);
@@ -1213,7 +1213,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844933460), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844933460), this.connectionName);
            if (obj != null && Regex.IsMatch(Convert.ToString(obj), EncryptedStrings.GetString(844930259)))
            {
              Int32 val = 0;
@@ -1249,7 +1249,7 @@ public sealed class SettingsStore
        String funcName = EncryptedStrings.GetString(844929490);
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844934661), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844934661), this.connectionName);
            if (obj != null && Regex.IsMatch(Convert.ToString(obj), EncryptedStrings.GetString(844930259)))
            {
              Int32 val = 0;
@@ -1288,7 +1288,7 @@ public sealed class SettingsStore
 
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844934858), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844934858), this.connectionName);
            if (obj != null)
            {
                Char[] delimiter = new Char[] {Convert.ToChar(EncryptedStrings.GetString(844935031))};
@@ -1329,7 +1329,7 @@ public sealed class SettingsStore
 
        try
        {
-           obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844935067), this.connectionName);
+           obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844935067), this.connectionName);
            if (obj != null)
            {
                Char[] delimiter = new Char[] {Convert.ToChar(EncryptedStrings.GetString(844935031))};
@@ -1376,7 +1376,7 @@ public sealed class SettingsStore
 
         try
         {
-            obj = oclsDBUtils.ExecuteScalar2(funcName, parameters, EncryptedStrings.GetString(844934298), this.connectionName);
+            obj = oclsDBUtils.ExecuteScalar(funcName, parameters, EncryptedStrings.GetString(844934298), this.connectionName);
             if (obj != null)
             {
                 Char[] delimiter = new Char[] { Convert.ToChar(EncryptedStrings.GetString(844935031))};

@@ -52,7 +52,7 @@ public sealed class SubscriberDatabase
             int n = 0;
             returnErrorResult = String.Format(EncryptedStrings.GetString(844925947), EscapeSqlLiteral(theClientProfileConfig.NickName));
 
-            object oScalarResult = sqlCE4Manager.ExecuteScalar2(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString);
+            object oScalarResult = sqlCE4Manager.ExecuteScalar(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString);
 
             if (oScalarResult != null)
             {
@@ -64,14 +64,14 @@ public sealed class SubscriberDatabase
                 string returnSqlStatement = EncryptedStrings.GetString(844924991);
 
                 returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
-                returnValue = sqlCE4Manager.ExecuteNonQuery2(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
+                returnValue = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
             }
             else
             {
                 string returnSqlStatement = EncryptedStrings.GetString(844925136);
 
                 returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
-                returnValue = sqlCE4Manager.ExecuteNonQuery2(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
+                returnValue = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
             }
         }
         catch (SqlCeException sqlCeErrorInfo)
@@ -164,7 +164,7 @@ public sealed class SubscriberDatabase
         {
             returnErrorResult = String.Format(EncryptedStrings.GetString(844926771), EscapeSqlLiteral(theClientProfileConfig.NickName));
 
-            returnRowsAffected = sqlCE4Manager.ExecuteNonQuery2(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString);
+            returnRowsAffected = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString);
 
         }
         catch (SqlCeException sqlCeErrorInfo)
@@ -196,7 +196,7 @@ public sealed class SubscriberDatabase
 
         try
         {
-            returnRowsAffected = sqlCE4Manager.ExecuteNonQuery2(sqlString, sqlParameters, EncryptedStrings.GetString(844926795), sqlCEConnectionString);
+            returnRowsAffected = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, EncryptedStrings.GetString(844926795), sqlCEConnectionString);
 
         }
         catch (SqlCeException sqlCeErrorInfo)

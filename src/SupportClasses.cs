@@ -769,7 +769,7 @@ public sealed class DatabaseHelper
 		return true;
 	}
 
-	public int ExecuteNonQuery2(string spName, Dictionary<int, SqlCeParameter> sqlParams,
+	public int ExecuteNonQuery(string spName, Dictionary<int, SqlCeParameter> sqlParams,
 		string qryString, string connectString)
 	{
         int intReturn = -1;
@@ -807,7 +807,7 @@ public sealed class DatabaseHelper
         return intReturn;
 	}
 
-	public object ExecuteScalar2(string spName, Dictionary<int, SqlCeParameter> sqlParams, string qryString, string connectString)
+	public object ExecuteScalar(string spName, Dictionary<int, SqlCeParameter> sqlParams, string qryString, string connectString)
 	{
 		object retVal = null;
 		SqlCeCommand cmd = null;

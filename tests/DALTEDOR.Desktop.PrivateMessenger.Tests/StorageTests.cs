@@ -116,7 +116,7 @@ public class StorageTests : IDisposable {
     [Fact]
     public void ErrorLogReadAndClearedAsReadinessCheckDoes() {
         long ticks = new DateTime(2024, 5, 1, 12, 0, 0).Ticks;
-        new DatabaseHelper().ExecuteNonQuery2(EncryptedStrings.GetString(844929490), null,
+        new DatabaseHelper().ExecuteNonQuery(EncryptedStrings.GetString(844929490), null,
             "INSERT INTO MSG_MESSAGE (MSG_TIME_, MSG_NICK_NAME_, MSG_TEXT_, MSG_READ_) VALUES ('" + ticks + "', N'alice', N'link down', 'N')",
             EncryptedStrings.GetString(844929529));
 
@@ -135,9 +135,9 @@ public class StorageTests : IDisposable {
     [Fact]
     public void SqlErrorSurfacesAsDataAccessException() {
         var helper = new DatabaseHelper();
-        Assert.Throws<DataAccessException>(() => helper.ExecuteScalar2(EncryptedStrings.GetString(844929490), null,
+        Assert.Throws<DataAccessException>(() => helper.ExecuteScalar(EncryptedStrings.GetString(844929490), null,
             "SELECT NoSuchColumn FROM AppSettings", EncryptedStrings.GetString(844929529)));
-        Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery2("MessageManager.PM", null,
+        Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery("MessageManager.PM", null,
             "DELETE FROM AppSettings", EncryptedStrings.GetString(844929529)));
     }
 
