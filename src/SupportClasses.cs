@@ -19,11 +19,11 @@ using System.Text;
 /// <summary>
 /// 연결 모드 보관 클래스
 /// </summary>
-public sealed class TargetHolder
+public sealed class ConnectionModeHolder
 {
 	private ConnectionMode _mode;
 
-    public TargetHolder()
+    public ConnectionModeHolder()
 	{
 
 	}
@@ -32,7 +32,7 @@ public sealed class TargetHolder
 	/// 연결 모드
 	/// </summary>
 	/// <returns></returns>
-	public ConnectionMode GetTarget()
+	public ConnectionMode GetMode()
 	{
 		return _mode;
 	}
@@ -40,10 +40,10 @@ public sealed class TargetHolder
 	/// <summary>
 	/// 연결 모드
 	/// </summary>
-	/// <param name="aMessage"></param>
-	public void SetTarget(ConnectionMode aMessage)
+	/// <param name="mode"></param>
+	public void SetMode(ConnectionMode mode)
 	{
-		_mode = aMessage;
+		_mode = mode;
 	}
 }
 
