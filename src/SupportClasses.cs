@@ -460,7 +460,6 @@ public sealed class XamlPackageConverter : IValueConverter
 		MemoryStream stream = new MemoryStream();
 		TextRange range = new TextRange(document.ContentStart, document.ContentEnd);
 		range.Save(stream, DataFormats.XamlPackage);
-		BinaryReader d = new BinaryReader(stream);
 
 		return stream.ToArray();
 	}
