@@ -43,16 +43,16 @@ public sealed class SubscriberDatabase
         DatabaseHelper sqlCE4Manager = new DatabaseHelper();
         Dictionary<int, SqlCeParameter> sqlParameters = null;
         string sqlString = EncryptedStrings.GetString(844929490);
-        string returnErrorResult = String.Empty;
+        string sqlStatement = String.Empty;
         bool returnValue = false;
         int resultRowsAffected = -1;
 
         try
         {
             int n = 0;
-            returnErrorResult = String.Format(EncryptedStrings.GetString(844925947), EscapeSqlLiteral(theClientProfileConfig.NickName));
+            sqlStatement = String.Format(EncryptedStrings.GetString(844925947), EscapeSqlLiteral(theClientProfileConfig.NickName));
 
-            object oScalarResult = sqlCE4Manager.ExecuteScalar(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString);
+            object oScalarResult = sqlCE4Manager.ExecuteScalar(sqlString, sqlParameters, sqlStatement, sqlCEConnectionString);
 
             if (oScalarResult != null)
             {
@@ -63,15 +63,15 @@ public sealed class SubscriberDatabase
             {
                 string returnSqlStatement = EncryptedStrings.GetString(844924991);
 
-                returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
-                returnValue = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
+                sqlStatement = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
+                returnValue = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, sqlStatement, sqlCEConnectionString) > 0;
             }
             else
             {
                 string returnSqlStatement = EncryptedStrings.GetString(844925136);
 
-                returnErrorResult = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
-                returnValue = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString) > 0;
+                sqlStatement = String.Format(returnSqlStatement, new object[] { EscapeSqlLiteral(theClientProfileConfig.NickName), n.ToString(), EscapeSqlLiteral(theClientProfileConfig.GetLocalAddress()), EscapeSqlLiteral(theClientProfileConfig.GetLocalPort()), EscapeSqlLiteral(theClientProfileConfig.GetChannelId()), EscapeSqlLiteral(theClientProfileConfig.GetPublicHost()), EscapeSqlLiteral(theClientProfileConfig.GetPublicPort()), EscapeSqlLiteral(theClientProfileConfig.GetIV()), EscapeSqlLiteral(theClientProfileConfig.GetRegistrationToken()) });
+                returnValue = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, sqlStatement, sqlCEConnectionString) > 0;
             }
         }
         catch (SqlCeException sqlCeErrorInfo)
@@ -103,15 +103,15 @@ public sealed class SubscriberDatabase
         DatabaseHelper sqlCE4Manager = new DatabaseHelper();
         Dictionary<int, SqlCeParameter> sqlParameters = null;
         string sqlString = EncryptedStrings.GetString(844929490);
-        string returnErrorResult = string.Empty;
+        string sqlStatement = string.Empty;
         tablePersister = null;
         returnFoundStatus = false;
 
-        returnErrorResult = String.Format(EncryptedStrings.GetString(844926524), EscapeSqlLiteral(theGivenUserName));
+        sqlStatement = String.Format(EncryptedStrings.GetString(844926524), EscapeSqlLiteral(theGivenUserName));
 
         try
         {
-            returnFoundStatus = sqlCE4Manager.FillDataTable(sqlString, sqlParameters, returnErrorResult, ref tablePersister, sqlCEConnectionString);
+            returnFoundStatus = sqlCE4Manager.FillDataTable(sqlString, sqlParameters, sqlStatement, ref tablePersister, sqlCEConnectionString);
 
             if (returnFoundStatus && tablePersister != null && tablePersister.Rows.Count > 0)
             {
@@ -157,14 +157,14 @@ public sealed class SubscriberDatabase
         DatabaseHelper sqlCE4Manager = new DatabaseHelper();
         Dictionary<int, SqlCeParameter> sqlParameters = null;
         string sqlString = EncryptedStrings.GetString(844929490);
-        string returnErrorResult = string.Empty;
+        string sqlStatement = string.Empty;
         int returnRowsAffected = -1;
 
         try
         {
-            returnErrorResult = String.Format(EncryptedStrings.GetString(844926771), EscapeSqlLiteral(theClientProfileConfig.NickName));
+            sqlStatement = String.Format(EncryptedStrings.GetString(844926771), EscapeSqlLiteral(theClientProfileConfig.NickName));
 
-            returnRowsAffected = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, returnErrorResult, sqlCEConnectionString);
+            returnRowsAffected = sqlCE4Manager.ExecuteNonQuery(sqlString, sqlParameters, sqlStatement, sqlCEConnectionString);
 
         }
         catch (SqlCeException sqlCeErrorInfo)
