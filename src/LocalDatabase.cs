@@ -34,7 +34,7 @@ public sealed class LocalDatabase
     /// <summary>
     /// DataTableHolder Clear 수행 및 DB Binding 데이타 Fetch를 통한 DataTableHolder 객체 Data Binding 작업
     /// </summary>
-    public void ClearCache()
+    public void Refresh()
     {
         this.m_signletonDataTable.GetTable().Clear();
         this.FillMessageTable();

@@ -121,14 +121,14 @@ public class StorageTests : IDisposable {
             EncryptedStrings.GetString(844929529));
 
         var log = new LocalDatabase();
-        log.ClearCache();
+        log.Refresh();
         DataRow row = log.GetCache().Rows.Cast<DataRow>().Single();
         Assert.Equal(ticks, Convert.ToInt64(Convert.ToString(row[1])));
         Assert.Equal("alice", (string)row[2]);
         Assert.Equal("link down", (string)row[3]);
 
         Assert.Equal(1, new LocalDatabase().DeleteAllMessages());
-        log.ClearCache();
+        log.Refresh();
         Assert.Equal(0, log.GetCache().Rows.Count);
     }
 
