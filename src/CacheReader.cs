@@ -155,20 +155,20 @@ public sealed class CacheReader
     public int SaveRecord(ConnectionProfile myConfig)
     {
         int myResult;
-        string myWhere;
+        string myQuery;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
         string myDatabase = EncryptedStrings.GetString(844929490);
-        myWhere = string.Empty;
+        myQuery = string.Empty;
         int myCreatedValue = 0;
         const string SQL = "INSERT INTO PM_GLOBAL_CONFIG_ ( GLOBAL_CONFIG_NAME_, GLOBAL_CONFIG_VALUE_, GLOBAL_CONFIG_DESCRIPTION_, GLOBAL_CONFIG_DATE_CREATED_, GLOBAL_CONFIG_UPDATED_ ) " +
                   "VALUES ('{0}', '{1}', '{2}', {3}, '{4}')";
-        myWhere = string.Format(SQL, "password", EscapeSqlValue(myConfig.NickName), EscapeSqlValue(myConfig.GetRegionName()), myCreatedValue.ToString(), EscapeSqlValue(myConfig.GetCloudName()));
+        myQuery = string.Format(SQL, "password", EscapeSqlValue(myConfig.NickName), EscapeSqlValue(myConfig.GetRegionName()), myCreatedValue.ToString(), EscapeSqlValue(myConfig.GetCloudName()));
         myResult = -1;
 
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myWhere, _connectionString);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myQuery, _connectionString);
 
         }
         catch (System.Data.SqlServerCe.SqlCeException)
@@ -189,16 +189,16 @@ public sealed class CacheReader
     public int DeleteRecord(ConnectionProfile myConfig)
     {
         int myResult;
-        string myWhere;
+        string myQuery;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
         string myDatabase = EncryptedStrings.GetString(844929490);
-        myWhere = string.Empty;
+        myQuery = string.Empty;
         myResult = -1;
-        myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
+        myQuery = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myWhere, _connectionString);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myQuery, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
@@ -213,16 +213,16 @@ public sealed class CacheReader
     public int DeleteAllRecords()
     {
         int myResult;
-        string myWhere;
+        string myQuery;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
         string myDatabase = EncryptedStrings.GetString(844929490);
-        myWhere = string.Empty;
+        myQuery = string.Empty;
         myResult = -1;
-        myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_");
+        myQuery = string.Format("Delete from PM_GLOBAL_CONFIG_");
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myWhere, _connectionString);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myQuery, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
