@@ -714,7 +714,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             RetryCount = _execonfig.ReadIntOrOne();
             var reader = new CacheReader();
 
-            NickName = reader.GetSchemaName();
+            NickName = reader.GetNickName();
 
             var repository = new CacheRepository();
             var networkTypesDataTable = repository.QueryTable();
@@ -740,7 +740,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     {
                         var cache = new CacheRepository();
                         string address = cache.GetStringValue(SelectedConnectionName);
-                        cache.DeleteByKey(SelectedConnectionName);
+                        cache.SelectByKey(SelectedConnectionName);
                         string listenerPort = _execonfig.ReadSizeOrMinusOne().ToString();
 
                         CurrentListenerIPAddressPort = String.Format("{0}:{1}", address, listenerPort);

@@ -72,15 +72,15 @@ public class StorageTests : IDisposable {
     public void ContactWrittenBySubscriberDatabaseReadsBack() {
         var profile = new UserProfile();
         profile.NickName = "O'Brien";
-        profile.SetPostalCode("local-address");
-        profile.SetCountry("local-port");
-        profile.SetCity("channel");
-        profile.SetPhone("public-host");
-        profile.SetFax("public-port");
-        profile.SetWebsite("0A0B");
-        profile.SetStreet("token");
+        profile.SetLocalAddress("local-address");
+        profile.SetLocalPort("local-port");
+        profile.SetChannelId("channel");
+        profile.SetPublicHost("public-host");
+        profile.SetPublicPort("public-port");
+        profile.SetIV("0A0B");
+        profile.SetRegistrationToken("token");
         Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
-        profile.SetCity("channel-2");
+        profile.SetChannelId("channel-2");
         Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
 
         var db = new SubscriberDatabase();
@@ -89,55 +89,55 @@ public class StorageTests : IDisposable {
         Assert.Equal(new[] { "O'Brien" }, table.AsEnumerable().Select(r => r.Field<string>("BPartyNickName")).ToArray());
 
         UserProfile found = db.FindSubscriber("O'Brien");
-        Assert.Equal("local-address", found.GetPostalCode());
-        Assert.Equal("local-port", found.GetCountry());
-        Assert.Equal("channel-2", found.GetCity());
-        Assert.Equal("public-host", found.GetPhone());
-        Assert.Equal("public-port", found.GetFax());
-        Assert.Equal("0A0B", found.GetWebsite());
-        Assert.Equal("token", found.GetStreet());
+        Assert.Equal("local-address", found.GetLocalAddress());
+        Assert.Equal("local-port", found.GetLocalPort());
+        Assert.Equal("channel-2", found.GetChannelId());
+        Assert.Equal("public-host", found.GetPublicHost());
+        Assert.Equal("public-port", found.GetPublicPort());
+        Assert.Equal("0A0B", found.GetIV());
+        Assert.Equal("token", found.GetRegistrationToken());
     }
 
     [Fact]
-    public void CacheRepositoryDeleteByKeySelectsThatConnection() {
+    public void CacheRepositorySelectByKeySelectsThatConnection() {
         var repository = new CacheRepository();
         repository.UpdateIfExists("Ethernet", "192.168.1.10", string.Empty);
         repository.UpdateIfExists("Wi-Fi", "10.0.0.5", "203.0.113.9");
-        Assert.True(repository.DeleteByKey("Wi-Fi"));
-        Assert.Equal("Wi-Fi", repository.ReadSecondText());
+        Assert.True(repository.SelectByKey("Wi-Fi"));
+        Assert.Equal("Wi-Fi", repository.ReadSelectedKey());
         Assert.Equal("10.0.0.5", repository.GetStringValue("Wi-Fi"));
         Assert.Equal("203.0.113.9", repository.GetTextByKey("Wi-Fi"));
-        Assert.True(repository.DeleteByKey("Ethernet"));
-        Assert.Equal("Ethernet", repository.ReadSecondText());
-        Assert.False(repository.DeleteByKey("Unknown"));
+        Assert.True(repository.SelectByKey("Ethernet"));
+        Assert.Equal("Ethernet", repository.ReadSelectedKey());
+        Assert.False(repository.SelectByKey("Unknown"));
         Assert.Equal(2, repository.CountRows());
     }
 
     [Fact]
     public void ErrorLogReadAndClearedAsReadinessCheckDoes() {
         long ticks = new DateTime(2024, 5, 1, 12, 0, 0).Ticks;
-        new DatabaseHelper().ExecuteNonQuery2(EncryptedStrings.GetString(844929490), null,
+        new DatabaseHelper().ExecuteNonQuery(EncryptedStrings.GetString(844929490), null,
             "INSERT INTO MSG_MESSAGE (MSG_TIME_, MSG_NICK_NAME_, MSG_TEXT_, MSG_READ_) VALUES ('" + ticks + "', N'alice', N'link down', 'N')",
             EncryptedStrings.GetString(844929529));
 
         var log = new LocalDatabase();
-        log.ClearCache();
+        log.Refresh();
         DataRow row = log.GetCache().Rows.Cast<DataRow>().Single();
         Assert.Equal(ticks, Convert.ToInt64(Convert.ToString(row[1])));
         Assert.Equal("alice", (string)row[2]);
         Assert.Equal("link down", (string)row[3]);
 
-        Assert.Equal(1, new LocalDatabase().ExecuteNonQuery());
-        log.ClearCache();
+        Assert.Equal(1, new LocalDatabase().DeleteAllMessages());
+        log.Refresh();
         Assert.Equal(0, log.GetCache().Rows.Count);
     }
 
     [Fact]
     public void SqlErrorSurfacesAsDataAccessException() {
         var helper = new DatabaseHelper();
-        Assert.Throws<DataAccessException>(() => helper.ExecuteScalar2(EncryptedStrings.GetString(844929490), null,
+        Assert.Throws<DataAccessException>(() => helper.ExecuteScalar(EncryptedStrings.GetString(844929490), null,
             "SELECT NoSuchColumn FROM AppSettings", EncryptedStrings.GetString(844929529)));
-        Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery2("MessageManager.PM", null,
+        Assert.Throws<DataAccessException>(() => helper.ExecuteNonQuery("MessageManager.PM", null,
             "DELETE FROM AppSettings", EncryptedStrings.GetString(844929529)));
     }
 
@@ -199,12 +199,12 @@ public class StorageTests : IDisposable {
         AesCipher cipher = new AesCipher();
         UserProfile profile = new UserProfile();
         profile.NickName = "bob";
-        profile.SetCity("channel");
-        profile.SetPostalCode(cipher.EncryptString("127.0.0.1", context));
-        profile.SetCountry(cipher.EncryptString(((IPEndPoint)member.LocalEndpoint).Port.ToString(), context));
-        profile.SetPhone(cipher.EncryptString("127.0.0.1", context));
-        profile.SetFax(cipher.EncryptString(closedPort.ToString(), context));
-        profile.SetWebsite(Convert.ToHexString(context.GetIV()));
+        profile.SetChannelId("channel");
+        profile.SetLocalAddress(cipher.EncryptString("127.0.0.1", context));
+        profile.SetLocalPort(cipher.EncryptString(((IPEndPoint)member.LocalEndpoint).Port.ToString(), context));
+        profile.SetPublicHost(cipher.EncryptString("127.0.0.1", context));
+        profile.SetPublicPort(cipher.EncryptString(closedPort.ToString(), context));
+        profile.SetIV(Convert.ToHexString(context.GetIV()));
         Assert.True(new SubscriberDatabase().SaveSubscriber(profile));
         new SettingsStore().SaveSetting("ListenerAddress", "127.0.0.1");
         new SettingsStore().SaveSetting("IsUsingNearbyAddress", "true");

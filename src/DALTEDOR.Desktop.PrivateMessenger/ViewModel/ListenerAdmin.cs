@@ -300,7 +300,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _channelIdSetting = keyCache.GetMode();
             SetChannelId(_channelIdSetting);
             _queue.Enqueue(string.Format(GetText(844892607), _keyHash));
-            SetSchemaName(cacheReader.GetSchemaName());
+            SetSchemaName(cacheReader.GetNickName());
             LoadServerAddress();
             _serverPort = settings.ReadLimitOrMinusOne();
             bool isServerMarker = settings.ReadMarkerFlag();
@@ -1480,7 +1480,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                             ElementValueOrDefault(el, 844942694, 844901120));
                                     if (subscribers != null) {
                                         SubscriberDatabase database = new SubscriberDatabase();
-                                        database.CountSubscribers();
+                                        database.DeleteAllSubscribers();
                                         AesCipher cipher = new AesCipher();
                                         CipherContext2 context = new CipherContext2();
                                         context.SetKey(_serverKey);
@@ -1509,13 +1509,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                             if (_registrationToken != subscriber.GetItem8()) {
                                                 UserProfile profile = new UserProfile();
                                                 profile.NickName = subscriber.GetItem1();
-                                                profile.SetCity(subscriber.GetItem2());
-                                                profile.SetStreet(subscriber.GetItem8());
-                                                profile.SetPostalCode(subscriber.GetItem3());
-                                                profile.SetCountry(subscriber.GetItem4());
-                                                profile.SetPhone(subscriber.GetItem5());
-                                                profile.SetFax(subscriber.GetItem6());
-                                                profile.SetWebsite(subscriber.GetItem7().Trim());
+                                                profile.SetChannelId(subscriber.GetItem2());
+                                                profile.SetRegistrationToken(subscriber.GetItem8());
+                                                profile.SetLocalAddress(subscriber.GetItem3());
+                                                profile.SetLocalPort(subscriber.GetItem4());
+                                                profile.SetPublicHost(subscriber.GetItem5());
+                                                profile.SetPublicPort(subscriber.GetItem6());
+                                                profile.SetIV(subscriber.GetItem7().Trim());
                                                 database.SaveSubscriber(profile);
                                             }
                                         }
@@ -1894,7 +1894,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             SettingsStore settings = new SettingsStore();
             settings.SaveSetting(GetText(844935498), GetText(844923266));
             SubscriberDatabase database = new SubscriberDatabase();
-            database.CountSubscribers();
+            database.DeleteAllSubscribers();
         }
 
         private string CreateSessionId() {

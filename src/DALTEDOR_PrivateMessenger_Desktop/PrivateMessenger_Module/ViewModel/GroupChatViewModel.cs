@@ -390,7 +390,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             mReceiveBuffer = new byte[10240];
             CacheReader reader = new CacheReader();
             reader.Load();
-            mPublicDomainName = reader.GetSchemaName();
+            mPublicDomainName = reader.GetNickName();
         }
 
         public void Init2()
@@ -744,13 +744,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             int result;
             CallRecord msg_orig = (CallRecord)msg;
             CacheRepository repository = new CacheRepository();
-            string localKey = repository.ReadSecondText();
+            string localKey = repository.ReadSelectedKey();
             string local_host = repository.GetTextByKey(localKey);
             SubscriberDatabase db = new SubscriberDatabase();
             a = db.FindSubscriber(msg_orig.BPartyNickName);
-            if (a != null && !String.IsNullOrEmpty(a.GetCity()))
+            if (a != null && !String.IsNullOrEmpty(a.GetChannelId()))
             {
-                msg_orig.SetIdentifier(a.GetCity());
+                msg_orig.SetIdentifier(a.GetChannelId());
             }
             SettingsStore settings = new SettingsStore();
             int ncon_attempts = settings.ReadIntOrOne();
@@ -761,15 +761,15 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string _lport = null;
             if (a != null)
             {
-                cipher.SetIV(ParseHexBytes(a.GetWebsite()));
+                cipher.SetIV(ParseHexBytes(a.GetIV()));
                 cipher.SetKey(mPublicKeyBytes);
                 if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                 {
                     mDispatchQueue.Enqueue(EncryptedStrings.GetString(844894697));
                     return;
                 }
-                _lhost = msgCrypto.DecryptString(a.GetPhone(), cipher);
-                _lport = msgCrypto.DecryptString(a.GetFax(), cipher);
+                _lhost = msgCrypto.DecryptString(a.GetPublicHost(), cipher);
+                _lport = msgCrypto.DecryptString(a.GetPublicPort(), cipher);
             }
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             if (sock != null)
@@ -857,7 +857,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        string defaultKey = repository.ReadSecondText();
+                        string defaultKey = repository.ReadSelectedKey();
                         string defaultHost = repository.GetStringValue(defaultKey);
                         int defaultPort = settings.ReadSizeOrMinusOne();
                         status = String.Format("[SendMessage:Connect:IPEndPointGenerated] - {0}[{1}]", defaultHost, defaultPort);

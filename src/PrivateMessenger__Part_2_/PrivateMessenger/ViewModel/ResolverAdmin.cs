@@ -963,7 +963,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         int bytesToSend = 0;
                         int sentNow = 0;
                         CacheReader cacheReader = new CacheReader();
-                        string localNickName = cacheReader.GetSchemaName();
+                        string localNickName = cacheReader.GetNickName();
 
                         if (command == EncryptedStrings.GetString(844942390))
                         {
@@ -1314,7 +1314,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             new RowCache();
             CacheRepository cacheRepository = new CacheRepository();
 
-            string connectionName = cacheRepository.ReadSecondText();
+            string connectionName = cacheRepository.ReadSelectedKey();
             string localAddress = cacheRepository.GetTextByKey(connectionName);
             SettingsStore settings = new SettingsStore();
             string localNetworkAddress = settings.ReadKeyText();
@@ -1332,12 +1332,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 tryLocalNetwork = true;
                 hasPublicAddress = false;
             }
-            if (subscriber != null && !string.IsNullOrEmpty(subscriber.GetCity()))
+            if (subscriber != null && !string.IsNullOrEmpty(subscriber.GetChannelId()))
             {
-                callRecord.SetIdentifier(subscriber.GetCity());
+                callRecord.SetIdentifier(subscriber.GetChannelId());
                 tryLocalNetwork = settings.ReadGroupFlag();
                 hasPublicAddress = true;
-                cipherContext.SetIV(ParseHexBytes(subscriber.GetWebsite()));
+                cipherContext.SetIV(ParseHexBytes(subscriber.GetIV()));
                 cipherContext.SetKey(_cipherKey);
                 if (cipherContext.GetIV() == null || cipherContext.GetIV().Count() != 16 || cipherContext.GetKey() == null || cipherContext.GetKey().Count() != 32)
                 {
@@ -1345,8 +1345,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     IsBusy = false;
                     return;
                 }
-                publicAddress = cipher.DecryptString(subscriber.GetPhone(), cipherContext);
-                publicPort = cipher.DecryptString(subscriber.GetFax(), cipherContext);
+                publicAddress = cipher.DecryptString(subscriber.GetPublicHost(), cipherContext);
+                publicPort = cipher.DecryptString(subscriber.GetPublicPort(), cipherContext);
             }
 
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1411,13 +1411,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     if (tryLocalNetwork && !connected)
                     {
-                        cipherContext.SetIV(ParseHexBytes(subscriber.GetWebsite()));
-                        string subscriberLocalAddress = cipher.DecryptString(subscriber.GetPostalCode(), cipherContext);
+                        cipherContext.SetIV(ParseHexBytes(subscriber.GetIV()));
+                        string subscriberLocalAddress = cipher.DecryptString(subscriber.GetLocalAddress(), cipherContext);
                         int separatorIndex = subscriberLocalAddress.LastIndexOf(EncryptedStrings.GetString(844935031));
                         string subscriberNetwork = subscriberLocalAddress.Substring(0, separatorIndex);
                         separatorIndex = localNetworkAddress.LastIndexOf(EncryptedStrings.GetString(844935031));
                         string ownNetwork = localNetworkAddress.Substring(0, separatorIndex);
-                        string subscriberLocalPort = cipher.DecryptString(subscriber.GetCountry(), cipherContext);
+                        string subscriberLocalPort = cipher.DecryptString(subscriber.GetLocalPort(), cipherContext);
                         if (ownNetwork == subscriberNetwork)
                         {
                             socket.Connect(subscriberLocalAddress, Convert.ToInt32(subscriberLocalPort));
@@ -1431,7 +1431,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 else
                 {
-                    string resolverConnectionName = cacheRepository.ReadSecondText();
+                    string resolverConnectionName = cacheRepository.ReadSelectedKey();
                     string resolverAddress = cacheRepository.GetStringValue(resolverConnectionName);
                     int resolverPort = settings.ReadSizeOrMinusOne();
                     _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), errorText));
@@ -1718,7 +1718,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             SettingsStore configIO = new SettingsStore();
             CacheRepository cacheRepository = new CacheRepository();
-            string connectionName = cacheRepository.ReadSecondText();
+            string connectionName = cacheRepository.ReadSelectedKey();
             bool attachResolver = configIO.ReadLockFlagDefaultOn();
             if (attachResolver)
             {

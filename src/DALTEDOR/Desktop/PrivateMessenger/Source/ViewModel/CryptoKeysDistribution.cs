@@ -294,7 +294,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 CacheReader cacheReader = new CacheReader();
                 cacheReader.Load();
-                string schemaName = cacheReader.GetSchemaName();
+                string schemaName = cacheReader.GetNickName();
 
                 RowCache rowCache = new RowCache();
                 string mode = rowCache.GetMode();
@@ -1029,14 +1029,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             new RowCache();
             CacheRepository cache = new CacheRepository();
 
-            string localHostKey = cache.ReadSecondText();
+            string localHostKey = cache.ReadSelectedKey();
             string localHost = cache.GetTextByKey(localHostKey);
 
             SubscriberDatabase subscribers = new SubscriberDatabase();
             UserProfile contactRow = subscribers.FindSubscriber(distMSGPackage.BPartyNickName);
-            if (contactRow != null && !string.IsNullOrEmpty(contactRow.GetCity()))
+            if (contactRow != null && !string.IsNullOrEmpty(contactRow.GetChannelId()))
             {
-                distMSGPackage.SetIdentifier(contactRow.GetCity());
+                distMSGPackage.SetIdentifier(contactRow.GetChannelId());
             }
 
             SettingsStore settings = new SettingsStore();
@@ -1050,7 +1050,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string remotePort = null;
             if (contactRow != null)
             {
-                securePackage.SetIV(ParseHexBytes(contactRow.GetWebsite()));
+                securePackage.SetIV(ParseHexBytes(contactRow.GetIV()));
                 securePackage.SetKey(this._adminPKIVBytes);
 
                 if (securePackage.GetIV() == null || securePackage.GetIV().Count() != 16 || securePackage.GetKey() == null || securePackage.GetKey().Count() != 32)
@@ -1059,8 +1059,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     return;
                 }
 
-                remoteHost = crypt.DecryptString(contactRow.GetPhone(), securePackage);
-                remotePort = crypt.DecryptString(contactRow.GetFax(), securePackage);
+                remoteHost = crypt.DecryptString(contactRow.GetPublicHost(), securePackage);
+                remotePort = crypt.DecryptString(contactRow.GetPublicPort(), securePackage);
             }
 
             s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1148,7 +1148,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        string hostKey = cache.ReadSecondText();
+                        string hostKey = cache.ReadSelectedKey();
                         string toHost = cache.GetStringValue(hostKey);
                         int port = settings.ReadSizeOrMinusOne();
                         toString = string.Format(EncryptedStrings.GetString(844947664), toHost, port);

@@ -5,11 +5,11 @@ public sealed class CacheReader
 {
     #region Instance Methods
     private DefaultTableHolder _objConfig = null;
-    private string _myDbPassword = string.Empty;
+    private string _connectionString = string.Empty;
     public CacheReader()
     {
         _objConfig = new DefaultTableHolder();
-        _myDbPassword = EncryptedStrings.GetString(844929529);
+        _connectionString = EncryptedStrings.GetString(844929529);
     }
     public void Load()
     {
@@ -29,7 +29,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'server' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -43,7 +43,7 @@ public sealed class CacheReader
         }
         return myResult;
     }
-    public string GetDatabaseName()
+    public string GetPort()
     {
         string myResult = string.Empty;
         object ResultValue;
@@ -53,7 +53,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -77,7 +77,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -104,12 +104,12 @@ public sealed class CacheReader
         try
         {
             myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'port' ";
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 _myPort = Convert.ToString(ResultValue).ToLower();
 
             myQuery = "SELECT GLOBAL_CONFIG_VALUE_ as GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'userKey' ";
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 _myUserKey = Convert.ToString(ResultValue).ToLower();
 
@@ -127,7 +127,7 @@ public sealed class CacheReader
         }
         return myResult;
     }
-    public string GetSchemaName()
+    public string GetNickName()
     {
 
         string myResult = string.Empty;
@@ -138,7 +138,7 @@ public sealed class CacheReader
         string myQuery = "SELECT GLOBAL_CONFIG_VALUE_ AS GLOBAL_CONFIG_VALUE_ FROM PM_GLOBAL_CONFIG_ WHERE GLOBAL_CONFIG_NAME_ LIKE 'password' ";
         try
         {
-            ResultValue = _myDbHelperBase.ExecuteScalar2(myDatabase, _myDbParameters, myQuery, _myDbPassword);
+            ResultValue = _myDbHelperBase.ExecuteScalar(myDatabase, _myDbParameters, myQuery, _connectionString);
             if (ResultValue != null)
                 myResult = Convert.ToString(ResultValue).ToLower();
         }
@@ -155,20 +155,20 @@ public sealed class CacheReader
     public int SaveRecord(ConnectionProfile myConfig)
     {
         int myResult;
-        string myWhere;
+        string myQuery;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
         string myDatabase = EncryptedStrings.GetString(844929490);
-        myWhere = string.Empty;
+        myQuery = string.Empty;
         int myCreatedValue = 0;
         const string SQL = "INSERT INTO PM_GLOBAL_CONFIG_ ( GLOBAL_CONFIG_NAME_, GLOBAL_CONFIG_VALUE_, GLOBAL_CONFIG_DESCRIPTION_, GLOBAL_CONFIG_DATE_CREATED_, GLOBAL_CONFIG_UPDATED_ ) " +
                   "VALUES ('{0}', '{1}', '{2}', {3}, '{4}')";
-        myWhere = string.Format(SQL, "password", EscapeSqlValue(myConfig.NickName), EscapeSqlValue(myConfig.GetRegionName()), myCreatedValue.ToString(), EscapeSqlValue(myConfig.GetCloudName()));
+        myQuery = string.Format(SQL, "password", EscapeSqlValue(myConfig.NickName), EscapeSqlValue(myConfig.GetRegionName()), myCreatedValue.ToString(), EscapeSqlValue(myConfig.GetCloudName()));
         myResult = -1;
 
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myQuery, _connectionString);
 
         }
         catch (System.Data.SqlServerCe.SqlCeException)
@@ -183,22 +183,22 @@ public sealed class CacheReader
     }
     public int InitializeAndSave(ConnectionProfile myConfig)
     {
-        CreateSchema();
+        DeleteAllRecords();
         return SaveRecord(myConfig);
     }
     public int DeleteRecord(ConnectionProfile myConfig)
     {
         int myResult;
-        string myWhere;
+        string myQuery;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
         string myDatabase = EncryptedStrings.GetString(844929490);
-        myWhere = string.Empty;
+        myQuery = string.Empty;
         myResult = -1;
-        myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
+        myQuery = string.Format("Delete from PM_GLOBAL_CONFIG_ where GLOBAL_CONFIG_NAME_  LIKE \'{0}\'", EscapeSqlValue(myConfig.GetCloudName()));
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myQuery, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
@@ -210,19 +210,19 @@ public sealed class CacheReader
         }
         return myResult;
     }
-    public int CreateSchema()
+    public int DeleteAllRecords()
     {
         int myResult;
-        string myWhere;
+        string myQuery;
         DatabaseHelper _myDbHelperBase = new DatabaseHelper();
         System.Collections.Generic.Dictionary<int, System.Data.SqlServerCe.SqlCeParameter> _myDbParameters = null;
         string myDatabase = EncryptedStrings.GetString(844929490);
-        myWhere = string.Empty;
+        myQuery = string.Empty;
         myResult = -1;
-        myWhere = string.Format("Delete from PM_GLOBAL_CONFIG_");
+        myQuery = string.Format("Delete from PM_GLOBAL_CONFIG_");
         try
         {
-            myResult = _myDbHelperBase.ExecuteNonQuery2(myDatabase, _myDbParameters, myWhere, _myDbPassword);
+            myResult = _myDbHelperBase.ExecuteNonQuery(myDatabase, _myDbParameters, myQuery, _connectionString);
         }
         catch (System.Data.SqlServerCe.SqlCeException)
         {
@@ -245,7 +245,7 @@ public sealed class CacheReader
         myResult = false;
         try
         {
-            _myDbHelperBase.FillDataTable(myDatabase, _myDbParameters, myQuery, ref myData, _myDbPassword);
+            _myDbHelperBase.FillDataTable(myDatabase, _myDbParameters, myQuery, ref myData, _connectionString);
             if (myData != null && myData.Rows.Count > 0)
             {
                 _objConfig.SetDefaultTable(myData.Copy());
