@@ -1,7 +1,7 @@
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for MessengerView.xaml
+    /// Interaction logic for DocumentView.xaml
     /// </summary>
     public sealed partial class DocumentView
     {

@@ -1,7 +1,7 @@
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for InviteContactView.xaml
+    /// Interaction logic for EmptyView.xaml
     /// </summary>
     public sealed partial class EmptyView
     {

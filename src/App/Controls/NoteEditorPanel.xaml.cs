@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace App.Controls
 {
     /// <summary>
-    /// Interaction logic for TabControlView.xaml
+    /// Interaction logic for NoteEditorPanel.xaml
     /// </summary>
     public sealed partial class NoteEditorPanel
     {
