@@ -213,8 +213,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     return;
                 }
                 SubscriberDatabase db = new SubscriberDatabase();
-                UserProfile a = db.FindSubscriber(SelectedContactName);
-                if(a == null)
+                UserProfile contact = db.FindSubscriber(SelectedContactName);
+                if(contact == null)
                 {
                     mDispatchQueue.Enqueue("Invalid Account object is null");
                     return;
@@ -740,17 +740,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string status;
             Socket sock;
             byte[] buf;
-            UserProfile a;
+            UserProfile contact;
             int result;
             CallRecord msg_orig = (CallRecord)msg;
             CacheRepository repository = new CacheRepository();
             string localKey = repository.ReadSecondText();
             string local_host = repository.GetTextByKey(localKey);
             SubscriberDatabase db = new SubscriberDatabase();
-            a = db.FindSubscriber(msg_orig.BPartyNickName);
-            if (a != null && !String.IsNullOrEmpty(a.GetCity()))
+            contact = db.FindSubscriber(msg_orig.BPartyNickName);
+            if (contact != null && !String.IsNullOrEmpty(contact.GetCity()))
             {
-                msg_orig.SetIdentifier(a.GetCity());
+                msg_orig.SetIdentifier(contact.GetCity());
             }
             SettingsStore settings = new SettingsStore();
             int ncon_attempts = settings.ReadIntOrOne();
@@ -759,17 +759,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             AesCipher msgCrypto = new AesCipher();
             string _lhost = null;
             string _lport = null;
-            if (a != null)
+            if (contact != null)
             {
-                cipher.SetIV(ParseHexBytes(a.GetWebsite()));
+                cipher.SetIV(ParseHexBytes(contact.GetWebsite()));
                 cipher.SetKey(mPublicKeyBytes);
                 if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                 {
                     mDispatchQueue.Enqueue(EncryptedStrings.GetString(844894697));
                     return;
                 }
-                _lhost = msgCrypto.DecryptString(a.GetPhone(), cipher);
-                _lport = msgCrypto.DecryptString(a.GetFax(), cipher);
+                _lhost = msgCrypto.DecryptString(contact.GetPhone(), cipher);
+                _lport = msgCrypto.DecryptString(contact.GetFax(), cipher);
             }
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             if (sock != null)
@@ -782,7 +782,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }));
                 try
                 {
-                    if (a != null )
+                    if (contact != null )
                     {
                         bool direct_connect_conditions = false;
                         /** checks to make sure the contact host is set, is not a tunnel host
