@@ -251,29 +251,29 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 {
                     foreach (string c in Contacts)
                     {
-                        string cipherMsg_gctc = msgCrypto.EncryptString(mSentText, mCryptoData);
-                        if (String.IsNullOrEmpty(cipherMsg_gctc))
+                        string cipherMsg = msgCrypto.EncryptString(mSentText, mCryptoData);
+                        if (String.IsNullOrEmpty(cipherMsg))
                         {
                             mDispatchQueue.Enqueue("Error pipher message is null");
                             return;
                         }
-                        CallRecord msg_gctc = new CallRecord();
-                        msg_gctc.SetKind(GetRegistrationID());
-                        msg_gctc.BPartyNickName = c;
-                        msg_gctc.APartyNickName = mPublicDomainName;
-                        msg_gctc.SetPayload(cipherMsg_gctc);
-                        msg_gctc.SetDuration(EncryptedStrings.GetString(844942390));
-                        msg_gctc.SetStartTime(EncryptedStrings.GetString(844942359));
-                        msg_gctc.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
+                        CallRecord msg = new CallRecord();
+                        msg.SetKind(GetRegistrationID());
+                        msg.BPartyNickName = c;
+                        msg.APartyNickName = mPublicDomainName;
+                        msg.SetPayload(cipherMsg);
+                        msg.SetDuration(EncryptedStrings.GetString(844942390));
+                        msg.SetStartTime(EncryptedStrings.GetString(844942359));
+                        msg.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
                         mDispatchQueue.Enqueue(String.Format("Sending to[{0}] [{1}]", c, mSentText));
-                        Thread sendingThread_gctc = new Thread(SendMessage);
-                        sendingThread_gctc.Start(msg_gctc);
+                        Thread sendingThread = new Thread(SendMessage);
+                        sendingThread.Start(msg);
                         Array.Clear(mCryptoData.GetIV(), 0, 16);
-                        RNGCryptoServiceProvider rngSalt_gctc = new RNGCryptoServiceProvider();
-                        rngSalt_gctc.GetBytes(mCryptoData.GetIV());
-                        string stringSalt_gctc = SerializePortableCryptoModel(mCryptoData.GetIV());
-                        string bas64_encryptedSalt_gctc = msgCrypto.EncryptString(stringSalt_gctc, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
-                        mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt_gctc);
+                        RNGCryptoServiceProvider rngSalt = new RNGCryptoServiceProvider();
+                        rngSalt.GetBytes(mCryptoData.GetIV());
+                        string stringSalt = SerializePortableCryptoModel(mCryptoData.GetIV());
+                        string bas64_encryptedSalt = msgCrypto.EncryptString(stringSalt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
+                        mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt);
                     }
                     IsSendingToAll = false;
                 }
