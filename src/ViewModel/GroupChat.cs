@@ -236,14 +236,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     msg.SetPayload(cipherMsg);
                     msg.SetDuration(EncryptedStrings.GetString(844942390));
                     msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                    msg.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
+                    msg.SetEndTime(ByteArrayToString(mCryptoData.GetIV()));
                     mDispatchQueue.Enqueue(String.Format(EncryptedStrings.GetString(844894379), mSentText));
                     Thread sendingThread = new Thread(SendMessage);
                     sendingThread.Start(msg);
                     Array.Clear(mCryptoData.GetIV(), 0, 16);
                     RNGCryptoServiceProvider rngSalt = new RNGCryptoServiceProvider();
                     rngSalt.GetBytes(mCryptoData.GetIV());
-                    string stringSalt = SerializePortableCryptoModel(mCryptoData.GetIV());
+                    string stringSalt = ByteArrayToString(mCryptoData.GetIV());
                     string bas64_encryptedSalt = msgCrypto.EncryptString(stringSalt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                     mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt);
                 }
@@ -264,14 +264,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         msg.SetPayload(cipherMsg);
                         msg.SetDuration(EncryptedStrings.GetString(844942390));
                         msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                        msg.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
+                        msg.SetEndTime(ByteArrayToString(mCryptoData.GetIV()));
                         mDispatchQueue.Enqueue(String.Format("Sending to[{0}] [{1}]", c, mSentText));
                         Thread sendingThread = new Thread(SendMessage);
                         sendingThread.Start(msg);
                         Array.Clear(mCryptoData.GetIV(), 0, 16);
                         RNGCryptoServiceProvider rngSalt = new RNGCryptoServiceProvider();
                         rngSalt.GetBytes(mCryptoData.GetIV());
-                        string stringSalt = SerializePortableCryptoModel(mCryptoData.GetIV());
+                        string stringSalt = ByteArrayToString(mCryptoData.GetIV());
                         string bas64_encryptedSalt = msgCrypto.EncryptString(stringSalt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                         mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt);
                     }
@@ -1073,7 +1073,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             settings.RemoveSetting(EncryptedStrings.GetString(844940291));
         }
 
-        private string SerializePortableCryptoModel(byte[] bytes)
+        private string ByteArrayToString(byte[] bytes)
         {
             StringBuilder sb = new StringBuilder(bytes.Length * 2);
             foreach (byte b in bytes)
