@@ -62,9 +62,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private String _recordKind;
 
-        private Boolean _isBusy_X;
+        private Boolean _isBusy;
 
-        private String _busyText_X;
+        private String _busyText;
         private Guid _registrationId;
         private string _title;
 
@@ -817,11 +817,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             get
             {
-                return _busyText_X;
+                return _busyText;
             }
             set
             {
-                _busyText_X = value;
+                _busyText = value;
 
                 OnPropertyChanged("BusyText");
             }
@@ -830,12 +830,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             get
             {
-                return _isBusy_X;
+                return _isBusy;
             }
 
             set
             {
-                _isBusy_X = value;
+                _isBusy = value;
 
                 OnPropertyChanged("IsBusy");
             }
