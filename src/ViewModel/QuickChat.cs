@@ -41,7 +41,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private Timer _displayTimer;
 
-        private CipherContext2 _gSecData;
+        private CipherContext2 _cryptoData;
 
         private int _listeningPortNumber, _maxPreStartupValidateRetryCount, _maxConnectionRetryCount;
 
@@ -258,7 +258,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 var _cryptoAlgorithms = new AesCipher();
 
-                var _encryptedSentTextHash = _cryptoAlgorithms.EncryptString(_sentText, _gSecData);
+                var _encryptedSentTextHash = _cryptoAlgorithms.EncryptString(_sentText, _cryptoData);
 
                 if (String.IsNullOrEmpty(_encryptedSentTextHash))
                 {
@@ -269,7 +269,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _sendTextNode.SetPayload(_encryptedSentTextHash);
                 _sendTextNode.SetDuration(EncryptedStrings.GetString(844902085));
                 _sendTextNode.SetStartTime(EncryptedStrings.GetString(844905695));
-                _sendTextNode.SetEndTime(ByteArrayToString(_gSecData.GetIV()));
+                _sendTextNode.SetEndTime(ByteArrayToString(_cryptoData.GetIV()));
 
                 _qRecvMsgQueue.Enqueue(String.Format("Sending Text : {0}", _sentText));
 
@@ -609,9 +609,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _sendOutThread.Start(_sendTextNode);
 
-                Array.Clear(_gSecData.GetIV(), 0, 16);
+                Array.Clear(_cryptoData.GetIV(), 0, 16);
                 var _keyIVRandomizer = new RNGCryptoServiceProvider();
-                _keyIVRandomizer.GetBytes(_gSecData.GetIV());
+                _keyIVRandomizer.GetBytes(_cryptoData.GetIV());
 
                 OnPropertyChanged("SentText");
             }
@@ -904,7 +904,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _propertyWatcher = new PropertyChangeWatcher<QuickChat>(this);
 
-                _gSecData = new CipherContext2();
+                _cryptoData = new CipherContext2();
 
                 var _rowCache = new RowCache();
                 _cachedMode = _rowCache.GetMode();
@@ -914,12 +914,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                      {
                                                          if (_isValidateEnabled)
                                                          {
-                                                             Array.Clear(_gSecData.GetIV(), 0, 16);
-                                                             Array.Clear(_gSecData.GetKey(), 0, 32);
+                                                             Array.Clear(_cryptoData.GetIV(), 0, 16);
+                                                             Array.Clear(_cryptoData.GetKey(), 0, 32);
 
                                                              var _keyIVRandomizer = new RNGCryptoServiceProvider();
 
-                                                             _keyIVRandomizer.GetBytes(_gSecData.GetIV());
+                                                             _keyIVRandomizer.GetBytes(_cryptoData.GetIV());
 
                                                              var _random512 = new Byte[512];
 
@@ -927,13 +927,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                              SHA256 sha256Managed = new SHA256Managed();
 
-                                                             _gSecData.SetKey(sha256Managed.ComputeHash(_random512));
+                                                             _cryptoData.SetKey(sha256Managed.ComputeHash(_random512));
 
-                                                             var _formatBuff = ByteArrayToString(_gSecData.GetIV());
+                                                             var _formatBuff = ByteArrayToString(_cryptoData.GetIV());
 
                                                              _qRecvMsgQueue.Enqueue(String.Format("Key : {0}", _formatBuff));
 
-                                                             _formatBuff = ByteArrayToString(_gSecData.GetKey());
+                                                             _formatBuff = ByteArrayToString(_cryptoData.GetKey());
 
                                                              _qRecvMsgQueue.Enqueue(String.Format("IV : {0}", _formatBuff));
                                                              _qRecvMsgQueue.Enqueue("");
@@ -966,11 +966,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                       if (_result == true)
                                                       {
-                                                          Array.Clear(_gSecData.GetIV(), 0, 16);
-                                                          Array.Clear(_gSecData.GetKey(), 0, 32);
+                                                          Array.Clear(_cryptoData.GetIV(), 0, 16);
+                                                          Array.Clear(_cryptoData.GetKey(), 0, 32);
 
-                                                          _gSecData.SetIV(_enterKeyIv.GetIvBytes());
-                                                          _gSecData.SetKey(_enterKeyIv.GetKeyBytes());
+                                                          _cryptoData.SetIV(_enterKeyIv.GetIvBytes());
+                                                          _cryptoData.SetKey(_enterKeyIv.GetKeyBytes());
 
                                                           _qRecvMsgQueue.Enqueue("Valid Sender Key and IV provided.");
                                                           _qRecvMsgQueue.Enqueue(
@@ -1498,14 +1498,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                                                   .Select(request => request)
                                                                                   .FirstOrDefault();
 
-                                                Array.Clear(_gSecData.GetIV(), 0, 16);
+                                                Array.Clear(_cryptoData.GetIV(), 0, 16);
 
-                                                _gSecData.SetIV(ParseHexBytes(_ivString));
+                                                _cryptoData.SetIV(ParseHexBytes(_ivString));
 
-                                                if (_gSecData.GetIV() == null
-                                                    || _gSecData.GetIV().Count() != 16
-                                                    || _gSecData.GetKey() == null
-                                                    || _gSecData.GetKey().Count() != 32)
+                                                if (_cryptoData.GetIV() == null
+                                                    || _cryptoData.GetIV().Count() != 16
+                                                    || _cryptoData.GetKey() == null
+                                                    || _cryptoData.GetKey().Count() != 32)
                                                 {
                                                     _qRecvMsgQueue.Enqueue("The Transmitted Validation AES Key And IV Channels Do Not Match. Terminating Connection");
                                                 }
@@ -1516,7 +1516,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                     var _decryptor = new AesCipher();
 
-                                                    var _decryptedText = _decryptor.DecryptString(_encryptedText, _gSecData);
+                                                    var _decryptedText = _decryptor.DecryptString(_encryptedText, _cryptoData);
 
                                                     if (String.IsNullOrEmpty(_decryptedText))
                                                     {
