@@ -1792,7 +1792,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             return _retPortNumber;
         }
 
-        public Boolean IsConnected2()
+        public Boolean IsConnected()
         {
             Boolean _retVal = false;
 
