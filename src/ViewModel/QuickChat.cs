@@ -1858,9 +1858,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             _fm.SetSecondText(_selectedItem.GetIPProperties().UnicastAddresses[_ipIdx].Address.ToString());
                             _fm.SetThirdText(String.Empty);
 
-                            var _modelNumber = _fm;
-
-                            _connectionNameIpNameDictionary.Add(_selectedItem.Name, _modelNumber);
+                            _connectionNameIpNameDictionary.Add(_selectedItem.Name, _fm);
                         }
                     }
                 }
