@@ -1373,54 +1373,54 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             var _incomingSocket = (Socket)incomingSocket;
 
-                            var _filling = _incomingSocket.Connected;
+                            var _connected = _incomingSocket.Connected;
 
-                            var _bufferLength2 = 0;
+                            var _peekedLength = 0;
 
                             var _buffer = new byte[10000];
 
                             var _recv = String.Empty;
 
-                            if (_filling)
+                            if (_connected)
                             {
                                 try
                                 {
-                                    _bufferLength2 = _incomingSocket.Receive(_buffer, SocketFlags.Peek);
+                                    _peekedLength = _incomingSocket.Receive(_buffer, SocketFlags.Peek);
                                 }
                                 catch (SocketException e)
                                 {
                                     _qRecvMsgQueue.Enqueue(String.Format("A Socket Exception encountered when checking incoming buffer : {0}", e.Message));
-                                    _bufferLength2 = 0;
+                                    _peekedLength = 0;
                                 }
                                 catch (Exception ex)
                                 {
                                     _qRecvMsgQueue.Enqueue(String.Format("An Internal Socket Error encountered when checking incoming buffer : {0}", ex.Message));
-                                    _bufferLength2 = 0;
+                                    _peekedLength = 0;
                                 }
                             }
 
-                            if ((_bufferLength2 > 0))
+                            if ((_peekedLength > 0))
                             {
-                                var _buffer2 =
-                                    new Byte[_bufferLength2 * 3];
+                                var _readBuffer =
+                                    new Byte[_peekedLength * 3];
 
                                 var _count = 0;
 
 
-                                var _fillingAgain = 0;
+                                var _receivedLength = 0;
 
                                 var sb = new StringBuilder();
 
                                 do
                                 {
-                                    _count = _incomingSocket.Receive(_buffer2);
+                                    _count = _incomingSocket.Receive(_readBuffer);
 
-                                    _fillingAgain += _count;
+                                    _receivedLength += _count;
 
-                                    sb.Append(Encoding.UTF8.GetString(_buffer2, 0, _count));
+                                    sb.Append(Encoding.UTF8.GetString(_readBuffer, 0, _count));
 
-                                    Array.Clear(_buffer2, 0, _buffer2.Length);
-                                } while ((_fillingAgain < _bufferLength2));
+                                    Array.Clear(_readBuffer, 0, _readBuffer.Length);
+                                } while ((_receivedLength < _peekedLength));
 
                                 _recv = sb.ToString();
 
