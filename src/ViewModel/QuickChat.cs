@@ -1852,13 +1852,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             && (_selectedItem.OperationalStatus == OperationalStatus.Up)
                             && (!_connectionNameIpNameDictionary.ContainsKey(_selectedItem.Name)))
                         {
-                            var _fm = new TextRecord();
+                            var _connection = new TextRecord();
 
-                            _fm.SetFirstText(_selectedItem.Name);
-                            _fm.SetSecondText(_selectedItem.GetIPProperties().UnicastAddresses[_ipIdx].Address.ToString());
-                            _fm.SetThirdText(String.Empty);
+                            _connection.SetFirstText(_selectedItem.Name);
+                            _connection.SetSecondText(_selectedItem.GetIPProperties().UnicastAddresses[_ipIdx].Address.ToString());
+                            _connection.SetThirdText(String.Empty);
 
-                            _connectionNameIpNameDictionary.Add(_selectedItem.Name, _fm);
+                            _connectionNameIpNameDictionary.Add(_selectedItem.Name, _connection);
                         }
                     }
                 }
