@@ -890,10 +890,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     CallDetails details = null;
                     converter.ConvertXmlBody(msg_orig, out details);
                     XmlMessageBuilder builder = new XmlMessageBuilder();
-                    string pcs = builder.BuildRequestXml(details);
+                    string requestXml = builder.BuildRequestXml(details);
                     /** begin - data transmission **/
                     //  Send the Message and add some error handling
-                    buf = Encoding.UTF8.GetBytes( pcs );
+                    buf = Encoding.UTF8.GetBytes( requestXml );
                     int bytes_sent = 0;
                     int bytes_to_send = buf.Count();
                     result = 0;
