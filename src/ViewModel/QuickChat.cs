@@ -1884,15 +1884,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private string ReadCachedIpAddress()
         {
-            var _externalIp = string.Empty;
-
             var _cache = new CacheRepository();
 
             var _cacheKey = _cache.ReadSecondText();
 
-            _externalIp = _cache.GetTextByKey(_cacheKey);
-
-            return _externalIp;
+            return _cache.GetTextByKey(_cacheKey);
         }
 
         private void RestoreMinimizedWindow()
