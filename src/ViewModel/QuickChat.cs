@@ -447,13 +447,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                                 var _converter = new XmlRecordConverter();
 
-                                                                CallDetails _sendGlobalDataBundle = null;
+                                                                CallDetails _callDetails = null;
 
-                                                                _converter.ConvertXmlBody(_sentTextNode, out _sendGlobalDataBundle);
+                                                                _converter.ConvertXmlBody(_sentTextNode, out _callDetails);
 
-                                                                var _generatedRequest = new XmlMessageBuilder();
+                                                                var _requestBuilder = new XmlMessageBuilder();
 
-                                                                var _sendRequest = _generatedRequest.BuildRequestXml(_sendGlobalDataBundle);
+                                                                var _sendRequest = _requestBuilder.BuildRequestXml(_callDetails);
 
                                                                 var _encodedSendRequest = Encoding.UTF8.GetBytes(_sendRequest);
 
@@ -1468,15 +1468,15 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                         var _converter = new XmlRecordConverter();
 
-                                        CallRecord _acceptant = null;
+                                        CallRecord _receivedRecord = null;
 
-                                        _converter.TryParseXmlRecord(_xmlString, out _acceptant);
+                                        _converter.TryParseXmlRecord(_xmlString, out _receivedRecord);
 
                                         if (_transmissionType == EncryptedStrings.GetString(844905695))
                                         {
                                             if (_message == EncryptedStrings.GetString(844902085))
                                             {
-                                                var _recordElement = XElement.Parse(_acceptant.ToXml());
+                                                var _recordElement = XElement.Parse(_receivedRecord.ToXml());
 
                                                 _recordElement.RemoveAttributes();
 
@@ -1526,10 +1526,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                     _qRecvMsgQueue.Enqueue(
                                                         String.Format(
                                                             "The Validation AES Key And IV Channel for this session is : {0} and the {1}",
-                                                            _acceptant.APartyNickName, _decryptedText));
+                                                            _receivedRecord.APartyNickName, _decryptedText));
                                                 }
 
-                                                BPartyNickName = _acceptant.APartyNickName;
+                                                BPartyNickName = _receivedRecord.APartyNickName;
                                             }
                                             else
                                                 _qRecvMsgQueue.Enqueue(String.Format(EncryptedStrings.GetString(844904470), _message));
