@@ -258,15 +258,15 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 var _cryptoAlgorithms = new AesCipher();
 
-                var _encryptedSentTextHash = _cryptoAlgorithms.EncryptString(_sentText, _cryptoData);
+                var _encryptedSentText = _cryptoAlgorithms.EncryptString(_sentText, _cryptoData);
 
-                if (String.IsNullOrEmpty(_encryptedSentTextHash))
+                if (String.IsNullOrEmpty(_encryptedSentText))
                 {
                     _qRecvMsgQueue.Enqueue("An internal error has occured while trying to encrypt the Sent Text");
                     return;
                 }
 
-                _sendTextNode.SetPayload(_encryptedSentTextHash);
+                _sendTextNode.SetPayload(_encryptedSentText);
                 _sendTextNode.SetDuration(EncryptedStrings.GetString(844902085));
                 _sendTextNode.SetStartTime(EncryptedStrings.GetString(844905695));
                 _sendTextNode.SetEndTime(ByteArrayToString(_cryptoData.GetIV()));
@@ -1440,13 +1440,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                 if (!String.IsNullOrEmpty(_recv) && _recv.ToLower() != "<empty />")
                                 {
-                                    XElement _xmlString = null;
+                                    XElement _xmlMessage = null;
 
                                     var _xmlException = false;
 
                                     try
                                     {
-                                        _xmlString = XElement.Parse(_recv);
+                                        _xmlMessage = XElement.Parse(_recv);
 
                                     }
                                     catch (Exception)
@@ -1458,11 +1458,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                     if (!_xmlException)
                                     {
-                                        var _message = (string)_xmlString.Descendants("RequestContents")
+                                        var _message = (string)_xmlMessage.Descendants("RequestContents")
                                                                          .Select(request => request)
                                                                          .FirstOrDefault();
 
-                                        var _transmissionType = (string)_xmlString.Descendants("IncomingIPAddress")
+                                        var _transmissionType = (string)_xmlMessage.Descendants("IncomingIPAddress")
                                                                          .Select(request => request)
                                                                          .FirstOrDefault();
 
@@ -1470,7 +1470,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                         CallRecord _receivedRecord = null;
 
-                                        _converter.TryParseXmlRecord(_xmlString, out _receivedRecord);
+                                        _converter.TryParseXmlRecord(_xmlMessage, out _receivedRecord);
 
                                         if (_transmissionType == EncryptedStrings.GetString(844905695))
                                         {
@@ -1490,11 +1490,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                 XElement.Parse(_recordDecoded);
 
-                                                var _encryptedText = (string)_xmlString.Descendants(EncryptedStrings.GetString(844943133))
+                                                var _encryptedText = (string)_xmlMessage.Descendants(EncryptedStrings.GetString(844943133))
                                                                                        .Select(request => request)
                                                                                        .FirstOrDefault();
 
-                                                var _ivString = (string)_xmlString.Descendants(EncryptedStrings.GetString(844943176))
+                                                var _ivString = (string)_xmlMessage.Descendants(EncryptedStrings.GetString(844943176))
                                                                                   .Select(request => request)
                                                                                   .FirstOrDefault();
 
