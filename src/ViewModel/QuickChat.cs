@@ -36,7 +36,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         private Boolean _updateNow, _updateRecvNow;
         private Boolean _selectedContact;
         private Boolean _useVpn, _useInternet, _useIntranet, _enableStartButton, _keysProvided;
-        private Boolean _isPreStartupValidateEnabled, _isGenerateEnabled, _isValidateEnabled, _isIpPortEnabled, _listenOnIpv6, _showTranslucentGrippies;
+        private Boolean _enableSend, _isGenerateEnabled, _isValidateEnabled, _isIpPortEnabled, _listenOnIpv6, _showTranslucentGrippies;
         private ICommand _generateKeyIvCommand, _provideKeyIvCommand, _sendCommand, _startCommand, _listenerCommand;
 
         private Timer _displayTimer;
@@ -649,11 +649,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             get
             {
-                return _isPreStartupValidateEnabled;
+                return _enableSend;
             }
             set
             {
-                _isPreStartupValidateEnabled = value;
+                _enableSend = value;
                 OnPropertyChanged("EnableSend");
             }
         }
