@@ -36,12 +36,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         private Boolean _updateNow, _updateRecvNow;
         private Boolean _selectedContact;
         private Boolean _useVpn, _useInternet, _useIntranet, _enableStartButton, _keysProvided;
-        private Boolean _isPreStartupValidateEnabled, _isGenerateEnabled, _isValidateEnabled, _isIpPortEnabled, _listenOnIpv6, _showTranslucentGrippies;
+        private Boolean _enableSend, _isGenerateEnabled, _isValidateEnabled, _isIpPortEnabled, _listenOnIpv6, _showTranslucentGrippies;
         private ICommand _generateKeyIvCommand, _provideKeyIvCommand, _sendCommand, _startCommand, _listenerCommand;
 
         private Timer _displayTimer;
 
-        private CipherContext2 _gSecData;
+        private CipherContext2 _cryptoData;
 
         private int _listeningPortNumber, _maxPreStartupValidateRetryCount, _maxConnectionRetryCount;
 
@@ -62,9 +62,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private String _recordKind;
 
-        private Boolean _isBusy_X;
+        private Boolean _isBusy;
 
-        private String _busyText_X;
+        private String _busyText;
         private Guid _registrationId;
         private string _title;
 
@@ -258,18 +258,18 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 var _cryptoAlgorithms = new AesCipher();
 
-                var _encryptedSentTextHash = _cryptoAlgorithms.EncryptString(_sentText, _gSecData);
+                var _encryptedSentText = _cryptoAlgorithms.EncryptString(_sentText, _cryptoData);
 
-                if (String.IsNullOrEmpty(_encryptedSentTextHash))
+                if (String.IsNullOrEmpty(_encryptedSentText))
                 {
                     _qRecvMsgQueue.Enqueue("An internal error has occured while trying to encrypt the Sent Text");
                     return;
                 }
 
-                _sendTextNode.SetPayload(_encryptedSentTextHash);
+                _sendTextNode.SetPayload(_encryptedSentText);
                 _sendTextNode.SetDuration(EncryptedStrings.GetString(844902085));
                 _sendTextNode.SetStartTime(EncryptedStrings.GetString(844905695));
-                _sendTextNode.SetEndTime(ByteArrayToString(_gSecData.GetIV()));
+                _sendTextNode.SetEndTime(ByteArrayToString(_cryptoData.GetIV()));
 
                 _qRecvMsgQueue.Enqueue(String.Format("Sending Text : {0}", _sentText));
 
@@ -447,13 +447,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                                 var _converter = new XmlRecordConverter();
 
-                                                                CallDetails _sendGlobalDataBundle = null;
+                                                                CallDetails _callDetails = null;
 
-                                                                _converter.ConvertXmlBody(_sentTextNode, out _sendGlobalDataBundle);
+                                                                _converter.ConvertXmlBody(_sentTextNode, out _callDetails);
 
-                                                                var _generatedRequest = new XmlMessageBuilder();
+                                                                var _requestBuilder = new XmlMessageBuilder();
 
-                                                                var _sendRequest = _generatedRequest.BuildRequestXml(_sendGlobalDataBundle);
+                                                                var _sendRequest = _requestBuilder.BuildRequestXml(_callDetails);
 
                                                                 var _encodedSendRequest = Encoding.UTF8.GetBytes(_sendRequest);
 
@@ -609,9 +609,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _sendOutThread.Start(_sendTextNode);
 
-                Array.Clear(_gSecData.GetIV(), 0, 16);
+                Array.Clear(_cryptoData.GetIV(), 0, 16);
                 var _keyIVRandomizer = new RNGCryptoServiceProvider();
-                _keyIVRandomizer.GetBytes(_gSecData.GetIV());
+                _keyIVRandomizer.GetBytes(_cryptoData.GetIV());
 
                 OnPropertyChanged("SentText");
             }
@@ -649,11 +649,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             get
             {
-                return _isPreStartupValidateEnabled;
+                return _enableSend;
             }
             set
             {
-                _isPreStartupValidateEnabled = value;
+                _enableSend = value;
                 OnPropertyChanged("EnableSend");
             }
         }
@@ -817,11 +817,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             get
             {
-                return _busyText_X;
+                return _busyText;
             }
             set
             {
-                _busyText_X = value;
+                _busyText = value;
 
                 OnPropertyChanged("BusyText");
             }
@@ -830,12 +830,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             get
             {
-                return _isBusy_X;
+                return _isBusy;
             }
 
             set
             {
-                _isBusy_X = value;
+                _isBusy = value;
 
                 OnPropertyChanged("IsBusy");
             }
@@ -904,7 +904,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _propertyWatcher = new PropertyChangeWatcher<QuickChat>(this);
 
-                _gSecData = new CipherContext2();
+                _cryptoData = new CipherContext2();
 
                 var _rowCache = new RowCache();
                 _cachedMode = _rowCache.GetMode();
@@ -914,12 +914,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                      {
                                                          if (_isValidateEnabled)
                                                          {
-                                                             Array.Clear(_gSecData.GetIV(), 0, 16);
-                                                             Array.Clear(_gSecData.GetKey(), 0, 32);
+                                                             Array.Clear(_cryptoData.GetIV(), 0, 16);
+                                                             Array.Clear(_cryptoData.GetKey(), 0, 32);
 
                                                              var _keyIVRandomizer = new RNGCryptoServiceProvider();
 
-                                                             _keyIVRandomizer.GetBytes(_gSecData.GetIV());
+                                                             _keyIVRandomizer.GetBytes(_cryptoData.GetIV());
 
                                                              var _random512 = new Byte[512];
 
@@ -927,13 +927,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                              SHA256 sha256Managed = new SHA256Managed();
 
-                                                             _gSecData.SetKey(sha256Managed.ComputeHash(_random512));
+                                                             _cryptoData.SetKey(sha256Managed.ComputeHash(_random512));
 
-                                                             var _formatBuff = ByteArrayToString(_gSecData.GetIV());
+                                                             var _formatBuff = ByteArrayToString(_cryptoData.GetIV());
 
                                                              _qRecvMsgQueue.Enqueue(String.Format("Key : {0}", _formatBuff));
 
-                                                             _formatBuff = ByteArrayToString(_gSecData.GetKey());
+                                                             _formatBuff = ByteArrayToString(_cryptoData.GetKey());
 
                                                              _qRecvMsgQueue.Enqueue(String.Format("IV : {0}", _formatBuff));
                                                              _qRecvMsgQueue.Enqueue("");
@@ -966,11 +966,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                       if (_result == true)
                                                       {
-                                                          Array.Clear(_gSecData.GetIV(), 0, 16);
-                                                          Array.Clear(_gSecData.GetKey(), 0, 32);
+                                                          Array.Clear(_cryptoData.GetIV(), 0, 16);
+                                                          Array.Clear(_cryptoData.GetKey(), 0, 32);
 
-                                                          _gSecData.SetIV(_enterKeyIv.GetIvBytes());
-                                                          _gSecData.SetKey(_enterKeyIv.GetKeyBytes());
+                                                          _cryptoData.SetIV(_enterKeyIv.GetIvBytes());
+                                                          _cryptoData.SetKey(_enterKeyIv.GetKeyBytes());
 
                                                           _qRecvMsgQueue.Enqueue("Valid Sender Key and IV provided.");
                                                           _qRecvMsgQueue.Enqueue(
@@ -1373,54 +1373,54 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             var _incomingSocket = (Socket)incomingSocket;
 
-                            var _filling = _incomingSocket.Connected;
+                            var _connected = _incomingSocket.Connected;
 
-                            var _bufferLength2 = 0;
+                            var _peekedLength = 0;
 
                             var _buffer = new byte[10000];
 
                             var _recv = String.Empty;
 
-                            if (_filling)
+                            if (_connected)
                             {
                                 try
                                 {
-                                    _bufferLength2 = _incomingSocket.Receive(_buffer, SocketFlags.Peek);
+                                    _peekedLength = _incomingSocket.Receive(_buffer, SocketFlags.Peek);
                                 }
                                 catch (SocketException e)
                                 {
                                     _qRecvMsgQueue.Enqueue(String.Format("A Socket Exception encountered when checking incoming buffer : {0}", e.Message));
-                                    _bufferLength2 = 0;
+                                    _peekedLength = 0;
                                 }
                                 catch (Exception ex)
                                 {
                                     _qRecvMsgQueue.Enqueue(String.Format("An Internal Socket Error encountered when checking incoming buffer : {0}", ex.Message));
-                                    _bufferLength2 = 0;
+                                    _peekedLength = 0;
                                 }
                             }
 
-                            if ((_bufferLength2 > 0))
+                            if ((_peekedLength > 0))
                             {
-                                var _buffer2 =
-                                    new Byte[_bufferLength2 * 3];
+                                var _readBuffer =
+                                    new Byte[_peekedLength * 3];
 
                                 var _count = 0;
 
 
-                                var _fillingAgain = 0;
+                                var _receivedLength = 0;
 
                                 var sb = new StringBuilder();
 
                                 do
                                 {
-                                    _count = _incomingSocket.Receive(_buffer2);
+                                    _count = _incomingSocket.Receive(_readBuffer);
 
-                                    _fillingAgain += _count;
+                                    _receivedLength += _count;
 
-                                    sb.Append(Encoding.UTF8.GetString(_buffer2, 0, _count));
+                                    sb.Append(Encoding.UTF8.GetString(_readBuffer, 0, _count));
 
-                                    Array.Clear(_buffer2, 0, _buffer2.Length);
-                                } while ((_fillingAgain < _bufferLength2));
+                                    Array.Clear(_readBuffer, 0, _readBuffer.Length);
+                                } while ((_receivedLength < _peekedLength));
 
                                 _recv = sb.ToString();
 
@@ -1440,13 +1440,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                 if (!String.IsNullOrEmpty(_recv) && _recv.ToLower() != "<empty />")
                                 {
-                                    XElement _xmlString = null;
+                                    XElement _xmlMessage = null;
 
                                     var _xmlException = false;
 
                                     try
                                     {
-                                        _xmlString = XElement.Parse(_recv);
+                                        _xmlMessage = XElement.Parse(_recv);
 
                                     }
                                     catch (Exception)
@@ -1458,25 +1458,25 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                     if (!_xmlException)
                                     {
-                                        var _message = (string)_xmlString.Descendants("RequestContents")
+                                        var _message = (string)_xmlMessage.Descendants("RequestContents")
                                                                          .Select(request => request)
                                                                          .FirstOrDefault();
 
-                                        var _transmissionType = (string)_xmlString.Descendants("IncomingIPAddress")
+                                        var _transmissionType = (string)_xmlMessage.Descendants("IncomingIPAddress")
                                                                          .Select(request => request)
                                                                          .FirstOrDefault();
 
                                         var _converter = new XmlRecordConverter();
 
-                                        CallRecord _acceptant = null;
+                                        CallRecord _receivedRecord = null;
 
-                                        _converter.TryParseXmlRecord(_xmlString, out _acceptant);
+                                        _converter.TryParseXmlRecord(_xmlMessage, out _receivedRecord);
 
                                         if (_transmissionType == EncryptedStrings.GetString(844905695))
                                         {
                                             if (_message == EncryptedStrings.GetString(844902085))
                                             {
-                                                var _recordElement = XElement.Parse(_acceptant.ToXml());
+                                                var _recordElement = XElement.Parse(_receivedRecord.ToXml());
 
                                                 _recordElement.RemoveAttributes();
 
@@ -1490,22 +1490,22 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                 XElement.Parse(_recordDecoded);
 
-                                                var _encryptedText = (string)_xmlString.Descendants(EncryptedStrings.GetString(844943133))
+                                                var _encryptedText = (string)_xmlMessage.Descendants(EncryptedStrings.GetString(844943133))
                                                                                        .Select(request => request)
                                                                                        .FirstOrDefault();
 
-                                                var _ivString = (string)_xmlString.Descendants(EncryptedStrings.GetString(844943176))
+                                                var _ivString = (string)_xmlMessage.Descendants(EncryptedStrings.GetString(844943176))
                                                                                   .Select(request => request)
                                                                                   .FirstOrDefault();
 
-                                                Array.Clear(_gSecData.GetIV(), 0, 16);
+                                                Array.Clear(_cryptoData.GetIV(), 0, 16);
 
-                                                _gSecData.SetIV(ParseHexBytes(_ivString));
+                                                _cryptoData.SetIV(ParseHexBytes(_ivString));
 
-                                                if (_gSecData.GetIV() == null
-                                                    || _gSecData.GetIV().Count() != 16
-                                                    || _gSecData.GetKey() == null
-                                                    || _gSecData.GetKey().Count() != 32)
+                                                if (_cryptoData.GetIV() == null
+                                                    || _cryptoData.GetIV().Count() != 16
+                                                    || _cryptoData.GetKey() == null
+                                                    || _cryptoData.GetKey().Count() != 32)
                                                 {
                                                     _qRecvMsgQueue.Enqueue("The Transmitted Validation AES Key And IV Channels Do Not Match. Terminating Connection");
                                                 }
@@ -1516,7 +1516,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                                     var _decryptor = new AesCipher();
 
-                                                    var _decryptedText = _decryptor.DecryptString(_encryptedText, _gSecData);
+                                                    var _decryptedText = _decryptor.DecryptString(_encryptedText, _cryptoData);
 
                                                     if (String.IsNullOrEmpty(_decryptedText))
                                                     {
@@ -1526,10 +1526,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                                     _qRecvMsgQueue.Enqueue(
                                                         String.Format(
                                                             "The Validation AES Key And IV Channel for this session is : {0} and the {1}",
-                                                            _acceptant.APartyNickName, _decryptedText));
+                                                            _receivedRecord.APartyNickName, _decryptedText));
                                                 }
 
-                                                BPartyNickName = _acceptant.APartyNickName;
+                                                BPartyNickName = _receivedRecord.APartyNickName;
                                             }
                                             else
                                                 _qRecvMsgQueue.Enqueue(String.Format(EncryptedStrings.GetString(844904470), _message));
@@ -1792,7 +1792,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             return _retPortNumber;
         }
 
-        public Boolean IsConnected2()
+        public Boolean IsConnected()
         {
             Boolean _retVal = false;
 
@@ -1852,15 +1852,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             && (_selectedItem.OperationalStatus == OperationalStatus.Up)
                             && (!_connectionNameIpNameDictionary.ContainsKey(_selectedItem.Name)))
                         {
-                            var _fm = new TextRecord();
+                            var _connection = new TextRecord();
 
-                            _fm.SetFirstText(_selectedItem.Name);
-                            _fm.SetSecondText(_selectedItem.GetIPProperties().UnicastAddresses[_ipIdx].Address.ToString());
-                            _fm.SetThirdText(String.Empty);
+                            _connection.SetFirstText(_selectedItem.Name);
+                            _connection.SetSecondText(_selectedItem.GetIPProperties().UnicastAddresses[_ipIdx].Address.ToString());
+                            _connection.SetThirdText(String.Empty);
 
-                            var _modelNumber = _fm;
-
-                            _connectionNameIpNameDictionary.Add(_selectedItem.Name, _modelNumber);
+                            _connectionNameIpNameDictionary.Add(_selectedItem.Name, _connection);
                         }
                     }
                 }
@@ -1886,15 +1884,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private string ReadCachedIpAddress()
         {
-            var _externalIp = string.Empty;
-
             var _cache = new CacheRepository();
 
             var _cacheKey = _cache.ReadSelectedKey();
 
-            _externalIp = _cache.GetTextByKey(_cacheKey);
-
-            return _externalIp;
+            return _cache.GetTextByKey(_cacheKey);
         }
 
         private void RestoreMinimizedWindow()

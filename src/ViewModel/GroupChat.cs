@@ -213,8 +213,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     return;
                 }
                 SubscriberDatabase db = new SubscriberDatabase();
-                UserProfile a = db.FindSubscriber(SelectedContactName);
-                if(a == null)
+                UserProfile contact = db.FindSubscriber(SelectedContactName);
+                if(contact == null)
                 {
                     mDispatchQueue.Enqueue("Invalid Account object is null");
                     return;
@@ -236,14 +236,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     msg.SetPayload(cipherMsg);
                     msg.SetDuration(EncryptedStrings.GetString(844942390));
                     msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                    msg.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
+                    msg.SetEndTime(ByteArrayToString(mCryptoData.GetIV()));
                     mDispatchQueue.Enqueue(String.Format(EncryptedStrings.GetString(844894379), mSentText));
                     Thread sendingThread = new Thread(SendMessage);
                     sendingThread.Start(msg);
                     Array.Clear(mCryptoData.GetIV(), 0, 16);
                     RNGCryptoServiceProvider rngSalt = new RNGCryptoServiceProvider();
                     rngSalt.GetBytes(mCryptoData.GetIV());
-                    string stringSalt = SerializePortableCryptoModel(mCryptoData.GetIV());
+                    string stringSalt = ByteArrayToString(mCryptoData.GetIV());
                     string bas64_encryptedSalt = msgCrypto.EncryptString(stringSalt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                     mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt);
                 }
@@ -251,29 +251,29 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 {
                     foreach (string c in Contacts)
                     {
-                        string cipherMsg_gctc = msgCrypto.EncryptString(mSentText, mCryptoData);
-                        if (String.IsNullOrEmpty(cipherMsg_gctc))
+                        string cipherMsg = msgCrypto.EncryptString(mSentText, mCryptoData);
+                        if (String.IsNullOrEmpty(cipherMsg))
                         {
                             mDispatchQueue.Enqueue("Error pipher message is null");
                             return;
                         }
-                        CallRecord msg_gctc = new CallRecord();
-                        msg_gctc.SetKind(GetRegistrationID());
-                        msg_gctc.BPartyNickName = c;
-                        msg_gctc.APartyNickName = mPublicDomainName;
-                        msg_gctc.SetPayload(cipherMsg_gctc);
-                        msg_gctc.SetDuration(EncryptedStrings.GetString(844942390));
-                        msg_gctc.SetStartTime(EncryptedStrings.GetString(844942359));
-                        msg_gctc.SetEndTime(SerializePortableCryptoModel(mCryptoData.GetIV()));
+                        CallRecord msg = new CallRecord();
+                        msg.SetKind(GetRegistrationID());
+                        msg.BPartyNickName = c;
+                        msg.APartyNickName = mPublicDomainName;
+                        msg.SetPayload(cipherMsg);
+                        msg.SetDuration(EncryptedStrings.GetString(844942390));
+                        msg.SetStartTime(EncryptedStrings.GetString(844942359));
+                        msg.SetEndTime(ByteArrayToString(mCryptoData.GetIV()));
                         mDispatchQueue.Enqueue(String.Format("Sending to[{0}] [{1}]", c, mSentText));
-                        Thread sendingThread_gctc = new Thread(SendMessage);
-                        sendingThread_gctc.Start(msg_gctc);
+                        Thread sendingThread = new Thread(SendMessage);
+                        sendingThread.Start(msg);
                         Array.Clear(mCryptoData.GetIV(), 0, 16);
-                        RNGCryptoServiceProvider rngSalt_gctc = new RNGCryptoServiceProvider();
-                        rngSalt_gctc.GetBytes(mCryptoData.GetIV());
-                        string stringSalt_gctc = SerializePortableCryptoModel(mCryptoData.GetIV());
-                        string bas64_encryptedSalt_gctc = msgCrypto.EncryptString(stringSalt_gctc, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
-                        mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt_gctc);
+                        RNGCryptoServiceProvider rngSalt = new RNGCryptoServiceProvider();
+                        rngSalt.GetBytes(mCryptoData.GetIV());
+                        string stringSalt = ByteArrayToString(mCryptoData.GetIV());
+                        string bas64_encryptedSalt = msgCrypto.EncryptString(stringSalt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
+                        mRowCache.Upsert("Rfc2898Salt", bas64_encryptedSalt);
                     }
                     IsSendingToAll = false;
                 }
@@ -740,17 +740,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             string status;
             Socket sock;
             byte[] buf;
-            UserProfile a;
+            UserProfile contact;
             int result;
             CallRecord msg_orig = (CallRecord)msg;
             CacheRepository repository = new CacheRepository();
             string localKey = repository.ReadSelectedKey();
             string local_host = repository.GetTextByKey(localKey);
             SubscriberDatabase db = new SubscriberDatabase();
-            a = db.FindSubscriber(msg_orig.BPartyNickName);
-            if (a != null && !String.IsNullOrEmpty(a.GetChannelId()))
+            contact = db.FindSubscriber(msg_orig.BPartyNickName);
+            if (contact != null && !String.IsNullOrEmpty(contact.GetChannelId()))
             {
-                msg_orig.SetIdentifier(a.GetChannelId());
+                msg_orig.SetIdentifier(contact.GetChannelId());
             }
             SettingsStore settings = new SettingsStore();
             int ncon_attempts = settings.ReadIntOrOne();
@@ -759,17 +759,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             AesCipher msgCrypto = new AesCipher();
             string _lhost = null;
             string _lport = null;
-            if (a != null)
+            if (contact != null)
             {
-                cipher.SetIV(ParseHexBytes(a.GetIV()));
+                cipher.SetIV(ParseHexBytes(contact.GetIV()));
                 cipher.SetKey(mPublicKeyBytes);
                 if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
                 {
                     mDispatchQueue.Enqueue(EncryptedStrings.GetString(844894697));
                     return;
                 }
-                _lhost = msgCrypto.DecryptString(a.GetPublicHost(), cipher);
-                _lport = msgCrypto.DecryptString(a.GetPublicPort(), cipher);
+                _lhost = msgCrypto.DecryptString(contact.GetPublicHost(), cipher);
+                _lport = msgCrypto.DecryptString(contact.GetPublicPort(), cipher);
             }
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             if (sock != null)
@@ -782,7 +782,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }));
                 try
                 {
-                    if (a != null )
+                    if (contact != null )
                     {
                         bool direct_connect_conditions = false;
                         /** checks to make sure the contact host is set, is not a tunnel host
@@ -890,10 +890,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     CallDetails details = null;
                     converter.ConvertXmlBody(msg_orig, out details);
                     XmlMessageBuilder builder = new XmlMessageBuilder();
-                    string pcs = builder.BuildRequestXml(details);
+                    string requestXml = builder.BuildRequestXml(details);
                     /** begin - data transmission **/
                     //  Send the Message and add some error handling
-                    buf = Encoding.UTF8.GetBytes( pcs );
+                    buf = Encoding.UTF8.GetBytes( requestXml );
                     int bytes_sent = 0;
                     int bytes_to_send = buf.Count();
                     result = 0;
@@ -1073,7 +1073,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             settings.RemoveSetting(EncryptedStrings.GetString(844940291));
         }
 
-        private string SerializePortableCryptoModel(byte[] bytes)
+        private string ByteArrayToString(byte[] bytes)
         {
             StringBuilder sb = new StringBuilder(bytes.Length * 2);
             foreach (byte b in bytes)
