@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 /// <summary>
 /// 이 프로세스의 ECDH P-256 키 쌍: 72 bytes 공개 키 blob ("ECK1", 32, X, Y)과 공유 키(SHA-256) 유도
 /// </summary>
-internal sealed class AesKeyWrap
+internal sealed class EcdhKeyExchange
 {
     private const uint BlobMagic = 0x314B4345;
 
@@ -15,7 +15,7 @@ internal sealed class AesKeyWrap
 
     private ECDiffieHellman m_KeyPair;
 
-    public AesKeyWrap()
+    public EcdhKeyExchange()
     {
     }
 
@@ -36,7 +36,7 @@ internal sealed class AesKeyWrap
         }
     }
 
-    public byte[] Unwrap( byte[] remoteBlob )
+    public byte[] DeriveSharedKey( byte[] remoteBlob )
     {
         if (remoteBlob == null || remoteBlob.Length != 8 + 2 * CoordinateLength
             || BinaryPrimitives.ReadUInt32LittleEndian( remoteBlob.AsSpan( 0 ) ) != BlobMagic

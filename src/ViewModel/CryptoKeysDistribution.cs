@@ -200,7 +200,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     byte[] decRemotePublicKeyBytes = ParseHexBytes(decRemotePublicKeyString);
 
                     // Derive the shared key
-                    byte[] sharedKeyBytes = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(decRemotePublicKeyBytes);
+                    byte[] sharedKeyBytes = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(decRemotePublicKeyBytes);
 
                     // Display data
                     string dataToEncrypt = string.Format(EncryptedStrings.GetString(844950725), GetHexString(decRemotePublicKeyBytes), GetHexString(sharedKeyBytes));
@@ -949,7 +949,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             #region PublicKeyButtonHandler Method Body
 
-            this._publicKeyBytes = LazyHolder<AesKeyWrap>.GetInstance().PublicKey;
+            this._publicKeyBytes = LazyHolder<EcdhKeyExchange>.GetInstance().PublicKey;
 
             this._adminPublicKey = GetPlainHexString(this._publicKeyBytes);
 
@@ -1361,7 +1361,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(bool disposing)
         {
             this._isDisposed = true;
-            LazyHolder<AesKeyWrap>.GetInstance().ClearKeys();
+            LazyHolder<EcdhKeyExchange>.GetInstance().ClearKeys();
 
             if (this._displayTimer != null)
             {

@@ -65,7 +65,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             this._generatePublicKeyButtonHandler += (object s, EventArgs e) =>
             {
-                userGeneratedPublicKey = LazyHolder<AesKeyWrap>.GetInstance().PublicKey;     // This is the Public key
+                userGeneratedPublicKey = LazyHolder<EcdhKeyExchange>.GetInstance().PublicKey;     // This is the Public key
                 if (IsKeyMaster)    // This is the KeyMaster, store it in KeyMasterPublicKey
                 {
                     KeyMasterPublicKey = Hexit(userGeneratedPublicKey);
@@ -277,7 +277,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 RowCache cache = new RowCache();
                 Byte[] pubKeyDec = ParseHexBytes(pubKey);
-                Byte[] pubKeyDecrypted = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(pubKeyDec);
+                Byte[] pubKeyDecrypted = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(pubKeyDec);
                 AesCipher cipher = new AesCipher();
                 CipherContext2 context = new CipherContext2();
                 context.SetKey(pubKeyDecrypted);
@@ -406,7 +406,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 // Decrypt the data keys handed over by the KeyMaster.
                 Byte[] pubKeyDec       = ParseHexBytes(pubKey);
-                Byte[] pubKeyDecrypted = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(pubKeyDec);
+                Byte[] pubKeyDecrypted = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(pubKeyDec);
                 AesCipher cipher = new AesCipher();
                 CipherContext2 context = new CipherContext2();
                 context.SetKey(pubKeyDecrypted);
@@ -1011,7 +1011,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(Boolean disposing)
         {
             _stopSignal = true;
-            LazyHolder<AesKeyWrap>.GetInstance().ClearKeys();
+            LazyHolder<EcdhKeyExchange>.GetInstance().ClearKeys();
             if (Spinner != null)
             {
                 Spinner.Change(-1, -1);     // Stop the Timer

@@ -30,22 +30,22 @@ public class CryptoTests {
 
     [Fact]
     public void KeyHoldersDeriveTheSameKeyFromExchangedBlobs() {
-        AesKeyWrap local = new AesKeyWrap();
-        AesKeyWrap remote = new AesKeyWrap();
+        EcdhKeyExchange local = new EcdhKeyExchange();
+        EcdhKeyExchange remote = new EcdhKeyExchange();
         byte[] localBlob = local.PublicKey;
         byte[] remoteBlob = remote.PublicKey;
         Assert.Equal(72, localBlob.Length);
         Assert.Equal(new byte[] { 0x45, 0x43, 0x4B, 0x31, 0x20, 0, 0, 0 }, localBlob[0..8]);
-        byte[] localKey = local.Unwrap(remoteBlob);
+        byte[] localKey = local.DeriveSharedKey(remoteBlob);
         Assert.Equal(32, localKey.Length);
-        Assert.Equal(localKey, remote.Unwrap(localBlob));
+        Assert.Equal(localKey, remote.DeriveSharedKey(localBlob));
     }
 
     [Fact]
     public void KeyHolderRefusesPointOffTheCurve() {
-        byte[] blob = new AesKeyWrap().PublicKey;
+        byte[] blob = new EcdhKeyExchange().PublicKey;
         blob[71] ^= 1;
-        Assert.Null(new AesKeyWrap().Unwrap(blob));
+        Assert.Null(new EcdhKeyExchange().DeriveSharedKey(blob));
     }
 
     [Fact]

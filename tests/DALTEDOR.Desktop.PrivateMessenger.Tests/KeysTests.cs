@@ -32,8 +32,8 @@ public class KeysTests {
     [Fact]
     public void DistributedKeySetParsesBackForTheMember() {
         // Key master side as CryptoKeysDistribution builds the message (its hex writer has ToHexString's format).
-        AesKeyWrap keyMaster = new AesKeyWrap();
-        AesKeyWrap member = new AesKeyWrap();
+        EcdhKeyExchange keyMaster = new EcdhKeyExchange();
+        EcdhKeyExchange member = new EcdhKeyExchange();
         AesCipher cipher = new AesCipher();
         XmlMessageBuilder builder = new XmlMessageBuilder();
         byte[] groupKey = RandomNumberGenerator.GetBytes(32);
@@ -45,7 +45,7 @@ public class KeysTests {
         RandomNumberGenerator.Fill(group.GetIV());
         CipherContext2 network = new CipherContext2();
         RandomNumberGenerator.Fill(network.GetIV());
-        network.SetKey(keyMaster.Unwrap(member.PublicKey));
+        network.SetKey(keyMaster.DeriveSharedKey(member.PublicKey));
         XElement message = new XElement(E(844950817),
             new XElement(E(844950807), cipher.EncryptString(builder.ToHexString(keyMaster.PublicKey).Replace(" ", string.Empty), group)),
             new XElement(E(844950798), builder.ToHexString(group.GetIV())),
@@ -74,7 +74,7 @@ public class KeysTests {
         byte[] keyMasterKey = ParseHex(cipher.DecryptString(read(844950807), groupRead));
         Assert.Equal(keyMaster.PublicKey, keyMasterKey);
         CipherContext2 keyRead = new CipherContext2();
-        keyRead.SetKey(member.Unwrap(keyMasterKey));
+        keyRead.SetKey(member.DeriveSharedKey(keyMasterKey));
         keyRead.SetIV(ParseHex(read(844950883)));
         Assert.Equal(adminKey, cipher.DecryptString(read(844952937), keyRead));
         Assert.Equal(dataKey, cipher.DecryptString(read(844952926), keyRead));

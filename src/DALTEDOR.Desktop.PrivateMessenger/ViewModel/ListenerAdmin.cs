@@ -1163,7 +1163,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             exchangeContext.SetIV(ParseHexBytes(keys.GetExtraValue()));
             string wrappedKeyText = cipher.DecryptString(keys.KeyMasterPublicKey, exchangeContext);
             byte[] wrappedKey = ParseHexBytes(wrappedKeyText);
-            byte[] keyEncryptionKey = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(wrappedKey);
+            byte[] keyEncryptionKey = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(wrappedKey);
             CipherContext2 keyContext = new CipherContext2();
             keyContext.SetKey(keyEncryptionKey);
             keyContext.SetIV(ParseHexBytes(keys.KEKIV));
