@@ -2,8 +2,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
     /// <summary>
     /// Contents of a key-distribution message.
     /// </summary>
-    internal sealed class CryptoKeys2 {
-        private string _extraValue;
+    internal sealed class KeyDistributionMessage {
+        private string _adminIV;
 
         public string KeyMasterPublicKey { get; set; }
 
@@ -13,12 +13,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         public string DataKey { get; set; }
 
-        public string GetExtraValue() {
-            return _extraValue;
+        public string GetAdminIV() {
+            return _adminIV;
         }
 
-        public void SetExtraValue(string value) {
-            _extraValue = value;
+        public void SetAdminIV(string value) {
+            _adminIV = value;
         }
     }
 }

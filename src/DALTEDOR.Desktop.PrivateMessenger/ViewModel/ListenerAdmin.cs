@@ -1150,9 +1150,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         private void StoreExchangedKeys(XElement requestXml) {
             RowCache keyCache = new RowCache();
             AesCipher cipher = new AesCipher();
-            CryptoKeys2 keys = new CryptoKeys2();
+            KeyDistributionMessage keys = new KeyDistributionMessage();
             keys.KeyMasterPublicKey = (string)(from el in requestXml.Descendants(GetText(844950807)) select el).First();
-            keys.SetExtraValue((string)(from el in requestXml.Descendants(GetText(844950798)) select el).First());
+            keys.SetAdminIV((string)(from el in requestXml.Descendants(GetText(844950798)) select el).First());
             keys.KEKIV = (string)(from el in requestXml.Descendants(GetText(844950883)) select el).First();
             keys.AdminKey = (string)(from el in requestXml.Descendants(GetText(844952937)) select el).First();
             keys.DataKey = (string)(from el in requestXml.Descendants(GetText(844952926)) select el).First();
@@ -1160,7 +1160,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             string exchangeKey = cipher.DecryptString(keyCache.Find(GetText(844953238)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
             CipherContext2 exchangeContext = new CipherContext2();
             exchangeContext.SetKey(ParseHexBytes(exchangeKey));
-            exchangeContext.SetIV(ParseHexBytes(keys.GetExtraValue()));
+            exchangeContext.SetIV(ParseHexBytes(keys.GetAdminIV()));
             string wrappedKeyText = cipher.DecryptString(keys.KeyMasterPublicKey, exchangeContext);
             byte[] wrappedKey = ParseHexBytes(wrappedKeyText);
             byte[] keyEncryptionKey = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(wrappedKey);
