@@ -14,7 +14,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">암호화할 메시지</param>
     /// <returns>암화화된 메시지</returns>
-    public string EncryptString(string src, CipherContext2 _o_nonce)
+    public string EncryptString(string src, AesKeyAndIV _o_nonce)
     {
         string result = string.Empty;
         AesCryptoServiceProvider aesCrypto = null;
@@ -86,7 +86,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">암호화할 메시지</param>
     /// <returns>암화화된 메시지</returns>
-    public string EncryptBytes(byte[] src, CipherContext2 _o_nonce)
+    public string EncryptBytes(byte[] src, AesKeyAndIV _o_nonce)
     {
         string result = string.Empty;
         AesCryptoServiceProvider aesCrypto = null;
@@ -154,7 +154,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">복호화할 메시지</param>
     /// <returns>복호화된 메시지</returns>
-    public string DecryptString(string src, CipherContext2 _o_nonce)
+    public string DecryptString(string src, AesKeyAndIV _o_nonce)
     {
         string result = string.Empty;
         AesCryptoServiceProvider aesCrypto = null;
@@ -223,7 +223,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">복호화할 메시지</param>
     /// <returns>복호화된 메시지</returns>
-    public byte[] DecryptToBytes(string src, CipherContext2 _o_nonce)
+    public byte[] DecryptToBytes(string src, AesKeyAndIV _o_nonce)
     {
         AesCryptoServiceProvider aesCrypto = null;
 

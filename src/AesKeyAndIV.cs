@@ -1,13 +1,13 @@
 /// <summary>
 /// AES256 초기 벡터(16 bytes)와 키(32 bytes) 보관 클래스
 /// </summary>
-public sealed class CipherContext2
+public sealed class AesKeyAndIV
 {
     private byte[] m_IV = new byte[16];
 
     private byte[] m_Key = new byte[32];
 
-    public CipherContext2()
+    public AesKeyAndIV()
     {
     }
 

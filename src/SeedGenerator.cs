@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 /// </summary>
 internal sealed class SeedGenerator
 {
-    private CipherContext2 m_KeyMaterial;
+    private AesKeyAndIV m_KeyMaterial;
 
     public SeedGenerator()
     {
@@ -40,12 +40,12 @@ internal sealed class SeedGenerator
                 }
             }
         }
-        m_KeyMaterial = new CipherContext2();
+        m_KeyMaterial = new AesKeyAndIV();
         m_KeyMaterial.SetIV( material[0..16] );
         m_KeyMaterial.SetKey( material[16..48] );
     }
 
-    public CipherContext2 GetKeyMaterial()
+    public AesKeyAndIV GetKeyMaterial()
     {
         return m_KeyMaterial;
     }

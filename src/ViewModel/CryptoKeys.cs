@@ -30,7 +30,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 		private string adminKey;
 		private string dataKey;
 
-		private CipherContext2 DataKeyAndIV;
+		private AesKeyAndIV DataKeyAndIV;
 		private AesCipher cipher;
 
 
@@ -46,7 +46,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 			//get a reference to the main window
 			this.win = Application.Current.MainWindow;
 
-			this.DataKeyAndIV = new CipherContext2();
+			this.DataKeyAndIV = new AesKeyAndIV();
 			this.cipher = new AesCipher();
 		}
 

@@ -21,7 +21,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
     {
         #region Private Members
 
-        private CipherContext2 _securePackage;
+        private AesKeyAndIV _securePackage;
         private AesCipher _cryptography;
         private Timer _displayTimer;
         private Timer _errorTimer;
@@ -114,14 +114,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 AesCipher crypt = new AesCipher();
                 RowCache rowCache = new RowCache();
 
-                CipherContext2 sp;
+                AesKeyAndIV sp;
 
                 string storedAdminKeyString = this._rowCache.Find(EncryptedStrings.GetString(844953238));
                 string storedAdminIvString = this._rowCache.Find(EncryptedStrings.GetString(844953266));
 
                 string decAdminKeyString = crypt.DecryptString(storedAdminKeyString, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
 
-                sp = new CipherContext2();
+                sp = new AesKeyAndIV();
                 sp.SetKey(ParseHexBytes(decAdminKeyString));
 
                 // Select and notify all sending contacts
@@ -189,7 +189,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 foreach (KeyValuePair<string, SigningKeyInfo> c in this._contacts)
                 {
                     // Generate network IV
-                    CipherContext2 networkSP = new CipherContext2();
+                    AesKeyAndIV networkSP = new AesKeyAndIV();
                     RNGCryptoServiceProvider cspRNG = new RNGCryptoServiceProvider();
                     cspRNG.GetBytes(networkSP.GetIV());
                     string sentIv2 = GetHexString(networkSP.GetIV());
@@ -302,7 +302,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 new XmlMessageBuilder();
 
                 AesCipher crypt = new AesCipher();
-                CipherContext2 securePackage = new CipherContext2();
+                AesKeyAndIV securePackage = new AesKeyAndIV();
 
                 string decAdminKeyString = crypt.DecryptString(this._rowCache.Find(EncryptedStrings.GetString(844953238)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                 string decAdminIvString = crypt.DecryptString(this._rowCache.Find(EncryptedStrings.GetString(844953266)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
@@ -377,7 +377,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _isDisposed = false;
             _isInited = false;
 
-            this._securePackage = new CipherContext2();
+            this._securePackage = new AesKeyAndIV();
             this._cryptography = new AesCipher();
         }
 
@@ -1043,7 +1043,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             int attempts = settings.ReadIntOrOne();
             bool messagingNetwork = true;
 
-            CipherContext2 securePackage = new CipherContext2();
+            AesKeyAndIV securePackage = new AesKeyAndIV();
             AesCipher crypt = new AesCipher();
 
             string remoteHost = null;

@@ -279,7 +279,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 Byte[] pubKeyDec = ParseHexBytes(pubKey);
                 Byte[] pubKeyDecrypted = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(pubKeyDec);
                 AesCipher cipher = new AesCipher();
-                CipherContext2 context = new CipherContext2();
+                AesKeyAndIV context = new AesKeyAndIV();
                 context.SetKey(pubKeyDecrypted);
                 context.SetIV(keyMaterial.KEKIV);
                 // Encrypt the data keys for the user that owns the public key.
@@ -408,7 +408,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 Byte[] pubKeyDec       = ParseHexBytes(pubKey);
                 Byte[] pubKeyDecrypted = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(pubKeyDec);
                 AesCipher cipher = new AesCipher();
-                CipherContext2 context = new CipherContext2();
+                AesKeyAndIV context = new AesKeyAndIV();
                 context.SetKey(pubKeyDecrypted);
                 context.SetIV(ParseHexBytes(mstrKEKIV));
                 String k1Str = cipher.DecryptString(DataKey1, context);

@@ -11,15 +11,15 @@ using Xunit;
 using static TestHelpers;
 
 public class ChatTests {
-    private static CipherContext2 NewContext(byte[] key) {
-        CipherContext2 context = new CipherContext2();
+    private static AesKeyAndIV NewContext(byte[] key) {
+        AesKeyAndIV context = new AesKeyAndIV();
         context.SetKey(key);
         RandomNumberGenerator.Fill(context.GetIV());
         return context;
     }
 
     // Builds, encrypts and frames a chat message as the senders' SentText setters do.
-    private static string BuildRequest(string text, CipherContext2 sender, int noteId, int statusCodeId) {
+    private static string BuildRequest(string text, AesKeyAndIV sender, int noteId, int statusCodeId) {
         XmlMessageBuilder builder = new XmlMessageBuilder();
         CallRecord record = new CallRecord();
         record.SetKind(Guid.NewGuid().ToString());
@@ -37,7 +37,7 @@ public class ChatTests {
     [Fact]
     public void QuickChatMessageReadsBackOnlyUnderTheSessionKey() {
         const string text = "Meet at noon";
-        CipherContext2 sender = NewContext(RandomNumberGenerator.GetBytes(32));
+        AesKeyAndIV sender = NewContext(RandomNumberGenerator.GetBytes(32));
         AesCipher cipher = new AesCipher();
         string received = BuildRequest(text, sender, 844902085, 844905695);
 
@@ -49,7 +49,7 @@ public class ChatTests {
         CallRecord acceptant;
         Assert.True(new XmlRecordConverter().TryParseXmlRecord(message, out acceptant));
         Assert.Equal("alice", acceptant.APartyNickName);
-        CipherContext2 reader = new CipherContext2();
+        AesKeyAndIV reader = new AesKeyAndIV();
         reader.SetKey(sender.GetKey());
         reader.SetIV(ParseHex((string)message.Descendants(E(844943176)).First()));
         string payload = (string)message.Descendants(E(844943133)).First();
@@ -76,7 +76,7 @@ public class ChatTests {
         // GroupChat as DispatchLoggingOutput reads and decrypts it.
         string payload = (string)message.Descendants(E(844943133)).First();
         Assert.Equal("alice", (string)message.Descendants(E(844943107)).First());
-        CipherContext2 reader = new CipherContext2();
+        AesKeyAndIV reader = new AesKeyAndIV();
         reader.SetIV(ParseHex((string)message.Descendants(E(844943176)).First()));
         reader.SetKey(dataKey);
         Assert.Equal(text, cipher.DecryptString(payload, reader));

@@ -2,8 +2,8 @@ using System.Security.Cryptography;
 using Xunit;
 
 public class CryptoTests {
-    private static CipherContext2 MakeSessionKey() {
-        CipherContext2 context = new CipherContext2();
+    private static AesKeyAndIV MakeSessionKey() {
+        AesKeyAndIV context = new AesKeyAndIV();
         RandomNumberGenerator.Fill(context.GetIV());
         context.SetKey(SHA256.HashData(RandomNumberGenerator.GetBytes(512)));
         return context;
@@ -12,7 +12,7 @@ public class CryptoTests {
     [Fact]
     public void AesCipherRoundTripsUnderSessionKey() {
         AesCipher cipher = new AesCipher();
-        CipherContext2 context = MakeSessionKey();
+        AesKeyAndIV context = MakeSessionKey();
         string encrypted = cipher.EncryptString("Grüße, 안녕하세요 <msg/>", context);
         Assert.NotEqual(string.Empty, encrypted);
         Assert.Equal("Grüße, 안녕하세요 <msg/>", cipher.DecryptString(encrypted, context));
@@ -21,9 +21,9 @@ public class CryptoTests {
     [Fact]
     public void AesCipherWithWrongKeyDoesNotRecoverText() {
         AesCipher cipher = new AesCipher();
-        CipherContext2 context = MakeSessionKey();
+        AesKeyAndIV context = MakeSessionKey();
         string encrypted = cipher.EncryptString("secret text", context);
-        CipherContext2 other = MakeSessionKey();
+        AesKeyAndIV other = MakeSessionKey();
         other.SetIV(context.GetIV());
         Assert.NotEqual("secret text", cipher.DecryptString(encrypted, other));
     }
@@ -61,7 +61,7 @@ public class CryptoTests {
     [Fact]
     public void AesCipherDecryptsToThePlainBytes() {
         AesCipher cipher = new AesCipher();
-        CipherContext2 context = MakeSessionKey();
+        AesKeyAndIV context = MakeSessionKey();
         byte[] plain = RandomNumberGenerator.GetBytes(37);
         Assert.Equal(plain, cipher.DecryptToBytes(cipher.EncryptBytes(plain, context), context));
     }

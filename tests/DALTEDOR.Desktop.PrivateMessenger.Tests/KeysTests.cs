@@ -10,7 +10,7 @@ public class KeysTests {
     public void KeySetStoredUnderSeedKeyReadsBackThroughRowCache() {
         // As CryptoKeys stores a validated key set, and as the other modules read it back.
         AesCipher cipher = new AesCipher();
-        CipherContext2 seed = LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial();
+        AesKeyAndIV seed = LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial();
         int[] slots = { 844953164, 844953266, 844953249, 844953238 };
         string[] values = { Convert.ToHexString(RandomNumberGenerator.GetBytes(16)), Convert.ToHexString(RandomNumberGenerator.GetBytes(16)),
                             Convert.ToHexString(RandomNumberGenerator.GetBytes(32)), Convert.ToHexString(RandomNumberGenerator.GetBytes(32)) };
@@ -40,10 +40,10 @@ public class KeysTests {
         string adminKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         string dataKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 
-        CipherContext2 group = new CipherContext2();
+        AesKeyAndIV group = new AesKeyAndIV();
         group.SetKey(groupKey);
         RandomNumberGenerator.Fill(group.GetIV());
-        CipherContext2 network = new CipherContext2();
+        AesKeyAndIV network = new AesKeyAndIV();
         RandomNumberGenerator.Fill(network.GetIV());
         network.SetKey(keyMaster.DeriveSharedKey(member.PublicKey));
         XElement message = new XElement(E(844950817),
@@ -68,12 +68,12 @@ public class KeysTests {
         // Member side as the listener reads it.
         Func<int, string> read = id => (string)received.Descendants(E(id)).First();
         Assert.Equal(E(844942367), read(844943189));
-        CipherContext2 groupRead = new CipherContext2();
+        AesKeyAndIV groupRead = new AesKeyAndIV();
         groupRead.SetKey(groupKey);
         groupRead.SetIV(ParseHex(read(844950798)));
         byte[] keyMasterKey = ParseHex(cipher.DecryptString(read(844950807), groupRead));
         Assert.Equal(keyMaster.PublicKey, keyMasterKey);
-        CipherContext2 keyRead = new CipherContext2();
+        AesKeyAndIV keyRead = new AesKeyAndIV();
         keyRead.SetKey(member.DeriveSharedKey(keyMasterKey));
         keyRead.SetIV(ParseHex(read(844950883)));
         Assert.Equal(adminKey, cipher.DecryptString(read(844952937), keyRead));

@@ -187,7 +187,7 @@ public class StorageTests : IDisposable {
     public void MemberNotifiedOnItsLocalAddressWhenItsPublicAddressIsClosed() {
         // The member as the resolver stores it: addresses encrypted under the resolver's key, the IV in hex.
         byte[] key = new byte[32];
-        CipherContext2 context = new CipherContext2();
+        AesKeyAndIV context = new AesKeyAndIV();
         context.SetKey(key);
         context.SetIV(new byte[16]);
         TcpListener closed = new TcpListener(IPAddress.Loopback, 0);

@@ -497,7 +497,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _queue.Enqueue(GetText(844893355));
             Socket socket;
             AesCipher cipher = new AesCipher();
-            CipherContext2 context = new CipherContext2();
+            AesKeyAndIV context = new AesKeyAndIV();
             string dataKey = cipher.DecryptString(_settings.Find(GetText(844953238)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
             string dataIv = cipher.DecryptString(_settings.Find(GetText(844953266)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
             if (string.IsNullOrEmpty(dataKey) || string.IsNullOrEmpty(dataIv)) {
@@ -1158,13 +1158,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             keys.DataKey = (string)(from el in requestXml.Descendants(GetText(844952926)) select el).First();
 
             string exchangeKey = cipher.DecryptString(keyCache.Find(GetText(844953238)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
-            CipherContext2 exchangeContext = new CipherContext2();
+            AesKeyAndIV exchangeContext = new AesKeyAndIV();
             exchangeContext.SetKey(ParseHexBytes(exchangeKey));
             exchangeContext.SetIV(ParseHexBytes(keys.GetAdminIV()));
             string wrappedKeyText = cipher.DecryptString(keys.KeyMasterPublicKey, exchangeContext);
             byte[] wrappedKey = ParseHexBytes(wrappedKeyText);
             byte[] keyEncryptionKey = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(wrappedKey);
-            CipherContext2 keyContext = new CipherContext2();
+            AesKeyAndIV keyContext = new AesKeyAndIV();
             keyContext.SetKey(keyEncryptionKey);
             keyContext.SetIV(ParseHexBytes(keys.KEKIV));
             string dataKey = cipher.DecryptString(keys.DataKey, keyContext);
@@ -1267,7 +1267,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         private void RegisterWithServer() {
             AesCipher cipher = new AesCipher();
-            CipherContext2 context = new CipherContext2();
+            AesKeyAndIV context = new AesKeyAndIV();
             RowCache keyCache = new RowCache();
             XmlMessageBuilder builder = new XmlMessageBuilder();
             string encryptedServerKey = keyCache.Find(GetText(844953249));
@@ -1482,7 +1482,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                                         SubscriberDatabase database = new SubscriberDatabase();
                                         database.CountSubscribers();
                                         AesCipher cipher = new AesCipher();
-                                        CipherContext2 context = new CipherContext2();
+                                        AesKeyAndIV context = new AesKeyAndIV();
                                         context.SetKey(_serverKey);
                                         foreach (OctetTuple<string, string, string, string, string, string, string, string> subscriber in subscribers) {
                                             context.SetIV(ParseHexBytes(subscriber.GetItem7()));
@@ -1609,7 +1609,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         private void RenewRegistration() {
             AesCipher cipher = new AesCipher();
-            CipherContext2 context = new CipherContext2();
+            AesKeyAndIV context = new AesKeyAndIV();
             RowCache keyCache = new RowCache();
             XmlMessageBuilder builder = new XmlMessageBuilder();
             if (!_pingHasWorked[GetText(SessionSeededFlagId)]) {

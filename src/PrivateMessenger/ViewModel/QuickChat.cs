@@ -41,7 +41,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private Timer _displayTimer;
 
-        private CipherContext2 _gSecData;
+        private AesKeyAndIV _gSecData;
 
         private int _listeningPortNumber, _maxPreStartupValidateRetryCount, _maxConnectionRetryCount;
 
@@ -904,7 +904,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _propertyWatcher = new PropertyChangeWatcher<QuickChat>(this);
 
-                _gSecData = new CipherContext2();
+                _gSecData = new AesKeyAndIV();
 
                 var _rowCache = new RowCache();
                 _cachedMode = _rowCache.GetMode();

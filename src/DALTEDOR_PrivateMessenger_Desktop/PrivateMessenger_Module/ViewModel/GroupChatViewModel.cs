@@ -35,7 +35,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         private RowCache mRowCache;
         private FlowDocument mRxDocument;
         private Window mainWindow;
-        private CipherContext2 mCryptoData;
+        private AesKeyAndIV mCryptoData;
         private byte[] mPublicKeyBytes;
         private byte[] mReceiveBuffer;
         private CallRecord mMsg;
@@ -386,7 +386,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             // Refresh Button Handler
             _refreshButtonHandler += RefreshContacts;
             mRowCache = new RowCache();
-            mCryptoData = new CipherContext2();
+            mCryptoData = new AesKeyAndIV();
             mReceiveBuffer = new byte[10240];
             CacheReader reader = new CacheReader();
             reader.Load();
@@ -586,7 +586,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     string senderName = (string)message.Descendants(EncryptedStrings.GetString(844943107)).First();
                     SelectedContactName = senderName;
                     string saltHex = (string)message.Descendants(EncryptedStrings.GetString(844943176)).First();
-                    CipherContext2 cipher = new CipherContext2();
+                    AesKeyAndIV cipher = new AesKeyAndIV();
                     cipher.SetIV(ParseHexBytes(saltHex));
                     cipher.SetKey(mCryptoData.GetKey());
                     if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)
@@ -755,7 +755,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             SettingsStore settings = new SettingsStore();
             int ncon_attempts = settings.ReadIntOrOne();
             bool processObj_conditions = true;
-            CipherContext2 cipher = new CipherContext2();
+            AesKeyAndIV cipher = new AesKeyAndIV();
             AesCipher msgCrypto = new AesCipher();
             string _lhost = null;
             string _lport = null;
@@ -1118,7 +1118,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         string cipherText = (string)message.Descendants(EncryptedStrings.GetString(844943133)).First();
                         string saltHex = (string)message.Descendants(EncryptedStrings.GetString(844943176)).First();
                         string senderName = (string)message.Descendants(EncryptedStrings.GetString(844943107)).First();
-                        CipherContext2 cipher = new CipherContext2();
+                        AesKeyAndIV cipher = new AesKeyAndIV();
                         cipher.SetIV(ParseHexBytes(saltHex));
                         cipher.SetKey(mCryptoData.GetKey());
                         if (cipher.GetIV() == null || cipher.GetIV().Count() != 16 || cipher.GetKey() == null || cipher.GetKey().Count() != 32)

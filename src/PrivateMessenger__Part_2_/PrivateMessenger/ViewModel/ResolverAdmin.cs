@@ -1323,7 +1323,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             bool hasPublicAddress = false;
             string publicAddress = string.Empty;
             string publicPort = string.Empty;
-            CipherContext2 cipherContext = new CipherContext2();
+            AesKeyAndIV cipherContext = new AesKeyAndIV();
             AesCipher cipher = new AesCipher();
             SubscriberDatabase subscriberDatabase = new SubscriberDatabase();
             UserProfile subscriber = subscriberDatabase.FindSubscriber(callRecord.BPartyNickName);
