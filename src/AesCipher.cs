@@ -14,7 +14,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">암호화할 메시지</param>
     /// <returns>암화화된 메시지</returns>
-    public string EncryptString(string src, AesKeyAndIV _o_nonce)
+    public string EncryptString(string src, AesKeyAndIV keyAndIV)
     {
         string result = string.Empty;
         AesCryptoServiceProvider aesCrypto = null;
@@ -30,8 +30,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.GetIV();
-            aesCrypto.Key = _o_nonce.GetKey();
+            aesCrypto.IV = keyAndIV.GetIV();
+            aesCrypto.Key = keyAndIV.GetKey();
 
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
 
@@ -86,7 +86,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">암호화할 메시지</param>
     /// <returns>암화화된 메시지</returns>
-    public string EncryptBytes(byte[] src, AesKeyAndIV _o_nonce)
+    public string EncryptBytes(byte[] src, AesKeyAndIV keyAndIV)
     {
         string result = string.Empty;
         AesCryptoServiceProvider aesCrypto = null;
@@ -102,8 +102,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.GetIV();
-            aesCrypto.Key = _o_nonce.GetKey();
+            aesCrypto.IV = keyAndIV.GetIV();
+            aesCrypto.Key = keyAndIV.GetKey();
 
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
 
@@ -154,7 +154,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">복호화할 메시지</param>
     /// <returns>복호화된 메시지</returns>
-    public string DecryptString(string src, AesKeyAndIV _o_nonce)
+    public string DecryptString(string src, AesKeyAndIV keyAndIV)
     {
         string result = string.Empty;
         AesCryptoServiceProvider aesCrypto = null;
@@ -171,8 +171,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.GetIV();
-            aesCrypto.Key = _o_nonce.GetKey();
+            aesCrypto.IV = keyAndIV.GetIV();
+            aesCrypto.Key = keyAndIV.GetKey();
 
             // Padding 설정 ISO10126
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
@@ -223,7 +223,7 @@ public sealed class AesCipher
     /// </summary>
     /// <param name="src">복호화할 메시지</param>
     /// <returns>복호화된 메시지</returns>
-    public byte[] DecryptToBytes(string src, AesKeyAndIV _o_nonce)
+    public byte[] DecryptToBytes(string src, AesKeyAndIV keyAndIV)
     {
         AesCryptoServiceProvider aesCrypto = null;
 
@@ -241,8 +241,8 @@ public sealed class AesCipher
             aesCrypto.KeySize = 256;       // 256bits 키 길이 => AES 256
 
             // 초기 벡터 설정과 키 설정
-            aesCrypto.IV = _o_nonce.GetIV();
-            aesCrypto.Key = _o_nonce.GetKey();
+            aesCrypto.IV = keyAndIV.GetIV();
+            aesCrypto.Key = keyAndIV.GetKey();
 
             // Padding 설정 ISO10126
             aesCrypto.Padding = System.Security.Cryptography.PaddingMode.ISO10126;
