@@ -228,7 +228,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844951579 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseAdminIv = v;
 				else
 				{
@@ -250,7 +250,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844951803 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseDataIv = v;
 				else
 				{
@@ -272,7 +272,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844951918 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseAdminKey = v;
 				else
 				{
@@ -294,7 +294,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844952048 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseDataKey = v;
 				else
 				{

@@ -108,7 +108,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(keyStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(keyStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = String.Format(EncryptedStrings.GetString(844896976), displayStr);
                             bFlg        = false;
@@ -184,7 +184,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(keyStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(keyStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = String.Format(EncryptedStrings.GetString(844896976), displayStr);
                             bFlg = false;
@@ -220,7 +220,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k1StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k1StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896340);
                             bFlg = false;
@@ -248,7 +248,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k2StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k2StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896501);
                             bFlg = false;
@@ -352,7 +352,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(keyStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(keyStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = String.Format(EncryptedStrings.GetString(844896976), keyLbl);
                             bFlg = false;
@@ -387,7 +387,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(ivStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(ivStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844897179);
                             bFlg = false;
@@ -430,7 +430,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k1StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k1StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896340);
                             bFlg        = false;
@@ -459,7 +459,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k2StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k2StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896501);
                             bFlg = false;
