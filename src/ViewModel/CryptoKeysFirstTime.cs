@@ -982,7 +982,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             try
             {
-                spinner.Change(-1, -1);     // Stop the Timer
+                spinner.Change(Timeout.Infinite, Timeout.Infinite);     // Stop the Timer
 
                 for (String msg = String.Empty; msgQueue.TryDequeue(out msg); msg = String.Empty)
                 {
@@ -1014,7 +1014,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             LazyHolder<EcdhKeyExchange>.GetInstance().ClearKeys();
             if (Spinner != null)
             {
-                Spinner.Change(-1, -1);     // Stop the Timer
+                Spinner.Change(Timeout.Infinite, Timeout.Infinite);     // Stop the Timer
                 Spinner.Dispose();
                 Spinner = null;
             }
