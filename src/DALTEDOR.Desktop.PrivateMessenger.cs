@@ -1127,7 +1127,7 @@ public sealed class CacheRepository
 
 internal sealed class FieldElement : System.ICloneable
 {
-    public ModularCurveCounter Field;
+    public EllipticCurve Field;
 
     public BigPolynomial LowerPart;
 
@@ -1144,7 +1144,7 @@ internal sealed class FieldElement : System.ICloneable
         UpperPart = (BigPolynomial) other.UpperPart.Clone();
     }
 
-    public FieldElement( ModularCurveCounter field )
+    public FieldElement( EllipticCurve field )
     {
         LowerPart = new BigPolynomial( (BinaryFieldElement) field );
         UpperPart = new BigPolynomial( (BinaryFieldElement) field );
@@ -1153,7 +1153,7 @@ internal sealed class FieldElement : System.ICloneable
 
     public static FieldElement operator *( BigNumber scalar, FieldElement point )
     {
-        return ModularCurveCounter.MultiplyPoint( point, scalar );
+        return EllipticCurve.MultiplyPoint( point, scalar );
     }
 
     public static FieldElement operator +( FieldElement left, FieldElement right )

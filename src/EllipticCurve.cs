@@ -2,7 +2,7 @@ using System;
 
 // Elliptic curve over a binary field
 
-internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
+internal class EllipticCurve: BinaryFieldElement, ICloneable {
    // Members
 
    // A point on the curve
@@ -15,7 +15,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
    // Constructors
 
    // Deep copy constructor
-   protected ModularCurveCounter(ModularCurveCounter s):base(s) {
+   protected EllipticCurve(EllipticCurve s):base(s) {
       if (s.CurrentPoint != null) {
          CurrentPoint = (FieldElement)s.CurrentPoint.Clone();
       }
@@ -23,7 +23,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
       curveConstant = (BigPolynomial)s.curveConstant.Clone();
    }
 
-   public ModularCurveCounter(CloneableEngine s):base(s) {
+   public EllipticCurve(CloneableEngine s):base(s) {
       BigNumber alphaE;
 
       curveConstant.ring = this;
@@ -309,6 +309,6 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
    }
 
     public object Clone() {
-        return (new ModularCurveCounter(this));
+        return (new EllipticCurve(this));
     }
 }

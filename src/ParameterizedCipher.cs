@@ -5,10 +5,10 @@ using System.Security.Cryptography;
 
 internal sealed class ParameterizedCipher {
    // The curve with its base point and group order
-   private ModularCurveCounter curve;
+   private EllipticCurve curve;
 
    public ParameterizedCipher(int variant) {
-      curve = new ModularCurveCounter(new CloneableEngine(ParameterSet.Curves[variant]));
+      curve = new EllipticCurve(new CloneableEngine(ParameterSet.Curves[variant]));
    }
 
    // Random private scalar in [2, order-2]
@@ -23,7 +23,7 @@ internal sealed class ParameterizedCipher {
 
    // Public key of a private scalar
    public BigNumber ComputeCommitment(BigNumber privateKey) {
-      return ModularCurveCounter.EncodePoint(privateKey * curve.CurrentPoint);
+      return EllipticCurve.EncodePoint(privateKey * curve.CurrentPoint);
    }
 
    // ECDSA-style check: r = signature.Encoder, s = signature.Decoder
@@ -36,12 +36,12 @@ internal sealed class ParameterizedCipher {
       BigNumber u1 = hash(message, order) * inverse % order;
       BigNumber u2 = signature.Encoder * inverse % order;
       FieldElement point = u1 * curve.CurrentPoint + u2 * curve.DecodePoint(publicKey);
-      return ModularCurveCounter.ExtractCoordinate(point) % order == signature.Encoder;
+      return EllipticCurve.ExtractCoordinate(point) % order == signature.Encoder;
    }
 
    // Short Schnorr-style check: r = signature.Encoder, s = signature.Decoder
    public bool VerifySignature(BigNumber message, EnginePair signature, BigNumber publicKey, Func<BigNumber, BigNumber, BigNumber> hash, uint hashBits) {
       FieldElement point = signature.Decoder * curve.CurrentPoint - signature.Encoder * curve.DecodePoint(publicKey);
-      return hash(message + ModularCurveCounter.ExtractCoordinate(point), BigNumber.PowerOfTwo(hashBits) - (BigNumber)1u) == signature.Encoder;
+      return hash(message + EllipticCurve.ExtractCoordinate(point), BigNumber.PowerOfTwo(hashBits) - (BigNumber)1u) == signature.Encoder;
    }
 }

@@ -51,7 +51,7 @@ public class CryptoTests {
     [Fact]
     public void CurveOrderTimesBasePointIsInfinity() {
         // LicenseRequest.SetUnitName: the licence templates verify on ECC_256 only
-        ModularCurveCounter curve = new ModularCurveCounter(new CloneableEngine(ParameterSet.Curves[(int)WordConverter.CipherVariant.ECC_256]));
+        EllipticCurve curve = new EllipticCurve(new CloneableEngine(ParameterSet.Curves[(int)WordConverter.CipherVariant.ECC_256]));
         Assert.Equal(79u, curve.GroupOrder.GetBitLength());
         Assert.NotEqual(0u, curve.CurrentPoint.LowerPart.coefficients[0] + curve.CurrentPoint.UpperPart.coefficients[0]);
         FieldElement product = curve.GroupOrder * curve.CurrentPoint;
