@@ -1,13 +1,13 @@
 using System;
 
 internal sealed class BigPolynomial : ICloneable {
-   public BinaryFieldElement ring;
+   public ExtensionField ring;
 
    public uint[] coefficients = new uint[3*128+2];
 
    // Deep copy constructor
    protected BigPolynomial(BigPolynomial s) {
-      ring = (BinaryFieldElement)s.ring.Clone();
+      ring = (ExtensionField)s.ring.Clone();
       coefficients = (uint[])s.coefficients.Clone();
    }
 
@@ -17,7 +17,7 @@ internal sealed class BigPolynomial : ICloneable {
    }
 
    // Template constructor
-   public BigPolynomial(BinaryFieldElement s) {
+   public BigPolynomial(ExtensionField s) {
       ring = s;
       coefficients[0] = 0;
    }
@@ -34,12 +34,12 @@ internal sealed class BigPolynomial : ICloneable {
 
    // Comparison
    public static bool operator !=(BigPolynomial s, BigPolynomial a) {
-      return !(BinaryFieldElement.IsEqualPolynomial(s.coefficients,a.coefficients));
+      return !(ExtensionField.IsEqualPolynomial(s.coefficients,a.coefficients));
    }
 
    // Comparison
    public static bool operator ==(BigPolynomial s, BigPolynomial a) {
-      return BinaryFieldElement.IsEqualPolynomial(s.coefficients,a.coefficients);
+      return ExtensionField.IsEqualPolynomial(s.coefficients,a.coefficients);
    }
 
    // Comparison

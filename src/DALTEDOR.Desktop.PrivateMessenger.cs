@@ -1146,8 +1146,8 @@ internal sealed class FieldElement : System.ICloneable
 
     public FieldElement( EllipticCurve field )
     {
-        LowerPart = new BigPolynomial( (BinaryFieldElement) field );
-        UpperPart = new BigPolynomial( (BinaryFieldElement) field );
+        LowerPart = new BigPolynomial( (ExtensionField) field );
+        UpperPart = new BigPolynomial( (ExtensionField) field );
         Field = field;
     }
 

@@ -2,7 +2,7 @@ using System;
 
 // Elliptic curve over a binary field
 
-internal class EllipticCurve: BinaryFieldElement, ICloneable {
+internal class EllipticCurve: ExtensionField, ICloneable {
    // Members
 
    // A point on the curve
@@ -138,7 +138,7 @@ internal class EllipticCurve: BinaryFieldElement, ICloneable {
 
       if (rr[0] == 0) {
          // x-coordinates are equal
-         if (BinaryFieldElement.IsEqualPolynomial(s.UpperPart.coefficients,a.UpperPart.coefficients)) {
+         if (ExtensionField.IsEqualPolynomial(s.UpperPart.coefficients,a.UpperPart.coefficients)) {
             rr = Invert(s.LowerPart.coefficients);
             beta = MultiplyPolynomials(rr,s.UpperPart.coefficients);
             ReduceModulus(beta);
@@ -188,7 +188,7 @@ internal class EllipticCurve: BinaryFieldElement, ICloneable {
    public FieldElement AddNegatedPoint(FieldElement s, FieldElement a) {
       FieldElement b = new FieldElement(this);
 
-      BinaryFieldElement.CopyPolynomial(a.LowerPart.coefficients,b.LowerPart.coefficients);
+      ExtensionField.CopyPolynomial(a.LowerPart.coefficients,b.LowerPart.coefficients);
       b.UpperPart.coefficients = AddPolynomials(a.LowerPart.coefficients,a.UpperPart.coefficients);
       return AddPoints(s,b);
    }

@@ -1,6 +1,6 @@
 using System;
 
-internal class BinaryFieldElement : GaloisFieldTables, ICloneable
+internal class ExtensionField : GaloisFieldTables, ICloneable
 {
     public uint Bits;
     public uint Rank;
@@ -9,7 +9,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
     private uint[] rootFactor = new uint[386];
     private uint[] traceVector = new uint[386];
 
-    protected BinaryFieldElement(BinaryFieldElement other)
+    protected ExtensionField(ExtensionField other)
         : base(other)
     {
         Bits = other.Bits;
@@ -20,7 +20,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
         traceVector = (uint[])other.traceVector.Clone();
     }
 
-    public BinaryFieldElement(CloneableEngine engine)
+    public ExtensionField(CloneableEngine engine)
         : base(engine.modulus, engine.multiplier)
     {
         Bits = engine.modulus * engine.order;
@@ -455,6 +455,6 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
 
     public object Clone()
     {
-        return new BinaryFieldElement(this);
+        return new ExtensionField(this);
     }
 }
