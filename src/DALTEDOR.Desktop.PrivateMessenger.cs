@@ -565,13 +565,13 @@ internal sealed class CloneableEngine : ParameterSet, System.ICloneable
 
     public CloneableEngine( ParameterSet parameters )
     {
-        modulus = parameters.modulus;
-        order = parameters.order;
-        generatorCount = parameters.generatorCount;
-        multiplier = parameters.multiplier;
-        bitLength = parameters.bitLength;
-        rounds = parameters.rounds;
-        flags = parameters.flags;
+        smallFieldDegree = parameters.smallFieldDegree;
+        extensionDegree = parameters.extensionDegree;
+        trinomialExponent = parameters.trinomialExponent;
+        smallFieldPolynomial = parameters.smallFieldPolynomial;
+        curveConstant = parameters.curveConstant;
+        pointCountOffset = parameters.pointCountOffset;
+        extraCofactor = parameters.extraCofactor;
         Backup = (BigNumber) 0u;
         Scratch = (BigNumber) 0u;
         Working = (BigNumber) 0u;

@@ -28,14 +28,14 @@ internal class EllipticCurve: ExtensionField, ICloneable {
 
       curveConstant.ring = this;
       curveConstant.coefficients[0] = 1;
-      curveConstant.coefficients[1] = s.bitLength;
+      curveConstant.coefficients[1] = s.curveConstant;
 
       uint psiE;
       BigNumber p;
-      uint traceBound = 1u<<((int)((s.modulus+1u)/2u));
+      uint traceBound = 1u<<((int)((s.smallFieldDegree+1u)/2u));
       uint kappaE = Size-2u*traceBound;
-      psiE = kappaE + 2u*s.rounds;
-      p = (BigNumber)(psiE*s.flags);
+      psiE = kappaE + 2u*s.pointCountOffset;
+      p = (BigNumber)(psiE*s.extraCofactor);
 
       GroupOrder = s.Backup;
       if (GroupOrder == (BigNumber)0u) {

@@ -21,11 +21,11 @@ internal class ExtensionField : GaloisFieldTables, ICloneable
     }
 
     public ExtensionField(CloneableEngine engine)
-        : base(engine.modulus, engine.multiplier)
+        : base(engine.smallFieldDegree, engine.smallFieldPolynomial)
     {
-        Bits = engine.modulus * engine.order;
-        Rank = engine.order;
-        Offset = engine.generatorCount;
+        Bits = engine.smallFieldDegree * engine.extensionDegree;
+        Rank = engine.extensionDegree;
+        Offset = engine.trinomialExponent;
         counter = 0;
         if (engine.Working == 0)
         {

@@ -1,20 +1,20 @@
-// Parameters of a curve y^2 + xy = x^3 + b over GF((2^modulus)^order)
+// Parameters of a curve y^2 + xy = x^3 + b over GF((2^smallFieldDegree)^extensionDegree)
 
 internal class ParameterSet {
-   // Degree of the small field GF(2^modulus)
-   public uint modulus;
+   // Degree of the small field GF(2^smallFieldDegree)
+   public uint smallFieldDegree;
    // Extension degree of the field
-   public uint order;
+   public uint extensionDegree;
    // Middle exponent of the reduction trinomial
-   public uint generatorCount;
+   public uint trinomialExponent;
    // Reduction polynomial of the small field, without its top bit
-   public uint multiplier;
+   public uint smallFieldPolynomial;
    // Constant b of the curve equation
-   public uint bitLength;
+   public uint curveConstant;
    // Selects the point count over the small field
-   public uint rounds;
+   public uint pointCountOffset;
    // Extra cofactor
-   public uint flags;
+   public uint extraCofactor;
 
    // The curves, indexed by (int)WordConverter.CipherVariant
    public static readonly ParameterSet[] Curves = new ParameterSet[] {
@@ -34,22 +34,22 @@ internal class ParameterSet {
    }
 
    public ParameterSet(ParameterSet other) {
-      modulus = other.modulus;
-      order = other.order;
-      generatorCount = other.generatorCount;
-      multiplier = other.multiplier;
-      bitLength = other.bitLength;
-      rounds = other.rounds;
-      flags = other.flags;
+      smallFieldDegree = other.smallFieldDegree;
+      extensionDegree = other.extensionDegree;
+      trinomialExponent = other.trinomialExponent;
+      smallFieldPolynomial = other.smallFieldPolynomial;
+      curveConstant = other.curveConstant;
+      pointCountOffset = other.pointCountOffset;
+      extraCofactor = other.extraCofactor;
    }
 
-   private ParameterSet(uint modulus, uint order, uint generatorCount, uint multiplier, uint bitLength, uint rounds, uint flags) {
-      this.modulus = modulus;
-      this.order = order;
-      this.generatorCount = generatorCount;
-      this.multiplier = multiplier;
-      this.bitLength = bitLength;
-      this.rounds = rounds;
-      this.flags = flags;
+   private ParameterSet(uint smallFieldDegree, uint extensionDegree, uint trinomialExponent, uint smallFieldPolynomial, uint curveConstant, uint pointCountOffset, uint extraCofactor) {
+      this.smallFieldDegree = smallFieldDegree;
+      this.extensionDegree = extensionDegree;
+      this.trinomialExponent = trinomialExponent;
+      this.smallFieldPolynomial = smallFieldPolynomial;
+      this.curveConstant = curveConstant;
+      this.pointCountOffset = pointCountOffset;
+      this.extraCofactor = extraCofactor;
    }
 }
