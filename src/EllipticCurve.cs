@@ -6,7 +6,7 @@ internal class EllipticCurve: ExtensionField, ICloneable {
    // Members
 
    // A point on the curve
-   public FieldElement CurrentPoint;
+   public FieldElement BasePoint;
    // The order computed for the curve
    public BigNumber GroupOrder;
    // The constant term of the curve equation
@@ -16,8 +16,8 @@ internal class EllipticCurve: ExtensionField, ICloneable {
 
    // Deep copy constructor
    protected EllipticCurve(EllipticCurve s):base(s) {
-      if (s.CurrentPoint != null) {
-         CurrentPoint = (FieldElement)s.CurrentPoint.Clone();
+      if (s.BasePoint != null) {
+         BasePoint = (FieldElement)s.BasePoint.Clone();
       }
       GroupOrder = (BigNumber)s.GroupOrder.Clone();
       curveConstant = (BigPolynomial)s.curveConstant.Clone();
@@ -48,15 +48,15 @@ internal class EllipticCurve: ExtensionField, ICloneable {
       if (s.Scratch == (BigNumber)0u) {
          counter = 0;
          for (;;) {
-            CurrentPoint = p*GeneratePoint();
-            if (CurrentPoint.LowerPart.coefficients[0]+CurrentPoint.UpperPart.coefficients[0] != 0) {
+            BasePoint = p*GeneratePoint();
+            if (BasePoint.LowerPart.coefficients[0]+BasePoint.UpperPart.coefficients[0] != 0) {
                break;
             }
          }
 
-         s.Scratch = EncodePoint(CurrentPoint);
+         s.Scratch = EncodePoint(BasePoint);
       } else {
-         CurrentPoint = DecodePoint(s.Scratch);
+         BasePoint = DecodePoint(s.Scratch);
       }
    }
 

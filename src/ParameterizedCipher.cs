@@ -23,7 +23,7 @@ internal sealed class ParameterizedCipher {
 
    // Public key of a private scalar
    public BigNumber ComputeCommitment(BigNumber privateKey) {
-      return EllipticCurve.EncodePoint(privateKey * curve.CurrentPoint);
+      return EllipticCurve.EncodePoint(privateKey * curve.BasePoint);
    }
 
    // ECDSA-style check: r = signature.Encoder, s = signature.Decoder
@@ -35,13 +35,13 @@ internal sealed class ParameterizedCipher {
       BigNumber inverse = BigNumber.ModPow(signature.Decoder, order - (BigNumber)2u, order);
       BigNumber u1 = hash(message, order) * inverse % order;
       BigNumber u2 = signature.Encoder * inverse % order;
-      FieldElement point = u1 * curve.CurrentPoint + u2 * curve.DecodePoint(publicKey);
+      FieldElement point = u1 * curve.BasePoint + u2 * curve.DecodePoint(publicKey);
       return EllipticCurve.ExtractCoordinate(point) % order == signature.Encoder;
    }
 
    // Short Schnorr-style check: r = signature.Encoder, s = signature.Decoder
    public bool VerifySignature(BigNumber message, EnginePair signature, BigNumber publicKey, Func<BigNumber, BigNumber, BigNumber> hash, uint hashBits) {
-      FieldElement point = signature.Decoder * curve.CurrentPoint - signature.Encoder * curve.DecodePoint(publicKey);
+      FieldElement point = signature.Decoder * curve.BasePoint - signature.Encoder * curve.DecodePoint(publicKey);
       return hash(message + EllipticCurve.ExtractCoordinate(point), BigNumber.PowerOfTwo(hashBits) - (BigNumber)1u) == signature.Encoder;
    }
 }

@@ -53,8 +53,8 @@ public class CryptoTests {
         // LicenseRequest.SetUnitName: the licence templates verify on ECC_256 only
         EllipticCurve curve = new EllipticCurve(new CloneableEngine(ParameterSet.Curves[(int)WordConverter.CipherVariant.ECC_256]));
         Assert.Equal(79u, curve.GroupOrder.GetBitLength());
-        Assert.NotEqual(0u, curve.CurrentPoint.LowerPart.coefficients[0] + curve.CurrentPoint.UpperPart.coefficients[0]);
-        FieldElement product = curve.GroupOrder * curve.CurrentPoint;
+        Assert.NotEqual(0u, curve.BasePoint.LowerPart.coefficients[0] + curve.BasePoint.UpperPart.coefficients[0]);
+        FieldElement product = curve.GroupOrder * curve.BasePoint;
         Assert.Equal(0u, product.LowerPart.coefficients[0] + product.UpperPart.coefficients[0]);
     }
 
