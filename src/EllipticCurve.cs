@@ -67,7 +67,7 @@ internal class EllipticCurve: ExtensionField, ICloneable {
       FieldElement a = new FieldElement(this);
 
       for (;;) {
-         Randomize(a.LowerPart.coefficients);
+         FillFromCounter(a.LowerPart.coefficients);
          if (LiftPoint(a) == 1) {
             return a;
          }

@@ -141,7 +141,7 @@ internal class ExtensionField : GaloisFieldTables, ICloneable
         }
     }
 
-    public void Randomize(uint[] poly)
+    public void FillFromCounter(uint[] poly)
     {
         poly[0] = Rank;
         for (uint index = 1; index <= Rank; index++)
