@@ -1186,7 +1186,7 @@ internal sealed partial class WordConverter
         context.SetEngine( cipher.GenerateRandomValue() );
         state = new CipherState();
         state.SetVariant( variant );
-        state.SetEngine( cipher.ComputeCommitment( context.GetEngine() ) );
+        state.SetEngine( cipher.ComputePublicKey( context.GetEngine() ) );
     }
 
     public static void WordsToBytes( uint[] words, uint bitCount, out byte[] bytes )

@@ -22,7 +22,7 @@ internal sealed class ParameterizedCipher {
    }
 
    // Public key of a private scalar
-   public BigNumber ComputeCommitment(BigNumber privateKey) {
+   public BigNumber ComputePublicKey(BigNumber privateKey) {
       return EllipticCurve.EncodePoint(privateKey * curve.BasePoint);
    }
 
