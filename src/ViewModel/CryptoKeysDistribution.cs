@@ -34,7 +34,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         private Window _mainWindow;
 
         private byte[] _publicKeyBytes;
-        private byte[] _adminPKIVBytes;
+        private byte[] _adminKeyBytes;
         private int _selectedContactIndex;
         private string _rxDocument;
         private string _displayText;
@@ -428,7 +428,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 string adminKeyString = rowCache.Find(EncryptedStrings.GetString(844953249));
                 string decAdminKeyString = crypt.DecryptString(adminKeyString, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
-                _adminPKIVBytes = ParseHexBytes(decAdminKeyString);
+                _adminKeyBytes = ParseHexBytes(decAdminKeyString);
 
                 SettingsStore settings = new SettingsStore();
 
@@ -1051,7 +1051,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             if (contactRow != null)
             {
                 securePackage.SetIV(ParseHexBytes(contactRow.GetWebsite()));
-                securePackage.SetKey(this._adminPKIVBytes);
+                securePackage.SetKey(this._adminKeyBytes);
 
                 if (securePackage.GetIV() == null || securePackage.GetIV().Count() != 16 || securePackage.GetKey() == null || securePackage.GetKey().Count() != 32)
                 {
