@@ -3,11 +3,11 @@ using System.Security.Cryptography;
 
 // Signature scheme on one of the curves of ParameterSet.Curves
 
-internal sealed class ParameterizedCipher {
+internal sealed class EllipticCurveSignature {
    // The curve with its base point and group order
    private EllipticCurve curve;
 
-   public ParameterizedCipher(int variant) {
+   public EllipticCurveSignature(int variant) {
       curve = new EllipticCurve(new CloneableEngine(ParameterSet.Curves[variant]));
    }
 
