@@ -334,13 +334,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 				}
 
 				//generate salt for the hash so there is never a dictionary
-				string bytes;
+				string salt;
 
 				if( !this.KeysAreForDistribution )
 				{
 
-					bytes = Guid.NewGuid().ToString( EncryptedStrings.GetString( 844942439 ) );
-					string saltStr = aes256Encryption.EncryptString( bytes, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial() );
+					salt = Guid.NewGuid().ToString( EncryptedStrings.GetString( 844942439 ) );
+					string saltStr = aes256Encryption.EncryptString( salt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial() );
 
 					_uiData.Upsert( EncryptedStrings.GetString( 844953164 ), EncryptAdminIv );
 					_uiData.Upsert( EncryptedStrings.GetString( 844953266 ), EncryptDataIv );
