@@ -596,9 +596,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     this._displayQ.Enqueue(EncryptedStrings.GetString(844949590));
                     _errorTimer.Change(1400, 140);
 
-                    foreach (KeyValuePair<string, SigningKeyInfo> free in _contacts)
+                    foreach (KeyValuePair<string, SigningKeyInfo> contact in _contacts)
                     {
-                        string displayStr = string.Format(EncryptedStrings.GetString(844949745), free.Value.PublicKey);
+                        string displayStr = string.Format(EncryptedStrings.GetString(844949745), contact.Value.PublicKey);
                         this._displayQ.Enqueue(displayStr);
                     }
                 }
