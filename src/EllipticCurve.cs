@@ -242,13 +242,13 @@ internal class EllipticCurve: ExtensionField, ICloneable {
          SquareRepeatedly(curveConstant.coefficients,s.UpperPart.coefficients);
       } else {
          BigPolynomial Beta;
-         BigPolynomial GreekAlpha;
-         GreekAlpha = s.LowerPart;
+         BigPolynomial Alpha;
+         Alpha = s.LowerPart;
          Beta = (SquareElement(s.LowerPart)*s.LowerPart)+curveConstant;
          s.UpperPart.coefficients[0] = 0;
          if (Beta.coefficients[0] != 0) {
             BigPolynomial r = new BigPolynomial(this);
-            BigPolynomial rho = Beta/SquareElement(GreekAlpha);
+            BigPolynomial rho = Beta/SquareElement(Alpha);
 
             if (ComputeParity(rho.coefficients) != 0) {
                return 0;
@@ -258,7 +258,7 @@ internal class EllipticCurve: ExtensionField, ICloneable {
             if (GetLowBit(r) != a) {
                r.coefficients[1] ^= 1;
             }
-            s.UpperPart = GreekAlpha*r;
+            s.UpperPart = Alpha*r;
          }
       }
       return 1;
