@@ -62,7 +62,7 @@ internal class EllipticCurve: ExtensionField, ICloneable {
 
    // Methods
 
-   // Generate a random point on the curve
+   // Generate a point on the curve from counter-filled x-coordinates
    public FieldElement GeneratePoint() {
       FieldElement a = new FieldElement(this);
 
