@@ -565,13 +565,13 @@ internal sealed class CloneableEngine : ParameterSet, System.ICloneable
 
     public CloneableEngine( ParameterSet parameters )
     {
-        modulus = parameters.modulus;
-        order = parameters.order;
-        generatorCount = parameters.generatorCount;
-        multiplier = parameters.multiplier;
-        bitLength = parameters.bitLength;
-        rounds = parameters.rounds;
-        flags = parameters.flags;
+        smallFieldDegree = parameters.smallFieldDegree;
+        extensionDegree = parameters.extensionDegree;
+        trinomialExponent = parameters.trinomialExponent;
+        smallFieldPolynomial = parameters.smallFieldPolynomial;
+        curveConstant = parameters.curveConstant;
+        pointCountOffset = parameters.pointCountOffset;
+        extraCofactor = parameters.extraCofactor;
         Backup = (BigNumber) 0u;
         Scratch = (BigNumber) 0u;
         Working = (BigNumber) 0u;
@@ -1127,7 +1127,7 @@ public sealed class CacheRepository
 
 internal sealed class FieldElement : System.ICloneable
 {
-    public ModularCurveCounter Field;
+    public EllipticCurve Field;
 
     public BigPolynomial LowerPart;
 
@@ -1144,16 +1144,16 @@ internal sealed class FieldElement : System.ICloneable
         UpperPart = (BigPolynomial) other.UpperPart.Clone();
     }
 
-    public FieldElement( ModularCurveCounter field )
+    public FieldElement( EllipticCurve field )
     {
-        LowerPart = new BigPolynomial( (BinaryFieldElement) field );
-        UpperPart = new BigPolynomial( (BinaryFieldElement) field );
+        LowerPart = new BigPolynomial( (ExtensionField) field );
+        UpperPart = new BigPolynomial( (ExtensionField) field );
         Field = field;
     }
 
     public static FieldElement operator *( BigNumber scalar, FieldElement point )
     {
-        return ModularCurveCounter.MultiplyPoint( point, scalar );
+        return EllipticCurve.MultiplyPoint( point, scalar );
     }
 
     public static FieldElement operator +( FieldElement left, FieldElement right )
@@ -1180,13 +1180,13 @@ internal sealed partial class WordConverter
 
     public static void CreateContexts( CipherVariant variant, out CipherContext context, out CipherState state )
     {
-        ParameterizedCipher cipher = new ParameterizedCipher( (int) variant );
+        EllipticCurveSignature cipher = new EllipticCurveSignature( (int) variant );
         context = new CipherContext();
         context.SetVariant( variant );
         context.SetEngine( cipher.GenerateRandomValue() );
         state = new CipherState();
         state.SetVariant( variant );
-        state.SetEngine( cipher.ComputeCommitment( context.GetEngine() ) );
+        state.SetEngine( cipher.ComputePublicKey( context.GetEngine() ) );
     }
 
     public static void WordsToBytes( uint[] words, uint bitCount, out byte[] bytes )

@@ -30,7 +30,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 		private string adminKey;
 		private string dataKey;
 
-		private CipherContext2 DataKeyAndIV;
+		private AesKeyAndIV DataKeyAndIV;
 		private AesCipher cipher;
 
 
@@ -46,7 +46,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 			//get a reference to the main window
 			this.win = Application.Current.MainWindow;
 
-			this.DataKeyAndIV = new CipherContext2();
+			this.DataKeyAndIV = new AesKeyAndIV();
 			this.cipher = new AesCipher();
 		}
 
@@ -228,7 +228,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844951579 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseAdminIv = v;
 				else
 				{
@@ -250,7 +250,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844951803 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseDataIv = v;
 				else
 				{
@@ -272,7 +272,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844951918 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseAdminKey = v;
 				else
 				{
@@ -294,7 +294,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 					this.DisplayText = EncryptedStrings.GetString( 844952048 );
 					success = false;
 				}
-				else if( Regex.IsMatch( Convert.ToString( v ), EncryptedStrings.GetString( 844939508 ) ) )
+				else if( Regex.IsMatch( v, EncryptedStrings.GetString( 844939508 ) ) )
 					parseDataKey = v;
 				else
 				{
@@ -334,13 +334,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 				}
 
 				//generate salt for the hash so there is never a dictionary
-				string bytes;
+				string salt;
 
 				if( !this.KeysAreForDistribution )
 				{
 
-					bytes = Guid.NewGuid().ToString( EncryptedStrings.GetString( 844942439 ) );
-					string saltStr = aes256Encryption.EncryptString( bytes, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial() );
+					salt = Guid.NewGuid().ToString( EncryptedStrings.GetString( 844942439 ) );
+					string saltStr = aes256Encryption.EncryptString( salt, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial() );
 
 					_uiData.Upsert( EncryptedStrings.GetString( 844953164 ), EncryptAdminIv );
 					_uiData.Upsert( EncryptedStrings.GetString( 844953266 ), EncryptDataIv );

@@ -41,7 +41,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
         private Timer _displayTimer;
 
-        private CipherContext2 _cryptoData;
+        private AesKeyAndIV _cryptoData;
 
         private int _listeningPortNumber, _maxPreStartupValidateRetryCount, _maxConnectionRetryCount;
 
@@ -904,7 +904,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 _propertyWatcher = new PropertyChangeWatcher<QuickChat>(this);
 
-                _cryptoData = new CipherContext2();
+                _cryptoData = new AesKeyAndIV();
 
                 var _rowCache = new RowCache();
                 _cachedMode = _rowCache.GetMode();

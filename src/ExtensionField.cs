@@ -1,6 +1,6 @@
 using System;
 
-internal class BinaryFieldElement : GaloisFieldTables, ICloneable
+internal class ExtensionField : GaloisFieldTables, ICloneable
 {
     public uint Bits;
     public uint Rank;
@@ -9,7 +9,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
     private uint[] rootFactor = new uint[386];
     private uint[] traceVector = new uint[386];
 
-    protected BinaryFieldElement(BinaryFieldElement other)
+    protected ExtensionField(ExtensionField other)
         : base(other)
     {
         Bits = other.Bits;
@@ -20,12 +20,12 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
         traceVector = (uint[])other.traceVector.Clone();
     }
 
-    public BinaryFieldElement(CloneableEngine engine)
-        : base(engine.modulus, engine.multiplier)
+    public ExtensionField(CloneableEngine engine)
+        : base(engine.smallFieldDegree, engine.smallFieldPolynomial)
     {
-        Bits = engine.modulus * engine.order;
-        Rank = engine.order;
-        Offset = engine.generatorCount;
+        Bits = engine.smallFieldDegree * engine.extensionDegree;
+        Rank = engine.extensionDegree;
+        Offset = engine.trinomialExponent;
         counter = 0;
         if (engine.Working == 0)
         {
@@ -141,7 +141,7 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
         }
     }
 
-    public void Randomize(uint[] poly)
+    public void FillFromCounter(uint[] poly)
     {
         poly[0] = Rank;
         for (uint index = 1; index <= Rank; index++)
@@ -455,6 +455,6 @@ internal class BinaryFieldElement : GaloisFieldTables, ICloneable
 
     public object Clone()
     {
-        return new BinaryFieldElement(this);
+        return new ExtensionField(this);
     }
 }

@@ -2,11 +2,11 @@ using System;
 
 // Elliptic curve over a binary field
 
-internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
+internal class EllipticCurve: ExtensionField, ICloneable {
    // Members
 
    // A point on the curve
-   public FieldElement CurrentPoint;
+   public FieldElement BasePoint;
    // The order computed for the curve
    public BigNumber GroupOrder;
    // The constant term of the curve equation
@@ -15,27 +15,27 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
    // Constructors
 
    // Deep copy constructor
-   protected ModularCurveCounter(ModularCurveCounter s):base(s) {
-      if (s.CurrentPoint != null) {
-         CurrentPoint = (FieldElement)s.CurrentPoint.Clone();
+   protected EllipticCurve(EllipticCurve s):base(s) {
+      if (s.BasePoint != null) {
+         BasePoint = (FieldElement)s.BasePoint.Clone();
       }
       GroupOrder = (BigNumber)s.GroupOrder.Clone();
       curveConstant = (BigPolynomial)s.curveConstant.Clone();
    }
 
-   public ModularCurveCounter(CloneableEngine s):base(s) {
+   public EllipticCurve(CloneableEngine s):base(s) {
       BigNumber alphaE;
 
       curveConstant.ring = this;
       curveConstant.coefficients[0] = 1;
-      curveConstant.coefficients[1] = s.bitLength;
+      curveConstant.coefficients[1] = s.curveConstant;
 
       uint psiE;
       BigNumber p;
-      uint traceBound = 1u<<((int)((s.modulus+1u)/2u));
+      uint traceBound = 1u<<((int)((s.smallFieldDegree+1u)/2u));
       uint kappaE = Size-2u*traceBound;
-      psiE = kappaE + 2u*s.rounds;
-      p = (BigNumber)(psiE*s.flags);
+      psiE = kappaE + 2u*s.pointCountOffset;
+      p = (BigNumber)(psiE*s.extraCofactor);
 
       GroupOrder = s.Backup;
       if (GroupOrder == (BigNumber)0u) {
@@ -48,26 +48,26 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
       if (s.Scratch == (BigNumber)0u) {
          counter = 0;
          for (;;) {
-            CurrentPoint = p*GeneratePoint();
-            if (CurrentPoint.LowerPart.coefficients[0]+CurrentPoint.UpperPart.coefficients[0] != 0) {
+            BasePoint = p*GeneratePoint();
+            if (BasePoint.LowerPart.coefficients[0]+BasePoint.UpperPart.coefficients[0] != 0) {
                break;
             }
          }
 
-         s.Scratch = EncodePoint(CurrentPoint);
+         s.Scratch = EncodePoint(BasePoint);
       } else {
-         CurrentPoint = DecodePoint(s.Scratch);
+         BasePoint = DecodePoint(s.Scratch);
       }
    }
 
    // Methods
 
-   // Generate a random point on the curve
+   // Generate a point on the curve from counter-filled x-coordinates
    public FieldElement GeneratePoint() {
       FieldElement a = new FieldElement(this);
 
       for (;;) {
-         Randomize(a.LowerPart.coefficients);
+         FillFromCounter(a.LowerPart.coefficients);
          if (LiftPoint(a) == 1) {
             return a;
          }
@@ -138,7 +138,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
 
       if (rr[0] == 0) {
          // x-coordinates are equal
-         if (BinaryFieldElement.IsEqualPolynomial(s.UpperPart.coefficients,a.UpperPart.coefficients)) {
+         if (ExtensionField.IsEqualPolynomial(s.UpperPart.coefficients,a.UpperPart.coefficients)) {
             rr = Invert(s.LowerPart.coefficients);
             beta = MultiplyPolynomials(rr,s.UpperPart.coefficients);
             ReduceModulus(beta);
@@ -188,7 +188,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
    public FieldElement AddNegatedPoint(FieldElement s, FieldElement a) {
       FieldElement b = new FieldElement(this);
 
-      BinaryFieldElement.CopyPolynomial(a.LowerPart.coefficients,b.LowerPart.coefficients);
+      ExtensionField.CopyPolynomial(a.LowerPart.coefficients,b.LowerPart.coefficients);
       b.UpperPart.coefficients = AddPolynomials(a.LowerPart.coefficients,a.UpperPart.coefficients);
       return AddPoints(s,b);
    }
@@ -242,13 +242,13 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
          SquareRepeatedly(curveConstant.coefficients,s.UpperPart.coefficients);
       } else {
          BigPolynomial Beta;
-         BigPolynomial GreekAlpha;
-         GreekAlpha = s.LowerPart;
+         BigPolynomial Alpha;
+         Alpha = s.LowerPart;
          Beta = (SquareElement(s.LowerPart)*s.LowerPart)+curveConstant;
          s.UpperPart.coefficients[0] = 0;
          if (Beta.coefficients[0] != 0) {
             BigPolynomial r = new BigPolynomial(this);
-            BigPolynomial rho = Beta/SquareElement(GreekAlpha);
+            BigPolynomial rho = Beta/SquareElement(Alpha);
 
             if (ComputeParity(rho.coefficients) != 0) {
                return 0;
@@ -258,7 +258,7 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
             if (GetLowBit(r) != a) {
                r.coefficients[1] ^= 1;
             }
-            s.UpperPart = GreekAlpha*r;
+            s.UpperPart = Alpha*r;
          }
       }
       return 1;
@@ -309,6 +309,6 @@ internal class ModularCurveCounter: BinaryFieldElement, ICloneable {
    }
 
     public object Clone() {
-        return (new ModularCurveCounter(this));
+        return (new EllipticCurve(this));
     }
 }

@@ -65,7 +65,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             this._generatePublicKeyButtonHandler += (object s, EventArgs e) =>
             {
-                userGeneratedPublicKey = LazyHolder<AesKeyWrap>.GetInstance().PublicKey;     // This is the Public key
+                userGeneratedPublicKey = LazyHolder<EcdhKeyExchange>.GetInstance().PublicKey;     // This is the Public key
                 if (IsKeyMaster)    // This is the KeyMaster, store it in KeyMasterPublicKey
                 {
                     KeyMasterPublicKey = Hexit(userGeneratedPublicKey);
@@ -108,7 +108,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(keyStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(keyStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = String.Format(EncryptedStrings.GetString(844896976), displayStr);
                             bFlg        = false;
@@ -184,7 +184,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(keyStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(keyStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = String.Format(EncryptedStrings.GetString(844896976), displayStr);
                             bFlg = false;
@@ -220,7 +220,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k1StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k1StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896340);
                             bFlg = false;
@@ -248,7 +248,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k2StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k2StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896501);
                             bFlg = false;
@@ -277,9 +277,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 RowCache cache = new RowCache();
                 Byte[] pubKeyDec = ParseHexBytes(pubKey);
-                Byte[] pubKeyDecrypted = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(pubKeyDec);
+                Byte[] pubKeyDecrypted = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(pubKeyDec);
                 AesCipher cipher = new AesCipher();
-                CipherContext2 context = new CipherContext2();
+                AesKeyAndIV context = new AesKeyAndIV();
                 context.SetKey(pubKeyDecrypted);
                 context.SetIV(keyMaterial.KEKIV);
                 // Encrypt the data keys for the user that owns the public key.
@@ -352,7 +352,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(keyStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(keyStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = String.Format(EncryptedStrings.GetString(844896976), keyLbl);
                             bFlg = false;
@@ -387,7 +387,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(ivStrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(ivStrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844897179);
                             bFlg = false;
@@ -406,9 +406,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 // Decrypt the data keys handed over by the KeyMaster.
                 Byte[] pubKeyDec       = ParseHexBytes(pubKey);
-                Byte[] pubKeyDecrypted = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(pubKeyDec);
+                Byte[] pubKeyDecrypted = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(pubKeyDec);
                 AesCipher cipher = new AesCipher();
-                CipherContext2 context = new CipherContext2();
+                AesKeyAndIV context = new AesKeyAndIV();
                 context.SetKey(pubKeyDecrypted);
                 context.SetIV(ParseHexBytes(mstrKEKIV));
                 String k1Str = cipher.DecryptString(DataKey1, context);
@@ -430,7 +430,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k1StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k1StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896340);
                             bFlg        = false;
@@ -459,7 +459,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     }
                     else
                     {
-                        if (!Regex.IsMatch(Convert.ToString(k2StrActual), EncryptedStrings.GetString(844939508)))
+                        if (!Regex.IsMatch(k2StrActual, EncryptedStrings.GetString(844939508)))
                         {
                             DisplayText = EncryptedStrings.GetString(844896501);
                             bFlg = false;
@@ -982,7 +982,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
             try
             {
-                spinner.Change(-1, -1);     // Stop the Timer
+                spinner.Change(Timeout.Infinite, Timeout.Infinite);     // Stop the Timer
 
                 for (String msg = String.Empty; msgQueue.TryDequeue(out msg); msg = String.Empty)
                 {
@@ -1011,10 +1011,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(Boolean disposing)
         {
             _stopSignal = true;
-            LazyHolder<AesKeyWrap>.GetInstance().ClearKeys();
+            LazyHolder<EcdhKeyExchange>.GetInstance().ClearKeys();
             if (Spinner != null)
             {
-                Spinner.Change(-1, -1);     // Stop the Timer
+                Spinner.Change(Timeout.Infinite, Timeout.Infinite);     // Stop the Timer
                 Spinner.Dispose();
                 Spinner = null;
             }

@@ -21,7 +21,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
     {
         #region Private Members
 
-        private CipherContext2 _securePackage;
+        private AesKeyAndIV _securePackage;
         private AesCipher _cryptography;
         private Timer _displayTimer;
         private Timer _errorTimer;
@@ -34,7 +34,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         private Window _mainWindow;
 
         private byte[] _publicKeyBytes;
-        private byte[] _adminPKIVBytes;
+        private byte[] _adminKeyBytes;
         private int _selectedContactIndex;
         private string _rxDocument;
         private string _displayText;
@@ -114,14 +114,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 AesCipher crypt = new AesCipher();
                 RowCache rowCache = new RowCache();
 
-                CipherContext2 sp;
+                AesKeyAndIV sp;
 
                 string storedAdminKeyString = this._rowCache.Find(EncryptedStrings.GetString(844953238));
                 string storedAdminIvString = this._rowCache.Find(EncryptedStrings.GetString(844953266));
 
                 string decAdminKeyString = crypt.DecryptString(storedAdminKeyString, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
 
-                sp = new CipherContext2();
+                sp = new AesKeyAndIV();
                 sp.SetKey(ParseHexBytes(decAdminKeyString));
 
                 // Select and notify all sending contacts
@@ -189,7 +189,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 foreach (KeyValuePair<string, SigningKeyInfo> c in this._contacts)
                 {
                     // Generate network IV
-                    CipherContext2 networkSP = new CipherContext2();
+                    AesKeyAndIV networkSP = new AesKeyAndIV();
                     RNGCryptoServiceProvider cspRNG = new RNGCryptoServiceProvider();
                     cspRNG.GetBytes(networkSP.GetIV());
                     string sentIv2 = GetHexString(networkSP.GetIV());
@@ -200,7 +200,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     byte[] decRemotePublicKeyBytes = ParseHexBytes(decRemotePublicKeyString);
 
                     // Derive the shared key
-                    byte[] sharedKeyBytes = LazyHolder<AesKeyWrap>.GetInstance().Unwrap(decRemotePublicKeyBytes);
+                    byte[] sharedKeyBytes = LazyHolder<EcdhKeyExchange>.GetInstance().DeriveSharedKey(decRemotePublicKeyBytes);
 
                     // Display data
                     string dataToEncrypt = string.Format(EncryptedStrings.GetString(844950725), GetHexString(decRemotePublicKeyBytes), GetHexString(sharedKeyBytes));
@@ -302,7 +302,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 new XmlMessageBuilder();
 
                 AesCipher crypt = new AesCipher();
-                CipherContext2 securePackage = new CipherContext2();
+                AesKeyAndIV securePackage = new AesKeyAndIV();
 
                 string decAdminKeyString = crypt.DecryptString(this._rowCache.Find(EncryptedStrings.GetString(844953238)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
                 string decAdminIvString = crypt.DecryptString(this._rowCache.Find(EncryptedStrings.GetString(844953266)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
@@ -377,7 +377,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _isDisposed = false;
             _isInited = false;
 
-            this._securePackage = new CipherContext2();
+            this._securePackage = new AesKeyAndIV();
             this._cryptography = new AesCipher();
         }
 
@@ -428,7 +428,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 string adminKeyString = rowCache.Find(EncryptedStrings.GetString(844953249));
                 string decAdminKeyString = crypt.DecryptString(adminKeyString, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial());
-                _adminPKIVBytes = ParseHexBytes(decAdminKeyString);
+                _adminKeyBytes = ParseHexBytes(decAdminKeyString);
 
                 SettingsStore settings = new SettingsStore();
 
@@ -596,9 +596,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     this._displayQ.Enqueue(EncryptedStrings.GetString(844949590));
                     _errorTimer.Change(1400, 140);
 
-                    foreach (KeyValuePair<string, SigningKeyInfo> free in _contacts)
+                    foreach (KeyValuePair<string, SigningKeyInfo> contact in _contacts)
                     {
-                        string displayStr = string.Format(EncryptedStrings.GetString(844949745), free.Value.PublicKey);
+                        string displayStr = string.Format(EncryptedStrings.GetString(844949745), contact.Value.PublicKey);
                         this._displayQ.Enqueue(displayStr);
                     }
                 }
@@ -949,7 +949,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             #region PublicKeyButtonHandler Method Body
 
-            this._publicKeyBytes = LazyHolder<AesKeyWrap>.GetInstance().PublicKey;
+            this._publicKeyBytes = LazyHolder<EcdhKeyExchange>.GetInstance().PublicKey;
 
             this._adminPublicKey = GetPlainHexString(this._publicKeyBytes);
 
@@ -1043,7 +1043,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             int attempts = settings.ReadIntOrOne();
             bool messagingNetwork = true;
 
-            CipherContext2 securePackage = new CipherContext2();
+            AesKeyAndIV securePackage = new AesKeyAndIV();
             AesCipher crypt = new AesCipher();
 
             string remoteHost = null;
@@ -1051,7 +1051,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             if (contactRow != null)
             {
                 securePackage.SetIV(ParseHexBytes(contactRow.GetIV()));
-                securePackage.SetKey(this._adminPKIVBytes);
+                securePackage.SetKey(this._adminKeyBytes);
 
                 if (securePackage.GetIV() == null || securePackage.GetIV().Count() != 16 || securePackage.GetKey() == null || securePackage.GetKey().Count() != 32)
                 {
@@ -1361,7 +1361,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(bool disposing)
         {
             this._isDisposed = true;
-            LazyHolder<AesKeyWrap>.GetInstance().ClearKeys();
+            LazyHolder<EcdhKeyExchange>.GetInstance().ClearKeys();
 
             if (this._displayTimer != null)
             {
