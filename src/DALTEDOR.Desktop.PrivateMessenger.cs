@@ -52,7 +52,7 @@ public sealed class PartyRecord
 
     private string m_PartyContact;
 
-    private UserProfile2[] m_PartyItems;
+    private MemberProfile[] m_PartyItems;
 
     private string m_PartyNote;
 
@@ -123,12 +123,12 @@ public sealed class PartyRecord
         m_PartyContact = value;
     }
 
-    public UserProfile2[] GetPartyItems()
+    public MemberProfile[] GetPartyItems()
     {
         return m_PartyItems;
     }
 
-    public void SetPartyItems( UserProfile2[] value )
+    public void SetPartyItems( MemberProfile[] value )
     {
         m_PartyItems = value;
     }

@@ -14,7 +14,7 @@ public sealed class Envelope
     /// <summary>
     /// 발신자 로스터
     /// </summary>
-    private UserProfile2 roster_info_;
+    private MemberProfile roster_info_;
     /// <summary>
     /// 수신자 닉네임
     /// </summary>
@@ -59,7 +59,7 @@ public sealed class Envelope
     /// <summary>
     /// 발신자 로스터 겟터
     /// </summary>
-    public UserProfile2 GetPayload()
+    public MemberProfile GetPayload()
     {
         return roster_info_;
     }
@@ -67,7 +67,7 @@ public sealed class Envelope
     /// 발신자 로스터 셋터
     /// </summary>
     /// <param name="value"></param>
-    public void SetPayload(UserProfile2 value)
+    public void SetPayload(MemberProfile value)
     {
         roster_info_ = value;
     }

@@ -51,7 +51,7 @@ public sealed class LicenseCacheService
         }
     }
 
-    public PartyRecord QueryLicense(UserProfile2 profile)
+    public PartyRecord QueryLicense(MemberProfile profile)
     {
         string now = DateTime.UtcNow.Ticks.ToString();
         SessionRegistry registry = _store.GetOrAddEntry(profile.GetFirstName());
@@ -64,7 +64,7 @@ public sealed class LicenseCacheService
         return CreatePartyRecord(profile, registry.UpdateSession(profile.GetLastName(), now));
     }
 
-    public PartyRecord RefreshLicense(UserProfile2 profile)
+    public PartyRecord RefreshLicense(MemberProfile profile)
     {
         SessionRegistry registry = _store.FindEntry(profile.GetFirstName());
         bool renewed = registry != null && registry.RefreshSession(profile) && registry.UpdateSession(profile.GetLastName(), DateTime.UtcNow.Ticks.ToString());
@@ -77,7 +77,7 @@ public sealed class LicenseCacheService
         SessionRegistry registry = _store.FindEntry(partyInfo.GetBNumber());
         result.SetPartyName(partyInfo.GetANumber());
         result.SetPartyCode(partyInfo.GetBNumber());
-        result.SetPartyItems(registry != null ? registry.ToRecords() : new UserProfile2[0]);
+        result.SetPartyItems(registry != null ? registry.ToRecords() : new MemberProfile[0]);
         result.SetPartyId(EncryptedStrings.GetString(registry != null ? 844942370 : 844942398));
         return result;
     }
@@ -98,7 +98,7 @@ public sealed class LicenseCacheService
         return registry != null && registry.RemoveSession(command.GetSessionId());
     }
 
-    private PartyRecord CreatePartyRecord(UserProfile2 profile, bool succeeded)
+    private PartyRecord CreatePartyRecord(MemberProfile profile, bool succeeded)
     {
         PartyRecord result = new PartyRecord();
         result.SetPartyCode(profile.GetFirstName());

@@ -112,7 +112,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
     {
         return _items.TryAdd(item.GetKind(), item);
     }
-    public bool RefreshSession(UserProfile2 new_roster_item)
+    public bool RefreshSession(MemberProfile new_roster_item)
     {
         bool res = false;
         SubscriberRecord item;
@@ -125,16 +125,16 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         return res;
     }
 
-    public UserProfile2[] ToRecords()
+    public MemberProfile[] ToRecords()
     {
         KeyValuePair<string, SubscriberRecord>[] snapshot = _items.ToArray();
-        UserProfile2[] item_list = new UserProfile2[snapshot.Length];
+        MemberProfile[] item_list = new MemberProfile[snapshot.Length];
         System.Collections.Generic.IEnumerator<KeyValuePair<string, SubscriberRecord>> enu = ((IEnumerable<KeyValuePair<string, SubscriberRecord>>)snapshot).GetEnumerator();
 
         for (int ref_index = 0; ref_index < snapshot.Length; ref_index++)
         {
             enu.MoveNext();
-            UserProfile2 record = new UserProfile2();
+            MemberProfile record = new MemberProfile();
             record.NickName = enu.Current.Value.NickName;
             record.SetLastName(enu.Current.Value.GetKind());
             record.SetCity(enu.Current.Value.GetRouting().GetCity());
@@ -147,9 +147,9 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         }
         return item_list;
     }
-    public UserProfile2[] SampleRecords(int get_num)
+    public MemberProfile[] SampleRecords(int get_num)
     {
-        UserProfile2[] usersInEnumerator = null;
+        MemberProfile[] usersInEnumerator = null;
         if (get_num >= _items.Count)
         {
             usersInEnumerator = (from roto in _items.Values select roto.GetRouting()).ToArray();

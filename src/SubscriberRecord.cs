@@ -11,7 +11,7 @@ public sealed class SubscriberRecord
     }
     private string _Kind;
     private string _Payload;
-    private UserProfile2 _Routing;
+    private MemberProfile _Routing;
     private string _Duration;
 
     #endregion
@@ -43,12 +43,12 @@ public sealed class SubscriberRecord
         _Payload = value;
     }
 
-    public UserProfile2 GetRouting()
+    public MemberProfile GetRouting()
     {
         return _Routing;
     }
 
-    public void SetRouting(UserProfile2 value)
+    public void SetRouting(MemberProfile value)
     {
         _Routing = value;
     }

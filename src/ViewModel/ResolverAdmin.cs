@@ -969,7 +969,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911687), GetElementValue(request, EncryptedStrings.GetString(844942694)), timeStampUtcString));
 
-                            UserProfile2 profile = new UserProfile2();
+                            MemberProfile profile = new MemberProfile();
                             profile.SetFirstName(GetElementValue(request, EncryptedStrings.GetString(844893991)));
                             profile.SetLastName(GetElementValue(request, EncryptedStrings.GetString(844942694)));
                             profile.SetCity(GetElementValue(request, EncryptedStrings.GetString(844893994)));
@@ -1146,7 +1146,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844912045), GetElementValue(request, EncryptedStrings.GetString(844942694)), timeStampUtcString));
 
-                            UserProfile2 profile = new UserProfile2();
+                            MemberProfile profile = new MemberProfile();
                             profile.SetFirstName(GetElementValue(request, EncryptedStrings.GetString(844893991)));
                             profile.SetLastName(GetElementValue(request, EncryptedStrings.GetString(844942694)));
                             profile.SetCity(GetElementValue(request, EncryptedStrings.GetString(844893994)));

@@ -11,8 +11,8 @@ using Xunit;
 using static TestHelpers;
 
 public class LicenseCacheServiceTests {
-    private static UserProfile2 Profile(string keyHash, string token, string nickName, string lanAddress) {
-        UserProfile2 profile = new UserProfile2();
+    private static MemberProfile Profile(string keyHash, string token, string nickName, string lanAddress) {
+        MemberProfile profile = new MemberProfile();
         profile.SetFirstName(keyHash);
         profile.SetLastName(token);
         profile.NickName = nickName;
@@ -52,7 +52,7 @@ public class LicenseCacheServiceTests {
 
         PartyRecord resolved = Resolve(groupA);
         Assert.Equal("ok", resolved.GetPartyId());
-        UserProfile2[] members = resolved.GetPartyItems().OrderBy(p => p.GetLastName()).ToArray();
+        MemberProfile[] members = resolved.GetPartyItems().OrderBy(p => p.GetLastName()).ToArray();
         Assert.Equal(new[] { "tokenA1", "tokenA2" }, members.Select(p => p.GetLastName()).ToArray());
         Assert.Equal(new[] { "alice", "bob" }, members.Select(p => p.NickName).ToArray());
         Assert.All(members, p => Assert.Equal(groupA, p.GetFirstName()));
@@ -69,7 +69,7 @@ public class LicenseCacheServiceTests {
         PartyRecord again = service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-new"));
 
         Assert.Equal("ok", again.GetPartyId());
-        UserProfile2 member = Assert.Single(Resolve(group).GetPartyItems());
+        MemberProfile member = Assert.Single(Resolve(group).GetPartyItems());
         Assert.Equal("enc-lan-new", member.GetCity());
     }
 
@@ -113,7 +113,7 @@ public class LicenseCacheServiceTests {
 
         Assert.Equal("ok", renewed.GetPartyId());
         Assert.Equal("fail", stranger.GetPartyId());
-        UserProfile2 member = Assert.Single(Resolve(group).GetPartyItems());
+        MemberProfile member = Assert.Single(Resolve(group).GetPartyItems());
         Assert.Equal("token1", member.GetLastName());
         Assert.Equal("enc-lan-new", member.GetCity());
     }
@@ -136,7 +136,7 @@ public class LicenseCacheServiceTests {
 
             Thread.Sleep(2000);
 
-            UserProfile2 member = Assert.Single(Resolve(group).GetPartyItems());
+            MemberProfile member = Assert.Single(Resolve(group).GetPartyItems());
             Assert.Equal("fresh", member.GetLastName());
         } finally {
             service.StopRefreshTimer();

@@ -1,7 +1,7 @@
 /// <summary>
 /// 사용자 프로필 모델 클래스
 /// </summary>
-public sealed class UserProfile2
+public sealed class MemberProfile
 {
     /// <summary>
     /// First name
@@ -46,7 +46,7 @@ public sealed class UserProfile2
     /// <summary>
     /// 생성자
     /// </summary>
-    public UserProfile2()
+    public MemberProfile()
     {
 
     }
