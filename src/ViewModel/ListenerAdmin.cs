@@ -72,7 +72,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         private RelayCommand _resolveCommand;
         private RelayCommand _refreshCommand;
         private RelayCommand _updateRegistrationCommand;
-        private ConcurrentDictionary<string, bool> _pingHasWorked;
+        private ConcurrentDictionary<string, bool> _flags;
         private int _serverPort;
         private Window _currentWindow;
         private RowCache _settings;
@@ -87,7 +87,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         public ListenerAdmin() {
             DisplayName = GetText(844892278);
             _queue = new ConcurrentQueue<string>();
-            _pingHasWorked = new ConcurrentDictionary<string, bool>();
+            _flags = new ConcurrentDictionary<string, bool>();
             messengerSubscriptions = new ConcurrentDictionary<int, string>();
             _propertyWatcher = new PropertyChangeWatcher<ListenerAdmin>(this);
 
@@ -105,7 +105,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _pingHandler += pingEventHandler;
             _updateRegistrationHandler += updateRegistrationEventHandler;
             _onLoadedHandler += (s, e) => {
-                if (!_pingHasWorked[GetText(StartedFlagId)]) {
+                if (!_flags[GetText(StartedFlagId)]) {
                     IsBusy = true;
                     BusyText = GetText(844891425);
                     Init();
@@ -157,11 +157,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
             _serverNewConnectionHandlerTimer = new Timer(ServerNewConnectionHandlerCallback);
 
-            _pingHasWorked[GetText(ListeningFlagId)] = false;
-            _pingHasWorked[GetText(RegisteredFlagId)] = false;
-            _pingHasWorked[GetText(StartedFlagId)] = false;
-            _pingHasWorked[GetText(HiddenModeFlagId)] = false;
-            _pingHasWorked[GetText(SessionSeededFlagId)] = false;
+            _flags[GetText(ListeningFlagId)] = false;
+            _flags[GetText(RegisteredFlagId)] = false;
+            _flags[GetText(StartedFlagId)] = false;
+            _flags[GetText(HiddenModeFlagId)] = false;
+            _flags[GetText(SessionSeededFlagId)] = false;
             _currentWindow = Application.Current.MainWindow;
 
             _settings.Upsert(GetText(844892396), GetText(844923266));
@@ -188,7 +188,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             ListenerButtonText = GetText(844892353);
             if (ValidateInstallation() && !_listenerRunning) {
                 _listenerStopped = false;
-                _pingHasWorked[GetText(ListeningFlagId)] = true;
+                _flags[GetText(ListeningFlagId)] = true;
                 ListenerButtonText = GetText(844892469);
                 listenerBackgroundWorker.RunWorkerAsync();
                 return;
@@ -293,7 +293,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 _queue.Enqueue(string.Format(GetText(844892536), _configuredListeningPort.ToString()));
             }
             string hiddenSetting = _settings.Find(GetText(844894768));
-            _pingHasWorked[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
+            _flags[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
             CacheReader cacheReader = new CacheReader();
             new CacheRepository();
             keyCache.Upsert(GetText(844892486), Guid.NewGuid().ToString(GetText(844942439)));
@@ -777,18 +777,18 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             if (_listenerStopped) {
                 ValidateInstallation();
                 _listenerStopped = false;
-                _pingHasWorked[GetText(ListeningFlagId)] = true;
+                _flags[GetText(ListeningFlagId)] = true;
                 ListenerButtonText = GetText(844892469);
                 _queue.Enqueue(GetText(844891337));
                 listenerBackgroundWorker.RunWorkerAsync();
                 return;
             }
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
             }
             _listenerStopped = true;
-            _pingHasWorked[GetText(ListeningFlagId)] = false;
+            _flags[GetText(ListeningFlagId)] = false;
             StopListener();
             ListenerButtonText = GetText(844892353);
             ButtonsAreEnabled = false;
@@ -985,11 +985,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 DateTime startedAt = DateTime.UtcNow;
                 _queue.Enqueue(string.Format(GetText(844905187), startedAt.ToString()));
                 settings.SaveSetting(GetText(844935498), GetText(844924661));
-                if (!_pingHasWorked[GetText(StartedFlagId)]) {
-                    _pingHasWorked[GetText(StartedFlagId)] = true;
+                if (!_flags[GetText(StartedFlagId)]) {
+                    _flags[GetText(StartedFlagId)] = true;
                 }
                 _serverNotificationTimer.Change(2000, 1000);
-                while (_pingHasWorked[GetText(ListeningFlagId)]) {
+                while (_flags[GetText(ListeningFlagId)]) {
                     try {
                         Socket client = listener.Accept();
                         Thread clientThread = new Thread(new ParameterizedThreadStart(HandleIncomingConnection));
@@ -1001,9 +1001,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     }
                 }
             }
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
                 _queue.Enqueue(GetText(844905222));
             }
             if (listener != null) {
@@ -1018,7 +1018,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _listenerRunning = false;
             string hiddenSetting = _settings.Find(GetText(844894768));
-            _pingHasWorked[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
+            _flags[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
             return 0;
         }
 
@@ -1063,7 +1063,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                         _queue.Enqueue(string.Format(GetText(844905425), ex.Message, request));
                     }
                 } else if (((IPEndPoint)client.RemoteEndPoint).Address.Equals(((IPEndPoint)client.LocalEndPoint).Address)) {
-                    _pingHasWorked[GetText(ListeningFlagId)] = false;
+                    _flags[GetText(ListeningFlagId)] = false;
                 }
             }
             if (client != null) {
@@ -1255,13 +1255,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         #region Registration
         private void StopAfterFailedRegistration() {
             _queue.Enqueue(GetText(844905530));
-            _pingHasWorked[GetText(RegisteredFlagId)] = false;
+            _flags[GetText(RegisteredFlagId)] = false;
             _listenerStopped = true;
             ListenerButtonText = GetText(844892353);
             _queue.Enqueue(GetText(844905145));
             _listenerRunning = false;
             IsBusy = false;
-            _pingHasWorked[GetText(ListeningFlagId)] = false;
+            _flags[GetText(ListeningFlagId)] = false;
             StopListener();
         }
 
@@ -1272,9 +1272,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             XmlMessageBuilder builder = new XmlMessageBuilder();
             string encryptedServerKey = keyCache.Find(GetText(844953249));
             _serverKey = ParseHexBytes(cipher.DecryptString(encryptedServerKey, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial()));
-            if (!_pingHasWorked[GetText(SessionSeededFlagId)]) {
+            if (!_flags[GetText(SessionSeededFlagId)]) {
                 builder.SetSessionId(cipher.DecryptString(keyCache.Find(GetText(844953164)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial()));
-                _pingHasWorked[GetText(SessionSeededFlagId)] = true;
+                _flags[GetText(SessionSeededFlagId)] = true;
             } else {
                 builder.SetSessionId(CreateSessionId());
             }
@@ -1324,7 +1324,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     try {
                         byte[] response = SendToServer(builder.BuildRequestXml(details), false);
                         if (response != null && response.Count() > 0) {
-                            _pingHasWorked[GetText(RegisteredFlagId)] = true;
+                            _flags[GetText(RegisteredFlagId)] = true;
                             string responseText = utf8.GetString(response);
                             XElement responseXml = null;
                             try {
@@ -1612,9 +1612,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             CipherContext2 context = new CipherContext2();
             RowCache keyCache = new RowCache();
             XmlMessageBuilder builder = new XmlMessageBuilder();
-            if (!_pingHasWorked[GetText(SessionSeededFlagId)]) {
+            if (!_flags[GetText(SessionSeededFlagId)]) {
                 builder.SetSessionId(cipher.DecryptString(keyCache.Find(GetText(844953266)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial()));
-                _pingHasWorked[GetText(SessionSeededFlagId)] = true;
+                _flags[GetText(SessionSeededFlagId)] = true;
             } else {
                 builder.SetSessionId(CreateSessionId());
             }
@@ -1661,7 +1661,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     try {
                         byte[] response = SendToServer(builder.BuildRequestXml(details), false);
                         if (response != null && response.Count() > 0) {
-                            _pingHasWorked[GetText(RegisteredFlagId)] = true;
+                            _flags[GetText(RegisteredFlagId)] = true;
                             string responseText = utf8.GetString(response);
                             XElement responseXml = null;
                             try {
@@ -1883,11 +1883,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 _statusTextBoxUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _statusTextBoxUpdateTimer.Dispose();
             }
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
             }
-            bool isListening = _pingHasWorked[GetText(ListeningFlagId)];
+            bool isListening = _flags[GetText(ListeningFlagId)];
             if (isListening) {
                 StopListener();
             }
@@ -1973,9 +1973,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         [Metadata("Message6", TargetType = typeof(FlagHolder))]
         public void CallUnregister(FlagHolder message) {
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
             }
         }
     }
