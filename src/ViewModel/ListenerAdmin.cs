@@ -116,7 +116,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _settings = new RowCache();
             _connectionMode = ConnectionMode.Networked;
             listenerBackgroundWorker = new BackgroundWorker();
-            listenerBackgroundWorker.DoWork += new DoWorkEventHandler(creationBackgroundWorker_DoWork);
+            listenerBackgroundWorker.DoWork += new DoWorkEventHandler(listenerBackgroundWorker_DoWork);
             _statusTextClear = false;
             _listenerStopped = true;
             _listenerRunning = false;
@@ -932,7 +932,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         #endregion
 
         #region Listener
-        private void creationBackgroundWorker_DoWork(object sender, DoWorkEventArgs e) {
+        private void listenerBackgroundWorker_DoWork(object sender, DoWorkEventArgs e) {
             BackgroundWorker worker = sender as BackgroundWorker;
             e.Result = RunListener(worker);
         }
