@@ -772,23 +772,23 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _responseText.Enqueue(EncryptedStrings.GetString(844912469));
             _isListening = true;
 
-            Socket s2 = null;
+            Socket listener = null;
             IPEndPoint ipLocalEndPoint = null;
             if (_isIPV6Address)
             {
-                s2 = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
-                s2.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
+                listener = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+                listener.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                 ipLocalEndPoint = new IPEndPoint(IPAddress.IPv6Any, _resolverPort);
             }
             else
             {
-                s2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 ipLocalEndPoint = new IPEndPoint(IPAddress.Parse(_localIP), _resolverPort);
             }
 
             try
             {
-                s2.Bind(ipLocalEndPoint);
+                listener.Bind(ipLocalEndPoint);
             }
             catch (Exception ex)
             {
@@ -804,16 +804,16 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _isListening = false;
                 SetNoResolverPropertyFlush(EncryptedStrings.GetString(844923266));
 
-                if (s2 != null)
+                if (listener != null)
                 {
-                    s2.Close(0);
+                    listener.Close(0);
                 }
 
                 return 0;
             }
 
-            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844912517), s2.LocalEndPoint.ToString(), _isIPV6Address.ToString()));
-            s2.Listen(100);
+            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844912517), listener.LocalEndPoint.ToString(), _isIPV6Address.ToString()));
+            listener.Listen(100);
 
             configIO.SaveSetting(EncryptedStrings.GetString(844935326), EncryptedStrings.GetString(844924661));
 
@@ -829,7 +829,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 {
                     // Start listeneing to the incoming messages
                     // This blocks the thread
-                    Socket s1 = s2.Accept();
+                    Socket client = listener.Accept();
                     Thread t = new Thread(socket =>
                     {
                         try
@@ -842,7 +842,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             ((Socket)socket).Close();
                         }
                     });
-                    t.Start(s1);
+                    t.Start(client);
                 }
                 catch (SocketException ex)
                 {
@@ -854,13 +854,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 Thread.Sleep(50);
             }
-            if (s2 != null)
+            if (listener != null)
             {
-                if (s2.Connected)
+                if (listener.Connected)
                 {
-                    s2.Shutdown(SocketShutdown.Both);
+                    listener.Shutdown(SocketShutdown.Both);
                 }
-                s2.Close();
+                listener.Close();
             }
 
             LicenseCacheService.GetInstance().StopRefreshTimer();
