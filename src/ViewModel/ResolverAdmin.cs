@@ -473,17 +473,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 new XElement(EncryptedStrings.GetString(844893954), _resolverPort.ToString()),
                 new XElement(EncryptedStrings.GetString(844894053), EncryptedStrings.GetString(844894037)));
 
-            string r2 = requestFormat.ToString();
-            var xe = XElement.Parse(r2);
-            xe.RemoveAttributes();
-            string ss = xe.ToString();
+            string requestText = requestFormat.ToString();
+            var cleaned = XElement.Parse(requestText);
+            cleaned.RemoveAttributes();
+            string payload = cleaned.ToString();
 
             XmlMessageBuilder messageBuilder = new XmlMessageBuilder();
             CallDetails callDetails = new CallDetails();
             callDetails.SetChannelId(EncryptedStrings.GetString(844894045));
             callDetails.SetSessionId(EncryptedStrings.GetString(844894021));
             callDetails.SetStatusCode(EncryptedStrings.GetString(844894037));
-            callDetails.SetTarget(ss);
+            callDetails.SetTarget(payload);
             string transformRequest = messageBuilder.BuildRequestXml(callDetails);
 
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -571,32 +571,32 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         try
                         {
                             int intRead = 0;
-                            int tmp = 0;
-                            int count2 = 0;
+                            int total = 0;
+                            int offset = 0;
                             while ((intRead = clientSocket.Receive(inStream)) > 0)
                             {
-                                tmp += intRead;
-                                Array.Resize(ref bytes, Math.Max(bytes.Length, count2 + intRead));
-                                Array.Copy(inStream, 0, bytes, count2, intRead);
-                                count2 += intRead;
+                                total += intRead;
+                                Array.Resize(ref bytes, Math.Max(bytes.Length, offset + intRead));
+                                Array.Copy(inStream, 0, bytes, offset, intRead);
+                                offset += intRead;
                             }
-                            Array.Resize(ref bytes, tmp);
+                            Array.Resize(ref bytes, total);
 
-                            string hex = string.Empty;
+                            string responseText = string.Empty;
 
                             if (bytes != null && bytes.Count() > 0)
                             {
-                                hex = Encoding.UTF8.GetString(bytes);
+                                responseText = Encoding.UTF8.GetString(bytes);
                             }
                             else
                             {
-                                hex = EncryptedStrings.GetString(844894112);
+                                responseText = EncryptedStrings.GetString(844894112);
                             }
 
                             string transformResponse = string.Empty;
                             try
                             {
-                                XElement element = XElement.Parse(hex);
+                                XElement element = XElement.Parse(responseText);
                                 transformResponse = GetElementValue(element, EncryptedStrings.GetString(844893210));
                             }
                             catch (Exception)
