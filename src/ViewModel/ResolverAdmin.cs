@@ -22,7 +22,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
     public class ResolverAdmin : ViewModelBase
     {
-        private readonly PropertyChangeWatcher<ResolverAdmin> _entityMessenger;
+        private readonly PropertyChangeWatcher<ResolverAdmin> _propertyWatcher;
 
         #region Private fields
         private ConcurrentQueue<string> _responseText;
@@ -81,7 +81,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _backgroundWorker.DoWork += s_BgMessageListenerEvents;
             _backgroundWorker.WorkerSupportsCancellation = true;
 
-            _entityMessenger = new PropertyChangeWatcher<ResolverAdmin>(this);
+            _propertyWatcher = new PropertyChangeWatcher<ResolverAdmin>(this);
             _responseText = new ConcurrentQueue<string>();
             // set up event handlers for administrative functions
             _listClientsHandler += OnListClientsResolver;
