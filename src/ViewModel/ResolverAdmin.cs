@@ -169,7 +169,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 {
                     return;
                 }
-                _concurrentTimer.Change(-1, -1);
+                _concurrentTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 string statusText = string.Empty;
                 while (_responseText.TryDequeue(out statusText))
                 {
@@ -1796,7 +1796,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _isStopped = true;
             if (_concurrentTimer != null)
             {
-                _concurrentTimer.Change(-1, -1);
+                _concurrentTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _concurrentTimer.Dispose();
                 _concurrentTimer = null;
             }
