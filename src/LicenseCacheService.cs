@@ -25,7 +25,7 @@ public sealed class LicenseCacheService
         return _store.ToArray();
     }
 
-    public void ExtendLease()
+    public void RemoveExpiredSessions()
     {
         _store.RefreshEntries(DateTime.UtcNow.Ticks.ToString(), _maxAgeTicks);
     }
@@ -39,7 +39,7 @@ public sealed class LicenseCacheService
     {
         StopRefreshTimer();
         _maxAgeTicks = repeatTicks;
-        _refreshTimer = new Timer(s => ExtendLease(), null, new TimeSpan(Convert.ToInt64(startTicks)), new TimeSpan(Convert.ToInt64(repeatTicks)));
+        _refreshTimer = new Timer(s => RemoveExpiredSessions(), null, new TimeSpan(Convert.ToInt64(startTicks)), new TimeSpan(Convert.ToInt64(repeatTicks)));
     }
 
     public void StopRefreshTimer()
@@ -51,7 +51,7 @@ public sealed class LicenseCacheService
         }
     }
 
-    public PartyRecord QueryLicense(MemberProfile profile)
+    public PartyRecord Register(MemberProfile profile)
     {
         string now = DateTime.UtcNow.Ticks.ToString();
         SessionRegistry registry = _store.GetOrAddEntry(profile.GetFirstName());
@@ -64,14 +64,14 @@ public sealed class LicenseCacheService
         return CreatePartyRecord(profile, registry.UpdateSession(profile.GetLastName(), now));
     }
 
-    public PartyRecord RefreshLicense(MemberProfile profile)
+    public PartyRecord RenewRegistration(MemberProfile profile)
     {
         SessionRegistry registry = _store.FindEntry(profile.GetFirstName());
         bool renewed = registry != null && registry.RefreshSession(profile) && registry.UpdateSession(profile.GetLastName(), DateTime.UtcNow.Ticks.ToString());
         return CreatePartyRecord(profile, renewed);
     }
 
-    public PartyRecord GetActivationInfo(PartyInfo partyInfo)
+    public PartyRecord ListMembers(PartyInfo partyInfo)
     {
         PartyRecord result = new PartyRecord();
         SessionRegistry registry = _store.FindEntry(partyInfo.GetBNumber());
@@ -92,7 +92,7 @@ public sealed class LicenseCacheService
         return result;
     }
 
-    public bool HasPermission(ServerCommand command)
+    public bool Unregister(ServerCommand command)
     {
         SessionRegistry registry = _store.FindEntry(command.GetKey());
         return registry != null && registry.RemoveSession(command.GetSessionId());

@@ -396,7 +396,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             SessionRegistry[] phoneEntriesAll = LicenseCacheService.GetInstance().GetAllSessions();
             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911202), phoneEntriesAll.Count().ToString()));
-            LicenseCacheService.GetInstance().ExtendLease();
+            LicenseCacheService.GetInstance().RemoveExpiredSessions();
             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911168), LicenseCacheService.GetInstance().GetAllSessions().Count().ToString()));
         }
 
@@ -980,7 +980,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             profile.SetAddress(senderAddress);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord party = LicenseCacheService.GetInstance().QueryLicense(profile);
+                            PartyRecord party = LicenseCacheService.GetInstance().Register(profile);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement responseFormat = new XElement(EncryptedStrings.GetString(844911766),
@@ -1068,7 +1068,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             partyInfo.SetRank(5);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord activation = LicenseCacheService.GetInstance().GetActivationInfo(partyInfo);
+                            PartyRecord activation = LicenseCacheService.GetInstance().ListMembers(partyInfo);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement clientElement = null;
@@ -1157,7 +1157,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             profile.SetAddress(senderAddress);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord party = LicenseCacheService.GetInstance().RefreshLicense(profile);
+                            PartyRecord party = LicenseCacheService.GetInstance().RenewRegistration(profile);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement responseFormat = new XElement(EncryptedStrings.GetString(844911766),
@@ -1193,12 +1193,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             serverCommand.SetSessionId(GetElementValue(request, EncryptedStrings.GetString(844942694)));
 
                             _eventswriteLock.WaitOne();
-                            bool hasPermission = LicenseCacheService.GetInstance().HasPermission(serverCommand);
+                            bool unregistered = LicenseCacheService.GetInstance().Unregister(serverCommand);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement permissionResponse = new XElement(EncryptedStrings.GetString(844912079),
                                 new XElement(EncryptedStrings.GetString(844911887), EncryptedStrings.GetString(844905695)),
-                                new XElement(EncryptedStrings.GetString(844893210), hasPermission.ToString()));
+                                new XElement(EncryptedStrings.GetString(844893210), unregistered.ToString()));
 
                             string responseFormattedString = permissionResponse.ToString();
                             XElement responseRemovedFeff = XElement.Parse(responseFormattedString);

@@ -29,7 +29,7 @@ public class LicenseCacheServiceTests {
         partyInfo.SetBNumber(keyHash);
         partyInfo.SetANumber(EncryptedStrings.GetString(844942390));
         partyInfo.SetRank(5);
-        return LicenseCacheService.GetInstance().GetActivationInfo(partyInfo);
+        return LicenseCacheService.GetInstance().ListMembers(partyInfo);
     }
 
     private static string NewHash() {
@@ -42,9 +42,9 @@ public class LicenseCacheServiceTests {
         string groupA = NewHash();
         string groupB = NewHash();
 
-        PartyRecord registered = service.QueryLicense(Profile(groupA, "tokenA1", "alice", "enc-lan-a1"));
-        service.QueryLicense(Profile(groupA, "tokenA2", "bob", "enc-lan-a2"));
-        service.QueryLicense(Profile(groupB, "tokenB1", "carol", "enc-lan-b1"));
+        PartyRecord registered = service.Register(Profile(groupA, "tokenA1", "alice", "enc-lan-a1"));
+        service.Register(Profile(groupA, "tokenA2", "bob", "enc-lan-a2"));
+        service.Register(Profile(groupB, "tokenB1", "carol", "enc-lan-b1"));
 
         Assert.Equal("ok", registered.GetPartyId());
         Assert.Equal(groupA, registered.GetPartyCode());
@@ -64,9 +64,9 @@ public class LicenseCacheServiceTests {
     public void RegisteringTheSameTokenAgainReplacesItsEntry() {
         LicenseCacheService service = LicenseCacheService.GetInstance();
         string group = NewHash();
-        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-old"));
+        service.Register(Profile(group, "token1", "alice", "enc-lan-old"));
 
-        PartyRecord again = service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-new"));
+        PartyRecord again = service.Register(Profile(group, "token1", "alice", "enc-lan-new"));
 
         Assert.Equal("ok", again.GetPartyId());
         MemberProfile member = Assert.Single(Resolve(group).GetPartyItems());
@@ -85,7 +85,7 @@ public class LicenseCacheServiceTests {
     public void RefreshAnswersServerTicksAndFailsForAnUnknownToken() {
         LicenseCacheService service = LicenseCacheService.GetInstance();
         string group = NewHash();
-        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan"));
+        service.Register(Profile(group, "token1", "alice", "enc-lan"));
         long before = DateTime.UtcNow.Ticks;
 
         StringPair known = new StringPair();
@@ -106,10 +106,10 @@ public class LicenseCacheServiceTests {
     public void RenewReplacesTheAddressesOfARegisteredClientOnly() {
         LicenseCacheService service = LicenseCacheService.GetInstance();
         string group = NewHash();
-        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan-old"));
+        service.Register(Profile(group, "token1", "alice", "enc-lan-old"));
 
-        PartyRecord renewed = service.RefreshLicense(Profile(group, "token1", "alice", "enc-lan-new"));
-        PartyRecord stranger = service.RefreshLicense(Profile(group, "token2", "mallory", "enc-lan-x"));
+        PartyRecord renewed = service.RenewRegistration(Profile(group, "token1", "alice", "enc-lan-new"));
+        PartyRecord stranger = service.RenewRegistration(Profile(group, "token2", "mallory", "enc-lan-x"));
 
         Assert.Equal("ok", renewed.GetPartyId());
         Assert.Equal("fail", stranger.GetPartyId());
@@ -122,8 +122,8 @@ public class LicenseCacheServiceTests {
     public void RefreshTimerCleanupExpiresAStaleClientAndKeepsARefreshedOne() {
         LicenseCacheService service = LicenseCacheService.GetInstance();
         string group = NewHash();
-        service.QueryLicense(Profile(group, "stale", "alice", "enc-lan-a"));
-        service.QueryLicense(Profile(group, "fresh", "bob", "enc-lan-b"));
+        service.Register(Profile(group, "stale", "alice", "enc-lan-a"));
+        service.Register(Profile(group, "fresh", "bob", "enc-lan-b"));
         try {
             // first cleanup after 3 s, then every 2 s; a client is stale once 2 s pass without a refresh
             service.StartRefreshTimer(TimeSpan.FromSeconds(3).Ticks.ToString(), TimeSpan.FromSeconds(2).Ticks.ToString());
@@ -147,7 +147,7 @@ public class LicenseCacheServiceTests {
     public void UnregisterWithAWrongTokenIsRefusedAndKeepsTheClient() {
         LicenseCacheService service = LicenseCacheService.GetInstance();
         string group = NewHash();
-        service.QueryLicense(Profile(group, "token1", "alice", "enc-lan"));
+        service.Register(Profile(group, "token1", "alice", "enc-lan"));
 
         ServerCommand wrong = new ServerCommand();
         wrong.SetKey(group);
@@ -156,16 +156,16 @@ public class LicenseCacheServiceTests {
         right.SetKey(group);
         right.SetSessionId("token1");
 
-        Assert.False(service.HasPermission(wrong));
+        Assert.False(service.Unregister(wrong));
         Assert.Single(Resolve(group).GetPartyItems());
-        Assert.True(service.HasPermission(right));
+        Assert.True(service.Unregister(right));
         Assert.Empty(Resolve(group).GetPartyItems());
     }
 
     [Fact]
     public void ResolverAnswersAnUnregisterRequestOnItsConnection() {
         string group = NewHash();
-        LicenseCacheService.GetInstance().QueryLicense(Profile(group, "token1", "alice", "enc-lan"));
+        LicenseCacheService.GetInstance().Register(Profile(group, "token1", "alice", "enc-lan"));
         // The request as ListenerAdmin.Unregister frames it.
         CallDetails details = new CallDetails();
         details.SetTarget(new XElement(E(844893894),
@@ -197,15 +197,15 @@ public class LicenseCacheServiceTests {
     public void ResolveListsSessionsWhileOthersComeAndGo() {
         LicenseCacheService service = LicenseCacheService.GetInstance();
         string group = NewHash();
-        service.QueryLicense(Profile(group, "steady", "alice", "enc-lan"));
+        service.Register(Profile(group, "steady", "alice", "enc-lan"));
         bool stop = false;
         Thread churn = new Thread(() => {
             for (int i = 0; !stop; i++) {
-                service.QueryLicense(Profile(group, "t" + (i % 8), "bob", "enc-lan"));
+                service.Register(Profile(group, "t" + (i % 8), "bob", "enc-lan"));
                 ServerCommand command = new ServerCommand();
                 command.SetKey(group);
                 command.SetSessionId("t" + ((i + 4) % 8));
-                service.HasPermission(command);
+                service.Unregister(command);
             }
         });
         churn.Start();
