@@ -1068,26 +1068,26 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             partyInfo.SetRank(5);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord activation = LicenseCacheService.GetInstance().ListMembers(partyInfo);
+                            PartyRecord resolved = LicenseCacheService.GetInstance().ListMembers(partyInfo);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement clientElement = null;
                             XElement clientsResponse = new XElement(EncryptedStrings.GetString(844911766),
-                                new XElement(EncryptedStrings.GetString(844911887), activation.GetPartyName()),
-                                new XElement(EncryptedStrings.GetString(844893210), activation.GetPartyId()),
+                                new XElement(EncryptedStrings.GetString(844911887), resolved.GetPartyName()),
+                                new XElement(EncryptedStrings.GetString(844893210), resolved.GetPartyId()),
                                 new XElement(EncryptedStrings.GetString(844911992)));
 
-                            for (int index = 0; index < activation.GetPartyItems().Count(); index++)
+                            for (int index = 0; index < resolved.GetPartyItems().Count(); index++)
                             {
                                 clientElement = new XElement(EncryptedStrings.GetString(844902970),
-                                    new XElement(EncryptedStrings.GetString(844893991), activation.GetPartyItems()[index].GetFirstName()),
-                                    new XElement(EncryptedStrings.GetString(844954898), activation.GetPartyItems()[index].NickName),
-                                    new XElement(EncryptedStrings.GetString(844893994), activation.GetPartyItems()[index].GetCity()),
-                                    new XElement(EncryptedStrings.GetString(844893954), activation.GetPartyItems()[index].GetRegion()),
-                                    new XElement(EncryptedStrings.GetString(844906420), activation.GetPartyItems()[index].GetPostalCode()),
-                                    new XElement(EncryptedStrings.GetString(844906412), activation.GetPartyItems()[index].GetCountry()),
-                                    new XElement(EncryptedStrings.GetString(844942694), activation.GetPartyItems()[index].GetLastName()),
-                                    new XElement(EncryptedStrings.GetString(844943176), activation.GetPartyItems()[index].GetAddress()));
+                                    new XElement(EncryptedStrings.GetString(844893991), resolved.GetPartyItems()[index].GetFirstName()),
+                                    new XElement(EncryptedStrings.GetString(844954898), resolved.GetPartyItems()[index].NickName),
+                                    new XElement(EncryptedStrings.GetString(844893994), resolved.GetPartyItems()[index].GetCity()),
+                                    new XElement(EncryptedStrings.GetString(844893954), resolved.GetPartyItems()[index].GetRegion()),
+                                    new XElement(EncryptedStrings.GetString(844906420), resolved.GetPartyItems()[index].GetPostalCode()),
+                                    new XElement(EncryptedStrings.GetString(844906412), resolved.GetPartyItems()[index].GetCountry()),
+                                    new XElement(EncryptedStrings.GetString(844942694), resolved.GetPartyItems()[index].GetLastName()),
+                                    new XElement(EncryptedStrings.GetString(844943176), resolved.GetPartyItems()[index].GetAddress()));
                                 XElement clientList = clientsResponse.Element(EncryptedStrings.GetString(844911992));
                                 clientList.Add(new XElement(clientElement));
                             }
