@@ -30,7 +30,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         private PropertyChangeWatcher<ListenerAdmin> _propertyWatcher;
         private ConcurrentQueue<string> _queue;
-        private ConcurrentDictionary<int, string> messengerSubscriptions;
+        private ConcurrentDictionary<int, string> _usedPorts;
         private BackgroundWorker listenerBackgroundWorker;
         private Timer _statusTextBoxUpdateTimer;
         private Timer _serverNewConnectionHandlerTimer;
@@ -88,7 +88,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             DisplayName = GetText(844892278);
             _queue = new ConcurrentQueue<string>();
             _flags = new ConcurrentDictionary<string, bool>();
-            messengerSubscriptions = new ConcurrentDictionary<int, string>();
+            _usedPorts = new ConcurrentDictionary<int, string>();
             _propertyWatcher = new PropertyChangeWatcher<ListenerAdmin>(this);
 
             _listenerHandler += ListenerHandler;
@@ -1956,14 +1956,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             listeners = properties.GetActiveTcpListeners();
             for (index = 0; index < listeners.Count(); index++) {
                 if (listeners[index].Port > basePort) {
-                    messengerSubscriptions.TryAdd(listeners[index].Port, listeners[index].Port.ToString());
+                    _usedPorts.TryAdd(listeners[index].Port, listeners[index].Port.ToString());
                 }
             }
             candidate = basePort + 1;
             while (true) {
-                if (!messengerSubscriptions.ContainsKey(candidate)) {
+                if (!_usedPorts.ContainsKey(candidate)) {
                     nextPort = candidate;
-                    messengerSubscriptions.TryAdd(candidate, candidate.ToString());
+                    _usedPorts.TryAdd(candidate, candidate.ToString());
                     break;
                 }
                 candidate++;
