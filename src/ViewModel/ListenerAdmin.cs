@@ -33,7 +33,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         private ConcurrentDictionary<int, string> _usedPorts;
         private BackgroundWorker listenerBackgroundWorker;
         private Timer _statusTextBoxUpdateTimer;
-        private Timer _serverNewConnectionHandlerTimer;
+        private Timer _refreshRegistrationTimer;
         private Timer _serverNotificationTimer;
         private string _statusText;
         private string _serverAddress;
@@ -155,7 +155,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 }
             });
 
-            _serverNewConnectionHandlerTimer = new Timer(ServerNewConnectionHandlerCallback);
+            _refreshRegistrationTimer = new Timer(RefreshRegistrationCallback);
 
             _flags[GetText(ListeningFlagId)] = false;
             _flags[GetText(RegisteredFlagId)] = false;
@@ -459,7 +459,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         }
 
         private void refreshEventHandler(object sender, EventArgs e) {
-            ServerNewConnectionHandlerCallback(null);
+            RefreshRegistrationCallback(null);
         }
 
         public ICommand ResolveCommand {
@@ -1015,7 +1015,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             settings.SaveSetting(GetText(844935498), GetText(844923266));
             _queue.Enqueue(GetText(844905313));
             _serverNotificationTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _refreshRegistrationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _listenerRunning = false;
             string hiddenSetting = _settings.Find(GetText(844894768));
             _flags[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
@@ -1368,7 +1368,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     break;
             }
             if (!failed) {
-                _serverNewConnectionHandlerTimer.Change(_pingInterval, _pingInterval);
+                _refreshRegistrationTimer.Change(_pingInterval, _pingInterval);
                 _settings.Upsert(GetText(844892396), GetText(844924661));
                 _queue.Enqueue(string.Format(GetText(844905538), _settings.IsReadOnly().ToString()));
                 if (!_isLocalServer) {
@@ -1414,7 +1414,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     _queue.Enqueue(GetText(844905765));
                     break;
             }
-            _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _refreshRegistrationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             SingletonHolderAlternate<SignalHolder>.Instance().GetSignal().Set();
         }
 
@@ -1550,7 +1550,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         }
 
         private void RefreshRegistration() {
-            _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _refreshRegistrationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             XmlMessageBuilder builder = new XmlMessageBuilder();
             builder.SetSessionId(CreateSessionId());
             XElement request = new XElement(GetText(844893894),
@@ -1604,7 +1604,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     break;
             }
             _queue.Enqueue(GetText(844902631));
-            _serverNewConnectionHandlerTimer.Change(_pingInterval, _pingInterval);
+            _refreshRegistrationTimer.Change(_pingInterval, _pingInterval);
         }
 
         private void RenewRegistration() {
@@ -1921,7 +1921,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             return invalidChars.Replace(text, string.Empty);
         }
 
-        private void ServerNewConnectionHandlerCallback(object o) {
+        private void RefreshRegistrationCallback(object o) {
             switch (_connectionMode) {
                 case ConnectionMode.Standalone:
                     break;
