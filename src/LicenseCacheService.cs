@@ -59,7 +59,7 @@ public sealed class LicenseCacheService
         record.SetKind(profile.GetLastName());
         record.NickName = profile.NickName;
         record.SetRouting(profile);
-        record.SetDuration(now);
+        record.SetLastAccessTime(now);
         registry.AddSession(record);
         return CreatePartyRecord(profile, registry.UpdateSession(profile.GetLastName(), now));
     }

@@ -76,7 +76,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         {
             if (_items.TryGetValue(id, out item))
             {
-                item.AssignDuration(_last_access_time);
+                item.AssignLastAccessTime(_last_access_time);
                 res = true;
             }
         }
@@ -87,7 +87,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         bool res = true;
         IEnumerable<string> removedId =
             from item in _items
-            where (Convert.ToInt64(now_time) - Convert.ToInt64(item.Value.GetDuration())) > Convert.ToInt64(max_age)
+            where (Convert.ToInt64(now_time) - Convert.ToInt64(item.Value.GetLastAccessTime())) > Convert.ToInt64(max_age)
             select item.Key;
 
         foreach (var itemKey in removedId.ToArray())

@@ -12,7 +12,7 @@ public sealed class SubscriberRecord
     private string _Kind;
     private string _Payload;
     private MemberProfile _Routing;
-    private string _Duration;
+    private string _LastAccessTime;
 
     #endregion
 
@@ -53,19 +53,19 @@ public sealed class SubscriberRecord
         _Routing = value;
     }
 
-    public string GetDuration()
+    public string GetLastAccessTime()
     {
-        return _Duration;
+        return _LastAccessTime;
     }
 
-    public void SetDuration(string value)
+    public void SetLastAccessTime(string value)
     {
-        _Duration = value;
+        _LastAccessTime = value;
     }
 
-    public void AssignDuration(string value)
+    public void AssignLastAccessTime(string value)
     {
-        SetDuration(value);
+        SetLastAccessTime(value);
     }
 
     #endregion
@@ -83,7 +83,7 @@ public sealed class SubscriberRecord
         theCurrentClone.NickName = this.NickName;
         theCurrentClone.SetKind(this.GetKind());
         theCurrentClone.SetPayload(this.GetPayload());
-        theCurrentClone.SetDuration(this.GetDuration());
+        theCurrentClone.SetLastAccessTime(this.GetLastAccessTime());
 
         return theCurrentClone;
     }
@@ -91,8 +91,8 @@ public sealed class SubscriberRecord
     internal void SubtractFiveSeconds()
     {
         TimeSpan TickCount = new TimeSpan(0, 0, 5);
-        long KSaveLoginTime = Convert.ToInt64(this.GetDuration());
-        this.SetDuration((KSaveLoginTime - TickCount.Ticks).ToString());
+        long KSaveLoginTime = Convert.ToInt64(this.GetLastAccessTime());
+        this.SetLastAccessTime((KSaveLoginTime - TickCount.Ticks).ToString());
     }
     #endregion
 }
