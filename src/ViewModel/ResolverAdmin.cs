@@ -87,8 +87,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _listClientsHandler += OnListClientsResolver;
             _testResolverHandler += (s, e) =>
             {
-                Thread thrListClients = new Thread(new ThreadStart(SelfTest));
-                thrListClients.Start();
+                Thread selfTestThread = new Thread(new ThreadStart(SelfTest));
+                selfTestThread.Start();
             };
             _resolverHandler += (s, e) =>
             {
