@@ -78,7 +78,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _flags = new ConcurrentDictionary<string, bool>();  // a dictionary used to see if working threads are in a stopped state or still working 
 
             _backgroundWorker = new BackgroundWorker();
-            _backgroundWorker.DoWork += s_BgMessageListenerEvents;
+            _backgroundWorker.DoWork += backgroundWorker_DoWork;
             _backgroundWorker.WorkerSupportsCancellation = true;
 
             _propertyWatcher = new PropertyChangeWatcher<ResolverAdmin>(this);
@@ -748,7 +748,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         #endregion
 
         #region Back ground work
-        private void s_BgMessageListenerEvents(object s, DoWorkEventArgs e)
+        private void backgroundWorker_DoWork(object s, DoWorkEventArgs e)
         {
             BackgroundWorker worker = s as BackgroundWorker;
             SettingsStore configIO = new SettingsStore();
