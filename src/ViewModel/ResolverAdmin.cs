@@ -1816,7 +1816,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         #endregion
 
         [Metadata("Message3", TargetType = typeof(TextHolder))]
-        public void LastCleanupTime(TextHolder textObject)
+        public void ShowSavedNickName(TextHolder textObject)
         {
             _responseText.Enqueue(textObject.Text);
         }

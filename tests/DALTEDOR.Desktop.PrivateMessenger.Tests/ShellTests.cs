@@ -10,7 +10,7 @@ public class ShellTests {
         public int FlagCalls;
 
         [Metadata("Message3", TargetType = typeof(TextHolder))]
-        public void LastCleanupTime(TextHolder text) {
+        public void ShowSavedNickName(TextHolder text) {
             Resolver.Add(text.Text);
         }
 
