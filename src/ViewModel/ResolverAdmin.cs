@@ -29,7 +29,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         private ConcurrentDictionary<int, string> _usedEphermalPorts;
         private ConcurrentDictionary<string, bool> _flags;
         private BackgroundWorker _backgroundWorker;
-        private Timer _concurrentTimer;
+        private Timer _statusTextUpdateTimer;
 
         private string _currentStatusText;
         private string _localIP;
@@ -163,21 +163,21 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         // Initialization
         public void Init()
         {
-            _concurrentTimer = new Timer((object s) =>
+            _statusTextUpdateTimer = new Timer((object s) =>
             {
-                if (_isStopped || _concurrentTimer == null)
+                if (_isStopped || _statusTextUpdateTimer == null)
                 {
                     return;
                 }
-                _concurrentTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _statusTextUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 string statusText = string.Empty;
                 while (_responseText.TryDequeue(out statusText))
                 {
                     StatusText = statusText;
                 }
-                _concurrentTimer.Change(100, 100);
+                _statusTextUpdateTimer.Change(100, 100);
             });
-            _concurrentTimer.Change(100, 100);
+            _statusTextUpdateTimer.Change(100, 100);
 
             CurrentIPAddressPort = EncryptedStrings.GetString(844914010);
             SelectedConnectionName = EncryptedStrings.GetString(844914010);
@@ -1794,11 +1794,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(bool disposing)
         {
             _isStopped = true;
-            if (_concurrentTimer != null)
+            if (_statusTextUpdateTimer != null)
             {
-                _concurrentTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                _concurrentTimer.Dispose();
-                _concurrentTimer = null;
+                _statusTextUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _statusTextUpdateTimer.Dispose();
+                _statusTextUpdateTimer = null;
             }
             SettingsStore configIO = new SettingsStore();
             configIO.SaveSetting(EncryptedStrings.GetString(844935326), EncryptedStrings.GetString(844923266));
