@@ -438,8 +438,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                     foreach (KeyValuePair<string, SubscriberRecord> endPoint in phoneBookRecord.GetSessions())
                     {
                         DateTime registerTime = new DateTime(Convert.ToInt64(endPoint.Value.GetLastAccessTime()), DateTimeKind.Utc);
-                        string line1 = string.Format(EncryptedStrings.GetString(844911324), phoneBookRecord.GetOwnerId(), registerTime.ToString());
-                        _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), line1));
+                        string line = string.Format(EncryptedStrings.GetString(844911324), phoneBookRecord.GetOwnerId(), registerTime.ToString());
+                        _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), line));
                     }
                 }
                 _responseText.Enqueue(EncryptedStrings.GetString(844911378));
