@@ -58,8 +58,8 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
     }
     internal bool RemoveSession(string id)
     {
-        SubscriberRecord remo = null;
-        return _items.TryRemove(id, out remo);
+        SubscriberRecord removed = null;
+        return _items.TryRemove(id, out removed);
     }
     internal void BackdateTimestamp()
     {
@@ -152,13 +152,13 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         MemberProfile[] usersInEnumerator = null;
         if (get_num >= _items.Count)
         {
-            usersInEnumerator = (from roto in _items.Values select roto.GetRouting()).ToArray();
+            usersInEnumerator = (from item in _items.Values select item.GetRouting()).ToArray();
         }
         else
         {
             Random ran = new Random();
                                         //여기서 개수 조정'
-            usersInEnumerator = (from roto in _items.Values select roto.GetRouting()).OrderBy(roy => ran.Next()).Take(get_num).ToArray();
+            usersInEnumerator = (from item in _items.Values select item.GetRouting()).OrderBy(profile => ran.Next()).Take(get_num).ToArray();
         }
         return usersInEnumerator;
     }

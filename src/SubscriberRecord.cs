@@ -90,9 +90,9 @@ public sealed class SubscriberRecord
 
     internal void SubtractFiveSeconds()
     {
-        TimeSpan TickCount = new TimeSpan(0, 0, 5);
-        long KSaveLoginTime = Convert.ToInt64(this.GetLastAccessTime());
-        this.SetLastAccessTime((KSaveLoginTime - TickCount.Ticks).ToString());
+        TimeSpan fiveSeconds = new TimeSpan(0, 0, 5);
+        long lastAccessTime = Convert.ToInt64(this.GetLastAccessTime());
+        this.SetLastAccessTime((lastAccessTime - fiveSeconds.Ticks).ToString());
     }
     #endregion
 }
