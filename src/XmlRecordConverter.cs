@@ -49,7 +49,6 @@ public sealed class XmlRecordConverter
         XElement root = XElement.Parse(xml);
         IEnumerable<XElement> messageBodyElements = root.Descendants(EncryptedStrings.GetString(844942694));
         string messageBody = (string)(from item in messageBodyElements select item).First();
-        bool result = false;
         details = new CallDetails();
 
         IEnumerable<XElement> channelElements = root.Descendants(EncryptedStrings.GetString(844943148));
@@ -72,7 +71,7 @@ public sealed class XmlRecordConverter
         IEnumerable<XElement> noteElements = root.Descendants(EncryptedStrings.GetString(844943189));
         details.SetNote((string)(from item in noteElements select item).First());
 
-        return result;
+        return false;
     }
 
     public bool ToXmlRecord(CallDetails details, out CallRecord record)
