@@ -435,9 +435,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _responseText.Enqueue(EncryptedStrings.GetString(844911333));
                 foreach (SessionRegistry phoneBookRecord in phoneEntriesAll)
                 {
-                    foreach (KeyValuePair<string, SubscriberRecord> endPoint in phoneBookRecord.GetSessions())
+                    foreach (KeyValuePair<string, SubscriberRecord> session in phoneBookRecord.GetSessions())
                     {
-                        DateTime registerTime = new DateTime(Convert.ToInt64(endPoint.Value.GetLastAccessTime()), DateTimeKind.Utc);
+                        DateTime registerTime = new DateTime(Convert.ToInt64(session.Value.GetLastAccessTime()), DateTimeKind.Utc);
                         string line = string.Format(EncryptedStrings.GetString(844911324), phoneBookRecord.GetOwnerId(), registerTime.ToString());
                         _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), line));
                     }
