@@ -56,7 +56,7 @@ public sealed class LicenseCacheService
         string now = DateTime.UtcNow.Ticks.ToString();
         SessionRegistry registry = _store.GetOrAddEntry(profile.GetFirstName());
         SubscriberRecord record = registry.FindSession(profile.GetLastName()) ?? new SubscriberRecord();
-        record.SetKind(profile.GetLastName());
+        record.SetSessionId(profile.GetLastName());
         record.NickName = profile.NickName;
         record.SetRouting(profile);
         record.SetLastAccessTime(now);

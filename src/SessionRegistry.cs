@@ -110,7 +110,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
 
     public bool AddSession(SubscriberRecord item)
     {
-        return _items.TryAdd(item.GetKind(), item);
+        return _items.TryAdd(item.GetSessionId(), item);
     }
     public bool RefreshSession(MemberProfile new_roster_item)
     {
@@ -136,7 +136,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
             enu.MoveNext();
             MemberProfile record = new MemberProfile();
             record.NickName = enu.Current.Value.NickName;
-            record.SetLastName(enu.Current.Value.GetKind());
+            record.SetLastName(enu.Current.Value.GetSessionId());
             record.SetCity(enu.Current.Value.GetRouting().GetCity());
             record.SetRegion(enu.Current.Value.GetRouting().GetRegion());
             record.SetPostalCode(enu.Current.Value.GetRouting().GetPostalCode());

@@ -9,7 +9,7 @@ public sealed class SubscriberRecord
         get { return _NickName; }
         set { _NickName = value; }
     }
-    private string _Kind;
+    private string _SessionId;
     private string _Payload;
     private MemberProfile _Routing;
     private string _LastAccessTime;
@@ -23,14 +23,14 @@ public sealed class SubscriberRecord
     #endregion Constructors
 
     #region Interfaces
-    public string GetKind()
+    public string GetSessionId()
     {
-        return _Kind;
+        return _SessionId;
     }
 
-    public void SetKind(string value)
+    public void SetSessionId(string value)
     {
-        _Kind = value;
+        _SessionId = value;
     }
 
     public string GetPayload()
@@ -81,7 +81,7 @@ public sealed class SubscriberRecord
 
         theCurrentClone.SetRouting(this.GetRouting());
         theCurrentClone.NickName = this.NickName;
-        theCurrentClone.SetKind(this.GetKind());
+        theCurrentClone.SetSessionId(this.GetSessionId());
         theCurrentClone.SetPayload(this.GetPayload());
         theCurrentClone.SetLastAccessTime(this.GetLastAccessTime());
 
