@@ -22,14 +22,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
     public class ResolverAdmin : ViewModelBase
     {
-        private readonly PropertyChangeWatcher<ResolverAdmin> _entityMessenger;
+        private readonly PropertyChangeWatcher<ResolverAdmin> _propertyWatcher;
 
         #region Private fields
         private ConcurrentQueue<string> _responseText;
         private ConcurrentDictionary<int, string> _usedEphermalPorts;
         private ConcurrentDictionary<string, bool> _flags;
         private BackgroundWorker _backgroundWorker;
-        private Timer _concurrentTimer;
+        private Timer _statusTextUpdateTimer;
 
         private string _currentStatusText;
         private string _localIP;
@@ -78,17 +78,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _flags = new ConcurrentDictionary<string, bool>();  // a dictionary used to see if working threads are in a stopped state or still working 
 
             _backgroundWorker = new BackgroundWorker();
-            _backgroundWorker.DoWork += s_BgMessageListenerEvents;
+            _backgroundWorker.DoWork += backgroundWorker_DoWork;
             _backgroundWorker.WorkerSupportsCancellation = true;
 
-            _entityMessenger = new PropertyChangeWatcher<ResolverAdmin>(this);
+            _propertyWatcher = new PropertyChangeWatcher<ResolverAdmin>(this);
             _responseText = new ConcurrentQueue<string>();
             // set up event handlers for administrative functions
             _listClientsHandler += OnListClientsResolver;
             _testResolverHandler += (s, e) =>
             {
-                Thread thrListClients = new Thread(new ThreadStart(SelfTest));
-                thrListClients.Start();
+                Thread selfTestThread = new Thread(new ThreadStart(SelfTest));
+                selfTestThread.Start();
             };
             _resolverHandler += (s, e) =>
             {
@@ -163,21 +163,21 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         // Initialization
         public void Init()
         {
-            _concurrentTimer = new Timer((object s) =>
+            _statusTextUpdateTimer = new Timer((object s) =>
             {
-                if (_isStopped || _concurrentTimer == null)
+                if (_isStopped || _statusTextUpdateTimer == null)
                 {
                     return;
                 }
-                _concurrentTimer.Change(-1, -1);
+                _statusTextUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 string statusText = string.Empty;
                 while (_responseText.TryDequeue(out statusText))
                 {
                     StatusText = statusText;
                 }
-                _concurrentTimer.Change(100, 100);
+                _statusTextUpdateTimer.Change(100, 100);
             });
-            _concurrentTimer.Change(100, 100);
+            _statusTextUpdateTimer.Change(100, 100);
 
             CurrentIPAddressPort = EncryptedStrings.GetString(844914010);
             SelectedConnectionName = EncryptedStrings.GetString(844914010);
@@ -396,7 +396,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         {
             SessionRegistry[] phoneEntriesAll = LicenseCacheService.GetInstance().GetAllSessions();
             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911202), phoneEntriesAll.Count().ToString()));
-            LicenseCacheService.GetInstance().ExtendLease();
+            LicenseCacheService.GetInstance().RemoveExpiredSessions();
             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911168), LicenseCacheService.GetInstance().GetAllSessions().Count().ToString()));
         }
 
@@ -435,11 +435,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _responseText.Enqueue(EncryptedStrings.GetString(844911333));
                 foreach (SessionRegistry phoneBookRecord in phoneEntriesAll)
                 {
-                    foreach (KeyValuePair<string, SubscriberRecord> endPoint in phoneBookRecord.GetSessions())
+                    foreach (KeyValuePair<string, SubscriberRecord> session in phoneBookRecord.GetSessions())
                     {
-                        DateTime registerTime = new DateTime(Convert.ToInt64(endPoint.Value.GetDuration()), DateTimeKind.Utc);
-                        string line1 = string.Format(EncryptedStrings.GetString(844911324), phoneBookRecord.GetOwnerId(), registerTime.ToString());
-                        _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), line1));
+                        DateTime registerTime = new DateTime(Convert.ToInt64(session.Value.GetLastAccessTime()), DateTimeKind.Utc);
+                        string line = string.Format(EncryptedStrings.GetString(844911324), phoneBookRecord.GetOwnerId(), registerTime.ToString());
+                        _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844948313), line));
                     }
                 }
                 _responseText.Enqueue(EncryptedStrings.GetString(844911378));
@@ -473,17 +473,17 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 new XElement(EncryptedStrings.GetString(844893954), _resolverPort.ToString()),
                 new XElement(EncryptedStrings.GetString(844894053), EncryptedStrings.GetString(844894037)));
 
-            string r2 = requestFormat.ToString();
-            var xe = XElement.Parse(r2);
-            xe.RemoveAttributes();
-            string ss = xe.ToString();
+            string requestText = requestFormat.ToString();
+            var cleaned = XElement.Parse(requestText);
+            cleaned.RemoveAttributes();
+            string payload = cleaned.ToString();
 
             XmlMessageBuilder messageBuilder = new XmlMessageBuilder();
             CallDetails callDetails = new CallDetails();
             callDetails.SetChannelId(EncryptedStrings.GetString(844894045));
             callDetails.SetSessionId(EncryptedStrings.GetString(844894021));
             callDetails.SetStatusCode(EncryptedStrings.GetString(844894037));
-            callDetails.SetTarget(ss);
+            callDetails.SetTarget(payload);
             string transformRequest = messageBuilder.BuildRequestXml(callDetails);
 
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -571,32 +571,32 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         try
                         {
                             int intRead = 0;
-                            int tmp = 0;
-                            int count2 = 0;
+                            int total = 0;
+                            int offset = 0;
                             while ((intRead = clientSocket.Receive(inStream)) > 0)
                             {
-                                tmp += intRead;
-                                Array.Resize(ref bytes, Math.Max(bytes.Length, count2 + intRead));
-                                Array.Copy(inStream, 0, bytes, count2, intRead);
-                                count2 += intRead;
+                                total += intRead;
+                                Array.Resize(ref bytes, Math.Max(bytes.Length, offset + intRead));
+                                Array.Copy(inStream, 0, bytes, offset, intRead);
+                                offset += intRead;
                             }
-                            Array.Resize(ref bytes, tmp);
+                            Array.Resize(ref bytes, total);
 
-                            string hex = string.Empty;
+                            string responseText = string.Empty;
 
                             if (bytes != null && bytes.Count() > 0)
                             {
-                                hex = Encoding.UTF8.GetString(bytes);
+                                responseText = Encoding.UTF8.GetString(bytes);
                             }
                             else
                             {
-                                hex = EncryptedStrings.GetString(844894112);
+                                responseText = EncryptedStrings.GetString(844894112);
                             }
 
                             string transformResponse = string.Empty;
                             try
                             {
-                                XElement element = XElement.Parse(hex);
+                                XElement element = XElement.Parse(responseText);
                                 transformResponse = GetElementValue(element, EncryptedStrings.GetString(844893210));
                             }
                             catch (Exception)
@@ -748,7 +748,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         #endregion
 
         #region Back ground work
-        private void s_BgMessageListenerEvents(object s, DoWorkEventArgs e)
+        private void backgroundWorker_DoWork(object s, DoWorkEventArgs e)
         {
             BackgroundWorker worker = s as BackgroundWorker;
             SettingsStore configIO = new SettingsStore();
@@ -772,23 +772,23 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             _responseText.Enqueue(EncryptedStrings.GetString(844912469));
             _isListening = true;
 
-            Socket s2 = null;
+            Socket listener = null;
             IPEndPoint ipLocalEndPoint = null;
             if (_isIPV6Address)
             {
-                s2 = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
-                s2.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
+                listener = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+                listener.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                 ipLocalEndPoint = new IPEndPoint(IPAddress.IPv6Any, _resolverPort);
             }
             else
             {
-                s2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 ipLocalEndPoint = new IPEndPoint(IPAddress.Parse(_localIP), _resolverPort);
             }
 
             try
             {
-                s2.Bind(ipLocalEndPoint);
+                listener.Bind(ipLocalEndPoint);
             }
             catch (Exception ex)
             {
@@ -804,16 +804,16 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 _isListening = false;
                 SetNoResolverPropertyFlush(EncryptedStrings.GetString(844923266));
 
-                if (s2 != null)
+                if (listener != null)
                 {
-                    s2.Close(0);
+                    listener.Close(0);
                 }
 
                 return 0;
             }
 
-            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844912517), s2.LocalEndPoint.ToString(), _isIPV6Address.ToString()));
-            s2.Listen(100);
+            _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844912517), listener.LocalEndPoint.ToString(), _isIPV6Address.ToString()));
+            listener.Listen(100);
 
             configIO.SaveSetting(EncryptedStrings.GetString(844935326), EncryptedStrings.GetString(844924661));
 
@@ -829,7 +829,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 {
                     // Start listeneing to the incoming messages
                     // This blocks the thread
-                    Socket s1 = s2.Accept();
+                    Socket client = listener.Accept();
                     Thread t = new Thread(socket =>
                     {
                         try
@@ -842,7 +842,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             ((Socket)socket).Close();
                         }
                     });
-                    t.Start(s1);
+                    t.Start(client);
                 }
                 catch (SocketException ex)
                 {
@@ -854,13 +854,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
                 Thread.Sleep(50);
             }
-            if (s2 != null)
+            if (listener != null)
             {
-                if (s2.Connected)
+                if (listener.Connected)
                 {
-                    s2.Shutdown(SocketShutdown.Both);
+                    listener.Shutdown(SocketShutdown.Both);
                 }
-                s2.Close();
+                listener.Close();
             }
 
             LicenseCacheService.GetInstance().StopRefreshTimer();
@@ -969,7 +969,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844911687), GetElementValue(request, EncryptedStrings.GetString(844942694)), timeStampUtcString));
 
-                            UserProfile2 profile = new UserProfile2();
+                            MemberProfile profile = new MemberProfile();
                             profile.SetFirstName(GetElementValue(request, EncryptedStrings.GetString(844893991)));
                             profile.SetLastName(GetElementValue(request, EncryptedStrings.GetString(844942694)));
                             profile.SetCity(GetElementValue(request, EncryptedStrings.GetString(844893994)));
@@ -980,7 +980,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             profile.SetAddress(senderAddress);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord party = LicenseCacheService.GetInstance().QueryLicense(profile);
+                            PartyRecord party = LicenseCacheService.GetInstance().Register(profile);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement responseFormat = new XElement(EncryptedStrings.GetString(844911766),
@@ -1068,26 +1068,26 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             partyInfo.SetRank(5);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord activation = LicenseCacheService.GetInstance().GetActivationInfo(partyInfo);
+                            PartyRecord resolved = LicenseCacheService.GetInstance().ListMembers(partyInfo);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement clientElement = null;
                             XElement clientsResponse = new XElement(EncryptedStrings.GetString(844911766),
-                                new XElement(EncryptedStrings.GetString(844911887), activation.GetPartyName()),
-                                new XElement(EncryptedStrings.GetString(844893210), activation.GetPartyId()),
+                                new XElement(EncryptedStrings.GetString(844911887), resolved.GetPartyName()),
+                                new XElement(EncryptedStrings.GetString(844893210), resolved.GetPartyId()),
                                 new XElement(EncryptedStrings.GetString(844911992)));
 
-                            for (int index = 0; index < activation.GetPartyItems().Count(); index++)
+                            for (int index = 0; index < resolved.GetPartyItems().Count(); index++)
                             {
                                 clientElement = new XElement(EncryptedStrings.GetString(844902970),
-                                    new XElement(EncryptedStrings.GetString(844893991), activation.GetPartyItems()[index].GetFirstName()),
-                                    new XElement(EncryptedStrings.GetString(844954898), activation.GetPartyItems()[index].NickName),
-                                    new XElement(EncryptedStrings.GetString(844893994), activation.GetPartyItems()[index].GetCity()),
-                                    new XElement(EncryptedStrings.GetString(844893954), activation.GetPartyItems()[index].GetRegion()),
-                                    new XElement(EncryptedStrings.GetString(844906420), activation.GetPartyItems()[index].GetPostalCode()),
-                                    new XElement(EncryptedStrings.GetString(844906412), activation.GetPartyItems()[index].GetCountry()),
-                                    new XElement(EncryptedStrings.GetString(844942694), activation.GetPartyItems()[index].GetLastName()),
-                                    new XElement(EncryptedStrings.GetString(844943176), activation.GetPartyItems()[index].GetAddress()));
+                                    new XElement(EncryptedStrings.GetString(844893991), resolved.GetPartyItems()[index].GetFirstName()),
+                                    new XElement(EncryptedStrings.GetString(844954898), resolved.GetPartyItems()[index].NickName),
+                                    new XElement(EncryptedStrings.GetString(844893994), resolved.GetPartyItems()[index].GetCity()),
+                                    new XElement(EncryptedStrings.GetString(844893954), resolved.GetPartyItems()[index].GetRegion()),
+                                    new XElement(EncryptedStrings.GetString(844906420), resolved.GetPartyItems()[index].GetPostalCode()),
+                                    new XElement(EncryptedStrings.GetString(844906412), resolved.GetPartyItems()[index].GetCountry()),
+                                    new XElement(EncryptedStrings.GetString(844942694), resolved.GetPartyItems()[index].GetLastName()),
+                                    new XElement(EncryptedStrings.GetString(844943176), resolved.GetPartyItems()[index].GetAddress()));
                                 XElement clientList = clientsResponse.Element(EncryptedStrings.GetString(844911992));
                                 clientList.Add(new XElement(clientElement));
                             }
@@ -1146,7 +1146,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         {
                             _responseText.Enqueue(string.Format(EncryptedStrings.GetString(844912045), GetElementValue(request, EncryptedStrings.GetString(844942694)), timeStampUtcString));
 
-                            UserProfile2 profile = new UserProfile2();
+                            MemberProfile profile = new MemberProfile();
                             profile.SetFirstName(GetElementValue(request, EncryptedStrings.GetString(844893991)));
                             profile.SetLastName(GetElementValue(request, EncryptedStrings.GetString(844942694)));
                             profile.SetCity(GetElementValue(request, EncryptedStrings.GetString(844893994)));
@@ -1157,7 +1157,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             profile.SetAddress(senderAddress);
 
                             _eventswriteLock.WaitOne();
-                            PartyRecord party = LicenseCacheService.GetInstance().RefreshLicense(profile);
+                            PartyRecord party = LicenseCacheService.GetInstance().RenewRegistration(profile);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement responseFormat = new XElement(EncryptedStrings.GetString(844911766),
@@ -1193,12 +1193,12 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             serverCommand.SetSessionId(GetElementValue(request, EncryptedStrings.GetString(844942694)));
 
                             _eventswriteLock.WaitOne();
-                            bool hasPermission = LicenseCacheService.GetInstance().HasPermission(serverCommand);
+                            bool unregistered = LicenseCacheService.GetInstance().Unregister(serverCommand);
                             _eventswriteLock.ReleaseMutex();
 
                             XElement permissionResponse = new XElement(EncryptedStrings.GetString(844912079),
                                 new XElement(EncryptedStrings.GetString(844911887), EncryptedStrings.GetString(844905695)),
-                                new XElement(EncryptedStrings.GetString(844893210), hasPermission.ToString()));
+                                new XElement(EncryptedStrings.GetString(844893210), unregistered.ToString()));
 
                             string responseFormattedString = permissionResponse.ToString();
                             XElement responseRemovedFeff = XElement.Parse(responseFormattedString);
@@ -1794,11 +1794,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         protected override void Dispose(bool disposing)
         {
             _isStopped = true;
-            if (_concurrentTimer != null)
+            if (_statusTextUpdateTimer != null)
             {
-                _concurrentTimer.Change(-1, -1);
-                _concurrentTimer.Dispose();
-                _concurrentTimer = null;
+                _statusTextUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _statusTextUpdateTimer.Dispose();
+                _statusTextUpdateTimer = null;
             }
             SettingsStore configIO = new SettingsStore();
             configIO.SaveSetting(EncryptedStrings.GetString(844935326), EncryptedStrings.GetString(844923266));
@@ -1816,7 +1816,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
         #endregion
 
         [Metadata("Message3", TargetType = typeof(TextHolder))]
-        public void LastCleanupTime(TextHolder textObject)
+        public void ShowSavedNickName(TextHolder textObject)
         {
             _responseText.Enqueue(textObject.Text);
         }

@@ -30,10 +30,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         private PropertyChangeWatcher<ListenerAdmin> _propertyWatcher;
         private ConcurrentQueue<string> _queue;
-        private ConcurrentDictionary<int, string> messengerSubscriptions;
+        private ConcurrentDictionary<int, string> _usedPorts;
         private BackgroundWorker listenerBackgroundWorker;
         private Timer _statusTextBoxUpdateTimer;
-        private Timer _serverNewConnectionHandlerTimer;
+        private Timer _refreshRegistrationTimer;
         private Timer _serverNotificationTimer;
         private string _statusText;
         private string _serverAddress;
@@ -72,7 +72,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         private RelayCommand _resolveCommand;
         private RelayCommand _refreshCommand;
         private RelayCommand _updateRegistrationCommand;
-        private ConcurrentDictionary<string, bool> _pingHasWorked;
+        private ConcurrentDictionary<string, bool> _flags;
         private int _serverPort;
         private Window _currentWindow;
         private RowCache _settings;
@@ -87,8 +87,8 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         public ListenerAdmin() {
             DisplayName = GetText(844892278);
             _queue = new ConcurrentQueue<string>();
-            _pingHasWorked = new ConcurrentDictionary<string, bool>();
-            messengerSubscriptions = new ConcurrentDictionary<int, string>();
+            _flags = new ConcurrentDictionary<string, bool>();
+            _usedPorts = new ConcurrentDictionary<int, string>();
             _propertyWatcher = new PropertyChangeWatcher<ListenerAdmin>(this);
 
             _listenerHandler += ListenerHandler;
@@ -105,7 +105,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _pingHandler += pingEventHandler;
             _updateRegistrationHandler += updateRegistrationEventHandler;
             _onLoadedHandler += (s, e) => {
-                if (!_pingHasWorked[GetText(StartedFlagId)]) {
+                if (!_flags[GetText(StartedFlagId)]) {
                     IsBusy = true;
                     BusyText = GetText(844891425);
                     Init();
@@ -116,7 +116,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             _settings = new RowCache();
             _connectionMode = ConnectionMode.Networked;
             listenerBackgroundWorker = new BackgroundWorker();
-            listenerBackgroundWorker.DoWork += new DoWorkEventHandler(creationBackgroundWorker_DoWork);
+            listenerBackgroundWorker.DoWork += new DoWorkEventHandler(listenerBackgroundWorker_DoWork);
             _statusTextClear = false;
             _listenerStopped = true;
             _listenerRunning = false;
@@ -155,13 +155,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 }
             });
 
-            _serverNewConnectionHandlerTimer = new Timer(ServerNewConnectionHandlerCallback);
+            _refreshRegistrationTimer = new Timer(RefreshRegistrationCallback);
 
-            _pingHasWorked[GetText(ListeningFlagId)] = false;
-            _pingHasWorked[GetText(RegisteredFlagId)] = false;
-            _pingHasWorked[GetText(StartedFlagId)] = false;
-            _pingHasWorked[GetText(HiddenModeFlagId)] = false;
-            _pingHasWorked[GetText(SessionSeededFlagId)] = false;
+            _flags[GetText(ListeningFlagId)] = false;
+            _flags[GetText(RegisteredFlagId)] = false;
+            _flags[GetText(StartedFlagId)] = false;
+            _flags[GetText(HiddenModeFlagId)] = false;
+            _flags[GetText(SessionSeededFlagId)] = false;
             _currentWindow = Application.Current.MainWindow;
 
             _settings.Upsert(GetText(844892396), GetText(844923266));
@@ -188,7 +188,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             ListenerButtonText = GetText(844892353);
             if (ValidateInstallation() && !_listenerRunning) {
                 _listenerStopped = false;
-                _pingHasWorked[GetText(ListeningFlagId)] = true;
+                _flags[GetText(ListeningFlagId)] = true;
                 ListenerButtonText = GetText(844892469);
                 listenerBackgroundWorker.RunWorkerAsync();
                 return;
@@ -293,7 +293,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 _queue.Enqueue(string.Format(GetText(844892536), _configuredListeningPort.ToString()));
             }
             string hiddenSetting = _settings.Find(GetText(844894768));
-            _pingHasWorked[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
+            _flags[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
             CacheReader cacheReader = new CacheReader();
             new CacheRepository();
             keyCache.Upsert(GetText(844892486), Guid.NewGuid().ToString(GetText(844942439)));
@@ -459,7 +459,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         }
 
         private void refreshEventHandler(object sender, EventArgs e) {
-            ServerNewConnectionHandlerCallback(null);
+            RefreshRegistrationCallback(null);
         }
 
         public ICommand ResolveCommand {
@@ -777,18 +777,18 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             if (_listenerStopped) {
                 ValidateInstallation();
                 _listenerStopped = false;
-                _pingHasWorked[GetText(ListeningFlagId)] = true;
+                _flags[GetText(ListeningFlagId)] = true;
                 ListenerButtonText = GetText(844892469);
                 _queue.Enqueue(GetText(844891337));
                 listenerBackgroundWorker.RunWorkerAsync();
                 return;
             }
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
             }
             _listenerStopped = true;
-            _pingHasWorked[GetText(ListeningFlagId)] = false;
+            _flags[GetText(ListeningFlagId)] = false;
             StopListener();
             ListenerButtonText = GetText(844892353);
             ButtonsAreEnabled = false;
@@ -932,7 +932,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         #endregion
 
         #region Listener
-        private void creationBackgroundWorker_DoWork(object sender, DoWorkEventArgs e) {
+        private void listenerBackgroundWorker_DoWork(object sender, DoWorkEventArgs e) {
             BackgroundWorker worker = sender as BackgroundWorker;
             e.Result = RunListener(worker);
         }
@@ -985,11 +985,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 DateTime startedAt = DateTime.UtcNow;
                 _queue.Enqueue(string.Format(GetText(844905187), startedAt.ToString()));
                 settings.SaveSetting(GetText(844935498), GetText(844924661));
-                if (!_pingHasWorked[GetText(StartedFlagId)]) {
-                    _pingHasWorked[GetText(StartedFlagId)] = true;
+                if (!_flags[GetText(StartedFlagId)]) {
+                    _flags[GetText(StartedFlagId)] = true;
                 }
                 _serverNotificationTimer.Change(2000, 1000);
-                while (_pingHasWorked[GetText(ListeningFlagId)]) {
+                while (_flags[GetText(ListeningFlagId)]) {
                     try {
                         Socket client = listener.Accept();
                         Thread clientThread = new Thread(new ParameterizedThreadStart(HandleIncomingConnection));
@@ -1001,9 +1001,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     }
                 }
             }
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
                 _queue.Enqueue(GetText(844905222));
             }
             if (listener != null) {
@@ -1015,10 +1015,10 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             settings.SaveSetting(GetText(844935498), GetText(844923266));
             _queue.Enqueue(GetText(844905313));
             _serverNotificationTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _refreshRegistrationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _listenerRunning = false;
             string hiddenSetting = _settings.Find(GetText(844894768));
-            _pingHasWorked[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
+            _flags[GetText(HiddenModeFlagId)] = hiddenSetting.ToLower() == GetText(844924661);
             return 0;
         }
 
@@ -1063,7 +1063,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                         _queue.Enqueue(string.Format(GetText(844905425), ex.Message, request));
                     }
                 } else if (((IPEndPoint)client.RemoteEndPoint).Address.Equals(((IPEndPoint)client.LocalEndPoint).Address)) {
-                    _pingHasWorked[GetText(ListeningFlagId)] = false;
+                    _flags[GetText(ListeningFlagId)] = false;
                 }
             }
             if (client != null) {
@@ -1255,13 +1255,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         #region Registration
         private void StopAfterFailedRegistration() {
             _queue.Enqueue(GetText(844905530));
-            _pingHasWorked[GetText(RegisteredFlagId)] = false;
+            _flags[GetText(RegisteredFlagId)] = false;
             _listenerStopped = true;
             ListenerButtonText = GetText(844892353);
             _queue.Enqueue(GetText(844905145));
             _listenerRunning = false;
             IsBusy = false;
-            _pingHasWorked[GetText(ListeningFlagId)] = false;
+            _flags[GetText(ListeningFlagId)] = false;
             StopListener();
         }
 
@@ -1272,9 +1272,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             XmlMessageBuilder builder = new XmlMessageBuilder();
             string encryptedServerKey = keyCache.Find(GetText(844953249));
             _serverKey = ParseHexBytes(cipher.DecryptString(encryptedServerKey, LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial()));
-            if (!_pingHasWorked[GetText(SessionSeededFlagId)]) {
+            if (!_flags[GetText(SessionSeededFlagId)]) {
                 builder.SetSessionId(cipher.DecryptString(keyCache.Find(GetText(844953164)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial()));
-                _pingHasWorked[GetText(SessionSeededFlagId)] = true;
+                _flags[GetText(SessionSeededFlagId)] = true;
             } else {
                 builder.SetSessionId(CreateSessionId());
             }
@@ -1324,7 +1324,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     try {
                         byte[] response = SendToServer(builder.BuildRequestXml(details), false);
                         if (response != null && response.Count() > 0) {
-                            _pingHasWorked[GetText(RegisteredFlagId)] = true;
+                            _flags[GetText(RegisteredFlagId)] = true;
                             string responseText = utf8.GetString(response);
                             XElement responseXml = null;
                             try {
@@ -1368,7 +1368,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     break;
             }
             if (!failed) {
-                _serverNewConnectionHandlerTimer.Change(_pingInterval, _pingInterval);
+                _refreshRegistrationTimer.Change(_pingInterval, _pingInterval);
                 _settings.Upsert(GetText(844892396), GetText(844924661));
                 _queue.Enqueue(string.Format(GetText(844905538), _settings.IsReadOnly().ToString()));
                 if (!_isLocalServer) {
@@ -1414,7 +1414,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     _queue.Enqueue(GetText(844905765));
                     break;
             }
-            _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _refreshRegistrationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             SingletonHolderAlternate<SignalHolder>.Instance().GetSignal().Set();
         }
 
@@ -1550,7 +1550,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
         }
 
         private void RefreshRegistration() {
-            _serverNewConnectionHandlerTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _refreshRegistrationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             XmlMessageBuilder builder = new XmlMessageBuilder();
             builder.SetSessionId(CreateSessionId());
             XElement request = new XElement(GetText(844893894),
@@ -1604,7 +1604,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     break;
             }
             _queue.Enqueue(GetText(844902631));
-            _serverNewConnectionHandlerTimer.Change(_pingInterval, _pingInterval);
+            _refreshRegistrationTimer.Change(_pingInterval, _pingInterval);
         }
 
         private void RenewRegistration() {
@@ -1612,9 +1612,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             AesKeyAndIV context = new AesKeyAndIV();
             RowCache keyCache = new RowCache();
             XmlMessageBuilder builder = new XmlMessageBuilder();
-            if (!_pingHasWorked[GetText(SessionSeededFlagId)]) {
+            if (!_flags[GetText(SessionSeededFlagId)]) {
                 builder.SetSessionId(cipher.DecryptString(keyCache.Find(GetText(844953266)), LazyFactory<SeedGenerator>.GetInstance().GetKeyMaterial()));
-                _pingHasWorked[GetText(SessionSeededFlagId)] = true;
+                _flags[GetText(SessionSeededFlagId)] = true;
             } else {
                 builder.SetSessionId(CreateSessionId());
             }
@@ -1661,7 +1661,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                     try {
                         byte[] response = SendToServer(builder.BuildRequestXml(details), false);
                         if (response != null && response.Count() > 0) {
-                            _pingHasWorked[GetText(RegisteredFlagId)] = true;
+                            _flags[GetText(RegisteredFlagId)] = true;
                             string responseText = utf8.GetString(response);
                             XElement responseXml = null;
                             try {
@@ -1883,11 +1883,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
                 _statusTextBoxUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _statusTextBoxUpdateTimer.Dispose();
             }
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
             }
-            bool isListening = _pingHasWorked[GetText(ListeningFlagId)];
+            bool isListening = _flags[GetText(ListeningFlagId)];
             if (isListening) {
                 StopListener();
             }
@@ -1921,7 +1921,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             return invalidChars.Replace(text, string.Empty);
         }
 
-        private void ServerNewConnectionHandlerCallback(object o) {
+        private void RefreshRegistrationCallback(object o) {
             switch (_connectionMode) {
                 case ConnectionMode.Standalone:
                     break;
@@ -1956,14 +1956,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
             listeners = properties.GetActiveTcpListeners();
             for (index = 0; index < listeners.Count(); index++) {
                 if (listeners[index].Port > basePort) {
-                    messengerSubscriptions.TryAdd(listeners[index].Port, listeners[index].Port.ToString());
+                    _usedPorts.TryAdd(listeners[index].Port, listeners[index].Port.ToString());
                 }
             }
             candidate = basePort + 1;
             while (true) {
-                if (!messengerSubscriptions.ContainsKey(candidate)) {
+                if (!_usedPorts.ContainsKey(candidate)) {
                     nextPort = candidate;
-                    messengerSubscriptions.TryAdd(candidate, candidate.ToString());
+                    _usedPorts.TryAdd(candidate, candidate.ToString());
                     break;
                 }
                 candidate++;
@@ -1973,9 +1973,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel {
 
         [Metadata("Message6", TargetType = typeof(FlagHolder))]
         public void CallUnregister(FlagHolder message) {
-            if (_pingHasWorked[GetText(RegisteredFlagId)]) {
+            if (_flags[GetText(RegisteredFlagId)]) {
                 Unregister();
-                _pingHasWorked[GetText(RegisteredFlagId)] = false;
+                _flags[GetText(RegisteredFlagId)] = false;
             }
         }
     }

@@ -25,7 +25,7 @@ public sealed class LicenseCacheService
         return _store.ToArray();
     }
 
-    public void ExtendLease()
+    public void RemoveExpiredSessions()
     {
         _store.RefreshEntries(DateTime.UtcNow.Ticks.ToString(), _maxAgeTicks);
     }
@@ -39,7 +39,7 @@ public sealed class LicenseCacheService
     {
         StopRefreshTimer();
         _maxAgeTicks = repeatTicks;
-        _refreshTimer = new Timer(s => ExtendLease(), null, new TimeSpan(Convert.ToInt64(startTicks)), new TimeSpan(Convert.ToInt64(repeatTicks)));
+        _refreshTimer = new Timer(s => RemoveExpiredSessions(), null, new TimeSpan(Convert.ToInt64(startTicks)), new TimeSpan(Convert.ToInt64(repeatTicks)));
     }
 
     public void StopRefreshTimer()
@@ -51,33 +51,33 @@ public sealed class LicenseCacheService
         }
     }
 
-    public PartyRecord QueryLicense(UserProfile2 profile)
+    public PartyRecord Register(MemberProfile profile)
     {
         string now = DateTime.UtcNow.Ticks.ToString();
         SessionRegistry registry = _store.GetOrAddEntry(profile.GetFirstName());
         SubscriberRecord record = registry.FindSession(profile.GetLastName()) ?? new SubscriberRecord();
-        record.SetKind(profile.GetLastName());
+        record.SetSessionId(profile.GetLastName());
         record.NickName = profile.NickName;
         record.SetRouting(profile);
-        record.SetDuration(now);
+        record.SetLastAccessTime(now);
         registry.AddSession(record);
         return CreatePartyRecord(profile, registry.UpdateSession(profile.GetLastName(), now));
     }
 
-    public PartyRecord RefreshLicense(UserProfile2 profile)
+    public PartyRecord RenewRegistration(MemberProfile profile)
     {
         SessionRegistry registry = _store.FindEntry(profile.GetFirstName());
         bool renewed = registry != null && registry.RefreshSession(profile) && registry.UpdateSession(profile.GetLastName(), DateTime.UtcNow.Ticks.ToString());
         return CreatePartyRecord(profile, renewed);
     }
 
-    public PartyRecord GetActivationInfo(PartyInfo partyInfo)
+    public PartyRecord ListMembers(PartyInfo partyInfo)
     {
         PartyRecord result = new PartyRecord();
         SessionRegistry registry = _store.FindEntry(partyInfo.GetBNumber());
         result.SetPartyName(partyInfo.GetANumber());
         result.SetPartyCode(partyInfo.GetBNumber());
-        result.SetPartyItems(registry != null ? registry.ToRecords() : new UserProfile2[0]);
+        result.SetPartyItems(registry != null ? registry.ToRecords() : new MemberProfile[0]);
         result.SetPartyId(EncryptedStrings.GetString(registry != null ? 844942370 : 844942398));
         return result;
     }
@@ -92,13 +92,13 @@ public sealed class LicenseCacheService
         return result;
     }
 
-    public bool HasPermission(ServerCommand command)
+    public bool Unregister(ServerCommand command)
     {
         SessionRegistry registry = _store.FindEntry(command.GetKey());
         return registry != null && registry.RemoveSession(command.GetSessionId());
     }
 
-    private PartyRecord CreatePartyRecord(UserProfile2 profile, bool succeeded)
+    private PartyRecord CreatePartyRecord(MemberProfile profile, bool succeeded)
     {
         PartyRecord result = new PartyRecord();
         result.SetPartyCode(profile.GetFirstName());

@@ -9,10 +9,10 @@ public sealed class SubscriberRecord
         get { return _NickName; }
         set { _NickName = value; }
     }
-    private string _Kind;
+    private string _SessionId;
     private string _Payload;
-    private UserProfile2 _Routing;
-    private string _Duration;
+    private MemberProfile _Routing;
+    private string _LastAccessTime;
 
     #endregion
 
@@ -23,14 +23,14 @@ public sealed class SubscriberRecord
     #endregion Constructors
 
     #region Interfaces
-    public string GetKind()
+    public string GetSessionId()
     {
-        return _Kind;
+        return _SessionId;
     }
 
-    public void SetKind(string value)
+    public void SetSessionId(string value)
     {
-        _Kind = value;
+        _SessionId = value;
     }
 
     public string GetPayload()
@@ -43,29 +43,29 @@ public sealed class SubscriberRecord
         _Payload = value;
     }
 
-    public UserProfile2 GetRouting()
+    public MemberProfile GetRouting()
     {
         return _Routing;
     }
 
-    public void SetRouting(UserProfile2 value)
+    public void SetRouting(MemberProfile value)
     {
         _Routing = value;
     }
 
-    public string GetDuration()
+    public string GetLastAccessTime()
     {
-        return _Duration;
+        return _LastAccessTime;
     }
 
-    public void SetDuration(string value)
+    public void SetLastAccessTime(string value)
     {
-        _Duration = value;
+        _LastAccessTime = value;
     }
 
-    public void AssignDuration(string value)
+    public void AssignLastAccessTime(string value)
     {
-        SetDuration(value);
+        SetLastAccessTime(value);
     }
 
     #endregion
@@ -81,18 +81,18 @@ public sealed class SubscriberRecord
 
         theCurrentClone.SetRouting(this.GetRouting());
         theCurrentClone.NickName = this.NickName;
-        theCurrentClone.SetKind(this.GetKind());
+        theCurrentClone.SetSessionId(this.GetSessionId());
         theCurrentClone.SetPayload(this.GetPayload());
-        theCurrentClone.SetDuration(this.GetDuration());
+        theCurrentClone.SetLastAccessTime(this.GetLastAccessTime());
 
         return theCurrentClone;
     }
 
     internal void SubtractFiveSeconds()
     {
-        TimeSpan TickCount = new TimeSpan(0, 0, 5);
-        long KSaveLoginTime = Convert.ToInt64(this.GetDuration());
-        this.SetDuration((KSaveLoginTime - TickCount.Ticks).ToString());
+        TimeSpan fiveSeconds = new TimeSpan(0, 0, 5);
+        long lastAccessTime = Convert.ToInt64(this.GetLastAccessTime());
+        this.SetLastAccessTime((lastAccessTime - fiveSeconds.Ticks).ToString());
     }
     #endregion
 }

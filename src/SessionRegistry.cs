@@ -58,8 +58,8 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
     }
     internal bool RemoveSession(string id)
     {
-        SubscriberRecord remo = null;
-        return _items.TryRemove(id, out remo);
+        SubscriberRecord removed = null;
+        return _items.TryRemove(id, out removed);
     }
     internal void BackdateTimestamp()
     {
@@ -76,7 +76,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         {
             if (_items.TryGetValue(id, out item))
             {
-                item.AssignDuration(_last_access_time);
+                item.AssignLastAccessTime(_last_access_time);
                 res = true;
             }
         }
@@ -87,7 +87,7 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         bool res = true;
         IEnumerable<string> removedId =
             from item in _items
-            where (Convert.ToInt64(now_time) - Convert.ToInt64(item.Value.GetDuration())) > Convert.ToInt64(max_age)
+            where (Convert.ToInt64(now_time) - Convert.ToInt64(item.Value.GetLastAccessTime())) > Convert.ToInt64(max_age)
             select item.Key;
 
         foreach (var itemKey in removedId.ToArray())
@@ -110,9 +110,9 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
 
     public bool AddSession(SubscriberRecord item)
     {
-        return _items.TryAdd(item.GetKind(), item);
+        return _items.TryAdd(item.GetSessionId(), item);
     }
-    public bool RefreshSession(UserProfile2 new_roster_item)
+    public bool RefreshSession(MemberProfile new_roster_item)
     {
         bool res = false;
         SubscriberRecord item;
@@ -125,18 +125,18 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         return res;
     }
 
-    public UserProfile2[] ToRecords()
+    public MemberProfile[] ToRecords()
     {
         KeyValuePair<string, SubscriberRecord>[] snapshot = _items.ToArray();
-        UserProfile2[] item_list = new UserProfile2[snapshot.Length];
+        MemberProfile[] item_list = new MemberProfile[snapshot.Length];
         System.Collections.Generic.IEnumerator<KeyValuePair<string, SubscriberRecord>> enu = ((IEnumerable<KeyValuePair<string, SubscriberRecord>>)snapshot).GetEnumerator();
 
         for (int ref_index = 0; ref_index < snapshot.Length; ref_index++)
         {
             enu.MoveNext();
-            UserProfile2 record = new UserProfile2();
+            MemberProfile record = new MemberProfile();
             record.NickName = enu.Current.Value.NickName;
-            record.SetLastName(enu.Current.Value.GetKind());
+            record.SetLastName(enu.Current.Value.GetSessionId());
             record.SetCity(enu.Current.Value.GetRouting().GetCity());
             record.SetRegion(enu.Current.Value.GetRouting().GetRegion());
             record.SetPostalCode(enu.Current.Value.GetRouting().GetPostalCode());
@@ -147,18 +147,18 @@ public sealed class SessionRegistry : IEnumerable<SubscriberRecord>
         }
         return item_list;
     }
-    public UserProfile2[] SampleRecords(int get_num)
+    public MemberProfile[] SampleRecords(int get_num)
     {
-        UserProfile2[] usersInEnumerator = null;
+        MemberProfile[] usersInEnumerator = null;
         if (get_num >= _items.Count)
         {
-            usersInEnumerator = (from roto in _items.Values select roto.GetRouting()).ToArray();
+            usersInEnumerator = (from item in _items.Values select item.GetRouting()).ToArray();
         }
         else
         {
             Random ran = new Random();
                                         //여기서 개수 조정'
-            usersInEnumerator = (from roto in _items.Values select roto.GetRouting()).OrderBy(roy => ran.Next()).Take(get_num).ToArray();
+            usersInEnumerator = (from item in _items.Values select item.GetRouting()).OrderBy(profile => ran.Next()).Take(get_num).ToArray();
         }
         return usersInEnumerator;
     }
