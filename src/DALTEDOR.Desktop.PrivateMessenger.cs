@@ -1180,7 +1180,7 @@ internal sealed partial class WordConverter
 
     public static void CreateContexts( CipherVariant variant, out CipherContext context, out CipherState state )
     {
-        EllipticCurveSignature cipher = new EllipticCurveSignature( (int) variant );
+        ParameterizedCipher cipher = new ParameterizedCipher( (int) variant );
         context = new CipherContext();
         context.SetVariant( variant );
         context.SetEngine( cipher.GenerateRandomValue() );

@@ -3,11 +3,11 @@ using System.Security.Cryptography;
 
 // Signature scheme on one of the curves of ParameterSet.Curves
 
-internal sealed class EllipticCurveSignature {
+internal sealed class ParameterizedCipher {
    // The curve with its base point and group order
    private EllipticCurve curve;
 
-   public EllipticCurveSignature(int variant) {
+   public ParameterizedCipher(int variant) {
       curve = new EllipticCurve(new CloneableEngine(ParameterSet.Curves[variant]));
    }
 

@@ -1101,7 +1101,7 @@ internal sealed class HashVerifier
 	/// <returns></returns>
 	public bool Validate(byte[] data, byte[] signature, uint expectedBits)
 	{
-		var rsa = new EllipticCurveSignature((int)_key.GetVariant());
+		var rsa = new ParameterizedCipher((int)_key.GetVariant());
 		BigNumber clearText = new BigNumber();
 		EnginePair message = new EnginePair();
 		data = _hashProvider.ComputeHash(data);
