@@ -3,14 +3,14 @@ using System.Xml.Linq;
 
 public sealed class CallRecord {
     # region Private Funds
-    private string _token;
-    private string _keyId;
+    private string _sessionId;
+    private string _channelId;
     private string _profile;
     private string _APartyNickName;
     private string _BPartyNickName;
-    private string _preKey;
-    private string _postKey;
-    private string _key;
+    private string _requestContents;
+    private string _statusCode;
+    private string _initVector;
     #endregion
 
     #region Constructor
@@ -18,18 +18,18 @@ public sealed class CallRecord {
     #endregion
 
     #region Getter & Setter
-    public string GetIdentifier() {
-        return _token;
+    public string GetSessionId() {
+        return _sessionId;
     }
-    public void SetIdentifier(string token) {
-        _token = token;
+    public void SetSessionId(string sessionId) {
+        _sessionId = sessionId;
     }
 
-    public string GetKind() {
-        return _keyId;
+    public string GetChannelId() {
+        return _channelId;
     }
-    public void SetKind(string keyId) {
-        _keyId = keyId;
+    public void SetChannelId(string channelId) {
+        _channelId = channelId;
     }
 
     public string GetPayload() {
@@ -49,25 +49,25 @@ public sealed class CallRecord {
         set { _BPartyNickName = value; }
     }
 
-    public string GetDuration() {
-        return _preKey;
+    public string GetRequestContents() {
+        return _requestContents;
     }
-    public void SetDuration(string preKey) {
-        _preKey = preKey;
-    }
-
-    public string GetStartTime() {
-        return _postKey;
-    }
-    public void SetStartTime(string postKey) {
-        _postKey = postKey;
+    public void SetRequestContents(string requestContents) {
+        _requestContents = requestContents;
     }
 
-    public string GetEndTime() {
-        return _key;
+    public string GetStatusCode() {
+        return _statusCode;
     }
-    public void SetEndTime(string key) {
-        _key = key;
+    public void SetStatusCode(string statusCode) {
+        _statusCode = statusCode;
+    }
+
+    public string GetInitVector() {
+        return _initVector;
+    }
+    public void SetInitVector(string initVector) {
+        _initVector = initVector;
     }
     #endregion
 
@@ -75,14 +75,14 @@ public sealed class CallRecord {
     public string ToXml() {
         XElement c_CompSet;
         c_CompSet = new XElement(EncryptedStrings.GetString(844943054),
-            new XElement(EncryptedStrings.GetString(844943167), this.GetIdentifier()),
-            new XElement(EncryptedStrings.GetString(844943148), this.GetKind()),
+            new XElement(EncryptedStrings.GetString(844943167), this.GetSessionId()),
+            new XElement(EncryptedStrings.GetString(844943148), this.GetChannelId()),
             new XElement(EncryptedStrings.GetString(844943133), this.GetPayload()),
             new XElement(EncryptedStrings.GetString(844943107), this.APartyNickName),
             new XElement(EncryptedStrings.GetString(844943230), this.BPartyNickName),
-            new XElement(EncryptedStrings.GetString(844943189), this.GetDuration()),
-            new XElement(EncryptedStrings.GetString(844943193), this.GetStartTime()),
-            new XElement(EncryptedStrings.GetString(844943176), this.GetEndTime())
+            new XElement(EncryptedStrings.GetString(844943189), this.GetRequestContents()),
+            new XElement(EncryptedStrings.GetString(844943193), this.GetStatusCode()),
+            new XElement(EncryptedStrings.GetString(844943176), this.GetInitVector())
             );
         return c_CompSet.ToString();
     }
@@ -93,16 +93,16 @@ public sealed class CallRecord {
         XElement c_Root;
         c_Root = XElement.Parse(this.GetPayload());
         XElement c_CompSet = new XElement(EncryptedStrings.GetString(844943054),
-            new XElement(EncryptedStrings.GetString(844943167), this.GetIdentifier()),
-            new XElement(EncryptedStrings.GetString(844943148), this.GetKind()),
+            new XElement(EncryptedStrings.GetString(844943167), this.GetSessionId()),
+            new XElement(EncryptedStrings.GetString(844943148), this.GetChannelId()),
             new XElement(EncryptedStrings.GetString(844943133),
                 new XElement(EncryptedStrings.GetString(844943294), EncryptedStrings.GetString(844943270))
                 ),
             new XElement(EncryptedStrings.GetString(844943107), this.APartyNickName),
             new XElement(EncryptedStrings.GetString(844943230), this.BPartyNickName),
-            new XElement(EncryptedStrings.GetString(844943189), this.GetDuration()),
-            new XElement(EncryptedStrings.GetString(844943193), this.GetStartTime()),
-            new XElement(EncryptedStrings.GetString(844943176), this.GetEndTime())
+            new XElement(EncryptedStrings.GetString(844943189), this.GetRequestContents()),
+            new XElement(EncryptedStrings.GetString(844943193), this.GetStatusCode()),
+            new XElement(EncryptedStrings.GetString(844943176), this.GetInitVector())
             );
         XElement c_Element = c_CompSet.Descendants(EncryptedStrings.GetString(844943294))
                             .First();

@@ -18,13 +18,13 @@ public sealed class XmlRecordConverter
         root.RemoveAttributes();
         string body = root.ToString();
         details = new CallDetails();
-        details.SetChannelId(record.GetKind());
-        details.SetSessionId(record.GetIdentifier());
+        details.SetChannelId(record.GetChannelId());
+        details.SetSessionId(record.GetSessionId());
         details.APartyNickName = record.APartyNickName;
         details.BPartyNickName = record.BPartyNickName;
         details.SetTarget(string.Format(EncryptedStrings.GetString(844942603), body));
-        details.SetStatusCode(record.GetStartTime());
-        details.SetNote(record.GetDuration());
+        details.SetStatusCode(record.GetStatusCode());
+        details.SetNote(record.GetRequestContents());
         return false;
     }
 
@@ -34,13 +34,13 @@ public sealed class XmlRecordConverter
         root.RemoveAttributes();
         string body = root.ToString();
         details = new CallDetails();
-        details.SetChannelId(record.GetKind());
-        details.SetSessionId(record.GetIdentifier());
+        details.SetChannelId(record.GetChannelId());
+        details.SetSessionId(record.GetSessionId());
         details.APartyNickName = record.APartyNickName;
         details.BPartyNickName = record.BPartyNickName;
         details.SetTarget(string.Format(EncryptedStrings.GetString(844942603), body));
-        details.SetStatusCode(record.GetStartTime());
-        details.SetNote(record.GetDuration());
+        details.SetStatusCode(record.GetStatusCode());
+        details.SetNote(record.GetRequestContents());
         return false;
     }
 
@@ -77,13 +77,13 @@ public sealed class XmlRecordConverter
     public bool ToXmlRecord(CallDetails details, out CallRecord record)
     {
         record = new CallRecord();
-        record.SetKind(details.GetChannelId());
-        record.SetIdentifier(details.GetSessionId());
+        record.SetChannelId(details.GetChannelId());
+        record.SetSessionId(details.GetSessionId());
         record.APartyNickName = details.APartyNickName;
         record.BPartyNickName = details.BPartyNickName;
         record.SetPayload(details.GetTarget());
-        record.SetStartTime(details.GetStatusCode());
-        record.SetDuration(details.GetNote());
+        record.SetStatusCode(details.GetStatusCode());
+        record.SetRequestContents(details.GetNote());
         return false;
     }
 
@@ -94,19 +94,19 @@ public sealed class XmlRecordConverter
         try
         {
             IEnumerable<XElement> durationElements = element.Descendants(EncryptedStrings.GetString(844943189));
-            record.SetDuration((string)(from item in durationElements select item).First());
+            record.SetRequestContents((string)(from item in durationElements select item).First());
 
             IEnumerable<XElement> startTimeElements = element.Descendants(EncryptedStrings.GetString(844943193));
-            record.SetStartTime((string)(from item in startTimeElements select item).First());
+            record.SetStatusCode((string)(from item in startTimeElements select item).First());
 
             IEnumerable<XElement> payloadElements = element.Descendants(EncryptedStrings.GetString(844943133));
             record.SetPayload((string)(from item in payloadElements select item).First());
 
             IEnumerable<XElement> identifierElements = element.Descendants(EncryptedStrings.GetString(844943167));
-            record.SetIdentifier((string)(from item in identifierElements select item).First());
+            record.SetSessionId((string)(from item in identifierElements select item).First());
 
             IEnumerable<XElement> kindElements = element.Descendants(EncryptedStrings.GetString(844943148));
-            record.SetKind((string)(from item in kindElements select item).First());
+            record.SetChannelId((string)(from item in kindElements select item).First());
 
             IEnumerable<XElement> aPartyNickNameElements = element.Descendants(EncryptedStrings.GetString(844943107));
             record.APartyNickName = (string)(from item in aPartyNickNameElements select item).First();
@@ -115,14 +115,14 @@ public sealed class XmlRecordConverter
             record.BPartyNickName = (string)(from item in bPartyNickNameElements select item).First();
 
             IEnumerable<XElement> endTimeElements = element.Descendants(EncryptedStrings.GetString(844943176));
-            record.SetEndTime((string)(from item in endTimeElements select item).First());
+            record.SetInitVector((string)(from item in endTimeElements select item).First());
 
             result = true;
         }
         catch (Exception ex)
         {
-            record.SetDuration(EncryptedStrings.GetString(844942685));
-            record.SetStartTime(EncryptedStrings.GetString(844942662));
+            record.SetRequestContents(EncryptedStrings.GetString(844942685));
+            record.SetStatusCode(EncryptedStrings.GetString(844942662));
             record.SetPayload(ex.Message);
         }
         return result;

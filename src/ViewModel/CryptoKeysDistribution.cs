@@ -228,14 +228,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                     // Build sending package
                     CallRecord distMSGPackage = new CallRecord();
-                    distMSGPackage.SetKind(encryptedPublicKey);
-                    distMSGPackage.SetIdentifier(EncryptedStrings.GetString(844951371));
+                    distMSGPackage.SetChannelId(encryptedPublicKey);
+                    distMSGPackage.SetSessionId(EncryptedStrings.GetString(844951371));
                     distMSGPackage.BPartyNickName = c.Value.GetContainerName();
                     distMSGPackage.APartyNickName = EncryptedStrings.GetString(844950871);
                     distMSGPackage.SetPayload(distMessage);
-                    distMSGPackage.SetDuration(EncryptedStrings.GetString(844942367));
-                    distMSGPackage.SetStartTime(EncryptedStrings.GetString(844942359));
-                    distMSGPackage.SetEndTime(GetHexString(sp.GetIV()));
+                    distMSGPackage.SetRequestContents(EncryptedStrings.GetString(844942367));
+                    distMSGPackage.SetStatusCode(EncryptedStrings.GetString(844942359));
+                    distMSGPackage.SetInitVector(GetHexString(sp.GetIV()));
 
                     Thread sendThread = new System.Threading.Thread(new ParameterizedThreadStart(SendDistributionMsg));
                     sendThread.Start(distMSGPackage);
@@ -325,14 +325,14 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 string distMessage = testXel.ToString();
 
                 CallRecord distMSGPackage = new CallRecord();
-                distMSGPackage.SetKind(mode);
-                distMSGPackage.SetIdentifier(EncryptedStrings.GetString(844951371));
+                distMSGPackage.SetChannelId(mode);
+                distMSGPackage.SetSessionId(EncryptedStrings.GetString(844951371));
                 distMSGPackage.BPartyNickName = this.SelectedContactName;
                 distMSGPackage.APartyNickName = schemaName;
                 distMSGPackage.SetPayload(distMessage);
-                distMSGPackage.SetDuration(EncryptedStrings.GetString(844942662));
-                distMSGPackage.SetStartTime(EncryptedStrings.GetString(844942359));
-                distMSGPackage.SetEndTime(ivString);
+                distMSGPackage.SetRequestContents(EncryptedStrings.GetString(844942662));
+                distMSGPackage.SetStatusCode(EncryptedStrings.GetString(844942359));
+                distMSGPackage.SetInitVector(ivString);
 
                 this._displayQ.Enqueue(string.Format(EncryptedStrings.GetString(844951485), this.SelectedContactName, encPublicKey));
                 this._displayQ.Enqueue(EncryptedStrings.GetString(844951451));
@@ -1036,7 +1036,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             UserProfile contactRow = subscribers.FindSubscriber(distMSGPackage.BPartyNickName);
             if (contactRow != null && !string.IsNullOrEmpty(contactRow.GetChannelId()))
             {
-                distMSGPackage.SetIdentifier(contactRow.GetChannelId());
+                distMSGPackage.SetSessionId(contactRow.GetChannelId());
             }
 
             SettingsStore settings = new SettingsStore();

@@ -230,13 +230,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                         return;
                     }
                     CallRecord msg = new CallRecord();
-                    msg.SetKind(GetRegistrationID());
+                    msg.SetChannelId(GetRegistrationID());
                     msg.BPartyNickName = SelectedContactName;
                     msg.APartyNickName = mPublicDomainName;
                     msg.SetPayload(cipherMsg);
-                    msg.SetDuration(EncryptedStrings.GetString(844942390));
-                    msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                    msg.SetEndTime(ByteArrayToString(mCryptoData.GetIV()));
+                    msg.SetRequestContents(EncryptedStrings.GetString(844942390));
+                    msg.SetStatusCode(EncryptedStrings.GetString(844942359));
+                    msg.SetInitVector(ByteArrayToString(mCryptoData.GetIV()));
                     mDispatchQueue.Enqueue(String.Format(EncryptedStrings.GetString(844894379), mSentText));
                     Thread sendingThread = new Thread(SendMessage);
                     sendingThread.Start(msg);
@@ -258,13 +258,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                             return;
                         }
                         CallRecord msg = new CallRecord();
-                        msg.SetKind(GetRegistrationID());
+                        msg.SetChannelId(GetRegistrationID());
                         msg.BPartyNickName = c;
                         msg.APartyNickName = mPublicDomainName;
                         msg.SetPayload(cipherMsg);
-                        msg.SetDuration(EncryptedStrings.GetString(844942390));
-                        msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                        msg.SetEndTime(ByteArrayToString(mCryptoData.GetIV()));
+                        msg.SetRequestContents(EncryptedStrings.GetString(844942390));
+                        msg.SetStatusCode(EncryptedStrings.GetString(844942359));
+                        msg.SetInitVector(ByteArrayToString(mCryptoData.GetIV()));
                         mDispatchQueue.Enqueue(String.Format("Sending to[{0}] [{1}]", c, mSentText));
                         Thread sendingThread = new Thread(SendMessage);
                         sendingThread.Start(msg);
@@ -373,11 +373,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             {
                 DisplayName = string.Format("Private Chat with [{0}]", SelectedContactName);
                 CallRecord msg = new CallRecord();
-                msg.SetKind(GetRegistrationID());
+                msg.SetChannelId(GetRegistrationID());
                 msg.BPartyNickName = SelectedContactName;
                 msg.APartyNickName = mPublicDomainName;
-                msg.SetStartTime(EncryptedStrings.GetString(844942359));
-                msg.SetDuration(EncryptedStrings.GetString(844942390));
+                msg.SetStatusCode(EncryptedStrings.GetString(844942359));
+                msg.SetRequestContents(EncryptedStrings.GetString(844942390));
                 msg.SetPayload(String.Format("{0} has Requested a connect to you", mPublicDomainName));
                 mDispatchQueue.Enqueue(String.Format("Greetings to [{0}]", SelectedContactName));
                 Thread sendingThread = new Thread(SendMessage);
@@ -750,7 +750,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             contact = db.FindSubscriber(msg_orig.BPartyNickName);
             if (contact != null && !String.IsNullOrEmpty(contact.GetChannelId()))
             {
-                msg_orig.SetIdentifier(contact.GetChannelId());
+                msg_orig.SetSessionId(contact.GetChannelId());
             }
             SettingsStore settings = new SettingsStore();
             int ncon_attempts = settings.ReadIntOrOne();

@@ -252,7 +252,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                 var _sendTextNode = new CallRecord();
 
-                _sendTextNode.SetKind(GetRecordKind());
+                _sendTextNode.SetChannelId(GetRecordKind());
                 _sendTextNode.BPartyNickName = String.IsNullOrEmpty(BPartyNickName) ? "Unknown" : BPartyNickName;
                 _sendTextNode.APartyNickName = String.IsNullOrEmpty(APartyNickName) ? "Unknown" : APartyNickName;
 
@@ -267,9 +267,9 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                 }
 
                 _sendTextNode.SetPayload(_encryptedSentText);
-                _sendTextNode.SetDuration(EncryptedStrings.GetString(844902085));
-                _sendTextNode.SetStartTime(EncryptedStrings.GetString(844905695));
-                _sendTextNode.SetEndTime(ByteArrayToString(_cryptoData.GetIV()));
+                _sendTextNode.SetRequestContents(EncryptedStrings.GetString(844902085));
+                _sendTextNode.SetStatusCode(EncryptedStrings.GetString(844905695));
+                _sendTextNode.SetInitVector(ByteArrayToString(_cryptoData.GetIV()));
 
                 _qRecvMsgQueue.Enqueue(String.Format("Sending Text : {0}", _sentText));
 

@@ -1009,11 +1009,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                             CallRecord callRecord = new CallRecord();
                             callRecord.APartyNickName = localNickName;
-                            callRecord.SetKind(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
-                            callRecord.SetIdentifier(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
+                            callRecord.SetChannelId(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
+                            callRecord.SetSessionId(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
                             callRecord.BPartyNickName = localNickName;
-                            callRecord.SetStartTime(EncryptedStrings.GetString(844942390));
-                            callRecord.SetDuration(EncryptedStrings.GetString(844942390));
+                            callRecord.SetStatusCode(EncryptedStrings.GetString(844942390));
+                            callRecord.SetRequestContents(EncryptedStrings.GetString(844942390));
                             callRecord.SetPayload(EncryptedStrings.GetString(844911747));
                             Thread notifyThread = new Thread(new ParameterizedThreadStart(NotifySubscriber));
                             notifyThread.Start(callRecord);
@@ -1044,13 +1044,13 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
 
                                             CallRecord subscriberCall = new CallRecord();
                                             subscriberCall.APartyNickName = localNickName;
-                                            subscriberCall.SetKind(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
-                                            subscriberCall.SetIdentifier(subscriber.GetItem6());
+                                            subscriberCall.SetChannelId(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
+                                            subscriberCall.SetSessionId(subscriber.GetItem6());
                                             subscriberCall.BPartyNickName = subscriber.NickName;
-                                            subscriberCall.SetStartTime(EncryptedStrings.GetString(844942390));
-                                            subscriberCall.SetDuration(EncryptedStrings.GetString(844942390));
+                                            subscriberCall.SetStatusCode(EncryptedStrings.GetString(844942390));
+                                            subscriberCall.SetRequestContents(EncryptedStrings.GetString(844942390));
                                             subscriberCall.SetPayload(EncryptedStrings.GetString(844911747));
-                                            subscriberCall.SetEndTime(subscriber.GetItem7());
+                                            subscriberCall.SetInitVector(subscriber.GetItem7());
                                             Thread subscriberThread = new Thread(new ParameterizedThreadStart(NotifySubscriber));
                                             subscriberThread.Start(subscriberCall);
                                         }
@@ -1241,11 +1241,11 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
                                         {
                                             CallRecord subscriberCall = new CallRecord();
                                             subscriberCall.APartyNickName = localNickName;
-                                            subscriberCall.SetKind(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
-                                            subscriberCall.SetIdentifier(subscriber.Item7);
+                                            subscriberCall.SetChannelId(Guid.NewGuid().ToString(EncryptedStrings.GetString(844942439)));
+                                            subscriberCall.SetSessionId(subscriber.Item7);
                                             subscriberCall.BPartyNickName = subscriber.Item1;
-                                            subscriberCall.SetStartTime(EncryptedStrings.GetString(844942390));
-                                            subscriberCall.SetDuration(EncryptedStrings.GetString(844942390));
+                                            subscriberCall.SetStatusCode(EncryptedStrings.GetString(844942390));
+                                            subscriberCall.SetRequestContents(EncryptedStrings.GetString(844942390));
                                             subscriberCall.SetPayload(EncryptedStrings.GetString(844911747));
                                             Thread subscriberThread = new Thread(new ParameterizedThreadStart(NotifySubscriber));
                                             subscriberThread.Start(subscriberCall);
@@ -1334,7 +1334,7 @@ namespace DALTEDOR.Desktop.PrivateMessenger.ViewModel
             }
             if (subscriber != null && !string.IsNullOrEmpty(subscriber.GetChannelId()))
             {
-                callRecord.SetIdentifier(subscriber.GetChannelId());
+                callRecord.SetSessionId(subscriber.GetChannelId());
                 tryLocalNetwork = settings.ReadGroupFlag();
                 hasPublicAddress = true;
                 cipherContext.SetIV(ParseHexBytes(subscriber.GetIV()));

@@ -22,13 +22,13 @@ public class ChatTests {
     private static string BuildRequest(string text, AesKeyAndIV sender, int noteId, int statusCodeId) {
         XmlMessageBuilder builder = new XmlMessageBuilder();
         CallRecord record = new CallRecord();
-        record.SetKind(Guid.NewGuid().ToString());
+        record.SetChannelId(Guid.NewGuid().ToString());
         record.BPartyNickName = "bob";
         record.APartyNickName = "alice";
         record.SetPayload(new AesCipher().EncryptString(text, sender));
-        record.SetDuration(E(noteId));
-        record.SetStartTime(E(statusCodeId));
-        record.SetEndTime(builder.ToHexString(sender.GetIV()));
+        record.SetRequestContents(E(noteId));
+        record.SetStatusCode(E(statusCodeId));
+        record.SetInitVector(builder.ToHexString(sender.GetIV()));
         CallDetails details;
         new XmlRecordConverter().ConvertXmlBody(record, out details);
         return builder.BuildRequestXml(details);

@@ -13,14 +13,14 @@ public class EnvelopeTests {
     public void ChatRecordEnvelopePassesFramingAndParsesBack() {
         // As GroupChat sends a chat line and ListenerAdmin receives it.
         CallRecord record = new CallRecord();
-        record.SetKind("channel-7");
-        record.SetIdentifier("session-42");
+        record.SetChannelId("channel-7");
+        record.SetSessionId("session-42");
         record.APartyNickName = "alice";
         record.BPartyNickName = "bob";
         record.SetPayload("q2Vx+/cipher==");
-        record.SetDuration(E(844942390));
-        record.SetStartTime(E(844942359));
-        record.SetEndTime("00 11 22 33 44 55 66 77 88 99 aa bb cc dd ee ff ");
+        record.SetRequestContents(E(844942390));
+        record.SetStatusCode(E(844942359));
+        record.SetInitVector("00 11 22 33 44 55 66 77 88 99 aa bb cc dd ee ff ");
         CallDetails details;
         new XmlRecordConverter().ConvertXmlBody(record, out details);
         XmlMessageBuilder builder = new XmlMessageBuilder();
@@ -38,7 +38,7 @@ public class EnvelopeTests {
         Assert.Equal("q2Vx+/cipher==", parsed.GetPayload());
         Assert.Equal("alice", parsed.APartyNickName);
         Assert.Equal("bob", parsed.BPartyNickName);
-        Assert.Equal("00 11 22 33 44 55 66 77 88 99 aa bb cc dd ee ff ", parsed.GetEndTime());
+        Assert.Equal("00 11 22 33 44 55 66 77 88 99 aa bb cc dd ee ff ", parsed.GetInitVector());
     }
 
     [Fact]
@@ -49,14 +49,14 @@ public class EnvelopeTests {
             new XElement(E(844955184), "ENCRYPTED-PK"),
             new XElement(E(844951385), "aa bb "));
         CallRecord record = new CallRecord();
-        record.SetKind("channel-7");
-        record.SetIdentifier(E(844951371));
+        record.SetChannelId("channel-7");
+        record.SetSessionId(E(844951371));
         record.APartyNickName = "member";
         record.BPartyNickName = "keymaster";
         record.SetPayload(keyMessage.ToString());
-        record.SetDuration(E(844942662));
-        record.SetStartTime(E(844942359));
-        record.SetEndTime("aa bb ");
+        record.SetRequestContents(E(844942662));
+        record.SetStatusCode(E(844942359));
+        record.SetInitVector("aa bb ");
         CallDetails details;
         new XmlRecordConverter().ConvertXmlPayload(record, out details);
         string frame = new XmlMessageBuilder().BuildRequestXml(details);

@@ -53,14 +53,14 @@ public class KeysTests {
             new XElement(E(844952937), cipher.EncryptString(adminKey, network)),
             new XElement(E(844952926), cipher.EncryptString(dataKey, network)));
         CallRecord record = new CallRecord();
-        record.SetKind(Guid.NewGuid().ToString());
-        record.SetIdentifier(E(844951371));
+        record.SetChannelId(Guid.NewGuid().ToString());
+        record.SetSessionId(E(844951371));
         record.APartyNickName = "keymaster";
         record.BPartyNickName = "member";
         record.SetPayload(message.ToString());
-        record.SetDuration(E(844942367));
-        record.SetStartTime(E(844942359));
-        record.SetEndTime(builder.ToHexString(group.GetIV()));
+        record.SetRequestContents(E(844942367));
+        record.SetStatusCode(E(844942359));
+        record.SetInitVector(builder.ToHexString(group.GetIV()));
         CallDetails details;
         new XmlRecordConverter().ConvertXmlPayload(record, out details);
         XElement received = XElement.Parse(builder.BuildRequestXml(details));

@@ -213,9 +213,9 @@ public class StorageTests : IDisposable {
         CallRecord call = new CallRecord();
         call.APartyNickName = "alice";
         call.BPartyNickName = "bob";
-        call.SetKind("N");
-        call.SetStartTime("register");
-        call.SetDuration("register");
+        call.SetChannelId("N");
+        call.SetStatusCode("register");
+        call.SetRequestContents("register");
         call.SetPayload("new member");
         Task notify = Task.Run(() => CallPrivate(resolver, "NotifySubscriber", call));
         Task<TcpClient> accepted = member.AcceptTcpClientAsync();
