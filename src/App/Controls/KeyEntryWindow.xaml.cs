@@ -28,7 +28,7 @@ namespace App.Controls
             rng.GetBytes(bv);
             string ivStr = ToHexString(bv);
 
-            keyTextBox.Text = ivStr;
+            ivTextBox.Text = ivStr;
         }
 
         public byte[] GetKeyBytes()
@@ -163,14 +163,14 @@ namespace App.Controls
             Mouse.OverrideCursor = Cursors.Wait;
             isValid = true;
 
-            if (string.IsNullOrEmpty(keyTextBox.Text))
+            if (string.IsNullOrEmpty(ivTextBox.Text))
             {
                 messageTextBox.Text += EncryptedStrings.GetString(844939484);
                 isValid = false;
             }
             else
             {
-                ivValue = keyTextBox.Text.Replace(EncryptedStrings.GetString(844942670), string.Empty);
+                ivValue = ivTextBox.Text.Replace(EncryptedStrings.GetString(844942670), string.Empty);
                 if (ivValue.Trim().Length != 32)
                 {
                     messageTextBox.Text += EncryptedStrings.GetString(844939579);
@@ -196,14 +196,14 @@ namespace App.Controls
                 }
             }
 
-            if (string.IsNullOrEmpty(ivTextBox.Text))
+            if (string.IsNullOrEmpty(keyTextBox.Text))
             {
                 messageTextBox.Text += EncryptedStrings.GetString(844939695);
                 isValid = false;
             }
             else
             {
-                keyValue = ivTextBox.Text.Replace(EncryptedStrings.GetString(844942670), string.Empty);
+                keyValue = keyTextBox.Text.Replace(EncryptedStrings.GetString(844942670), string.Empty);
                 if (keyValue.Trim().Length != 64)
                 {
                     messageTextBox.Text += EncryptedStrings.GetString(844939672);
