@@ -489,12 +489,12 @@ public sealed class CacheEntryStore : IEnumerable<SessionRegistry>
 	/// </summary>
 	/// <param name="aTimeOut">현재 시각 값</param>
 	/// <param name="aClientId">만료 기준 값</param>
-	internal void RefreshEntries(string aTimeOut, string aClientId)
+	internal void RefreshEntries(string now, string maxAge)
 	{
 		//현재 초수(밀리세컨트)에서 타임아웃이 지정된 InstanceTimer를 수집
         var lstExpire =
             from timer in _clients.Values
-            where Convert.ToInt64(aTimeOut) - Convert.ToInt64(timer.GetTimestamp()) > Convert.ToInt64(aClientId)
+            where Convert.ToInt64(now) - Convert.ToInt64(timer.GetTimestamp()) > Convert.ToInt64(maxAge)
             select timer.GetOwnerId();
 
         //만료된 InstanceTimer의 배열 수집
@@ -511,7 +511,7 @@ public sealed class CacheEntryStore : IEnumerable<SessionRegistry>
 		foreach (var timer in _clients.Values)
 		{
 			//인언스가 만료되었는지 확인 후 만료처리
-			timer.RemoveExpiredSessions(aTimeOut, aClientId);
+			timer.RemoveExpiredSessions(now, maxAge);
 		}
 	}
 
